@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using System.IO;
+
+namespace GURU2.Data.DataSources
+{
+    public class IFDEntry
+    {
+        public TIFFTag Tag;
+        public TIFFDataType Type;
+        public uint Count;
+        public uint Payload;
+
+        public bool SelfContained;
+        public static IFDEntry FromReader(System.IO.BinaryReader br){
+            IFDEntry IFD = new IFDEntry();
+            IFD.Tag = (TIFFTag)br.ReadUInt16();
+            IFD.Type = (TIFFDataType)br.ReadUInt16();
+            IFD.Count = br.ReadUInt32();
+            IFD.Payload = br.ReadUInt32();
+
+            // Widening to long keeps size times count from overflowing; up to four bytes fit in
+            // Payload itself, otherwise Payload is an offset.
+            if ((TIFFImage.GetTypeSize(IFD.Type) * (long)IFD.Count) <= 4)
+            {
+                IFD.SelfContained = true;
+            }
+
+            return IFD;
+
+        }
+    }
+}
