@@ -77,7 +77,7 @@ namespace GURU2.Data
                         ListObjectsV2Response response;
                         do
                         {
-                            response = aws_s3.ListObjectsV2(request);
+                            response = aws_s3.ListObjectsV2Async(request).GetAwaiter().GetResult();
                             foreach (S3Object s3_object in response.S3Objects)
                             {
                                 // The timestamp is the 15 characters ("yyyyMMdd-HHmmss") just

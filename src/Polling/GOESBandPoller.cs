@@ -95,7 +95,7 @@ namespace GURU2.Polling
                     {
                         do
                         {
-                            Response = client.ListObjectsV2(Initial);
+                            Response = client.ListObjectsV2Async(Initial).GetAwaiter().GetResult();
                             foreach (var s3obj in Response.S3Objects)
                             {
                                 FileInfos.Add(new GOESFileInfo(Bucket, s3obj.Key, Sector, (int)s3obj.Size));
