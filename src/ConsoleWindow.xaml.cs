@@ -20,7 +20,6 @@ using GURU2.GIS;
 using GURU.Core.ALPACAS;
 using GURU2.Processing;
 using GURU2.Data.DataSources;
-using GURU.Core.Data.Conversions;
 using System.Windows.Controls;
 using GURU2.Rendering.Viewports;
 using GURU.Core;

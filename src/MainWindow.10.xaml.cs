@@ -1,11 +1,8 @@
-using Copernicus;
 using GURU.Core;
 using GURU2.Data;
 using GURU2.Data.Datasets;
-using GURU2.Encheiridion;
 using GURU2.GIS;
 using GURU2.Rendering;
-using GURU2.Territorial;
 using GURU2.Utilities;
 using Microsoft.Win32;
 using System;
@@ -15,8 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using GURU.Core.Messaging;
-using GURU.Core.Magnolia;
 
 namespace GURU2
 {

@@ -3,7 +3,6 @@ using GURU2.Data;
 using GURU2.Events;
 using GURU2.Exports;
 using GURU2.Rendering;
-using GURU2.Rendering.Targets;
 using GURU2.Rendering.Viewports;
 using GURU2.Utilities;
 using SlimDX.Direct3D11;

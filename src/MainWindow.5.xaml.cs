@@ -6,7 +6,6 @@ using GURU2.Exports;
 using GURU2.GIS;
 using GURU2.Rendering;
 using GURU2.Tools;
-using GURU2.Tools.Chat;
 using Gavaghan.Geodesy;
 using System;
 using System.Collections.Generic;
@@ -27,9 +26,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 
 using E = GURU2.Events;
-using T = GURU2.Threading;
-using U = GURU2.Utility;
-using W = GURU2.Data.Web;
 
 namespace GURU2
 {

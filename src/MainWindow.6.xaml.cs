@@ -16,7 +16,6 @@ using GURU2.IO;
 using GURU2.Rendering;
 using GURU2.Tools;
 using GURU2.Utilities;
-using GURU2.Geo;
 using HDF.PInvoke;
 using Gavaghan.Geodesy;
 

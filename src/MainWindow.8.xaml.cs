@@ -1,9 +1,7 @@
 using GURU.Core;
-using GURU.SERIALIZE;
 using GURU2.DirectX;
 using GURU2.GIS;
 using GURU2.Tools;
-using GURU2.UI;
 using GURU2.Utilities;
 using GURU2.Operations;
 using GURU2.Data;

@@ -20,17 +20,11 @@ using GURU.Core.Data.Georeference;
 using GURU.Core.Data.IQ;
 
 using GURU2.Data;
-using GURU2.Shader;
-using GURU2.Functionalities;
 using GURU2.DirectX;
 using GURU2.Tools;
-using GURU2.Native;
 using GURU2.Operations;
 using GURU2.GIS;
-using GURU2.Spatial;
 using GURU2.Rendering;
-using GURU2.Colormaps;
-using GURU2.GIS.Terrain;
 
 namespace GURU2
 {

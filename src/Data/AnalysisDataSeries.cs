@@ -1,4 +1,3 @@
-using GURU2.Data.DataIPC.Structures;
 using GURU2.Data.DataSources;
 using Microsoft.Win32;
 using System;
@@ -9,7 +8,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.NetworkInformation;
-using static GURU2.Data.RadarDataSource;
 
 namespace GURU2.Data
 {

@@ -7,14 +7,9 @@ using System.Windows.Interop;
 using System.Threading;
 using System.Runtime.InteropServices;
 using GURU.Core;
-using GURU2.Graphics;
 using GURU2.Rendering;
-using GURU2.Data.Analysis;
 using GURU2.Data.Ingestion;
-using GURU2.Data.Ingestion.MultiSweep;
 using GURU2.Data.DataSources;
-using GURU2.Data.Conversions;
-using GURU2.Utilities.Coordinates;
 
 namespace GURU2.Data
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Gavaghan.Geodesy;
 using System.Diagnostics;
-using GURU2.Geometry;
 using GURU2.Rendering;
 using GURU2.Data.DataSources;
 using GURU2.Utilities;

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using GURU2.Analysis.DualDoppler;
 using GURU2.Data.DataSources;
 
 namespace GURU2.Data

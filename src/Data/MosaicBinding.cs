@@ -1,5 +1,4 @@
 using Gavaghan.Geodesy;
-using GURU2.Datasets;
 using GURU2.Events;
 using GURU2.Events.Tasks;
 using GURU2.Operations;

@@ -10,15 +10,8 @@ using GURU2.Utilities;
 using GURU2.Rendering;
 using GURU2.GIS.Terrain;
 using GURU2.GIS.Projections;
-using GURU2.Configuration;
-using GURU2.Windows.EditColorPalette.ViewModels;
-using GURU2.Windows.DisplayGeoControl.ViewModels;
-using GURU2.Windows.EditColorPalette.Views;
-using GURU2.Utilities.Shaders;
 using GURU2.Data.DataSources;
 using SlimDX.DXGI;
-using static GURU2.Logging.CentralLogging;
-using GURU2.Logging;
 
 namespace GURU2.Data
 {

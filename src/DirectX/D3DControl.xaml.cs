@@ -1,5 +1,4 @@
 using GURU2.Data;
-using GURU2.Misc;
 using GURU2.Rendering;
 using SlimDX;
 using SlimDX.Direct3D11;

@@ -2,7 +2,6 @@ using GURU.Core;
 using GURU2.GIS.Projections;
 using System.Collections.Generic;
 using System.Linq;
-using static GURU2.Numerical;
 
 
 namespace GURU2.GIS

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static GURU2.Data.Utilities;
 using GURU.Core;
 using GURU2.Data;
 using GURU2.Rendering;
 using GURU.Core.Threading;
-using static GURU2.Numerical;
-using GURU2.Canvases;
-using static GURU2.GIS.Shapes.Utilities;
 using GURU2.GIS.Projections;
 using System.Runtime.CompilerServices;
 using System.Globalization;

@@ -9,7 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
-using GURU.Core.PortableDrive;
 using SlimDX.Direct3D11;
 using GURU.Core.ALPACAS;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using GURU2.Core;
 using GURU2.Data;
 using GURU2.Rendering;
 using GURU.Core.ALPACAS;

@@ -1,5 +1,4 @@
 using GURU.Core;
-using GURU2.IO.NetCDF;
 using Microsoft.Research.Science.Data.NetCDF4;
 using System;
 

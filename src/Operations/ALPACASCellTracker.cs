@@ -1,5 +1,4 @@
 using GURU.Core.ALPACAS;
-using GURU.StructuralData;
 using GURU2.Data;
 using GURU2.GIS;
 using GURU2.Rendering;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows;
-using static GURU2.Thunderstorm;
 
 namespace GURU2.Operations {
     /// <summary>

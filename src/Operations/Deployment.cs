@@ -2,7 +2,6 @@ using GURU2.Data;
 using GURU2.Rendering;
 using GURU2.Tools;
 using GURU2.Utilities;
-using GURU2.Views;
 using SlimDX;
 using SlimDX.Direct3D11;
 using System;

@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using GURU2.Data;
-using GURU2.Data.HCA;
-using GURU2.Data.NEXRAD;
 using GURU2.Rendering;
-using GURU2.ViewModels;
-using GURU2.Viewports;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Amazon;

@@ -10,13 +10,10 @@ using GURU2.Data;
 using GURU2.Rendering;
 using SlimDX.DXGI;
 using Gavaghan.Geodesy;
-using GURU2.Networking.S3;
 using GURU2.Utilities;
 using System.Xml.Serialization;
 using System.Runtime.CompilerServices;
 using Microsoft.Research.Science.Data;
-using GURU2.Networking.NOU3;
-using GURU2.Dialogs;
 
 namespace GURU2.Operations
 {

@@ -1,8 +1,6 @@
-using GURU.Core.Generic.Math;
 using GURU.Core.Threading;
 using GURU2.Data;
 using GURU2.Data.DataSources;
-using GURU2.Program;
 using GURU2.Utilities;
 using System;
 using System.Collections.Concurrent;

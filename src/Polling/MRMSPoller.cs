@@ -1,9 +1,7 @@
 using GURU.Core.Threading;
 using GURU2.Data;
 using GURU2.Data.DataSources;
-using GURU2.Program;
 using GURU2.Utilities;
-using GURU2.Visualization;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -8,13 +8,9 @@ using SlimDX;
 
 using SlimDX.Direct3D11;
 using System.IO;
-using GURU2.Structures;
-using GURU2.Astronomy;
 using GURU2.Utilities;
-using GURU2.Structures.Exceptions;
 using ICSharpCode.SharpZipLib.Zip;
 using SlimDX.D3DCompiler;
-using GURU2.Rendering.FXCore;
 using Buffer = SlimDX.Direct3D11.Buffer;
 
 namespace GURU2.Rendering

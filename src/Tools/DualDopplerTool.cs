@@ -2,7 +2,6 @@ using GURU2;
 using GURU2.CUDA;
 using GURU2.CUDA.Tasks;
 using GURU2.Data;
-using GURU2.DataStructures;
 using GURU2.Utilities;
 using System;
 using System.Collections.Generic;

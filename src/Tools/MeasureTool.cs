@@ -1,7 +1,5 @@
 using GURU2.Data;
-using GURU2.Projections;
 using GURU2.Rendering;
-using GURU2.Rendering.Shapefiles;
 using GURU2.Rendering.Viewports;
 using Gavaghan.Geodesy;
 using SlimDX;

@@ -2,7 +2,6 @@ using SlimDX;
 using SlimDX.Direct3D11;
 using System.Windows;
 using GURU2.Data;
-using GURU2.Projections;
 using GURU2.Rendering;
 
 namespace GURU2.Tools

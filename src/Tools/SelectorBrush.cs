@@ -4,7 +4,6 @@ using SlimDX.Direct3D11;
 using System.Windows;
 using System.Windows.Input;
 using GURU2.Data;
-using GURU2.Projections;
 using GURU2.Rendering;
 using Buffer = SlimDX.Direct3D11.Buffer;
 

@@ -2,7 +2,6 @@ using GURU.Core.GIS;
 using GURU2.GIS.Projections;
 using GURU2.Rendering;
 using GURU2.Utilities;
-using Triangle.Primitives;
 using System;
 using System.Linq;
 using System.Collections.Concurrent;
@@ -11,7 +10,6 @@ using System.Threading;
 using Gavaghan.Geodesy;
 using SlimDX;
 using SlimDX.Direct3D11;
-using GURU2.Utilities.DependencyStuff;
 
 namespace GURU2.Tools
 {

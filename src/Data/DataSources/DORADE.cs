@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using GURU.Core;
-using GURU.Core.Painting;
-using GURU.Core.MathStuff;
-using GURU.Core.DataSource;
 using GURU.Core.IO;
 using System.Windows;
 using GURU2.Utilities;

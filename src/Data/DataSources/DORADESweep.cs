@@ -15,17 +15,12 @@ using System.Windows.Media.Media3D;
 
 using GURU.Core.IO;
 using GURU2.Utilities;
-using GURU2.Data.GPUHandling;
-using GURU2.Interface.DataControl;
-using GURU2.Data.MuRIS;
 using GURU.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using System.Drawing;
-using GURU2.Correction;
 using System.Windows.Forms;
-using GURU2.Data.DataEdit;
 
 namespace GURU2.Data.DataSources
 {

@@ -1,4 +1,3 @@
-using GURU.Core.IO.Encoding;
 using GURU2.Utilities;
 using HDF.PInvoke;
 using System;

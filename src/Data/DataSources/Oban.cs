@@ -1,4 +1,3 @@
-using GURU.Core.IO.BinaryReader;
 using GURU.Core.IO.NetCDF;
 using System;
 using System.Collections.Generic;
@@ -6,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GURU2.Utilities;
-using GURU2.Utilities.DataSource;
 using HDF.PInvoke;
 
 namespace GURU2.Data.DataSources

@@ -3,7 +3,6 @@ using Gavaghan.Geodesy;
 using GURU2.CUDA;
 using GURU2.Rendering;
 using GURU2.Data;
-using Triangle.Geometry;
 using GURU2.Processing;
 using GURU2.Utilities;
 using GURU2.Events;
@@ -21,7 +20,6 @@ using GURU2.GIS;
 using GURU2.Exports;
 using GURU2.Events.Tasks;
 using GURU2.Operations;
-using XMODEM;
 using System.Net.Http;
 
 namespace GURU2.Events.Tasks

@@ -2,7 +2,6 @@ using Gavaghan.Geodesy;
 using GURU2.CUDA;
 using GURU2.Rendering;
 using GURU2.Data;
-using Triangle.Geometry;
 using GURU2.Processing;
 using GURU2.Utilities;
 using GURU2.Events;
