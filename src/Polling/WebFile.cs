@@ -1,5 +1,4 @@
 using GURU2.Data.DataSources;
-using GURU2.Program;
 using GURU2.Utilities;
 using System;
 using System.Drawing;
@@ -75,7 +74,7 @@ namespace GURU2.Polling
             }
             catch (Exception E)
             {
-                Program.Program.Print(Color.Red, "WebFile", E.Message + "\n" + E.StackTrace);
+                Program.Print(Color.Red, "WebFile", E.Message + "\n" + E.StackTrace);
             }
             return new DateTime(1970, 1, 1);
         }
@@ -111,7 +110,7 @@ namespace GURU2.Polling
             }
             catch (Exception E)
             {
-                Program.Program.Print(Color.Red, "WebFile", E.Message + "\n" + E.StackTrace + "\nFile: " + InitialName);
+                Program.Print(Color.Red, "WebFile", E.Message + "\n" + E.StackTrace + "\nFile: " + InitialName);
             }
             return new DateTime(1970, 1, 1);
         }
