@@ -30,7 +30,6 @@ using System.IO;
 using SlimDX.Direct3D11;
 using GURU2.Events.Tasks;
 using System.Text;
-using SlimDX.Direct3D9;
 using System.Drawing.Drawing2D;
 
 namespace GURU2

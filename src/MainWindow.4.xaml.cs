@@ -11,7 +11,6 @@ using HDF.PInvoke;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
-using SlimDX.Direct3D9;
 using System;
 using System.Collections.Generic;
 using System.IO;

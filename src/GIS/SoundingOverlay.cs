@@ -5,7 +5,6 @@ namespace GURU2.GIS
 	using System.Linq;
 	using System.Windows;
 	using SlimDX;
-	using SlimDX.Windows;
 	using SlimDX.Direct3D11;
 	using GURU2.Rendering;
 	using GURU2.Data;

@@ -6,7 +6,6 @@ namespace GURU2.GIS
 	using System.Windows;
     using System.Windows.Media;
 	using SlimDX;
-    using SlimDX.Windows;
     using SlimDX.Direct3D11;
 	using GURU2.Rendering;
 	using GURU2.Data;

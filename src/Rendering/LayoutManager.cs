@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Media;
 using SlimDX;
-using SlimDX.XAudio2;
 using GURU2.Utilities;
 using System.IO;
 using System.IO.Compression;

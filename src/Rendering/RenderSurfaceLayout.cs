@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using SlimDX;
-using SlimDX.XAudio2;
 using System.Windows.Media;
 using System.Windows;
 using System.Collections.Generic;
