@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using GURU.Core.ALPACAS;
+
 namespace GURU.Core
 {
     /// <summary>
@@ -6,5 +9,10 @@ namespace GURU.Core
     public interface GURUApplication
     {
         void Print(string source, string message);
+        void ALPACAS_ProcessChatData(List<ChatMessage> messages, List<ACKRequest> ack_requests, List<ACKResponse> ack_responses);
+        void ALPACAS_ProcessDeploymentLayout(long ID, string Name, string FileContents);
+        void ALPACAS_ProcessAnnotation(long ID, byte[] Annotation);
+        void ALPACAS_AuthenticationStatusChanged();
+        void ALPACAS_UpdateStatusLabel(string Text);
     }
 }
