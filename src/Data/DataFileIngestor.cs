@@ -152,7 +152,7 @@ namespace GURU2.Data
                         // Live) && not yet loaded) || Perusal. NEXRAD message files and Perusal
                         // series are decoded on every pass; Static and Live files are decoded only
                         // the first time their name is seen.
-                        if (df.Format == FileFormat.NEXRADMessage || ((ds.Type == DataSeriesType.Static || ds.Type == DataSeriesType.Live) && !LoadedFiles.Contains(df.FileName) || ds.Type == DataSeriesType.Perusal))
+                        if (df.Format == FileFormat.NEXRADMessage || ((ds.Type == DataSeriesType.Static || ds.Type == DataSeriesType.Analysis || ds.Type == DataSeriesType.Live) && !LoadedFiles.Contains(df.FileName) || ds.Type == DataSeriesType.Perusal))
                         {
                             using (var s = IngestProfiler.Measure("processfile"))
                             {
@@ -307,7 +307,7 @@ namespace GURU2.Data
                     {
                         RadarVolume rv = null;
 
-                        if (ds.Type == DataSeriesType.Static)
+                        if (ds.Type == DataSeriesType.Static || ds.Type == DataSeriesType.Analysis)
                         {
                             try
                             {
@@ -323,7 +323,6 @@ namespace GURU2.Data
                             {
                                 Program.Print(Color.Red, "NEXRAD", exc.Message + "\n\n" + exc.StackTrace);
                             }
-                            rv = null;
                         }
                         else if (ds.Type == DataSeriesType.Live)
                         {

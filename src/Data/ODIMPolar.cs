@@ -240,7 +240,7 @@ namespace GURU2.Data
             s.BeamWidthDeg = file.BeamWidthH;
 
             // Any scan mode other than RHI is treated as PPI.
-            s.Mode = scan.ScanMode == ODIMScanMode.RHI ? PolarSweepMode.RHI : PolarSweepMode.PPI;
+            s.Mode = scan.ScanMode == ODIMScanMode.Rhi ? PolarSweepMode.RHI : PolarSweepMode.PPI;
             s.FixedAngle = s.Mode == PolarSweepMode.PPI ? scan.ElevationAngle : scan.AzimuthAngle;
             s.StartTime = scan.StartTime;
             s.EndTime = scan.EndTime;

@@ -191,4 +191,24 @@ namespace GURU2.Data
             }
         }
     }
+
+    /// <summary>ODIM_H5 /what/object; the names are the ODIM strings (parsed ignoring case).</summary>
+    public enum ODIMObjectType
+    {
+        Unknown,
+        PVOL,
+        CVOL,
+        SCAN,
+        RAY,
+        AZIM,
+        ELEV,
+        IMAGE,
+        COMP
+    }
+
+    public enum ODIMScanMode
+    {
+        Ppi,
+        Rhi
+    }
 }

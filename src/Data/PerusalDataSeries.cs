@@ -28,6 +28,7 @@ namespace GURU2.Data
             switch (format)
             {
                 case FileFormat.Swp:
+                case FileFormat.DORADESweep:
                     // Only Swp fills the lists. For other formats they stay empty and
                     // RequestedFile stays -1. Names are the text after the last backslash.
                     var files = Directory.GetFiles(path, "swp.*");

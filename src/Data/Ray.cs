@@ -39,28 +39,28 @@ namespace GURU2.Data
 		public int SourceRay = -1;
 
 
-		public Ray(double RayAzimuth, double RayElevation, DateTime RayTime, double GateStart, double GateSpacing, List<float[]> Data)
+		public Ray(double azimuth, double elevation, DateTime time, double firstGate, double gateSize, List<float[]> moments)
 		{
-			Time = RayTime;
-			Azimuth = RayAzimuth;
-			RawElevation = RayElevation;
+			Time = time;
+			Azimuth = azimuth;
+			RawElevation = elevation;
 			Elevation = Ray.CorrectElevation((float)RawElevation);
-			RangeToFirstGate = GateStart;
-			GateSize = GateSpacing;
-			Moments = Data;
+			RangeToFirstGate = firstGate;
+			GateSize = gateSize;
+			Moments = moments;
 			// The first moment fixes the gate count, so Data must not be empty. The list is stored
 			// by reference, not copied.
 			GateCount = Moments[0].Length;
 			GatesWithData = GateCount;
 			HasData = new bool[GateCount];
-			float[] noise = Data[0];
+			float[] noise = moments[0];
 			for (int i = 0; i < GateCount; i++)
 			{
-				for (int j = 0; j < Data.Count; j++)
+				for (int j = 0; j < moments.Count; j++)
 				{
 					// A gate has data when any moment is not negative infinity. NaN counts as data
 					// here.
-					if (!float.IsNegativeInfinity(Data[j][i]))
+					if (!float.IsNegativeInfinity(moments[j][i]))
 					{
 						HasData[i] = true;
 						break;

@@ -1,0 +1,10 @@
+namespace GURU2.Data
+{
+    public enum DatasetType
+    {
+        Unknown,
+        RadarVolume,
+        LiveVolume,
+        Grid3D
+    }
+}

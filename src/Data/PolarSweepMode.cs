@@ -1,0 +1,8 @@
+namespace GURU2.Data
+{
+    public enum PolarSweepMode
+    {
+        PPI,
+        RHI
+    }
+}
