@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Windows;
 using GURU2.Data;
+using DataSources = GURU2.Data.DataSources;
 
 namespace GURU2.Polling
 {
