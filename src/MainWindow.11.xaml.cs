@@ -213,7 +213,7 @@ namespace GURU2
                             mi.IsCheckable = true;
                             mi.StaysOpenOnClick = true;
                             mi.PreviewMouseUp += GRXFavorite_PreviewMouseUp;
-                            Radar r = Metadata.RadarIndex.getRadar(site);
+                            Radar r = Data.Metadata.RadarIndex.getRadar(site);
                             if (r != null)
                             {
                                 mi.Header = r.Name + " - " + r.Location;
@@ -256,7 +256,7 @@ namespace GURU2
                                 mi.IsCheckable = true;
                                 mi.StaysOpenOnClick = true;
                                 mi.PreviewMouseUp += GRXFavorite_PreviewMouseUp;
-                                Radar r = Metadata.RadarIndex.getRadar(site);
+                                Radar r = Data.Metadata.RadarIndex.getRadar(site);
                                 if (r != null)
                                 {
                                     mi.Header = r.Name + " - " + r.Location;

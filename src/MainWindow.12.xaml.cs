@@ -217,8 +217,8 @@ namespace GURU2
                 // affect this pass.
                 foreach (var deployment in Deployment.Pods.ToArray())
 				{
-                    var depCoord = CartesianCoordinate.FromGlobalCoordinates(deployment.Latitude, deployment.Longitude);
-                    var range = depCoord.DistanceTo(CartesianCoordinate.FromGlobalCoordinates(LocalGNSS.Latitude, LocalGNSS.Longitude));
+                    var depCoord = CartesianCoordinate.FromGlobalCoordinates(deployment.Latitude, deployment.Longitude, 0);
+                    var range = depCoord.DistanceTo(CartesianCoordinate.FromGlobalCoordinates(LocalGNSS.Latitude, LocalGNSS.Longitude, 0));
                     if (range.Range < shortestRange)
                     {
                         nearestIsticker = deployment;

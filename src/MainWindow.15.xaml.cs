@@ -122,7 +122,7 @@ namespace GURU2
             // The PID and tick count make the title unique for each launch. It is passed to the
             // crash monitor together with the PID it should watch.
             crashmon_title = "GURU2-" + pid.ToString() + "-" + Environment.TickCount.ToString();
-            crashmon = Process.Start(basePath + "crashmon-guru2.exe", "-p " + pid.ToString() + " -n " + crashmon_title + " -b " + App.BuildNumber.ToString());
+            if (File.Exists(basePath + "crashmon-guru2.exe")) crashmon = Process.Start(basePath + "crashmon-guru2.exe", "-p " + pid.ToString() + " -n " + crashmon_title + " -b " + App.BuildNumber.ToString());
 
             Program.PID = pid;
 
@@ -637,7 +637,7 @@ namespace GURU2
         {
             SetupContextMenu();
 
-            Viewports.ViewportSet vlfs = new Viewports.ViewportSet(new Point(App.StartupLongitude, App.StartupLatitude), App.StartupMetersPerPixel);
+            ViewportSet vlfs = new ViewportSet(new Point(App.StartupLongitude, App.StartupLatitude), App.StartupMetersPerPixel);
 
             // A stored view is recalled only when the settings version is 2 or higher. Otherwise
             // the startup centre and scale are used.
@@ -711,6 +711,13 @@ namespace GURU2
                 d3dc.MouseLeave += RenderSurface_MouseLeave;
                 d3dc.ContextMenuOpening += RenderSurface_ContextMenuOpening;
                 d3dc.ContextMenuClosing += RenderSurface_ContextMenuClosing;
+                // Touch: one finger pans, two fingers pan and pinch-zoom.
+                d3dc.IsManipulationEnabled = true;
+                d3dc.TouchDown += RenderSurface_TouchDown;
+                d3dc.TouchMove += RenderSurface_TouchMove;
+                d3dc.TouchUp += RenderSurface_TouchUp;
+                d3dc.ManipulationDelta += RenderSurface_ManipulationDelta;
+                d3dc.ManipulationInertiaStarting += RenderSurface_ManipulationInertiaStarting;
 
                 Rectangle r = new Rectangle();
 

@@ -19,6 +19,7 @@ using GURU2.GIS;
 using GURU2.GIS.Terrain;
 using GURU2.Operations;
 using Microsoft.Win32;
+using ALPACAS = GURU.Core.ALPACAS;
 
 namespace GURU2
 {
@@ -148,7 +149,7 @@ namespace GURU2
             Renderer.RerenderAll();
         }
 
-        private void LayoutRenderSurfaces(Tools.RenderSurfaceLayout rsl)
+        private void LayoutRenderSurfaces(RenderSurfaceLayout rsl)
         {
             if (DockedChatFrame != -1) UndockChat();
             DataGrid.Children.Clear();
@@ -358,6 +359,7 @@ namespace GURU2
             OpenStreetMap.Initialize();
             splash.UpdateText("Initializing live data sources...");
             Data.DataSourceManager.Initialize();
+            winIAState = CreateIAStateWindow();
             splash.UpdateText("Initializing streaming targets...");
             StreamingTargetManager.Initialize();
             splash.UpdateText("Initializing ALPACAS...");
@@ -366,7 +368,7 @@ namespace GURU2
             ALPACAS.Client.EnableChat = !GURU2.App.PlotterMode;
             ALPACAS.Client.Initialize(ApplicationData.Folders["Configuration"] + "ALPACAS.cfg", ALPACASChatMessagesReceived);
             chatWindow = new ChatWindow();
-            Tools.LayoutManager.Initialize(UserLayoutGrid);
+            LayoutManager.Initialize(UserLayoutGrid);
             Events.Dispatcher.Initialize();
             splash.UpdateText("Initializing Winsond data monitor...");
             // Each monitor is switched on only when its setting is greater than zero.

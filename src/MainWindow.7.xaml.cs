@@ -721,16 +721,19 @@ namespace GURU2
 
             // First() throws if the crash monitor has no windows. The first handle is signalled
             // with all the others, then signalled once more at the end.
-            var processes = EnumerateProcessWindowHandles(this.crashmon.Id);
-
-            IntPtr main = processes.First();
-
-            foreach (IntPtr child in processes)
+            if (this.crashmon != null)
             {
-                SendExitSignal(child);
-            }
+                var processes = EnumerateProcessWindowHandles(this.crashmon.Id);
 
-            SendExitSignal(main);
+                IntPtr main = processes.First();
+
+                foreach (IntPtr child in processes)
+                {
+                    SendExitSignal(child);
+                }
+
+                SendExitSignal(main);
+            }
 
             // The same exit code is passed to Application.Shutdown below.
             Environment.ExitCode = 3829;

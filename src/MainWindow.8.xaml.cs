@@ -456,8 +456,6 @@ namespace GURU2 {
 			Renderer.RerenderAll();
 		}
 
-		private HashSet<string> PollingDOWs = new HashSet<string>();
-
 		/// <summary>
 		/// The first click on a header creates the series and starts polling. Later clicks reuse
 		/// the series by short name and stop or restart it based on the pre-toggle check state.
@@ -504,8 +502,6 @@ namespace GURU2 {
 				}
 			}
 		}
-
-		private HashSet<string> PollingSMN = new HashSet<string>();
 
 		/// <summary>
 		/// WPF menu headers use a single underscore as an access-key marker, so headers spell a

@@ -37,7 +37,7 @@ namespace GURU2
 	/// <summary>
 	/// Interaction logic for MainWindow.xaml
 	/// </summary>
-	public partial class MainWindow : Windows.Window, GURUApplication
+	public partial class MainWindow : Window, GURUApplication
 	{
 		private void ExportScreenshotLoopMenuItem_PreviewMouseUp(object sender, MouseButtonEventArgs e)
 		{

@@ -37,7 +37,7 @@ namespace GURU2
             Source = src;
             for (int i = 0; i < src.Sites.Count; i++)
             {
-                Radar radar = Metadata.RadarIndex.getRadar(src.Sites[i]);
+                Radar radar = Data.Metadata.RadarIndex.getRadar(src.Sites[i]);
                 if (radar != null)
                 {
                     // Every site gets a row, even without metadata, so PollingSources[i].Index is

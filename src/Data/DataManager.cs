@@ -313,6 +313,42 @@ namespace GURU2.Data
         }
 
 
+        /// <summary>
+        /// A RELAMPAGO field feed, polled from the FTP data source named "RELAMPAGO" (set up in the
+        /// data sources window) at RemotePath, which may hold %UTC_DATE%. The caller starts the
+        /// polling.
+        /// </summary>
+        public static LiveDataSeries CreateRELAMPAGOLiveDataSeries(string SensorName, string RemotePath)
+        {
+            FTPDataSource Source = DataSourceManager.FTPSources.FirstOrDefault(x => x.Name == "RELAMPAGO");
+            if (Source == null)
+            {
+                Program.Print(System.Drawing.Color.IndianRed, "DataManager", "No FTP data source named RELAMPAGO is set up; " + SensorName + " polls nothing.");
+                Source = new FTPDataSource { Name = "RELAMPAGO" };
+            }
+
+            int SequenceNumber = LiveSequenceNumber;
+            LiveSequenceNumber += 1;
+
+            string ThisName = SensorName + " / " + GURU2.Data.DataSeriesType.Live.ToString() + " - " + (SequenceNumber).ToString();
+            String PollingDirectory = GURU2.Utilities.ApplicationData.Folders["Polling"] + Source.Name + "\\" + SensorName + "\\";
+
+            LiveDataSeries ds = new LiveDataSeries(ThisName, SensorName, Source);
+            ds.SequenceNumber = SequenceNumber;
+            ds.Parent = Program.winMain;
+
+            GURU2.Polling.FTPPoller poller = new GURU2.Polling.FTPPoller(ds, SensorName, 10000, PollingDirectory, Source.Host, Source.Username, Source.Password, RemotePath);
+            // The feed paths are absolute on the server, not below a folder named after the sensor.
+            poller.PathToData = RemotePath;
+            ds.Poller = poller;
+
+            LiveDataSeriesDict.Add(ThisName, ds);
+            new DataBinding(ds);
+            OnAddRemoveDataSeries();
+            return ds;
+        }
+
+
         public static DataSeries CreateAWSGOESLiveDataSeries(string Satellite, string Sector, string Product, MainWindow parent)
         {
             int SequenceNumber = LiveSequenceNumber;

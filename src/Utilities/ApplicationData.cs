@@ -36,6 +36,17 @@ namespace GURU2.Utilities
                 Folders[name] = root + name + Path.DirectorySeparatorChar;
                 Directory.CreateDirectory(Folders[name]);
             }
+
+            // The palettes shipped beside the program are copied in once; the user's copies win.
+            string shipped = Path.Combine(Folders["Executable"], "Palettes");
+            if (Directory.Exists(shipped))
+            {
+                foreach (string pal in Directory.GetFiles(shipped, "*.pal"))
+                {
+                    string target = Folders["Palettes"] + Path.GetFileName(pal);
+                    if (!File.Exists(target)) File.Copy(pal, target);
+                }
+            }
         }
 
         public static void Print(string message)

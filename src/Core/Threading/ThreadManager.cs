@@ -49,6 +49,8 @@ namespace GURU.Core.Threading
 
             ManagedThread entry = new ManagedThread { Kill = kill };
             entry.Thread = new Thread(() => Run(entry, body)) { Name = name, Priority = priority, IsBackground = true };
+            // Threads may open windows (the splash screen), which needs a single-threaded apartment.
+            if (OperatingSystem.IsWindows()) entry.Thread.SetApartmentState(ApartmentState.STA);
 
             lock (RegistryLock)
             {

@@ -1,0 +1,2 @@
+// Stand-in for the precompiled Data effect (fx_5_0 bytecode): the renderer in this build is a stand-in
+// (stubs/SlimDX), which loads the effect without reading it. A Direct3D build embeds the compiled effect here.
