@@ -628,8 +628,44 @@ namespace GURU2
             LastMouse = p;
         }
 
+        /// <summary>
+        /// The mouse indicator marks the pointer's place in every other visible frame of the same
+        /// kind; the data inspector shows the readout beside the pointer in the moused frame.
+        /// </summary>
         private void UpdateMouseIndicators(MouseEventArgs e)
         {
+            if (MousedRenderSurface == null || (!ShowMouseIndicator && !ShowDataInspector)) return;
+
+            Data.DatasetLayerType t = MousedRenderSurface.GetSelectedDatasetType();
+            Point p = e.GetPosition(MousedRenderSurface.control);
+            double[] spatial = MousedRenderSurface.viewport.ClientToSpatial(t, MousedRenderSurface.GetClientSize(), p);
+
+            foreach (RenderSurface rs in RenderSurfaces)
+            {
+                // Indicator, tooltip and label share the frame's grid cell, so their margins are
+                // offsets from the cell's corner.
+                Thickness frame = rs.control.Margin;
+                if (ShowMouseIndicator && rs != MousedRenderSurface && rs.control.IsVisible && rs.GetSelectedDatasetType() == t)
+                {
+                    double[] c = rs.viewport.SpatialToClient(t, rs.GetClientSize(), new Point(spatial[0], spatial[1]));
+                    rs.MouseIndicator.Margin = new Thickness(frame.Left + c[0] - rs.MouseIndicator.Width / 2, frame.Top + c[1] - rs.MouseIndicator.Height / 2, 0, 0);
+                    rs.MouseIndicator.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    rs.MouseIndicator.Visibility = Visibility.Hidden;
+                }
+
+                bool inspect = ShowDataInspector && rs == MousedRenderSurface && UpdateRenderSurfaceTooltip(rs, e);
+                if (inspect)
+                {
+                    Thickness at = new Thickness(frame.Left + p.X + 12, frame.Top + p.Y + 12, 0, 0);
+                    rs.ToolTip.Margin = at;
+                    rs.ToolTipLabel.Margin = at;
+                }
+                rs.ToolTip.Visibility = inspect ? Visibility.Visible : Visibility.Hidden;
+                rs.ToolTipLabel.Visibility = inspect ? Visibility.Visible : Visibility.Hidden;
+            }
         }
 
         private void ClearMouseIndicators()

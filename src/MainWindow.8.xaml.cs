@@ -151,7 +151,7 @@ namespace GURU2 {
 
         private void AppDataMenuItem_PreviewMouseUp(object sender, MouseButtonEventArgs e) {
 			// Opens the root application data folder with the shell.
-			Process.Start(ApplicationData.Folders["Root"]);
+			Process.Start(new ProcessStartInfo(ApplicationData.Folders["Root"]) { UseShellExecute = true });
         }
 
         private void ExitMenu_PreviewMouseUp(object sender, MouseButtonEventArgs e) {
