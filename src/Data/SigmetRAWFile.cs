@@ -36,7 +36,7 @@ namespace GURU2.Data
             // tables depend on them; sharing the cache across rays amortizes the
             // math.Pow / sqrt / divide-heavy generation cost over O(rays_in_job)
             // instead of paying it on every ray.
-            Dictionary<Tuple<DataType, int, double, double>, float[]> LutCache = null;
+            Dictionary<System.Tuple<DataType, int, double, double>, float[]> LutCache = null;
             BinaryReader br = new BinaryReader(df.DecompressedStream);
             SigmetRAWFile ret = new SigmetRAWFile();
             ret.ProductHeader = ProductHeaderStructure.FromReader(br);
@@ -94,7 +94,7 @@ namespace GURU2.Data
                     ret.SweepData[i][k] = new SigmetRay[ret.IngestDataHeaders[i][k].RayCountExpected];
                 }
 
-                if (LutCache == null) LutCache = new Dictionary<Tuple<DataType, int, double, double>, float[]>();
+                if (LutCache == null) LutCache = new Dictionary<System.Tuple<DataType, int, double, double>, float[]>();
                 List<short> ElevationsSW = new List<short>(), ElevationsS2 = new List<short>();
                 List<short> AzimuthsSW   = new List<short>(), AzimuthsS2   = new List<short>();
                 for (int AzmNumber = 0; AzmNumber < ret.IngestDataHeaders[i][0].RayCountExpected; AzmNumber++)
@@ -530,9 +530,9 @@ namespace GURU2.Data
         /// infinity rather than to the value from the formula.
         /// </summary>
         private float[] GetLut(DataType Product, int BitsPerBin,
-                               Dictionary<Tuple<DataType, int, double, double>, float[]> cache)
+                               Dictionary<System.Tuple<DataType, int, double, double>, float[]> cache)
         {
-            Tuple<DataType, int, double, double> key =
+            System.Tuple<DataType, int, double, double> key =
                 Tuple.Create(Product, BitsPerBin, NyquistVelocity, WavelengthCentimeters);
 
             float[] lut;
@@ -550,7 +550,7 @@ namespace GURU2.Data
         }
 
         public void Load(BinaryReader br, DataType Product, int BitsPerBin,
-                         Dictionary<Tuple<DataType, int, double, double>, float[]> LutCache)
+                         Dictionary<System.Tuple<DataType, int, double, double>, float[]> LutCache)
         {
             this.Product = Product;
             BinaryStartAzimuth = br.ReadUInt16();

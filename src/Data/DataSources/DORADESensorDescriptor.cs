@@ -15,10 +15,11 @@ namespace GURU2.Data.DataSources
         public System.Collections.Generic.List<ParameterDescription> PARM = new System.Collections.Generic.List<ParameterDescription>();
     }
 
-    public enum DORADERadarType : short { Ground = 0, Airborne = 1, Shipborne = 2 };
+    public enum DORADERadarType : short { Ground = 0, Airborne = 1, Shipborne = 2, AirborneFore = 1, AirborneAft = 2 };
 
     /// <summary>
-    /// Codes 13 through 20 form a range of user modes.
+    /// Codes 13 through 20 form a range of user modes. VerticalScan, Surveillance and
+    /// VerticalSweep carry the DORADE file codes (VER 4, SUR 8, AIR 9).
     /// </summary>
-    public enum DORADEScanMode : short { Calibration = 0, PPI = 1, COP = 2, RHI = 3, Manual = 4, Idle = 5, VertPointing = 6, Target =7, Manual_PPI = 8, Manual_RHI = 9, Point = 10, SUR = 11, SEC = 12, FIRST_USER_MODE = 13, LAST_USER_MODE = 20 };
+    public enum DORADEScanMode : short { Calibration = 0, PPI = 1, COP = 2, RHI = 3, Manual = 4, Idle = 5, VertPointing = 6, Target =7, Manual_PPI = 8, Manual_RHI = 9, Point = 10, SUR = 11, SEC = 12, FIRST_USER_MODE = 13, LAST_USER_MODE = 20, VerticalScan = 4, Surveillance = 8, VerticalSweep = 9 };
 }
