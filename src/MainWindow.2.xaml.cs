@@ -766,6 +766,20 @@ namespace GURU2
                             deploymentMenuItem.Tag = g;
                             deploymentMenuItem.Click += AddToDeployment_Click;
                             ToolsContextMenu.Items.Add(deploymentMenuItem);
+
+                            // Pseudo-RHIs: through the clicked point, or through the sweeps' markers.
+                            if (ds is GURU2.Data.RadarVolume)
+                            {
+                                MenuItem rhiMenuItem = new MenuItem();
+                                rhiMenuItem.Header = "Extract RHI here";
+                                rhiMenuItem.Click += ExtractRHI_Click;
+                                ToolsContextMenu.Items.Add(rhiMenuItem);
+
+                                rhiMenuItem = new MenuItem();
+                                rhiMenuItem.Header = "Extract RHI through markers";
+                                rhiMenuItem.Click += ExtractTrackedRHI_Click;
+                                ToolsContextMenu.Items.Add(rhiMenuItem);
+                            }
                         }
 
                         // legacy export
