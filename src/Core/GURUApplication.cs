@@ -6,5 +6,8 @@ namespace GURU.Core
     public interface GURUApplication
     {
         void Print(string source, string message);
+        void RPG_UpdateStatus(bool Status);
+        void RPG_BurstSent(byte Frequency, float[] Burst);
+        void RPG_SolarObservation(System.DateTime Time, byte Frequency, float Azimuth, float Value);
     }
 }
