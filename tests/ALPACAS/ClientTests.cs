@@ -19,6 +19,7 @@ namespace GURU2.Tests.ALPACAS
     /// other side of a conversation is a raw socket speaking the same frames, or the Client signed
     /// in as the second user.
     /// </summary>
+    [Collection("Interface")]
     public class ClientTests : IDisposable
     {
         private const string Users = @"{
@@ -185,6 +186,9 @@ namespace GURU2.Tests.ALPACAS
             public void ALPACAS_ProcessAnnotation(long ID, byte[] Annotation) { this.Annotation = Annotation; }
             public void ALPACAS_AuthenticationStatusChanged() { AuthChanges++; }
             public void ALPACAS_UpdateStatusLabel(string Text) { }
+            public void RPG_UpdateStatus(bool Status) { }
+            public void RPG_BurstSent(byte Frequency, float[] Burst) { }
+            public void RPG_SolarObservation(DateTime Time, byte Frequency, float Azimuth, float Value) { }
         }
 
         /// <summary>

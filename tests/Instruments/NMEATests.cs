@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GURU2.Tests.Instruments
 {
-    [Collection("Instruments")]
+    [Collection("Interface")]
     public class NMEATests
     {
         static string Sentence(string body)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GURU2.Tests.Instruments
 {
-    [Collection("Instruments")]
+    [Collection("Interface")]
     public class RPGTests
     {
         static void SendFrame(Stream stream, BinaryWriter writer, MemoryStream frame)
