@@ -166,6 +166,7 @@ namespace GURU2
             // The folder entry is joined by plain concatenation, so it must end with a path
             // separator.
             string fileAddress = ApplicationData.Folders["Configuration"] + "General.cfg";
+            Hosts.Load(ApplicationData.Folders["Configuration"] + "Hosts.cfg");
             // With no file, every field keeps its default.
             if (File.Exists(fileAddress))
             {

@@ -900,7 +900,7 @@ namespace GURU2
 					CommandPrint(" > " + cmd);
 					requestValidationError = ValidateCommand(cmdNA, 0);
 					if (requestValidationError != null) { CommandPrint(requestValidationError); break; }
-					GURU.Core.Data.Georeference.NMEA.Begin(new IPEndPoint(IPAddress.Parse("10.3.3.132"), 3829));
+					GURU.Core.Data.Georeference.NMEA.Begin(IPEndPoint.Parse(Hosts.NMEA));
 					break;
 
 				case "dorade-rtfg":

@@ -59,7 +59,7 @@ namespace GURU2.Data
             lock (MRMSLock) { if (isRunning) { Program.Print(Color.LightSteelBlue, "MRMS Archiver", "MRMS archiver already running."); return; } isRunning = true; }
 
             // collect web file information
-            AmazonS3Client aws_s3 = new AmazonS3Client(new Amazon.Runtime.AnonymousAWSCredentials(), Amazon.RegionEndpoint.USEast1);
+            AmazonS3Client aws_s3 = Hosts.S3Client();
             // Bucket keys are grouped by yyyyMMdd day folder. A span that crosses midnight needs
             // both days listed.
             List<string> query_time = new List<string>(); query_time.Add(BgnTime.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture)); if (BgnTime.Day != EndTime.Day) { query_time.Add(EndTime.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture)); }
@@ -115,7 +115,7 @@ namespace GURU2.Data
                 for (int p = 0; p < Products.Count; p++)
                 {
                     int index = times[p].GetClosestIndex(t);
-                    WebFile file = files[p][index]; string filename = file.FileName.Substring(file.FileName.LastIndexOf('/') + 1); string url = "https://noaa-mrms-pds.s3.amazonaws.com/" + file.FileName;
+                    WebFile file = files[p][index]; string filename = file.FileName.Substring(file.FileName.LastIndexOf('/') + 1); string url = string.Format(Hosts.S3, "noaa-mrms-pds") + file.FileName;
                     Program.Print(Color.LightSteelBlue, "MRMS Archiver", "download: " + filename);
                     byte[] rawdata = http.DownloadData(url);
                     Stream entrystream = zip.CreateEntry(filename).Open();

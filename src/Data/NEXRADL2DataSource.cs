@@ -112,12 +112,12 @@ namespace GURU2.Data
         {
             Tag = "FARM";
             Name = "FARM quicklooks";
-            URL = "http://radar-data.example/opendata/";
+            URL = Hosts.FARM + "opendata/";
             IntervalSeconds = 10;
             // A non-empty SecureDataDirectory replaces the default data directory.
             if (App.SecureDataDirectory != null && App.SecureDataDirectory.Length > 0)
             {
-                URL = "http://radar-data.example/"+App.SecureDataDirectory+"/";
+                URL = Hosts.FARM+App.SecureDataDirectory+"/";
             }
             DownloadSites();
         }

@@ -156,7 +156,7 @@ namespace GURU2.GIS
         }
         public static string GetHTML()
         {
-            string URL = "http://catalog.eol.ucar.edu/inreach";
+            string URL = GURU2.Utilities.Hosts.InReach + "inreach";
             try
             {
                 System.Net.WebClient Client = new System.Net.WebClient();

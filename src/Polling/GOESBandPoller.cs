@@ -70,7 +70,7 @@ namespace GURU2.Polling
             {
                 Times.Add(New);
             }
-            AmazonS3Client client = new AmazonS3Client(new Amazon.Runtime.AnonymousAWSCredentials(), Amazon.RegionEndpoint.USEast1);
+            AmazonS3Client client = Hosts.S3Client();
             List<List<WebFile>> FileLists = new List<List<WebFile>>();
             foreach (DateTime Time in Times)
             {

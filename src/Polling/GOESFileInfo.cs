@@ -31,7 +31,7 @@ namespace GURU2.Polling
             Name = Filename.Replace('\\', '/');
             Name = Name.Substring(Name.LastIndexOf('/') + 1);
             // Path keeps the original separators so the URL matches the S3 key.
-            URL = "https://" + Bucket + ".s3.amazonaws.com/" + Path;
+            URL = string.Format(GURU2.Utilities.Hosts.S3, Bucket) + Path;
             string[] Split = Name.Split(("_").ToCharArray());
             Satellite = Split[2];
             string[] InnerSplit = Split[1].Split("-".ToCharArray());

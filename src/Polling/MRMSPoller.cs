@@ -44,7 +44,7 @@ public class MRMSPoller : HTTPPoller
         for (int i = 0; i < Products.Count; i++)
         {
             WebClient webClient = new WebClient();
-            string text = "https://mrms.ncep.noaa.gov/data/" + Products[i].Dimension + "D/" + Products[i].Name + "/";
+            string text = Hosts.MRMS + "data/" + Products[i].Dimension + "D/" + Products[i].Name + "/";
             string text2 = webClient.DownloadString(text);
             List<WebFile> list2 = new List<WebFile>();
             int j = 0;
