@@ -233,7 +233,7 @@ namespace GURU2.GIS
 				if (geometry == null || style == null || App.OSM_ShowLayer == 0)
 					return;
 
-				float dpi = Rendering.Renderer.DPIScale;
+				float dpi = (float)Rendering.Renderer.DPIScale;
 
 				GURU2.Rendering.Renderer.SHP_TextureWidth.Set((float)CurrentWidth);
 				GURU2.Rendering.Renderer.SHP_TextureHeight.Set((float)CurrentHeight);
@@ -587,7 +587,7 @@ namespace GURU2.GIS
 				return;
 			}
 
-			var shp = new GURU2.Data.Metadata.Shapefile(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(SHPpath)));
+			var shp = new GURU2.GIS.Shapefile(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(SHPpath)));
 			// Only polyline shapes can be drawn as lines, and the cast below assumes Polyline.
 			if (shp.ShapeType != ShapeIdentifier.Polyline &&
 				shp.ShapeType != ShapeIdentifier.PolylineZ &&
@@ -685,7 +685,7 @@ namespace GURU2.GIS
 			};
 
 			int fclass_idx = dbf.Columns.Select(x => x.FieldName).ToList().IndexOf("fclass");
-			var features = new GURU2.GIS.DataModel.Feature[layerdef.Count()][];
+			var features = new GURU2.GIS.Feature[layerdef.Count()][];
 			for (int i = 0; i < layerdef.Length; i++)
 			{
 				string[] flm_fclasses = layerdef[i].ToArray();
@@ -751,7 +751,7 @@ namespace GURU2.GIS
 
 				for (int j = 0; j < features[l].Length; j++) // road segment
 				{
-					GURU2.GIS.DataModel.Polyline item = features[l][j] as GURU2.GIS.DataModel.Polyline;
+					GURU2.GIS.Polyline item = features[l][j] as GURU2.GIS.Polyline;
 
 					for (int i = 0; i < item.Points.Count; i++) // polyline point
 					{

@@ -10,8 +10,8 @@ using GURU.Core.Threading;
 using GURU.Core;
 using GURU2.Data.Metadata;
 using GURU2.Rendering;
-using Shapefile = GURU2.Data.Metadata.Shapefile;
-using SPoint = GURU2.Data.Metadata.Point;
+using Shapefile = GURU2.GIS.Shapefile;
+using SPoint = GURU2.GIS.SPoint;
 using SlimDX.Direct3D11;
 
 namespace GURU2.GIS

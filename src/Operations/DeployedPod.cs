@@ -10,6 +10,10 @@ namespace GURU2.Operations {
 		#region "Constructor"
 		private static int CurrentSequenceNumber = 1;
 
+		public static class DeployedClass {
+			public const int Pod = 4;
+		}
+
 		public DeployedPod() {
 			SequenceNumber = CurrentSequenceNumber++;
 		}

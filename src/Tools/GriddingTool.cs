@@ -228,7 +228,7 @@ namespace GURU2.Tools
         /// </summary>
         public override void OnChangeDataset(DataBinding db, Dataset ds)
         {
-            if (db != null && ds != null && ds.Type == GURU2.DataStructures.DataTypes.SWP)
+            if (db != null && ds != null && ds.Type == DatasetType.RadarVolume)
             {
                 RadarVolume rv = ds as RadarVolume;
                 Sweep sw = rv.Sweeps[0];

@@ -133,7 +133,7 @@ namespace GURU2.Tools
 			if (!double.IsNaN(geoCurve.Azimuth.Degrees))
 			{
 				string Label = "";
-				if (Viewport.UseImperialUnits)
+				if (Rendering.Viewports.Viewport.UseImperialUnits)
 				{
 					// 1609.34 m per mile, so 16093.4 m shows as "10.00mi".
 					Label = (geoCurve.EllipsoidalDistance / 1609.34).ToString("0.00") + "mi " + geoCurve.Azimuth.Degrees.ToString("0.0") + "°";
@@ -212,7 +212,7 @@ namespace GURU2.Tools
 		public override bool MouseDown()
 		{
 			DatasetLayerType type = RenderSurface.GetSelectedDatasetType();
-			if (ControlKey == true && PressedButton == GURU2.MainWindow.MouseButton.Left)
+			if (ControlKey == true && PressedButton == System.Windows.Input.MouseButton.Left)
 			{
 				if (type == DatasetLayerType.GeoPPI || type == DatasetLayerType.GeoGrid)
 				{

@@ -766,7 +766,7 @@ namespace GURU2.CUDA.Tasks
                 PreviousProductCount += CurrentProductCount;
             }
 
-            Status.BeginOperation("Building grid layers");
+            Status.SetOperation("Building grid layers");
             Callback (this);
         }
         /// <summary>

@@ -116,7 +116,7 @@ namespace GURU2.Events.Tasks
                 ds.Bindings[0].SelectByTime(vol.GetStartTime());
 
 
-                win.AwaitRerender();
+                win.AwaitRerender(10);
 
                 DeployedRadar radar = Deployment.GetRadar(ds.SensorName);
 

@@ -1,0 +1,10 @@
+namespace GURU2.Events
+{
+    public enum EventType
+    {
+        RadarVolumeLoaded,
+        CutLoaded,
+        SweepLoaded,
+        DataSourcePolled
+    }
+}

@@ -1,0 +1,11 @@
+namespace GURU2.Processing
+{
+    public enum ParallelTaskState
+    {
+        Queued,
+        Running,
+        Completed,
+        Cancelled,
+        Failed
+    }
+}
