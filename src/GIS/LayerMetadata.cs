@@ -43,10 +43,10 @@ namespace GURU2.GIS
     {
         public string Name;
         public bool Render = true;
-        public bool EnableFG, EnableBG, EnableFill;
+        public bool EnableFG, EnableBG, EnableFill, EnableLookup;
         public bool OverlayFG, OverlayBG, OverlayFill;
-        public int ThicknessFG, ThicknessBG;
-        public int MinScale, MaxScale;
+        public double ThicknessFG, ThicknessBG;
+        public double MinScale, MaxScale;
         public Color ForeColor, BgndColor, FillColor;
         public string LabelFormat = "";
         public float DrawDepth;
@@ -104,8 +104,8 @@ namespace GURU2.GIS
             foreach (FeatureLayerMetadata fl in FeatureLayers)
             {
                 sw.WriteLine("FLYR " + fl.Name);
-                sw.WriteLine("FREN " + fl.Render + " " + fl.EnableFG + " " + fl.EnableBG + " " + fl.EnableFill + " " + fl.OverlayFG + " " + fl.OverlayBG + " " + fl.OverlayFill);
-                sw.WriteLine("FNUM " + fl.ThicknessFG + " " + fl.ThicknessBG + " " + fl.MinScale + " " + fl.MaxScale);
+                sw.WriteLine("FREN " + fl.Render + " " + fl.EnableFG + " " + fl.EnableBG + " " + fl.EnableFill + " " + fl.OverlayFG + " " + fl.OverlayBG + " " + fl.OverlayFill + " " + fl.EnableLookup);
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "FNUM {0:R} {1:R} {2:R} {3:R}", fl.ThicknessFG, fl.ThicknessBG, fl.MinScale, fl.MaxScale));
                 sw.WriteLine("FCOL " + Hex(fl.ForeColor) + " " + Hex(fl.BgndColor) + " " + Hex(fl.FillColor));
                 sw.WriteLine("FLBL " + fl.LabelFormat);
             }
@@ -157,12 +157,13 @@ namespace GURU2.GIS
                             fl.OverlayFG = bool.Parse(v[4]);
                             fl.OverlayBG = bool.Parse(v[5]);
                             fl.OverlayFill = bool.Parse(v[6]);
+                            fl.EnableLookup = bool.Parse(v[7]);
                             break;
                         case "FNUM":
-                            fl.ThicknessFG = int.Parse(v[0], CultureInfo.InvariantCulture);
-                            fl.ThicknessBG = int.Parse(v[1], CultureInfo.InvariantCulture);
-                            fl.MinScale = int.Parse(v[2], CultureInfo.InvariantCulture);
-                            fl.MaxScale = int.Parse(v[3], CultureInfo.InvariantCulture);
+                            fl.ThicknessFG = double.Parse(v[0], CultureInfo.InvariantCulture);
+                            fl.ThicknessBG = double.Parse(v[1], CultureInfo.InvariantCulture);
+                            fl.MinScale = double.Parse(v[2], CultureInfo.InvariantCulture);
+                            fl.MaxScale = double.Parse(v[3], CultureInfo.InvariantCulture);
                             break;
                         case "FCOL":
                             fl.ForeColor = FromHex(v[0]);
