@@ -637,7 +637,7 @@ namespace GURU2
         {
             SetupContextMenu();
 
-            Viewports.ViewportSet vlfs = new Viewports.ViewportSet(new Point(App.StartupLongitude, App.StartupLatitude), App.StartupMetersPerPixel);
+            Rendering.Viewports.ViewportSet vlfs = new Rendering.Viewports.ViewportSet(new Point(App.StartupLongitude, App.StartupLatitude), App.StartupMetersPerPixel);
 
             // A stored view is recalled only when the settings version is 2 or higher. Otherwise
             // the startup centre and scale are used.

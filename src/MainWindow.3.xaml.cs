@@ -148,7 +148,7 @@ namespace GURU2
             Renderer.RerenderAll();
         }
 
-        private void LayoutRenderSurfaces(Tools.RenderSurfaceLayout rsl)
+        private void LayoutRenderSurfaces(Rendering.RenderSurfaceLayout rsl)
         {
             if (DockedChatFrame != -1) UndockChat();
             DataGrid.Children.Clear();
@@ -366,7 +366,7 @@ namespace GURU2
             ALPACAS.Client.EnableChat = !GURU2.App.PlotterMode;
             ALPACAS.Client.Initialize(ApplicationData.Folders["Configuration"] + "ALPACAS.cfg", ALPACASChatMessagesReceived);
             chatWindow = new ChatWindow();
-            Tools.LayoutManager.Initialize(UserLayoutGrid);
+            Rendering.LayoutManager.Initialize(UserLayoutGrid);
             Events.Dispatcher.Initialize();
             splash.UpdateText("Initializing Winsond data monitor...");
             // Each monitor is switched on only when its setting is greater than zero.

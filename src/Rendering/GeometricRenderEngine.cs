@@ -178,7 +178,7 @@ namespace GURU2.Rendering
                     Renderer.DAT_CenterY.Set((float)rs.viewport.Viewports[dl.Type].Origin.Y);
 
                     // The filter applies only in Normal mode and when a filter product is chosen.
-                    if (rs.dataBinding.FilterProduct != "[none]" && rs.RenderMode == RadarRenderType.Normal)
+                    if (rs.dataBinding.FilterProduct != "[none]" && rs.RenderMode == RenderMode.Normal)
                     {
                         Renderer.DAT_FilterActive.Set(1);
                         Renderer.DAT_FilterValue.Set((float)rs.dataBinding.FilterValue);
@@ -199,7 +199,7 @@ namespace GURU2.Rendering
                         Renderer.DAT_Smooth.Set(0);
                     }
 
-                    if (rs.RenderMode == RadarRenderType.Normal)
+                    if (rs.RenderMode == RenderMode.Normal)
                     {
                         dl.Render(rs.Product, rs.dataBinding.FilterProduct);
                     }
@@ -304,7 +304,7 @@ namespace GURU2.Rendering
 
                     // Reset to 1 because shapefile labels set it from the scale.
                     Renderer.TXT_ReductionDivisor.Set(1);
-                    if (rs.RenderMode == RadarRenderType.Normal && rs.Wind.Glyph != WindParams.WindGlyph.None)
+                    if (rs.RenderMode == RenderMode.Normal && rs.Wind.Glyph != WindGlyph.None)
                     {
                         // Winds draw only for a dual-Doppler grid layer. Otherwise wli stays null
                         // and the legend is skipped.

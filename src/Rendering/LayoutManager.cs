@@ -20,8 +20,8 @@ namespace GURU2.Rendering
     {
         public static Grid LayoutGrid;
         static Rectangle ActiveRect;
-        static Tuple<int, int> InitialCell;
-        static Tuple<int, int> MousedCell;
+        static System.Tuple<int, int> InitialCell;
+        static System.Tuple<int, int> MousedCell;
         /// <summary>
         /// Indexed [column, row]. 0 means free; otherwise the cell holds PlacedSurfaces.Count as it
         /// was when its surface was added. Collides only tests for non-zero.
@@ -103,7 +103,7 @@ namespace GURU2.Rendering
 
         public static void UpdateMousedCell(int x, int y)
         {
-            MousedCell = new Tuple<int, int>(x, y);
+            MousedCell = new System.Tuple<int, int>(x, y);
             // An x of -1 means the cursor is outside the grid. Hovering an occupied cell hides the
             // highlight unless a placement is in progress.
             if(MousedCell.Item1 > -1)
@@ -161,13 +161,13 @@ namespace GURU2.Rendering
         {
             if(MousedCell.Item1 > -1)
             {
-                InitialCell = new Tuple<int, int>(MousedCell.Item1, MousedCell.Item2);
+                InitialCell = new System.Tuple<int, int>(MousedCell.Item1, MousedCell.Item2);
                 if (!Collides())
                 {
                     Placing = true;
                 }
                 else
-                    InitialCell = new Tuple<int, int>(-1, -1);
+                    InitialCell = new System.Tuple<int, int>(-1, -1);
             }
         }
 
@@ -194,7 +194,7 @@ namespace GURU2.Rendering
                 LayoutGrid.Children.Add(ActiveRect);
             }
             ActiveRect.Visibility = Visibility.Hidden;
-            InitialCell = new Tuple<int, int>(-1, -1);
+            InitialCell = new System.Tuple<int, int>(-1, -1);
         }
 
         public static Boolean Collides()

@@ -133,7 +133,7 @@ namespace GURU2.Tools
 			if (!double.IsNaN(geoCurve.Azimuth.Degrees))
 			{
 				string Label = "";
-				if (Viewport.UseImperialUnits)
+				if (GURU2.Rendering.Viewports.Viewport.UseImperialUnits)
 				{
 					// 1609.34 m per mile, so 16093.4 m shows as "10.00mi".
 					Label = (geoCurve.EllipsoidalDistance / 1609.34).ToString("0.00") + "mi " + geoCurve.Azimuth.Degrees.ToString("0.0") + "°";

@@ -30,7 +30,7 @@ namespace GURU2.Utilities
 
             for (int j = 0; j < rv.Sweeps.Count; j++)
             {
-                RadarPolarSweep rps = rv.Sweeps[j];
+                Sweep rps = rv.Sweeps[j];
                 string OutRefProductName = null;
                 string OutVelProductName = null;
 
@@ -393,7 +393,7 @@ namespace GURU2.Utilities
 
             for (int j = 0; j < rv.Sweeps.Count; j++)
             {
-                RadarPolarSweep rps = rv.Sweeps[j];
+                Sweep rps = rv.Sweeps[j];
                 List<String> ProdNames = rps.GetProducts();
                 int RefIndex = -1;
                 int VelIndex = -1;

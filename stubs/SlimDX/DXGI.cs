@@ -1,4 +1,5 @@
-// Stand-in for SlimDX.DXGI: the formats and sample description the renderer names; no DXGI behind them.
+// Stand-in for SlimDX.DXGI: the formats, sample description and resource view the renderer names; no DXGI
+// behind them, so no resource has a shared handle.
 namespace SlimDX.DXGI
 {
     public enum Format
@@ -21,5 +22,14 @@ namespace SlimDX.DXGI
         public SampleDescription(int count, int quality)
         {
         }
+    }
+
+    public class Resource : ComObject
+    {
+        public Resource(ComObject resource)
+        {
+        }
+
+        public System.IntPtr SharedHandle => System.IntPtr.Zero;
     }
 }

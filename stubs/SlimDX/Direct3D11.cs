@@ -28,7 +28,7 @@ namespace SlimDX.Direct3D11
     public enum BlendOption { Zero = 1, One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
     public enum BlendOperation { Add = 1 }
     [System.Flags] public enum ColorWriteMaskFlags { All = 15 }
-    public enum ShaderResourceViewDimension { Texture2D = 4 }
+    public enum ShaderResourceViewDimension { Texture1D = 2, Texture2D = 4 }
 
     public class Device : ComObject
     {
@@ -245,6 +245,28 @@ namespace SlimDX.Direct3D11
         }
 
         public Texture2DDescription Description { get; }
+    }
+
+    public struct Texture1DDescription
+    {
+        public int Width { get; set; }
+        public int MipLevels { get; set; }
+        public int ArraySize { get; set; }
+        public Format Format { get; set; }
+        public ResourceUsage Usage { get; set; }
+        public BindFlags BindFlags { get; set; }
+        public CpuAccessFlags CpuAccessFlags { get; set; }
+        public ResourceOptionFlags OptionFlags { get; set; }
+    }
+
+    public class Texture1D : Resource
+    {
+        public Texture1D(Device device, Texture1DDescription description, DataStream data)
+        {
+            Description = description;
+        }
+
+        public Texture1DDescription Description { get; }
     }
 
     public struct ShaderResourceViewDescription
