@@ -72,9 +72,11 @@ namespace GURU2.Rendering
             };
             Device = device;
             RayLength = width;
-            TextureStream = new DataStream(values, true, true);
-            TextureRectangle = new DataRectangle(values.Length / height * sizeof(float), TextureStream);
-            Texture = new Texture2D(device, desc, TextureRectangle);
+            // The values are copied when the texture is created.
+            using (DataStream stream = new DataStream(values, true, true))
+            {
+                Texture = new Texture2D(device, desc, new DataRectangle(values.Length / height * sizeof(float), stream));
+            }
             TextureSRV = CreateView(device, Texture);
         }
 
