@@ -14,5 +14,8 @@ namespace GURU.Core
         void ALPACAS_ProcessAnnotation(long ID, byte[] Annotation);
         void ALPACAS_AuthenticationStatusChanged();
         void ALPACAS_UpdateStatusLabel(string Text);
+        void RPG_UpdateStatus(bool Status);
+        void RPG_BurstSent(byte Frequency, float[] Burst);
+        void RPG_SolarObservation(System.DateTime Time, byte Frequency, float Azimuth, float Value);
     }
 }
