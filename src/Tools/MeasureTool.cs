@@ -212,7 +212,7 @@ namespace GURU2.Tools
 		public override bool MouseDown()
 		{
 			DatasetLayerType type = RenderSurface.GetSelectedDatasetType();
-			if (ControlKey == true && PressedButton == GURU2.MainWindow.MouseButton.Left)
+			if (ControlKey == true && PressedButton == System.Windows.Input.MouseButton.Left)
 			{
 				if (type == DatasetLayerType.GeoPPI || type == DatasetLayerType.GeoGrid)
 				{
