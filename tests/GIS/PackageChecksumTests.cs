@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using GURU2.GIS;
 using Xunit;
 
 namespace GURU2.Tests.GIS
