@@ -682,6 +682,34 @@ namespace GURU2.Data
             }
         }
 
+        public override long GetMemoryUsageBytes()
+        {
+            long size = 0;
+            foreach (DataGridLayer l in Layers) size += l.GetTotalMemoryUsageBytes();
+            return size;
+        }
+
+        public override long GetTextureMemoryUsageBytes()
+        {
+            long size = 0;
+            foreach (DataGridLayer l in Layers) size += l.GetTextureMemoryUsageBytes();
+            return size;
+        }
+
+        public override long GetGeometryMemoryUsageBytes()
+        {
+            long size = 0;
+            foreach (DataGridLayer l in Layers) size += l.GetGeometryMemoryUsageBytes();
+            return size;
+        }
+
+        public override long GetDataMemoryUsageBytes()
+        {
+            long size = 0;
+            foreach (DataGridLayer l in Layers) size += l.GetDataMemoryUsageBytes();
+            return size;
+        }
+
         public override void Dispose()
         {
             // Do not change this code. Put cleanup code in 'Dispose(bool disposing)' method

@@ -1732,6 +1732,33 @@ namespace GURU2.Data
             disposed = true;
         }
 
+        public override long GetTotalMemoryUsageBytes()
+        {
+            return GetDataMemoryUsageBytes() + GetTextureMemoryUsageBytes() + GetGeometryMemoryUsageBytes();
+        }
+
+        public override long GetTextureMemoryUsageBytes()
+        {
+            long result = 0;
+            foreach (TextureObject2D t in TextureData)
+                if (t != null) result += t.GetMemoryUsageBytes();
+            return result;
+        }
+
+        public override long GetGeometryMemoryUsageBytes()
+        {
+            return vbo != null ? vbo.GetMemoryUsageBytes() : 0;
+        }
+
+        public override long GetDataMemoryUsageBytes()
+        {
+            long result = 0;
+            if (Data != null)
+                foreach (float[,] d in Data)
+                    if (d != null) result += (long)d.Length * sizeof(float);
+            return result;
+        }
+
         public override void Dispose()
         {
             Dispose(true);
