@@ -10,8 +10,8 @@ using GURU.Core.Threading;
 using GURU.Core;
 using GURU2.Data.Metadata;
 using GURU2.Rendering;
-using Shapefile = GURU2.Data.Metadata.Shapefile;
-using SPoint = GURU2.Data.Metadata.Point;
+using Shapefile = GURU2.GIS.Shapefile;
+using SPoint = GURU2.GIS.SPoint;
 using SlimDX.Direct3D11;
 
 namespace GURU2.GIS
@@ -31,7 +31,7 @@ namespace GURU2.GIS
         private static GISGeometry4D WW_Geometry_Tornado_Warning = null;
         private static GISGeometry4D WW_Geometry_SvrTstm_Warning = null;
         private static GISGeometry4D WW_Geometry_FlFlood_Warning = null;
-        private static string URL = "https://mesonet.agron.iastate.edu/data/gis/shape/4326/us/";
+        private static string URL = GURU2.Utilities.Hosts.IAState + "data/gis/shape/4326/us/";
         private static string File = "current_ww.zip";
 
         public static void SetStatus(bool NewStatus)
