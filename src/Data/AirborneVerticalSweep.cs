@@ -262,6 +262,9 @@ namespace GURU2.Data {
 				PrevAdjacency.Add(ThisBoundAdjacency);
 			}
 		}
+		protected override GlobalCoordinates GeometryToRender(double Azimuth, double Elevation, double Range) {
+			return BeamGeometry.GetFinalPosition(new GlobalCoordinates(RadarInfo.Latitude, RadarInfo.Longitude), RadarInfo.AltitudeMSL + RadarInfo.AntennaHeightAGL, Azimuth, Elevation, Range);
+		}
 		public override BeamGeometry GeometryToTarget(double Azimuth, double Elevation, double Range) {
 			// The beam starts from the fixed radar position, at altitude MSL plus antenna height.
 			return BeamGeometry.ToTarget(new GlobalCoordinates(RadarInfo.Latitude, RadarInfo.Longitude), RadarInfo.AltitudeMSL + RadarInfo.AntennaHeightAGL, Azimuth, Elevation, Range);

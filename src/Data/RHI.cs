@@ -522,6 +522,11 @@ namespace GURU2.Data
       }
     }
 
+    protected override GlobalCoordinates GeometryToRender(double Azimuth, double Elevation, double Range)
+    {
+      return BeamGeometry.GetFinalPosition(new GlobalCoordinates(RadarInfo.Latitude, RadarInfo.Longitude), RadarInfo.AltitudeMSL + RadarInfo.AntennaHeightAGL, Azimuth, Elevation, Range);
+    }
+
     public override BeamGeometry GeometryToTarget(double Azimuth, double Elevation, double Range)
     {
       // Places the beam origin at station altitude plus antenna height.
