@@ -149,7 +149,7 @@ namespace GURU2
             Renderer.RerenderAll();
         }
 
-        private void LayoutRenderSurfaces(RenderSurfaceLayout rsl)
+        private void LayoutRenderSurfaces(Rendering.RenderSurfaceLayout rsl)
         {
             if (DockedChatFrame != -1) UndockChat();
             DataGrid.Children.Clear();
@@ -368,7 +368,7 @@ namespace GURU2
             ALPACAS.Client.EnableChat = !GURU2.App.PlotterMode;
             ALPACAS.Client.Initialize(ApplicationData.Folders["Configuration"] + "ALPACAS.cfg", ALPACASChatMessagesReceived);
             chatWindow = new ChatWindow();
-            LayoutManager.Initialize(UserLayoutGrid);
+            Rendering.LayoutManager.Initialize(UserLayoutGrid);
             Events.Dispatcher.Initialize();
             splash.UpdateText("Initializing Winsond data monitor...");
             // Each monitor is switched on only when its setting is greater than zero.
