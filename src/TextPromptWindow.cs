@@ -32,7 +32,7 @@ namespace GURU2
             Width = 320;
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
             Button ok = new Button { Content = "OK", Width = 75, Margin = new Thickness(4), IsDefault = true };
             Button cancel = new Button { Content = "Cancel", Width = 75, Margin = new Thickness(4), IsCancel = true };
