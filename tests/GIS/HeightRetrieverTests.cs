@@ -6,6 +6,8 @@ using Xunit;
 
 namespace GURU2.Tests.GIS
 {
+    // Tests that change ApplicationData.Folders run one at a time.
+    [Collection("ApplicationData folders")]
     public class HeightRetrieverTests
     {
         [Fact]
