@@ -16,7 +16,7 @@ namespace GURU2.GIS
 {
     public static class LSRMonitor
     {
-        static string URL = GURU2.Utilities.Hosts.IAState + "data/gis/shape/4326/us/";
+        static string URL => GURU2.Utilities.Hosts.IAState + "data/gis/shape/4326/us/";
         static string File = "lsr_24hour.zip";
 
         static DateTime LastUpdate = DateTime.MinValue;

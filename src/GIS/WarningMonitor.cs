@@ -31,7 +31,7 @@ namespace GURU2.GIS
         private static GISGeometry4D WW_Geometry_Tornado_Warning = null;
         private static GISGeometry4D WW_Geometry_SvrTstm_Warning = null;
         private static GISGeometry4D WW_Geometry_FlFlood_Warning = null;
-        private static string URL = GURU2.Utilities.Hosts.IAState + "data/gis/shape/4326/us/";
+        private static string URL => GURU2.Utilities.Hosts.IAState + "data/gis/shape/4326/us/";
         private static string File = "current_ww.zip";
 
         public static void SetStatus(bool NewStatus)

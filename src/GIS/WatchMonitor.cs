@@ -197,7 +197,7 @@ namespace GURU2.GIS
             Renderer.RerenderAll();
         }
         public static bool AutoUpdate = false;
-        private static string URL = GURU2.Utilities.Hosts.IAState + "api/1/spc_watch_outline.geojson?valid=";
+        private static string URL => GURU2.Utilities.Hosts.IAState + "api/1/spc_watch_outline.geojson?valid=";
         private static DateTime LastUpdate = DateTime.MinValue;
         private static HttpClient client = new HttpClient();
 

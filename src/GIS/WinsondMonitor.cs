@@ -39,7 +39,7 @@ namespace GURU2.GIS
                 }
             }
         }
-        private static string URL = GURU2.Utilities.Hosts.Winsond + "icechip/winsond-data/";
+        private static string URL => GURU2.Utilities.Hosts.Winsond + "icechip/winsond-data/";
         private static string ListFile = "dir.list";
         private static string TargetFile = null;
         private static DateTime LastUpdate = DateTime.MinValue;

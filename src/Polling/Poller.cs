@@ -105,6 +105,7 @@ namespace GURU2.Polling
         {
             // The flag is reset so a poller that was ended can begin again.
             ThreadKill.Value = false;
+            isAlive = true;
             ThreadManager.LaunchThread(Loop, ref ThreadKill, SensorName + " Polling", ThreadPriority.Normal);
         }
 
@@ -455,7 +456,7 @@ namespace GURU2.Polling
                     return;
                 }
                 string file = DestinationDirectory + File.FileName;
-                string url = URL + SensorName + "/" + File.FileName;
+                string url = URL + SensorName + ("/" + DataSeries.PollingSource.SubPath + "/").Replace("//", "/") + File.FileName;
 
                 // If a cached copy already has the listed size, it is ingested from disk with no
                 // network request, and its progress is recorded as complete.

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using GURU2.Data.Metadata;
+using GURU2.GIS;
+using GURU2.Utilities;
+using Xunit;
+
+namespace GURU2.Tests.GIS
+{
+    /// <summary>
+    /// The monitors' loops hand what they fetch to GPU geometry (and read App settings), so the
+    /// tests enter at their fetch steps, which are private, and read the result as the loops do.
+    /// </summary>
+    [Collection("Hosts")]
+    public class FeedMonitorTests : IDisposable
+    {
+        readonly HttpListener server = new HttpListener();
+        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
+        readonly string root;
+        readonly string savedIAState = Hosts.IAState, savedWinsond = Hosts.Winsond;
+
+        public FeedMonitorTests()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            root = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            server.Prefixes.Add(root);
+            server.Start();
+            Task.Run(async () =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = await server.GetContextAsync(); } catch { return; }
+                    requests.Enqueue(c.Request.RawUrl);
+                    if (files.TryGetValue(c.Request.Url.AbsolutePath, out byte[] body))
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                    else
+                        c.Response.StatusCode = 404;
+                    c.Response.Close();
+                }
+            });
+            Hosts.IAState = root;
+            Hosts.Winsond = root;
+        }
+
+        public void Dispose()
+        {
+            Hosts.IAState = savedIAState;
+            Hosts.Winsond = savedWinsond;
+            server.Close();
+        }
+
+        static async Task<T> Fetch<T>(Type monitor, string step, params object[] args)
+        {
+            return await (Task<T>)monitor.GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        static void BE(BinaryWriter w, int v)
+        {
+            w.Write(new byte[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+        }
+
+        // A point shapefile: 100-byte header, then one 28-byte record per point.
+        static byte[] PointShp(params double[][] points)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            BE(w, 9994);
+            for (int i = 0; i < 5; i++) BE(w, 0);
+            BE(w, (100 + 28 * points.Length) / 2);
+            w.Write(1000);
+            w.Write((int)ShapeIdentifier.Point);
+            w.Write(-98.0); w.Write(35.0); w.Write(-95.0); w.Write(37.0);
+            for (int i = 0; i < 4; i++) w.Write(0.0);
+            for (int i = 0; i < points.Length; i++)
+            {
+                BE(w, i + 1);
+                BE(w, 10);
+                w.Write((int)ShapeIdentifier.Point);
+                w.Write(points[i][0]);
+                w.Write(points[i][1]);
+            }
+            return ms.ToArray();
+        }
+
+        // A dBase III table of 12-character text columns.
+        static byte[] Dbf(string[] columns, params string[][] rows)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write((byte)3); w.Write((byte)126); w.Write((byte)5); w.Write((byte)15);
+            w.Write((uint)rows.Length);
+            w.Write((ushort)(32 + 32 * columns.Length + 1));
+            w.Write((ushort)(1 + 12 * columns.Length));
+            w.Write(new byte[20]);
+            foreach (string c in columns)
+            {
+                byte[] name = new byte[11];
+                Encoding.ASCII.GetBytes(c).CopyTo(name, 0);
+                w.Write(name); w.Write((byte)'C'); w.Write(0); w.Write((byte)12); w.Write((byte)0);
+                w.Write(new byte[14]);
+            }
+            w.Write((byte)0x0D);
+            foreach (string[] row in rows)
+                w.Write(Encoding.ASCII.GetBytes(" " + string.Concat(row.Select(v => v.PadRight(12)))));
+            w.Write((byte)0x1A);
+            return ms.ToArray();
+        }
+
+        static byte[] Zip(string name, byte[] shp, byte[] dbf)
+        {
+            MemoryStream ms = new MemoryStream();
+            using (ZipArchive z = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            {
+                using (Stream s = z.CreateEntry(name + ".shp").Open()) s.Write(shp, 0, shp.Length);
+                using (Stream s = z.CreateEntry(name + ".dbf").Open()) s.Write(dbf, 0, dbf.Length);
+            }
+            return ms.ToArray();
+        }
+
+        static byte[] Listing(string file, string modified)
+        {
+            return Encoding.ASCII.GetBytes("<table><tr><td><a href=\"" + file + "\">" + file + "</a></td><td align=\"right\">" + modified + "  </td></tr></table>");
+        }
+
+        static (DBFTable, Shapefile) Open(byte[] zip, string name)
+        {
+            ZipArchive z = new ZipArchive(new MemoryStream(zip));
+            MemoryStream shp = new MemoryStream();
+            z.GetEntry(name + ".shp").Open().CopyTo(shp);
+            shp.Position = 0;
+            return (new DBFTable(z.GetEntry(name + ".dbf").Open()), new Shapefile(shp));
+        }
+
+        [Fact]
+        public async Task StormReportsArePolledAndParsed()
+        {
+            byte[] zip = Zip("lsr_24hour", PointShp(new[] { -97.44, 35.22 }, new[] { -96.0, 36.1 }),
+                Dbf(new[] { "VALID", "MAG", "WFO", "TYPECODE", "TYPETEXT" },
+                    new[] { "202605152203", "0", "OUN", "T", "TORNADO" }, new[] { "202605152210", "1.75", "TSA", "H", "HAIL" }));
+            files["/data/gis/shape/4326/us/"] = Listing("lsr_24hour.zip", "2026-05-15 22:15");
+            files["/data/gis/shape/4326/us/lsr_24hour.zip"] = zip;
+
+            Assert.Equal(new DateTime(2026, 5, 15, 22, 15, 0), await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
+            byte[] fetched = await Fetch<byte[]>(typeof(LSRMonitor), "GetFile");
+
+            (DBFTable dbf, Shapefile shp) = Open(fetched, "lsr_24hour");
+            DBFRow tornado = Assert.Single(dbf.Records, r => r.Values[4].ToString() == "TORNADO");
+            Assert.Equal("202605152203", tornado.Values[0]);
+            Assert.Equal(-97.44, shp.Features[tornado.ID].GetPoints()[0].X);
+        }
+
+        [Fact]
+        public async Task WarningsAndWatchesArePolledAndParsed()
+        {
+            files["/data/gis/shape/4326/us/"] = Listing("current_ww.zip", "2026-05-15 22:20");
+            files["/data/gis/shape/4326/us/current_ww.zip"] = Zip("current_ww", PointShp(new[] { -97.5, 35.3 }),
+                Dbf(new[] { "PHENOM", "GTYPE", "SIG", "ISSUED", "EXPIRED" }, new[] { "TO", "P", "W", "202605152200", "202605152245" }));
+            byte[] geojson = Encoding.ASCII.GetBytes("{\"type\":\"FeatureCollection\",\"features\":[]}");
+            files["/api/1/spc_watch_outline.geojson"] = geojson;
+
+            Assert.Equal(new DateTime(2026, 5, 15, 22, 20, 0), await Fetch<DateTime>(typeof(WarningMonitor), "GetFileUpdateTime"));
+            (DBFTable dbf, Shapefile shp) = Open(await Fetch<byte[]>(typeof(WarningMonitor), "GetFile"), "current_ww");
+            Assert.Equal(new[] { "TO", "P", "W" }, dbf.Records[0].Values.Take(3).Select(v => v.ToString()));
+            Assert.Single(shp.Features);
+
+            Assert.Equal(geojson, await Fetch<byte[]>(typeof(WatchMonitor), "GetGeoJSON", new DateTime(2026, 5, 15, 22, 0, 0, DateTimeKind.Utc)));
+            Assert.Contains("/api/1/spc_watch_outline.geojson?valid=2026-05-15T22%3A00%3A00Z", requests);
+        }
+
+        [Fact]
+        public async Task SoundingsArePolledFromTheirListing()
+        {
+            string name = "2026-05-15-2200_swarm1.csv";
+            byte[] sounding = Encoding.ASCII.GetBytes("UTC time, Altitude (m MSL), Latitude, Longitude\r\n22:00:00, 370.0, 35.2200, -97.4400\r\n22:00:10, 420.0, 35.2210, -97.4390\r\n");
+            files["/icechip/winsond-data/dir.list"] = Encoding.ASCII.GetBytes("1778882400 " + sounding.Length + " " + name + "\\n1778882000 12 old.csv\\n");
+            files["/icechip/winsond-data/" + name] = sounding;
+
+            string[] listing = await Fetch<string[]>(typeof(WinsondMonitor), "GetFileList");
+            Assert.Equal(2, listing.Length);
+            string[] first = listing[0].Split(' ');
+            Assert.Equal(name, first[2]);
+
+            typeof(WinsondMonitor).GetField("TargetFile", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, first[2]);
+            Assert.Equal(sounding, await Fetch<byte[]>(typeof(WinsondMonitor), "GetFile"));
+        }
+
+        [Fact]
+        public async Task RefusingHostGivesNoListing()
+        {
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            Hosts.IAState = Hosts.Winsond = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/";
+            closed.Stop();
+
+            Assert.Equal(DateTime.MinValue, await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
+            Assert.Null(await Fetch<string[]>(typeof(WinsondMonitor), "GetFileList"));
+        }
+    }
+}
