@@ -20,7 +20,7 @@ namespace GURU2.Tests.GIS
     /// The monitors' loops hand what they fetch to GPU geometry (and read App settings), so the
     /// tests enter at their fetch steps, which are private, and read the result as the loops do.
     /// </summary>
-    [Collection("Hosts")]
+    [Collection("Shared settings")]
     public class FeedMonitorTests : IDisposable
     {
         readonly HttpListener server = new HttpListener();

@@ -7,7 +7,7 @@ using Xunit;
 namespace GURU2.Tests.GIS
 {
     // Tests that change ApplicationData.Folders run one at a time.
-    [Collection("ApplicationData folders")]
+    [Collection("Shared settings")]
     public class HeightRetrieverTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 namespace GURU2.Tests.GIS
 {
     // Tests that change ApplicationData.Folders run one at a time.
-    [Collection("ApplicationData folders")]
+    [Collection("Shared settings")]
     public class PlacemarkTests
     {
         private static readonly string Resources = Path.Combine(AppContext.BaseDirectory, "Resources");

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace GURU2.Tests.Polling
 {
-    [Collection("Hosts")]
+    [Collection("Shared settings")]
     public class FTPPollerTests
     {
         /// <summary>A live series that keeps what the poller hands it (its ingest thread reads App settings).</summary>

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GURU2.Tests.Polling
 {
-    [Collection("Hosts")]
+    [Collection("Shared settings")]
     public class S3HostTests
     {
         const string Key = "ABI-L2-CMIPC/2026/135/12/OR_ABI-L2-CMIPC-M6C13_G19_s20261351201170_e20261351203543_c20261351204012.nc";

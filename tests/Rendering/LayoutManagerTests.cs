@@ -10,7 +10,7 @@ using Xunit;
 namespace GURU2.Tests.Rendering
 {
     // Tests that change ApplicationData.Folders run one at a time.
-    [Collection("ApplicationData folders")]
+    [Collection("Shared settings")]
     public class LayoutManagerTests
     {
         // LayoutManager is internal; its reader, Initialize, takes a System.Windows.Controls.Grid.
