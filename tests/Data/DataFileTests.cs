@@ -75,12 +75,9 @@ namespace GURU2.Tests.Data
         [Fact]
         public void PicksTheFormatAndSensorOfEachKind()
         {
-            byte[] sigmet = new byte[700];
-            Put(sigmet, 0, BitConverter.GetBytes((short)27));
-            Put(sigmet, 24, BitConverter.GetBytes((ushort)15));
+            byte[] sigmet = RadarFiles.SigmetBytes(false);
             Put(sigmet, 332, Ascii("RADARSITE1"));
             Put(sigmet, 406, Ascii("RSX"));
-            Put(sigmet, 480, BitConverter.GetBytes(532)); // 5.32 cm
 
             byte[] uf = Put(new byte[64], 0, Ascii("UF"));
             Put(uf, 20, Ascii("UFRADAR "));
@@ -94,7 +91,7 @@ namespace GURU2.Tests.Data
 
             byte[] hrd = Put(new byte[300], 0, BE32(256));
             Put(hrd, 8, Ascii("240601I1"));
-            Put(hrd, 28, Ascii("TA  "));
+            Put(hrd, 28, Ascii("TAIL"));
 
             var cases = new List<(string name, byte[] content, FileFormat format, string sensor)>
             {
@@ -106,7 +103,7 @@ namespace GURU2.Tests.Data
                 ("KOUN_20240101.ggf", ggf, FileFormat.GURUGridFile, "KOUN"),
                 ("mosaic.tif", Ascii("II*\0\0\0\0\0"), FileFormat.GeoTIFF, "mosaic"),
                 ("cfrad.20240101_000000.000_to_20240101_000500.000_KTLX_SUR.nc", Ascii("CDF\x01\0\0\0\0"), FileFormat.CFRadial, "KTLX"),
-                ("240601I1.hrd", hrd, FileFormat.HRDGrid, "TA"),
+                ("240601I1.hrd", hrd, FileFormat.HRDGrid, "TAIL"),
                 ("swath.txt", Ascii("ut 1700000000\nsn N42RF\nnx 2\nny 1\ndx 1000\ndy 1000\n1 2 3\n"), FileFormat.SwathASCII, "N42RF"),
             };
 

@@ -47,7 +47,6 @@ namespace GURU2.Data.DataSources
         Packing packing = Packing.None;
 
         const int HeadSize = 65536;
-        static readonly string[] DORADEFirstBlocks = { "SSWB", "COMM", "VOLD" };
         static readonly string[] SwathASCIIKeys = { "ut", "xg", "yg", "zg", "x0", "y0", "nx", "ny", "dx", "dy", "sn", "pr", "un" };
         static readonly string[] GPMSwathGroups = { "FS", "NS", "MS", "HS", "S1", "Swath" };
 
@@ -292,6 +291,36 @@ namespace GURU2.Data.DataSources
             return head.ToArray();
         }
 
+        DataFile() { }
+
+        /// <summary>
+        /// The head as the content of a file, for the formats' own detectors.
+        /// </summary>
+        DataFile Probe(byte[] h, long size = 0)
+        {
+            return new DataFile { DecompressedStream = new MemoryStream(h, false), DecompressedSize = (int)size };
+        }
+
+        /// <summary>
+        /// The size of the whole content, unpacked.
+        /// </summary>
+        long UnpackedSize(byte[] h)
+        {
+            if (packing == Packing.None || h.Length < HeadSize)
+                return packing == Packing.None ? CompressedStream.Length : h.Length;
+            long size = 0;
+            CompressedStream.Position = 0;
+            using (Stream s = Unpack(CompressedStream))
+            {
+                byte[] buffer = new byte[HeadSize];
+                int n;
+                while ((n = s.Read(buffer, 0, HeadSize)) > 0)
+                    size += n;
+            }
+            CompressedStream.Position = 0;
+            return size;
+        }
+
         /// <summary>
         /// Sets Format and, where the file tells it, SensorName.
         /// </summary>
@@ -306,7 +335,7 @@ namespace GURU2.Data.DataSources
                 if (name.Length != 4 || !name.All(char.IsLetterOrDigit))
                     name = FileName.Length >= 4 ? FileName.Substring(0, 4) : null;
             }
-            else if (At(h, 0, "GURUGridFile"))
+            else if (GURUGridFile.isGURUGridFile(Probe(h)))
             {
                 Format = FileFormat.GURUGridFile;
                 name = Text(h, 20, LE32(h, 16));
@@ -319,12 +348,12 @@ namespace GURU2.Data.DataSources
             {
                 name = RecognizeHDF5();
             }
-            else if (At(h, 0, "CDF") && h.Length > 3 && (h[3] == 1 || h[3] == 2 || h[3] == 5))
+            else if (At(h, 0, "CDF") && h.Length > 3 && (h[3] == 1 || h[3] == 2 || h[3] == 5) && CFRadialVolume.isCFRadial(new MemoryStream(h)))
             {
                 Format = FileFormat.CFRadial;
                 name = CfRadialName();
             }
-            else if (h.Length >= 640 && LE16(h, 0) == 27 && LE16(h, 24) == 15)
+            else if (h.Length >= 640 && SigmetRAWFile.isSigmetRAWFile(Probe(h, UnpackedSize(h))))
             {
                 // IRIS product_hdr of a RAW product; product_end starts at 332.
                 Format = FileFormat.SigmetRAW;
@@ -342,12 +371,12 @@ namespace GURU2.Data.DataSources
                 name = Text(h, o + 20, 8);
                 if (name.Length == 0) name = Text(h, o + 28, 8);
             }
-            else if (h.Length >= 1024 && (BE32(h, 4) == 14142 || LE32(h, 4) == 14142))
+            else if (h.Length >= 1024 && MDVFile.isMDVFile(Probe(h)))
             {
                 Format = FileFormat.MDVFile;
                 name = Text(h, 764, 128);
             }
-            else if (h.Length >= 4 && DORADEFirstBlocks.Contains(Encoding.ASCII.GetString(h, 0, 4)))
+            else if (DORADESweep.isDORADE(Encoding.ASCII.GetChars(h, 0, Math.Min(4, h.Length))))
             {
                 Format = FileFormat.DORADESweep;
                 int radd = IndexOf(h, "RADD");
@@ -356,7 +385,7 @@ namespace GURU2.Data.DataSources
                 if (string.IsNullOrEmpty(name) && parts.Length > 2)
                     name = parts[2];
             }
-            else if (h.Length >= 264 && BE32(h, 0) == 256 && Text(h, 8, 6).All(char.IsDigit))
+            else if (HRDGrid.isHRDGrid(new MemoryStream(h)))
             {
                 Format = FileFormat.HRDGrid;
                 name = Text(h, 28, 4);

@@ -71,7 +71,7 @@ namespace GURU2.Data.DataSources
         }
         public static bool isMDVFile(DataFile df)
         {
-            BinaryReader br = new BinaryReader(df.DecompressedStream);
+            BinaryReader br = new BinaryReaderBE(df.DecompressedStream);
             br.BaseStream.Position = 0;
             int Magic = br.ReadInt32();
 
