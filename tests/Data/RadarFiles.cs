@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using GURU2.Data;
 using GURU2.Data.DataSources;
 using ICSharpCode.SharpZipLib.BZip2;
+using PureHDF;
 
 namespace GURU2.Tests.Data
 {
@@ -201,6 +203,84 @@ namespace GURU2.Tests.Data
             DataFile df = new DataFile(path);
             df.CompleteDecompress();
             return df;
+        }
+
+        static H5Group Attrs(params (string, object)[] values)
+        {
+            Dictionary<string, object> a = new Dictionary<string, object>();
+            foreach ((string name, object value) in values) a[name] = value;
+            return new H5Group { Attributes = a };
+        }
+
+        // An ODIM polar volume of one 2.5 deg scan: three rays of four DBZH gates (gain 0.5,
+        // offset -32, nodata 255).
+        public static string Odim()
+        {
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "T_PAGZ41_C_ESWI_20240520213015.h5");
+            new H5File
+            {
+                ["what"] = Attrs(("object", "PVOL"), ("version", "H5rad 2.3"), ("date", "20240520"), ("time", "213015"), ("source", "WMO:02588,NOD:sehuv")),
+                ["where"] = Attrs(("lat", 59.65), ("lon", 17.26), ("height", 53.0)),
+                ["dataset1"] = new H5Group
+                {
+                    ["what"] = Attrs(("product", "SCAN"), ("startdate", "20240520"), ("starttime", "213015"), ("enddate", "20240520"), ("endtime", "213030")),
+                    ["where"] = Attrs(("elangle", 2.5), ("nbins", 4L), ("nrays", 3L), ("rstart", 0.0), ("rscale", 500.0), ("a1gate", 0L)),
+                    ["data1"] = new H5Group
+                    {
+                        ["what"] = Attrs(("quantity", "DBZH"), ("gain", 0.5), ("offset", -32.0), ("nodata", 255.0), ("undetect", 0.0)),
+                        ["data"] = new byte[,] { { 64, 104, 255, 0 }, { 70, 110, 120, 0 }, { 64, 64, 64, 64 } }
+                    }
+                }
+            }.Write(path);
+            return path;
+        }
+
+        static void Name(Stream s, string name)
+        {
+            BE(s, name.Length, 4);
+            Chars(s, name.PadRight((name.Length + 3) / 4 * 4, '\0'));
+        }
+
+        // A CfRadial 1.x file in NetCDF-3 (CDF-1): one sweep at 1.5 deg of two rays with four
+        // float DBZ gates each.
+        public static string CfRadial()
+        {
+            var vars = new (string name, int[] dims, int type, double[] values)[]
+            {
+                ("time", new[] { 0 }, 6, new double[] { 0, 1 }),
+                ("range", new[] { 1 }, 5, new double[] { 150, 300, 450, 600 }),
+                ("azimuth", new[] { 0 }, 5, new double[] { 10, 11 }),
+                ("elevation", new[] { 0 }, 5, new double[] { 1.5, 1.5 }),
+                ("fixed_angle", new[] { 2 }, 5, new double[] { 1.5 }),
+                ("sweep_start_ray_index", new[] { 2 }, 4, new double[] { 0 }),
+                ("sweep_end_ray_index", new[] { 2 }, 4, new double[] { 1 }),
+                ("DBZ", new[] { 0, 1 }, 5, new double[] { 1, 2, 3, 4, 10, 20, 30, 40 }),
+            };
+            Func<int, MemoryStream> header = begin =>
+            {
+                MemoryStream h = new MemoryStream();
+                Chars(h, "CDF\u0001"); BE(h, 0, 4);
+                BE(h, 10, 4); BE(h, 3, 4);
+                foreach ((string d, int n) in new[] { ("time", 2), ("range", 4), ("sweep", 1) }) { Name(h, d); BE(h, n, 4); }
+                BE(h, 12, 4); BE(h, 1, 4); Name(h, "instrument_name"); BE(h, 2, 4); BE(h, 4, 4); Chars(h, "KOUN");
+                BE(h, 11, 4); BE(h, vars.Length, 4);
+                foreach (var v in vars)
+                {
+                    int size = v.values.Length * (v.type == 6 ? 8 : 4);
+                    Name(h, v.name); BE(h, v.dims.Length, 4);
+                    foreach (int d in v.dims) BE(h, d, 4);
+                    BE(h, 0, 4); BE(h, 0, 4); BE(h, v.type, 4); BE(h, size, 4); BE(h, begin, 4);
+                    begin += size;
+                }
+                return h;
+            };
+            MemoryStream f = header((int)header(0).Length);
+            foreach (var v in vars)
+                foreach (double x in v.values)
+                    BE(f, v.type == 6 ? BitConverter.DoubleToInt64Bits(x) : v.type == 5 ? BitConverter.SingleToInt32Bits((float)x) : (long)x, v.type == 6 ? 8 : 4);
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cfrad.20240520_213015.000_to_20240520_213016.000_KOUN_SUR.nc");
+            File.WriteAllBytes(path, f.ToArray());
+            return path;
         }
     }
 }
