@@ -508,7 +508,6 @@ namespace GURU2.Data.DataSources
             return Encoding.ASCII.GetString(b, offset, count).Replace("\0", " ").Trim();
         }
 
-        static int LE16(byte[] b, int o) { return o + 2 <= b.Length ? BitConverter.ToInt16(b, o) : -1; }
         static int LE32(byte[] b, int o) { return o + 4 <= b.Length ? BitConverter.ToInt32(b, o) : -1; }
         static int BE32(byte[] b, int o) { return o + 4 <= b.Length ? (b[o] << 24) | (b[o + 1] << 16) | (b[o + 2] << 8) | b[o + 3] : -1; }
     }
