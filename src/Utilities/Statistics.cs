@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace GURU2.Utilities
 {
-    public class Statistics
+    public static class Statistics
     {
         #region StandardDeviation
 
@@ -257,7 +257,7 @@ namespace GURU2.Utilities
         /// <summary>
         /// Return index into sorted values corresponding to the closest value to the target.
         /// </summary>
-        public static int GetClosestIndex(IEnumerable<double> values, double target)
+        public static int GetClosestIndex(this IEnumerable<double> values, double target)
         {
             int ret = -1;
             double closestDelta = double.PositiveInfinity;
@@ -276,7 +276,7 @@ namespace GURU2.Utilities
 
             return ret;
         }
-        public static int GetClosestIndex(IEnumerable<DateTime> values, DateTime target)
+        public static int GetClosestIndex(this IEnumerable<DateTime> values, DateTime target)
         {
             int ret = -1;
             long closestDelta = long.MaxValue;
