@@ -1,0 +1,61 @@
+using System.IO;
+using GURU2.Data;
+using GURU2.Data.DataSources;
+using Xunit;
+
+namespace GURU2.Tests.Data
+{
+    public class GURUGridFileTests
+    {
+        static void Text(BinaryWriter w, string s)
+        {
+            int len = (s.Length + 3) / 4 * 4;
+            w.Write(len);
+            w.Write(s.PadRight(len, ' ').ToCharArray());
+        }
+
+        // A version-2 grid file laid out as ProjectedSquareGrid.WriteGridFile writes it: one 3 x 2
+        // layer at 1500 m holding DBZ(x, y) = 10x + y.
+        static DataFile Grid(short version, int layers)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write("GURUGridFile".ToCharArray());
+            w.Write(version);
+            w.Write((short)1);
+            Text(w, "KOUN");
+            w.Write(1.7e9); w.Write(1.7e9 + 300);
+            w.Write(1); Text(w, "storm_u"); Text(w, "5.5");
+            w.Write(-97.5);
+            w.Write(1);
+            w.Write(-2000.0); w.Write(3000.0); w.Write(1500.0);
+            w.Write(500.0); w.Write(500.0); w.Write(1.0);
+            w.Write(3); w.Write(2); w.Write(layers);
+            w.Write(1500.0); w.Write(1); Text(w, "DBZ"); Text(w, "dBZ");
+            for (int y = 0; y < 2; y++) for (int x = 0; x < 3; x++) w.Write(10f * x + y);
+            return new DataFile("KOUN_20231114_221320.ggf", ms, FileFormat.GURUGridFile);
+        }
+
+        [Fact]
+        public void ReadsHeaderProjectionAndCells()
+        {
+            GURUGridFile g = new GURUGridFile(Grid(2, 1));
+            Assert.Equal(GridType.ConformalGrid, g.GridType);
+            Assert.Equal("KOUN", g.SensorName);
+            Assert.Equal(-97.5, g.LongitudeOrigin);
+            Assert.Equal(5.5, g.GetMetadataDouble("storm_u", 0));
+            Assert.Equal(new[] { 3, 2, 1 }, g.Dimensions);
+            Assert.Equal(new[] { -2000.0, 3000.0, 1500.0 }, g.Origin);
+            Assert.Equal("DBZ", g.LayerProducts[0][0]);
+            Assert.Equal("dBZ", g.LayerUnits[0][0]);
+            Assert.Equal(21f, g.Data[0][0][2, 1]);
+        }
+
+        [Fact]
+        public void RejectsNewerVersionAndImpossibleLayerCount()
+        {
+            Assert.Throws<InvalidDataException>(() => new GURUGridFile(Grid(3, 1)));
+            Assert.Throws<InvalidDataException>(() => new GURUGridFile(Grid(2, 1000)));
+        }
+    }
+}
