@@ -1,10 +1,14 @@
+using System.Collections.Generic;
 using System.IO;
+using GURU2.GIS.Projections;
+using GURU2.Utilities;
 using GURU2.Data;
 using GURU2.Data.DataSources;
 using Xunit;
 
 namespace GURU2.Tests.Data
 {
+    [Collection("Shared settings")]
     public class GURUGridFileTests
     {
         static void Text(BinaryWriter w, string s)
@@ -56,6 +60,52 @@ namespace GURU2.Tests.Data
         {
             Assert.Throws<InvalidDataException>(() => new GURUGridFile(Grid(3, 1)));
             Assert.Throws<InvalidDataException>(() => new GURUGridFile(Grid(2, 1000)));
+        }
+
+        [Fact]
+        public void WriteGridFileReadsBack()
+        {
+            // Built by hand: the grid loaders build their mesh in parallel under App's ingest
+            // settings, which need WPF.
+            ProjectedSquareGrid grid = new ProjectedSquareGrid();
+            grid.Generated = true;
+            grid.GridType = GridType.ConformalGrid;
+            grid.FileInfo = Grid(2, 1);
+            grid.GeographicProjection = new TransverseMercator(-97.5, 6378137.0, 6356752.314245);
+            grid.OriginCoordinates = new[] { -2000.0, 3000.0 };
+            grid.AltitudeMSL = 1500;
+            grid.StartTime = new System.DateTime(2023, 11, 14, 22, 13, 20);
+            grid.EndTime = grid.StartTime.AddMinutes(5);
+            grid.X_CellSize = grid.Y_CellSize = 500; grid.Z_CellSize = 1;
+            grid.X_Dimension = 3; grid.Y_Dimension = 2;
+            grid.Products = new List<string> { "DBZ" };
+            grid.Units = new Dictionary<string, string> { { "DBZ", "dBZ" } };
+            float[,] dbz = new float[3, 2];
+            dbz[2, 1] = 21f;
+            grid.Data = new List<float[,]> { dbz };
+
+            string exports = Path.Combine(Path.GetTempPath(), "guru2-" + System.Guid.NewGuid()) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(exports);
+            bool had = ApplicationData.Folders.TryGetValue("Exports", out string keep);
+            ApplicationData.Folders["Exports"] = exports;
+            try
+            {
+                ProjectedSquareGrid.WriteGridFile(new List<ProjectedSquareGrid> { grid });
+                string path = Directory.GetFiles(exports, "*.ggf")[0];
+                GURUGridFile back = new GURUGridFile(new DataFile(path, new MemoryStream(File.ReadAllBytes(path)), FileFormat.GURUGridFile));
+                Assert.Equal("KOUN", back.SensorName);
+                Assert.Equal(-97.5, back.LongitudeOrigin);
+                Assert.Equal(grid.EndTime, back.EndTime);
+                Assert.Equal(new[] { -2000.0, 3000.0, 1500.0 }, back.Origin);
+                Assert.Equal(new[] { 3, 2, 1 }, back.Dimensions);
+                Assert.Equal(1500.0, back.LayerAltitudesMSL[0]);
+                Assert.Equal(21f, back.Data[0][0][2, 1]);
+            }
+            finally
+            {
+                if (had) ApplicationData.Folders["Exports"] = keep; else ApplicationData.Folders.Remove("Exports");
+                Directory.Delete(exports, true);
+            }
         }
     }
 }
