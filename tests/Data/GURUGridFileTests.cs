@@ -68,6 +68,7 @@ namespace GURU2.Tests.Data
             // Built by hand: the grid loaders build their mesh in parallel under App's ingest
             // settings, which need WPF.
             ProjectedSquareGrid grid = new ProjectedSquareGrid();
+            System.GC.SuppressFinalize(grid); // holds no textures or mesh to release
             grid.Generated = true;
             grid.GridType = GridType.ConformalGrid;
             grid.FileInfo = Grid(2, 1);

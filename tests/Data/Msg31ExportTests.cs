@@ -19,6 +19,7 @@ namespace GURU2.Tests.Data
             // Every sweep constructor also builds render geometry and labels, which need the
             // renderer's fonts; the export reads only the radar, products and rays.
             GeoreferencedPPI ppi = (GeoreferencedPPI)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(GeoreferencedPPI));
+            GC.SuppressFinalize(ppi);
             ppi.RadarInfo = radar;
             ppi.Products = new List<string> { "REF" };
             ppi.Rays = new List<Ray>();
