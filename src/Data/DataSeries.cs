@@ -155,7 +155,7 @@ namespace GURU2.Data
         /// Wraps a zero handle, which SafeFileHandle treats as invalid, so disposing it closes no
         /// OS handle.
         /// </summary>
-        protected SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, true); // Used in disposal
+        protected SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false); // Used in disposal
 
         public abstract List<List<string>> GetProducts(DatasetLayerGroup LayerGroup);
 

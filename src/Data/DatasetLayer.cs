@@ -27,7 +27,7 @@ namespace GURU2.Data
         public StaticLabelGeometry DatasetTitleLabel;
         public OverlayPrimitiveGeometry DatasetTitleLabelBG;
 
-        public SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, true);
+        public SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false);
 
         public DataFile FileInfo;
 

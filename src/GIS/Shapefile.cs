@@ -54,7 +54,7 @@ namespace GURU2.GIS
         /// Dispose releases only this handle. The reader is closed inside the constructors once
         /// parsing ends.
         /// </summary>
-        private System.Runtime.InteropServices.SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, true);
+        private System.Runtime.InteropServices.SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false);
         public static void DisposeAll()
         {
         }

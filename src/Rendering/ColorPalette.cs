@@ -255,7 +255,7 @@ namespace GURU2.Rendering
 		public PixelShader pixelShader;
 
 		private bool disposed = false;
-		SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+		SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
 		public ColorPalette()
 		{

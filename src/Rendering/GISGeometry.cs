@@ -30,7 +30,7 @@ namespace GURU2.Rendering
         public Format VertexBufferIDFormat = Format.R8_UInt;
         public Format IndexBufferFormat = Format.R8_UInt;
         private bool disposed = false;
-        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
         public GISGeometry(GISTopology Topology, IndexBitWidth IDWidth, int[] VLatitude, int[] VLongitude, int[] VGISID, int[] PIndices = null)
         {
             // The count comes from VLatitude, so VLongitude and VGISID must each hold at least
@@ -301,7 +301,7 @@ namespace GURU2.Rendering
         public Format VertexBufferIDFormat = Format.R8_UInt;
         public Format IndexBufferFormat = Format.R8_UInt;
         private bool disposed = false;
-        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
         public GISGeometry4D(GISTopology Topology, IndexBitWidth IDWidth, int[] VLatitude, int[] VLongitude, int[] VGISID, uint[] VUnixTime, uint[] VDuration, int[] PIndices = null)
         {
@@ -687,7 +687,7 @@ namespace GURU2.Rendering
 
         public PrimitiveTopology PrimitiveTopology = PrimitiveTopology.PointList;
         private bool disposed = false;
-        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
         protected virtual void Dispose(bool disposing)
         {
@@ -781,7 +781,7 @@ namespace GURU2.Rendering
         private bool disposed = false;
         private bool Cached = false;
 
-        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
         /// <summary>
         /// The streams are read from their current position, so callers must pass them rewound to
@@ -874,7 +874,7 @@ namespace GURU2.Rendering
         public PrimitiveTopology PrimitiveTopology = PrimitiveTopology.PointList;
 
         private bool disposed = false;
-        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        private SafeHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
         /// <summary>
         /// This builds a single point vertex for a screen overlay shape. The shape is expanded from

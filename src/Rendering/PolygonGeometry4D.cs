@@ -403,7 +403,7 @@ namespace GURU2.Rendering
             DS.Dispose();
         }
 
-        SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, true);
+        SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false);
 
         bool disposed = false;
 
