@@ -12,19 +12,10 @@ namespace GURU2.Tests.Data
 {
     public class RadarIngestTests
     {
-        // A sweep labels itself with the renderer's font, which the program loads at start-up. The
-        // shipped font lacks the degree sign of every PPI label, so a glyph is added for it here.
+        // A sweep labels itself with the renderer's font, which the program loads at start-up.
         static RadarIngestTests()
         {
-            byte[] font = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
-            int records = BitConverter.ToInt32(font, 12), size = (font.Length - 20) / records;
-            byte[] glyph = font.AsSpan(font.Length - size).ToArray();
-            BitConverter.GetBytes(records).CopyTo(glyph, 0);
-            BitConverter.GetBytes((ushort)'°').CopyTo(glyph, 4);
-            BitConverter.GetBytes(records + 1).CopyTo(font, 12);
-            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "font.bin");
-            File.WriteAllBytes(path, font.Concat(glyph).ToArray());
-            Renderer.OpenSans = new VectorFont(path);
+            Renderer.OpenSans = new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
         }
 
         static List<Dataset> Ingest(DataFile df)
