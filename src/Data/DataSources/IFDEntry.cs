@@ -17,7 +17,9 @@ namespace GURU2.Data.DataSources
             IFD.Tag = (TIFFTag)br.ReadUInt16();
             IFD.Type = (TIFFDataType)br.ReadUInt16();
             IFD.Count = br.ReadUInt32();
-            IFD.Payload = br.ReadUInt32();
+            // A single SHORT sits in the entry's first two bytes whatever the byte order.
+            IFD.Payload = IFD.Type == TIFFDataType.SHORT && IFD.Count == 1 ? br.ReadUInt16() : br.ReadUInt32();
+            if (IFD.Type == TIFFDataType.SHORT && IFD.Count == 1) br.ReadUInt16();
 
             // Widening to long keeps size times count from overflowing; up to four bytes fit in
             // Payload itself, otherwise Payload is an offset.

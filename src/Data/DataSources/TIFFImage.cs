@@ -109,6 +109,7 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
+                            if (e.SelfContained) { TileOffsets.Add(vo); break; }
                             br.BaseStream.Position = vo;
                             EnsureAvailable(br, (long)count * 4);
                             for (int i = 0; i < count; i++)
@@ -120,6 +121,7 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
+                            if (e.SelfContained) { TileLengths.Add(vo); break; }
                             br.BaseStream.Position = vo;
                             EnsureAvailable(br, (long)count * 4);
                             for (int i = 0; i < count; i++)
@@ -136,6 +138,7 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
+                            if (e.SelfContained) { StripOffsets.Add(vo); break; }
                             br.BaseStream.Position = vo;
                             EnsureAvailable(br, (long)count * 4);
                             for (int i = 0; i < count; i++)
@@ -147,6 +150,7 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
+                            if (e.SelfContained) { StripLengths.Add(vo); break; }
                             br.BaseStream.Position = vo;
                             EnsureAvailable(br, (long)count * 4);
                             for (int i = 0; i < count; i++)
