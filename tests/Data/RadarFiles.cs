@@ -188,7 +188,8 @@ namespace GURU2.Tests.Data
             return w;
         }
 
-        public static DataFile UF(int cut, bool badMagic)
+        // Two UF rays (azimuths 10 and 11) of one DZ field.
+        public static byte[] UFBytes(bool badMagic)
         {
             MemoryStream f = new MemoryStream();
             foreach (double az in new[] { 10.0, 11.0 })
@@ -197,7 +198,12 @@ namespace GURU2.Tests.Data
                 if (badMagic) w[1] = 0;
                 for (int i = 1; i < w.Length; i++) { f.WriteByte((byte)(w[i] >> 8)); f.WriteByte((byte)w[i]); }
             }
-            byte[] bytes = f.ToArray();
+            return f.ToArray();
+        }
+
+        public static DataFile UF(int cut, bool badMagic)
+        {
+            byte[] bytes = UFBytes(badMagic);
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "KOUN_test.uf");
             File.WriteAllBytes(path, bytes.AsSpan(0, bytes.Length - cut).ToArray());
             DataFile df = new DataFile(path);

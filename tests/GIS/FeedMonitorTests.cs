@@ -67,58 +67,6 @@ namespace GURU2.Tests.GIS
             return await (Task<T>)monitor.GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
         }
 
-        static void BE(BinaryWriter w, int v)
-        {
-            w.Write(new byte[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
-        }
-
-        // A point shapefile: 100-byte header, then one 28-byte record per point.
-        static byte[] PointShp(params double[][] points)
-        {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            BE(w, 9994);
-            for (int i = 0; i < 5; i++) BE(w, 0);
-            BE(w, (100 + 28 * points.Length) / 2);
-            w.Write(1000);
-            w.Write((int)ShapeIdentifier.Point);
-            w.Write(-98.0); w.Write(35.0); w.Write(-95.0); w.Write(37.0);
-            for (int i = 0; i < 4; i++) w.Write(0.0);
-            for (int i = 0; i < points.Length; i++)
-            {
-                BE(w, i + 1);
-                BE(w, 10);
-                w.Write((int)ShapeIdentifier.Point);
-                w.Write(points[i][0]);
-                w.Write(points[i][1]);
-            }
-            return ms.ToArray();
-        }
-
-        // A dBase III table of 12-character text columns.
-        static byte[] Dbf(string[] columns, params string[][] rows)
-        {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            w.Write((byte)3); w.Write((byte)126); w.Write((byte)5); w.Write((byte)15);
-            w.Write((uint)rows.Length);
-            w.Write((ushort)(32 + 32 * columns.Length + 1));
-            w.Write((ushort)(1 + 12 * columns.Length));
-            w.Write(new byte[20]);
-            foreach (string c in columns)
-            {
-                byte[] name = new byte[11];
-                Encoding.ASCII.GetBytes(c).CopyTo(name, 0);
-                w.Write(name); w.Write((byte)'C'); w.Write(0); w.Write((byte)12); w.Write((byte)0);
-                w.Write(new byte[14]);
-            }
-            w.Write((byte)0x0D);
-            foreach (string[] row in rows)
-                w.Write(Encoding.ASCII.GetBytes(" " + string.Concat(row.Select(v => v.PadRight(12)))));
-            w.Write((byte)0x1A);
-            return ms.ToArray();
-        }
-
         static byte[] Zip(string name, byte[] shp, byte[] dbf)
         {
             MemoryStream ms = new MemoryStream();
@@ -147,9 +95,9 @@ namespace GURU2.Tests.GIS
         [Fact]
         public async Task StormReportsArePolledAndParsed()
         {
-            byte[] zip = Zip("lsr_24hour", PointShp(new[] { -97.44, 35.22 }, new[] { -96.0, 36.1 }),
-                Dbf(new[] { "VALID", "MAG", "WFO", "TYPECODE", "TYPETEXT" },
-                    new[] { "202605152203", "0", "OUN", "T", "TORNADO" }, new[] { "202605152210", "1.75", "TSA", "H", "HAIL" }));
+            byte[] zip = Zip("lsr_24hour", NWSFeedTests.Shp(new[] { new[] { new[] { -97.44, 35.22 } }, new[] { new[] { -96.0, 36.1 } } }),
+                NWSFeedTests.Dbf(new[] { "VALID", "MAG", "WFO", "TYPECODE", "TYPETEXT" }, new[] { 12, 12, 12, 12, 12 },
+                    new[] { new[] { "202605152203", "0", "OUN", "T", "TORNADO" }, new[] { "202605152210", "1.75", "TSA", "H", "HAIL" } }));
             files["/data/gis/shape/4326/us/"] = Listing("lsr_24hour.zip", "2026-05-15 22:15");
             files["/data/gis/shape/4326/us/lsr_24hour.zip"] = zip;
 
@@ -166,8 +114,9 @@ namespace GURU2.Tests.GIS
         public async Task WarningsAndWatchesArePolledAndParsed()
         {
             files["/data/gis/shape/4326/us/"] = Listing("current_ww.zip", "2026-05-15 22:20");
-            files["/data/gis/shape/4326/us/current_ww.zip"] = Zip("current_ww", PointShp(new[] { -97.5, 35.3 }),
-                Dbf(new[] { "PHENOM", "GTYPE", "SIG", "ISSUED", "EXPIRED" }, new[] { "TO", "P", "W", "202605152200", "202605152245" }));
+            files["/data/gis/shape/4326/us/current_ww.zip"] = Zip("current_ww", NWSFeedTests.Shp(new[] { new[] { new[] { -97.5, 35.3 } } }),
+                NWSFeedTests.Dbf(new[] { "PHENOM", "GTYPE", "SIG", "ISSUED", "EXPIRED" }, new[] { 12, 12, 12, 12, 12 },
+                    new[] { new[] { "TO", "P", "W", "202605152200", "202605152245" } }));
             byte[] geojson = Encoding.ASCII.GetBytes("{\"type\":\"FeatureCollection\",\"features\":[]}");
             files["/api/1/spc_watch_outline.geojson"] = geojson;
 

@@ -17,7 +17,7 @@ namespace GURU2.Tests.GIS
         }
 
         // A shapefile of one-ring polygons (shape type 5), or of points (type 1) when each ring has one point.
-        private static byte[] Shp(double[][][] shapes)
+        internal static byte[] Shp(double[][][] shapes)
         {
             MemoryStream body = new MemoryStream();
             BinaryWriter b = new BinaryWriter(body);
@@ -48,7 +48,7 @@ namespace GURU2.Tests.GIS
         }
 
         // A dBase III table of character columns.
-        private static byte[] Dbf(string[] columns, int[] widths, string[][] rows)
+        internal static byte[] Dbf(string[] columns, int[] widths, string[][] rows)
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);

@@ -25,26 +25,6 @@ namespace GURU2.Tests.Polling
             public override void IngestDataFile(DataFile df) { Ingested.Add(df); }
         }
 
-        // Two UF rays of one DZ field (as in UFVolumeTests).
-        static byte[] UF()
-        {
-            MemoryStream f = new MemoryStream();
-            foreach (double az in new[] { 10.0, 11.0 })
-            {
-                short[] w = new short[74];
-                w[1] = ('U' << 8) | 'F'; w[2] = 73; w[3] = 46; w[4] = 46; w[5] = 46; w[10] = 1;
-                w[11] = ('K' << 8) | 'O'; w[12] = ('U' << 8) | 'N';
-                w[19] = 35; w[20] = 10; w[22] = -97; w[23] = -30; w[25] = 370;
-                w[26] = 24; w[27] = 5; w[28] = 20; w[29] = 21; w[30] = 30; w[31] = 15;
-                w[33] = (short)(az * 64); w[34] = 32; w[35] = 1; w[36] = 32; w[45] = -32768;
-                w[46] = 1; w[47] = 1; w[48] = 1; w[49] = ('D' << 8) | 'Z'; w[50] = 51;
-                w[51] = 70; w[52] = 100; w[53] = 2; w[54] = 0; w[55] = 250; w[56] = 4; w[62] = 685; w[68] = 1000; w[69] = 16;
-                w[70] = 1000; w[71] = -32768; w[72] = 2550; w[73] = 0;
-                for (int i = 1; i < w.Length; i++) { f.WriteByte((byte)(w[i] >> 8)); f.WriteByte((byte)w[i]); }
-            }
-            return f.ToArray();
-        }
-
         /// <summary>A passive-mode FTP server on loopback serving files by full path; returns its port.</summary>
         static int Serve(Dictionary<string, byte[]> files)
         {
@@ -117,7 +97,7 @@ namespace GURU2.Tests.Polling
         public void PolledFileReachesTheLiveSeriesAndDecodes()
         {
             string name = "KOUN" + DateTime.UtcNow.ToString("yyyyMMdd_HHmm") + "00.uf";
-            int port = Serve(new Dictionary<string, byte[]> { { "/KOUN/data/" + name, UF() } });
+            int port = Serve(new Dictionary<string, byte[]> { { "/KOUN/data/" + name, GURU2.Tests.Data.RadarFiles.UFBytes(false) } });
             string polling = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
             ApplicationData.Folders["Polling"] = polling;
             FTPDataSource source = new FTPDataSource { Name = "Field" };
@@ -129,7 +109,7 @@ namespace GURU2.Tests.Polling
             series.Poller.End();
 
             Assert.Equal(FileFormat.UFVolume, df.Format);
-            Assert.Equal(UF(), File.ReadAllBytes(df.FilePath));
+            Assert.Equal(GURU2.Tests.Data.RadarFiles.UFBytes(false), File.ReadAllBytes(df.FilePath));
             // The ingestor's ProcessFile goes on to the Sweep constructor, which reads App settings.
             df.CompleteDecompress();
             UFVolume volume = UFVolume.FromFile(df);
