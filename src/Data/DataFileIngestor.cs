@@ -148,10 +148,10 @@ namespace GURU2.Data
 
                         // Ingest only Message type 31 for existing data, except for realtime.
                         List<Dataset> newDatasets = null;
-                        // && binds tighter than ||, so this reads as NEXRADMessage || ((Static or
-                        // Live) && not yet loaded) || Perusal. NEXRAD message files and Perusal
-                        // series are decoded on every pass; Static and Live files are decoded only
-                        // the first time their name is seen.
+                        // && binds tighter than ||, so this reads as NEXRADMessage || ((Static,
+                        // Analysis or Live) && not yet loaded) || Perusal. NEXRAD message files and
+                        // Perusal series are decoded on every pass; Static, Analysis and Live files
+                        // are decoded only the first time their name is seen.
                         if (df.Format == FileFormat.NEXRADMessage || ((ds.Type == DataSeriesType.Static || ds.Type == DataSeriesType.Analysis || ds.Type == DataSeriesType.Live) && !LoadedFiles.Contains(df.FileName) || ds.Type == DataSeriesType.Perusal))
                         {
                             using (var s = IngestProfiler.Measure("processfile"))

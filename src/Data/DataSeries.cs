@@ -152,8 +152,8 @@ namespace GURU2.Data
         public DataFile FileInfo;
         public DatasetType Type = DatasetType.Unknown;
         /// <summary>
-        /// Wraps a zero handle, which SafeFileHandle treats as invalid, so disposing it closes no
-        /// OS handle.
+        /// Wraps a zero handle that it does not own, so disposing it closes no OS handle (on Unix
+        /// zero is descriptor 0, which an owning handle would close).
         /// </summary>
         protected SafeHandle handle = new Microsoft.Win32.SafeHandles.SafeFileHandle(IntPtr.Zero, false); // Used in disposal
 

@@ -29,8 +29,8 @@ namespace GURU2.Data
             {
                 case FileFormat.Swp:
                 case FileFormat.DORADESweep:
-                    // Only Swp fills the lists. For other formats they stay empty and
-                    // RequestedFile stays -1. Names are the text after the last backslash.
+                    // Swp and DORADESweep fill the lists from swp.* files. For other formats they stay
+                    // empty and RequestedFile stays -1. Names are the text after the last backslash.
                     var files = Directory.GetFiles(path, "swp.*");
                     DatasetPaths = files.ToList();
                     DatasetNames = files.Select(x => x.Substring(x.LastIndexOf('\\') + 1)).ToList();

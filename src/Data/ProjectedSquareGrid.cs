@@ -210,69 +210,6 @@ namespace GURU2.Data
             return psg;
         }
 
-        /// <summary>
-        /// A 50 x 50 grid of 100 m cells from 40N 105W, 1600 m MSL, holding one noisy test
-        /// product.
-        /// </summary>
-        public static DataGridLayer FromDummy(DataSeries ds, ref int CurrentOperation)
-        {
-            CurrentOperation = 1;
-
-            ProjectedSquareGrid psg = new ProjectedSquareGrid();
-            psg.Type = DatasetLayerType.GeoGrid;
-            psg.GridType = GridType.ConformalGrid;
-            psg.Generated = true;
-            psg.FileInfo = null;
-
-            psg.RadarInfo = new Radar(double.NegativeInfinity);
-            psg.RadarInfo.AltitudeMSL = 1600;
-            psg.RadarInfo.AntennaHeightAGL = 0;
-            psg.RadarInfo.AntennaHeading = double.NegativeInfinity;
-            psg.RadarInfo.AntennaSpeed = double.NegativeInfinity;
-            psg.RadarInfo.BeamWidth = double.NegativeInfinity;
-            psg.RadarInfo.Frequency = double.NegativeInfinity;
-            psg.RadarInfo.Latitude = 40;
-            psg.RadarInfo.Longitude = -105;
-            psg.RadarInfo.Name = "DUMMY";
-            psg.AltitudeMSL = psg.RadarInfo.AltitudeMSL;
-
-            psg.StartTime = new DateTime(2025, 9, 13);
-            psg.EndTime = psg.StartTime;
-
-            psg.X_CellSize = 100;
-            psg.Y_CellSize = 100;
-            psg.Z_CellSize = 1;
-            psg.X_Dimension = 50;
-            psg.Y_Dimension = 50;
-            psg.Z_Dimension = 1;
-
-            psg.Products = new List<string> { "PRODUCT" };
-            psg.Units = new Dictionary<string, string> { { "PRODUCT", "NONE" } };
-
-            Random gen = new Random();
-            float[,] values = new float[psg.X_Dimension, psg.Y_Dimension];
-            for (int x = 0; x < psg.X_Dimension; x++)
-                for (int y = 0; y < psg.Y_Dimension; y++)
-                    values[x, y] = (x * y) + (float)((gen.NextDouble() - 0.5) * 500);
-            psg.Data = new List<float[,]> { values };
-
-            psg.UpdateExtrema();
-
-            // Lower-left corner at the origin point, on a surface raised to the grid altitude.
-            psg.GeographicProjection = new TransverseMercator(psg.RadarInfo.Longitude, Ellipsoid.WGS84.SemiMajorAxis + psg.AltitudeMSL, Ellipsoid.WGS84.SemiMinorAxis + psg.AltitudeMSL);
-            psg.OriginCoordinates = psg.GeographicProjection.Forward(psg.RadarInfo.Longitude, psg.RadarInfo.Latitude);
-
-            psg.GenerateSparseGeometry();
-            psg.GenerateTextures();
-            psg.GenerateDescriptionLabel();
-            psg.UpdateProductLabels();
-            psg.Name = psg.GetStartTime().ToString("yyyyMMdd'_'HHmmss") + "_0.0_" + psg.RadarInfo.Name;
-
-            CurrentOperation--;
-
-            return psg;
-        }
-
         public static DataGridLayer FromBarnesResults(DataSeries ds, Barnes BarnesResults, int Layer, ref int CurrentOperation)
         {
             CurrentOperation = 1; // Single-core limited

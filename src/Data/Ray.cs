@@ -48,7 +48,7 @@ namespace GURU2.Data
 			RangeToFirstGate = firstGate;
 			GateSize = gateSize;
 			Moments = moments;
-			// The first moment fixes the gate count, so Data must not be empty. The list is stored
+			// The first moment fixes the gate count, so moments must not be empty. The list is stored
 			// by reference, not copied.
 			GateCount = Moments[0].Length;
 			GatesWithData = GateCount;

@@ -219,23 +219,6 @@ namespace GURU2.GIS.Projections
             lon = WrapLongitude((lam + lon0) * Rad2Deg);
         }
 
-        /// <summary>
-        /// Latitude and longitude in degrees to {x, y} in metres.
-        /// </summary>
-        public double[] GetProjectedCoordinates(double Latitude, double Longitude)
-        {
-            return Forward(Longitude, Latitude);
-        }
-
-        /// <summary>
-        /// {x, y} in metres to {latitude, longitude} in degrees.
-        /// </summary>
-        public double[] GetGeographicCoordinates(double X, double Y)
-        {
-            Inverse(X, Y, out double lon, out double lat);
-            return new[] { lat, lon };
-        }
-
         public override string GetPRJ()
         {
             // This is well-known text for a shapefile .prj file. UNIT is always written as metres,
