@@ -52,9 +52,10 @@ namespace GURU2.DirectX
             {
                 handle = resource.SharedHandle;
             }
-            // A zero handle would make Direct3D 9 create a new, unshared texture.
+            // A zero handle would make Direct3D 9 create a new, unshared texture, so none is opened
+            // and SharedTexture stays null.
             if (handle == IntPtr.Zero)
-                throw new InvalidOperationException("The Direct3D 11 texture has no shared handle.");
+                return;
             SharedTexture = new Texture(Device, Texture.Description.Width, Texture.Description.Height, 1,
                 Usage.RenderTarget, Format.A8R8G8B8, Pool.Default, ref handle);
         }

@@ -44,6 +44,8 @@ namespace GURU2.DirectX
                     throw new AccessViolationException();
 
                 DX9DeviceManager.CreateSharedTexture(texture);
+                if (DX9DeviceManager.SharedTexture == null)
+                    return;
 
                 using (var surface = DX9DeviceManager.SharedTexture.GetSurfaceLevel(0))
                 {

@@ -14,6 +14,7 @@ namespace GURU2.Utilities
         public static string NMEA = "10.3.3.132:3829";
         public static string FARM = "http://radar-data.example/";
         public static string IAState = "https://mesonet.agron.iastate.edu/";
+        public static string IAStateNEXRAD = "http://mesonet-nexrad.agron.iastate.edu/";
         public static string Winsond = "http://soundings-feed.example/";
         public static string InReach = "http://catalog.eol.ucar.edu/";
         public static string MRMS = "https://mrms.ncep.noaa.gov/";
