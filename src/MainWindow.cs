@@ -246,6 +246,13 @@ namespace GURU2
 
         private void PlaceMarker_Click(object sender, RoutedEventArgs e)
         {
+            // The marker goes where the menu was opened; GetLastClick gives longitude, latitude.
+            double[] Coords = ClickedSurface.viewport.GetLastClick(DatasetLayerType.GeoPPI);
+            DatasetLayerGroup Group = (sender as MenuItem).Tag as DatasetLayerGroup;
+            Group.MarkerLocation = new Gavaghan.Geodesy.GlobalCoordinates(new Gavaghan.Geodesy.Angle(Coords[1]), new Gavaghan.Geodesy.Angle(Coords[0]));
+            Group.Marked = true;
+
+            Renderer.RerenderAll();
         }
 
         private void RemoveMarker_Click(object sender, RoutedEventArgs e)
@@ -829,6 +836,12 @@ namespace GURU2
             foreach (List<Cut> Sweeps in RadarVolume.CutsByAngle)
             {
                 Proceed &= Sweeps[0].Marked;
+            }
+
+            if (!Proceed)
+            {
+                MessageBox.Show("Place a marker on every elevation angle first.");
+                return;
             }
 
             // One point per elevation angle, taken from the marker on that angle's first cut.
