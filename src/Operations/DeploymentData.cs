@@ -29,10 +29,10 @@ namespace GURU2.Operations
         public  DeploymentData(string DeploymentText)
         {
             // The text may carry the escape sequence backslash-r backslash-n instead of a line
-            // break. It becomes a carriage return, which is the only row separator. Empty rows are
-            // dropped.
+            // break. It becomes a carriage return; carriage returns and line feeds both separate
+            // rows, so CR, LF and CRLF text all read. Empty rows are dropped.
             DeploymentText = DeploymentText.Replace("\\r\\n", "\r");
-            string[] rows = DeploymentText.Split("\r".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] rows = DeploymentText.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             foreach (string row in rows)
             {
                 string[] split = row.Split(',');

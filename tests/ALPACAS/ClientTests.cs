@@ -69,10 +69,18 @@ namespace GURU2.Tests.ALPACAS
             Assert.Equal(1, Host.AuthChanges);
             Assert.Contains("token=", File.ReadAllText(Config));
 
-            // The remembered sign-in is resumed by the next start.
+            // The remembered sign-in is resumed by the next start, but only once the starting
+            // thread is done (the program creates its chat window after Initialize).
             Client.Authenticated = false;
-            Client.Initialize(Config, m => { });
+            SynchronizationContext saved = SynchronizationContext.Current;
+            HeldContext startup = new HeldContext();
+            SynchronizationContext.SetSynchronizationContext(startup);
+            try { Client.Initialize(Config, m => { }); }
+            finally { SynchronizationContext.SetSynchronizationContext(saved); }
             Assert.True(Client.RememberMe);
+            Thread.Sleep(200);
+            Assert.Equal(1, Host.AuthChanges);
+            startup.RunPosted();
             Assert.True(Wait(() => Client.Authenticated));
             Assert.Equal("alice", Client.Username);
         }
@@ -147,6 +155,31 @@ namespace GURU2.Tests.ALPACAS
             Assert.Equal(new byte[] { 1, 2, 3, 250 }, Host.Annotation);
 
             Assert.Throws<InvalidOperationException>(() => Client.RetrieveAnnotation(999));
+
+            // A layout written with Windows line ends reads whole, as the program reads what it receives.
+            byte[] crlf = Encoding.ASCII.GetBytes("RADAR,1,DOW7,35.1,-97.4,90,0\r\nPOD,2,P1,35.2,-97.3\r\n");
+            Client.ShareDeployment(10, "Layout B", crlf, Convert.ToHexStringLower(MD5.HashData(crlf)));
+            Assert.True(Wait(() => { lock (Host.Messages) return Host.Messages.Any(m => m.Content.EndsWith("|Layout B")); }));
+            Client.RetrieveDeployment(long.Parse(Host.Messages.First(m => m.Content.EndsWith("|Layout B")).Content.Substring(2).Split('|')[0]), "Layout B");
+            GURU2.Operations.DeploymentData received = new GURU2.Operations.DeploymentData(Host.Layout.Item3);
+            Assert.Equal(("DOW7", "P1"), (Assert.Single(received.Radars).Name, Assert.Single(received.Pods).Name));
+        }
+
+        [Fact]
+        public void AMessageWhoseHandlingFailsDoesNotDropTheRestOfItsBatch()
+        {
+            long last = 0;
+            using (RawClient bob = new RawClient(Server.Port, "bob", "b-pw"))
+            {
+                foreach (string text in new[] { "one", "fails", "three" })
+                    last = bob.Ask(new JObject { ["op"] = "chat", ["group"] = 10, ["text"] = text, ["ack"] = false }).Value<long>("ID");
+            }
+            Host.FailOn = "fails";
+            Assert.Null(Client.Authenticate("alice", "a-pw", 0));
+
+            Assert.True(Wait(() => { lock (Host.Messages) return Host.Messages.Any(m => m.Content == "three"); }));
+            Assert.Equal(new[] { "one", "three" }, Host.Messages.Select(m => m.Content));
+            Assert.Equal(last, Client.ChatMessageSeqn);
         }
 
         [Fact]
@@ -173,6 +206,7 @@ namespace GURU2.Tests.ALPACAS
         private class HostStub : GURUApplication
         {
             public readonly List<ChatMessage> Messages = new List<ChatMessage>();
+            public string FailOn;
             public int AuthChanges;
             public (long, string, string) Layout;
             public byte[] Annotation;
@@ -180,7 +214,12 @@ namespace GURU2.Tests.ALPACAS
             public void Print(string source, string message) { }
             public void ALPACAS_ProcessChatData(List<ChatMessage> messages, List<ACKRequest> ack_requests, List<ACKResponse> ack_responses)
             {
-                lock (Messages) Messages.AddRange(messages);
+                // Like the program's chat window: messages in order, an exception ends the batch.
+                foreach (ChatMessage m in messages)
+                {
+                    if (m.Content == FailOn) throw new InvalidOperationException("no such item");
+                    lock (Messages) Messages.Add(m);
+                }
             }
             public void ALPACAS_ProcessDeploymentLayout(long ID, string Name, string FileContents) { Layout = (ID, Name, FileContents); }
             public void ALPACAS_ProcessAnnotation(long ID, byte[] Annotation) { this.Annotation = Annotation; }
@@ -189,6 +228,18 @@ namespace GURU2.Tests.ALPACAS
             public void RPG_UpdateStatus(bool Status) { }
             public void RPG_BurstSent(byte Frequency, float[] Burst) { }
             public void RPG_SolarObservation(DateTime Time, byte Frequency, float Azimuth, float Value) { }
+        }
+
+        /// <summary>
+        /// A starting UI thread: what is posted to it runs only when the test says so.
+        /// </summary>
+        private class HeldContext : SynchronizationContext
+        {
+            private readonly List<(SendOrPostCallback, object)> Posted = new List<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) { Posted.Add((d, state)); }
+
+            public void RunPosted() { foreach ((SendOrPostCallback d, object state) in Posted) d(state); }
         }
 
         /// <summary>

@@ -69,8 +69,10 @@ namespace GURU.Core.ALPACAS
             Username = Config.GetValueOrDefault("username", "");
             RememberMe = Config.GetValueOrDefault("remember") == "1";
             string token = Config.GetValueOrDefault("token");
+            // The resume is posted to the caller's context (the program's UI thread) first, so its
+            // hooks run only once the caller's start-up is done (the chat window is made after this).
             if (RememberMe && !string.IsNullOrEmpty(token))
-                ThreadPool.QueueUserWorkItem(_ => SignIn(new JObject { ["op"] = "resume", ["token"] = token }));
+                (SynchronizationContext.Current ?? new SynchronizationContext()).Post(_ => ThreadPool.QueueUserWorkItem(__ => SignIn(new JObject { ["op"] = "resume", ["token"] = token })), null);
         }
 
         /// <summary>
@@ -284,11 +286,15 @@ namespace GURU.Core.ALPACAS
             if (messages.Count > 0) ChatMessageSeqn = Math.Max(ChatMessageSeqn, messages.Max(m => m.ID));
             if (requests.Count > 0) ACKRequestSeqn = Math.Max(ACKRequestSeqn, requests.Max(q => q.ID));
             if (responses.Count > 0) ACKResponseSeqn = Math.Max(ACKResponseSeqn, responses.Max(q => q.ID));
-            if (messages.Count + requests.Count + responses.Count > 0)
+            // Messages are handed on one at a time: the sequence numbers are already past the whole
+            // batch, so one whose handling fails must not keep the rest from being shown.
+            foreach (ChatMessage m in messages)
             {
-                Interface.Application?.ALPACAS_ProcessChatData(messages, requests, responses);
-                if (messages.Count > 0) ChatReceived?.Invoke(messages);
+                try { Interface.Application?.ALPACAS_ProcessChatData(new List<ChatMessage> { m }, new List<ACKRequest>(), new List<ACKResponse>()); }
+                catch (Exception e) { Interface.Application?.Print("ALPACAS", "message " + m.ID + " failed: " + e.Message); }
             }
+            if (requests.Count + responses.Count > 0) Interface.Application?.ALPACAS_ProcessChatData(new List<ChatMessage>(), requests, responses);
+            if (messages.Count > 0) ChatReceived?.Invoke(messages);
             foreach (JToken group in r["Tracking"] ?? new JArray())
             {
                 Tracker tracker;
