@@ -459,7 +459,7 @@ namespace GURU2.Data
         public static string GetRadarName(ProductHeaderStructure ph)
         {
             string name = ph.ProductEnd.SiteName;
-            if (ph.ProductEnd.IngestHardware.Length < name.Length) name = ph.ProductEnd.IngestHardware;
+            if (name.Length == 0 || ph.ProductEnd.IngestHardware.Length > 0 && ph.ProductEnd.IngestHardware.Length < name.Length) name = ph.ProductEnd.IngestHardware;
             return name;
         }
 

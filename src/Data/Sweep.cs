@@ -326,6 +326,8 @@ namespace GURU2.Data
             int MaxGates = RayCount > 0 ? swp.PublicRays[0].Products[swp.PublicRays[0].Products.Keys.ElementAt(0)].Data.Length : 0;
             for (int r = 0; r < RayCount; r++)
             {
+                // A sweep cut short can end on a ray whose data never arrived; that ray is left out.
+                if (swp.PublicRays[r].Products.Count < fData.Length) continue;
                 List<float[]> moments = new List<float[]>(fData.Length);
                 for (int f = 0; f < fData.Length; f++)
                 {
@@ -755,6 +757,7 @@ namespace GURU2.Data
             {
                 Units.Add(CFnames[n], CFUnits[n]);
             }
+            Products = CFnames.ToList();
 
             Dictionary<string, float> prodMin = new Dictionary<string, float>();
             Dictionary<string, float> prodMax = new Dictionary<string, float>();
@@ -803,6 +806,10 @@ namespace GURU2.Data
                     moments: moments
                 );
                 ray.SourceRay = r;
+                ray.RotationAngle = ray.Azimuth;
+                ray.ActualTiltAngle = ray.RawElevation;
+                ray.RadarLocation = new GlobalPosition(new GlobalCoordinates(
+                    RadarInfo.Latitude, RadarInfo.Longitude), RadarInfo.AltitudeMSL + RadarInfo.AntennaHeightAGL);
 
                 // Every ray gets the same volume-wide Nyquist and unambiguous-range values, one
                 // per product.

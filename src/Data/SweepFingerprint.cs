@@ -1,11 +1,12 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 namespace GURU2.Data
 {
     /// <summary>
-    /// Remembers which file each decoded dataset came from, by its name, times and layer count,
-    /// and reports a dataset decoded before from another file (a renamed or re-fetched copy).
+    /// Remembers which file each decoded dataset came from, by its name, times, layer count and
+    /// products, and reports a dataset decoded before from another file (a renamed or re-fetched copy).
     /// </summary>
     public static class SweepFingerprint
     {
@@ -20,7 +21,8 @@ namespace GURU2.Data
             {
                 foreach (Dataset ds in datasets)
                 {
-                    string key = ds.Name + "|" + ds.GetStartTime().Ticks + "|" + ds.GetEndTime().Ticks + "|" + ds.GetLayerCount();
+                    string key = ds.Name + "|" + ds.GetStartTime().Ticks + "|" + ds.GetEndTime().Ticks + "|" + ds.GetLayerCount()
+                        + "|" + string.Join(",", ds.GetAllLayerGroups().SelectMany(g => g.GetProducts()).SelectMany(p => p));
                     string first;
                     if (Seen.TryGetValue(key, out first) && first != fileName)
                         Program.Print(Color.Orange, "Ingest", fileName + " holds the same data as " + first + ".");

@@ -162,10 +162,15 @@ namespace GURU2.Data
             endstru.Latitude = 360 * (endstru.BinaryLatitude / Math.Pow(2, 32));
             endstru.Longitude = 360 * (endstru.BinaryLongitude / Math.Pow(2, 32));
             // Values past 180° fold into the western half, so the longitude ends up in (-180,
-            // 180]. Example: 0xC0000000 gives 270°, stored as -90°.
+            // 180]. Example: 0xC0000000 gives 270°, stored as -90°. Southern latitudes fold the
+            // same way.
             if(endstru.Longitude > 180)
             {
                 endstru.Longitude -= 360;
+            }
+            if(endstru.Latitude > 180)
+            {
+                endstru.Latitude -= 360;
             }
             endstru.PulseWidthNanoseconds = endstru.PulseWidthMicroseconds * 10;
             // The raw field holds hundredths of a centimetre, so dividing by 100.0 gives

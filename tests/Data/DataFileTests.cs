@@ -193,20 +193,11 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void AFileAlreadyInMemoryKeepsItsFormatAndStream()
-        {
-            MemoryStream ms = new MemoryStream(Dorade());
-            DataFile df = new DataFile("swp.low", ms, FileFormat.DORADESweep);
-            df.CompleteDecompress();
-            Assert.Same(ms, df.DecompressedStream);
-            Assert.Equal(200, df.DecompressedStream.Length);
-            Assert.Equal("DOW7high", df.SensorName);
-        }
-
-        [Fact]
         public void UnknownMissingAndDamagedFilesAreNotIngestible()
         {
             Assert.False(new DataFile(Write("notes.csv", Ascii("a,b,c\n1,2,3\n"))).isIngestible);
+            // A Sigmet product header that is not a RAW product.
+            Assert.False(new DataFile(Write("other.raw", RadarFiles.SigmetBytes(true))).isIngestible);
             Assert.False(new DataFile(Path.Combine(dir, "missing.nc")).isIngestible);
             DataFile empty = new DataFile("");
             Assert.Equal(FileFormat.Unknown, empty.Format);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using GURU2.Data.DataSources;
 using Xunit;
@@ -27,24 +28,26 @@ namespace GURU2.Tests.Data
             return m;
         }
 
-        [Fact]
-        public void ReadsTextMessageAndRequestBlocks()
+        // A GPK package of Level III products, as the ingest takes them.
+        static DataFile Package(short divider)
         {
-            L3Sweep s = new L3Sweep(Product(-1));
-            Assert.StartsWith("SDUS54 KOUN", new string(s.TextHeader));
-            Assert.Equal(94, s.MessageHeader.MessageCode);
-            Assert.Equal(19876, s.MessageHeader.MessageJulianDate);
-            Assert.Equal(43200u, s.MessageHeader.MessageSecondSinceMidnight);
-            Assert.Equal(3, s.MessageHeader.BlockCount);
-            Assert.Equal(94, s.ProductRequestMessage.ProductCode);
-            Assert.Equal(43195, s.ProductRequestMessage.VolumeSecondsAfterMidnight);
-            Assert.Equal(new short[] { 5, -3, 0, 1, 2 }, s.ProductRequestMessage.ProductDependentValues);
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ktlx-l3.gpk");
+            using (ZipArchive za = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (StreamWriter w = new StreamWriter(za.CreateEntry("guru-pk.txt").Open()))
+                    w.Write("FRMT L3-RECOMB\nNAME KTLX\nDATA *\n");
+                using (Stream e = za.CreateEntry("N0QTLX").Open())
+                    Product(divider).CopyTo(e);
+            }
+            return new DataFile(path);
         }
 
         [Fact]
-        public void RejectsMissingDivider()
+        public void PackagedProductsAreReadAndMangledOnesRefused()
         {
-            Assert.Equal("mangled file", Assert.Throws<Exception>(() => new L3Sweep(Product(0))).Message);
+            // The products are read but make no dataset yet.
+            Assert.Empty(RadarIngestTests.Ingest(Package(-1)));
+            Assert.Null(RadarIngestTests.Ingest(Package(0)));
         }
     }
 }

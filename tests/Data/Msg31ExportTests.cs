@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using GURU2.Data;
 using GURU2.Data.DataSources;
 using GURU2.Utilities;
@@ -12,46 +13,37 @@ namespace GURU2.Tests.Data
     public class Msg31ExportTests
     {
         [Fact]
-        public void ExportedSweepReadsBackAsLevelII()
+        public void ExportedSweepReadsBackAsLevelIIOneFilePerProduct()
         {
-            Radar radar = new Radar(2.8e9) { Name = "KTLX", Latitude = 35.333, Longitude = -97.278, AltitudeMSL = 370 };
-            DateTime time = new DateTime(2024, 5, 6, 23, 10, 0);
-            // Every sweep constructor also builds render geometry and labels, which need the
-            // renderer's fonts; the export reads only the radar, products and rays.
-            GeoreferencedPPI ppi = (GeoreferencedPPI)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(GeoreferencedPPI));
-            GC.SuppressFinalize(ppi);
-            ppi.RadarInfo = radar;
-            ppi.Products = new List<string> { "REF" };
-            ppi.Rays = new List<Ray>();
-            for (int r = 0; r < 2; r++)
-            {
-                Ray ray = new Ray(10.5 + r, 0.5, time.AddSeconds(r), 2125, 250, new List<float[]> { new float[] { 12.5f, float.NegativeInfinity, 40f + r } });
-                ray.NyquistVelocity.Add(28.5f);
-                ray.UnambiguousRange.Add(466000f);
-                ppi.Rays.Add(ray);
-            }
+            RadarVolume rv = Assert.IsType<RadarVolume>(Assert.Single(RadarIngestTests.Ingest(RadarFiles.Level2(0))));
 
-            string exports = Path.Combine(Path.GetTempPath(), "guru2-" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(exports);
+            string exports = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
             bool had = ApplicationData.Folders.TryGetValue("Exports", out string keep);
             ApplicationData.Folders["Exports"] = exports;
+            TextWriter console = Console.Out;
+            StringWriter printed = new StringWriter();
             try
             {
-                Legacy.ExportToMsg31_Radarscope(ppi, "REF", "REF");
-                string path = Directory.GetFiles(exports, "*.msg31")[0];
-                NEXRADVolume v = new NEXRADVolume(new DataFile(path, new MemoryStream(File.ReadAllBytes(path)), FileFormat.NEXRADMessage), true);
-                Assert.Equal("KTLX", v.StationID);
-                Assert.Equal(2, v.RadarDataGenericMessages.Count);
-                Message31 m = v.RadarDataGenericMessages[1];
-                Assert.Equal(11.5f, m.Azimuth);
-                MomentData refl = m.Moments["REF"];
-                Assert.Equal(3, refl.GateCount);
-                Assert.Equal(2125, refl.RangeToFirstGate);
-                Assert.Equal(12.5f, refl.Data[0], 3);
-                Assert.Equal(41f, refl.Data[2], 3);
+                Legacy.ExportToMsg31_RadarScope(rv);
+                string[] files = Directory.GetFiles(exports, "*.msg31").OrderBy(x => x).ToArray();
+                Assert.Equal(new[] { "KTLX_20220107_000000_V06_REF.msg31", "KTLX_20220107_000000_V06_VEL.msg31" }, files.Select(Path.GetFileName));
+
+                // Read back as the ingest reads a dropped file, which also fingerprints it.
+                Console.SetOut(printed);
+                List<Sweep> back = files.Select(x => Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(RadarIngestTests.Ingest(new DataFile(x)))).Sweeps)).ToList();
+                Assert.Equal(new[] { "REF" }, back[0].Products);
+                Assert.Equal(new[] { "VEL" }, back[1].Products);
+                Assert.All(back, x => Assert.Equal(2, x.Rays.Count));
+                Assert.Equal(1.5, back[0].Rays[1].Azimuth, 3);
+                Assert.Equal(2125, back[0].Rays[1].RangeToFirstGate);
+                Assert.Equal(20f, back[0].Rays[1].Moments[0][1], 3);
+                Assert.Equal(-11.5f, back[1].Rays[1].Moments[0][1], 3);
+                // The REF and VEL files, and the volume they came from, hold different data.
+                Assert.DoesNotContain(".msg31 holds the same data", printed.ToString());
             }
             finally
             {
+                Console.SetOut(console);
                 if (had) ApplicationData.Folders["Exports"] = keep; else ApplicationData.Folders.Remove("Exports");
                 Directory.Delete(exports, true);
             }

@@ -25,7 +25,7 @@ namespace GURU2.Tests.Data
             w.Write(Encoding.ASCII.GetBytes(s.PadRight(n, '\0')));
         }
 
-        // A little-endian surveillance sweep at 1.5 deg: two rays of four DBZ gates (INT16,
+        // A little-endian surveillance sweep at 1.5 deg: three rays of four DBZ gates (INT16,
         // scale 100), closed by NULL and RKTB blocks. The stream is cut short by cut bytes.
         public static MemoryStream Dorade(int cut)
         {
@@ -53,10 +53,10 @@ namespace GURU2.Tests.Data
             w.Write((short)BinaryFormat.INT16); Text(w, "", 8); w.Write(0f); w.Write(100f); w.Write(0f); w.Write(-32768);
 
             Block(w, "CELV", 28); w.Write(4); foreach (float r in new[] { 150f, 225f, 300f, 375f }) w.Write(r);
-            Block(w, "SWIB", 40); Text(w, "DOW7", 8); w.Write(2); w.Write(2); w.Write(10f); w.Write(11f); w.Write(1.5f); w.Write(0);
+            Block(w, "SWIB", 40); Text(w, "DOW7", 8); w.Write(2); w.Write(3); w.Write(10f); w.Write(12f); w.Write(1.5f); w.Write(0);
 
-            long[] rayOffsets = new long[2];
-            for (int ray = 0; ray < 2; ray++)
+            long[] rayOffsets = new long[3];
+            for (int ray = 0; ray < 3; ray++)
             {
                 rayOffsets[ray] = m.Position;
                 Block(w, "RYIB", 44); w.Write(2); w.Write(141);
@@ -67,9 +67,9 @@ namespace GURU2.Tests.Data
                 foreach (short v in new short[] { 1000, -32768, 2550, 0 }) w.Write(v);
             }
             Block(w, "NULL", 8);
-            Block(w, "RKTB", 28 + 4 * 4 + 12 * 2); w.Write(4 / 360f); w.Write(4); w.Write(28 + 16); w.Write(28); w.Write(2);
+            Block(w, "RKTB", 28 + 4 * 4 + 12 * 3); w.Write(4 / 360f); w.Write(4); w.Write(28 + 16); w.Write(28); w.Write(3);
             for (int i = 0; i < 4; i++) w.Write(0);
-            for (int ray = 0; ray < 2; ray++) { w.Write(10f + ray); w.Write((int)rayOffsets[ray]); w.Write(148); }
+            for (int ray = 0; ray < 3; ray++) { w.Write(10f + ray); w.Write((int)rayOffsets[ray]); w.Write(148); }
 
             return new MemoryStream(m.ToArray(), 0, (int)m.Length - cut);
         }
@@ -85,21 +85,25 @@ namespace GURU2.Tests.Data
             s.Write(b, 0, b.Length);
         }
 
-        // One LDM record: a 12-byte CTM header and a message 31 radial with four REF gates.
+        // One LDM record: a 12-byte CTM header and a message 31 radial with four REF and four
+        // VEL gates.
         static byte[] Record(float azimuth, byte status, bool last)
         {
             MemoryStream m = new MemoryStream();
             m.Write(new byte[12], 0, 12);
-            BE(m, 58, 2); m.WriteByte(0); m.WriteByte(31); BE(m, 1, 2); BE(m, 19000, 2); BE(m, 0, 4); BE(m, 1, 2); BE(m, 1, 2);
+            BE(m, 74, 2); m.WriteByte(0); m.WriteByte(31); BE(m, 1, 2); BE(m, 19000, 2); BE(m, 0, 4); BE(m, 1, 2); BE(m, 1, 2);
             Chars(m, "KTLX"); BE(m, 0, 4); BE(m, 19000, 2); BE(m, 1, 2);
             BE(m, BitConverter.SingleToInt32Bits(azimuth), 4);
-            m.WriteByte(0); m.WriteByte(0); BE(m, 116, 2); m.WriteByte(1); m.WriteByte(status); m.WriteByte(1); m.WriteByte(0);
+            m.WriteByte(0); m.WriteByte(0); BE(m, 148, 2); m.WriteByte(1); m.WriteByte(status); m.WriteByte(1); m.WriteByte(0);
             BE(m, BitConverter.SingleToInt32Bits(0.5f), 4);
-            m.WriteByte(0); m.WriteByte(0); BE(m, 1, 2);
-            BE(m, 68, 4); for (int i = 0; i < 8; i++) BE(m, 0, 4);
-            Chars(m, "DREF"); BE(m, 0, 4); BE(m, 4, 2); BE(m, 2125, 2); BE(m, 250, 2); BE(m, 0, 2); BE(m, 0, 2); m.WriteByte(0); m.WriteByte(8);
-            BE(m, BitConverter.SingleToInt32Bits(2f), 4); BE(m, BitConverter.SingleToInt32Bits(66f), 4);
-            m.Write(new byte[] { 2, 106, 0, 1 }, 0, 4);
+            m.WriteByte(0); m.WriteByte(0); BE(m, 2, 2);
+            BE(m, 68, 4); BE(m, 100, 4); for (int i = 0; i < 7; i++) BE(m, 0, 4);
+            foreach (string moment in new[] { "DREF", "DVEL" })
+            {
+                Chars(m, moment); BE(m, 0, 4); BE(m, 4, 2); BE(m, 2125, 2); BE(m, 250, 2); BE(m, 0, 2); BE(m, 0, 2); m.WriteByte(0); m.WriteByte(8);
+                BE(m, BitConverter.SingleToInt32Bits(2f), 4); BE(m, BitConverter.SingleToInt32Bits(moment == "DREF" ? 66f : 129f), 4);
+                m.Write(new byte[] { 2, 106, 0, 1 }, 0, 4);
+            }
 
             MemoryStream bz = new MemoryStream();
             using (BZip2OutputStream o = new BZip2OutputStream(bz) { IsStreamOwner = false })
@@ -110,18 +114,16 @@ namespace GURU2.Tests.Data
             return rec.ToArray();
         }
 
-        public static DataFile Level2(string magic, int cut)
+        public static DataFile Level2(int cut)
         {
             MemoryStream f = new MemoryStream();
-            Chars(f, magic + "007"); BE(f, 19000, 4); BE(f, 0, 4); Chars(f, "KTLX");
+            Chars(f, "AR2V0006.007"); BE(f, 19000, 4); BE(f, 0, 4); Chars(f, "KTLX");
             byte[] r1 = Record(0.5f, 3, false), r2 = Record(1.5f, 4, true);
             f.Write(r1, 0, r1.Length);
             f.Write(r2, 0, r2.Length - cut);
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "KTLX20240101_000000_V06");
             File.WriteAllBytes(path, f.ToArray());
-            DataFile df = new DataFile(path);
-            df.CompleteDecompress();
-            return df;
+            return new DataFile(path);
         }
 
         const int SigmetBlock = 6144;
@@ -130,15 +132,14 @@ namespace GURU2.Tests.Data
         static void LE32(byte[] b, int at, int v) { LE16(b, at, v); LE16(b, at + 2, v >> 16); }
         static void Time(byte[] b, int at) { LE16(b, at + 6, 2024); LE16(b, at + 8, 5); LE16(b, at + 10, 20); }
 
-        // A product header record, an ingest header record (DB_DBZ only, PPI task) and one data
-        // record holding a sweep of two rays with four 8-bit gates each.
-        public static DataFile Sigmet(bool badMagic)
+        // A product header record (site PERTH at -31.9456, 115.9767, hardware name blank), an
+        // ingest header record (DB_DBZ only, PPI task) and one data record holding a sweep of two
+        // rays with four 8-bit gates each.
+        public static DataFile Sigmet()
         {
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "TEST240520213015.RAW");
-            File.WriteAllBytes(path, SigmetBytes(badMagic));
-            DataFile df = new DataFile(path);
-            df.CompleteDecompress();
-            return df;
+            File.WriteAllBytes(path, SigmetBytes(false));
+            return new DataFile(path);
         }
 
         public static byte[] SigmetBytes(bool badMagic)
@@ -148,6 +149,8 @@ namespace GURU2.Tests.Data
             LE32(f, 4, badMagic ? 1 : f.Length);
             LE16(f, 12 + 12, badMagic ? 1 : (int)ProductType.RAW);
             Time(f, 32); Time(f, 44); Time(f, 56); Time(f, 364);
+            Encoding.ASCII.GetBytes("PERTH".PadRight(16)).CopyTo(f, 332); Encoding.ASCII.GetBytes("".PadRight(16)).CopyTo(f, 406);
+            LE32(f, 440, unchecked((int)(uint)((360 - 31.9456) / 360 * 4294967296.0))); LE32(f, 444, (int)(115.9767 / 360 * 4294967296.0));
             LE32(f, 452, 1000); LE32(f, 480, 530); LE32(f, 488, 100000); LE32(f, 492, 175000); LE32(f, 496, 4);
 
             int ih = SigmetBlock;
@@ -159,7 +162,7 @@ namespace GURU2.Tests.Data
             int d = 2 * SigmetBlock;
             LE16(f, d, 1); LE16(f, d + 2, 1);
             int h = d + 12;
-            LE16(f, h + 30, 2); LE16(f, h + 34, 0x0080); LE16(f, h + 36, 8);
+            LE16(f, h + 30, 2); LE16(f, h + 34, 0x0100); LE16(f, h + 36, 8);
             int r = h + 76;
             for (int ray = 0; ray < 2; ray++)
             {
@@ -174,41 +177,39 @@ namespace GURU2.Tests.Data
         }
 
         // One UF ray of 73 words: mandatory header, data header at word 46, one DZ field.
-        static short[] UFRay(double azimuth)
+        static short[] UFRay(double azimuth, short sweep, double tilt)
         {
             short[] w = new short[74];
-            w[1] = ('U' << 8) | 'F'; w[2] = 73; w[3] = 46; w[4] = 46; w[5] = 46; w[10] = 1;
+            w[1] = ('U' << 8) | 'F'; w[2] = 73; w[3] = 46; w[4] = 46; w[5] = 46;
             w[11] = ('K' << 8) | 'O'; w[12] = ('U' << 8) | 'N';
             w[19] = 35; w[20] = 10; w[22] = -97; w[23] = -30; w[25] = 370;
             w[26] = 24; w[27] = 5; w[28] = 20; w[29] = 21; w[30] = 30; w[31] = 15;
-            w[33] = (short)(azimuth * 64); w[34] = 32; w[35] = 1; w[36] = 32; w[45] = -32768;
+            w[10] = sweep; w[33] = (short)(azimuth * 64); w[34] = (short)(tilt * 64); w[35] = 1; w[36] = (short)(tilt * 64); w[45] = -32768;
             w[46] = 1; w[47] = 1; w[48] = 1; w[49] = ('D' << 8) | 'Z'; w[50] = 51;
             w[51] = 70; w[52] = 100; w[53] = 2; w[54] = 0; w[55] = 250; w[56] = 4; w[62] = 685; w[68] = 1000; w[69] = 16;
             w[70] = 1000; w[71] = -32768; w[72] = 2550; w[73] = 0;
             return w;
         }
 
-        // Two UF rays (azimuths 10 and 11) of one DZ field.
-        public static byte[] UFBytes(bool badMagic)
+        // Sweeps of two UF rays (azimuths 10 and 11) of one DZ field, at 0.5 deg, 1.5 deg, ...
+        public static byte[] UFBytes(bool badMagic, int sweeps = 1)
         {
             MemoryStream f = new MemoryStream();
+            for (short sweep = 1; sweep <= sweeps; sweep++)
             foreach (double az in new[] { 10.0, 11.0 })
             {
-                short[] w = UFRay(az);
+                short[] w = UFRay(az, sweep, sweep - 0.5);
                 if (badMagic) w[1] = 0;
                 for (int i = 1; i < w.Length; i++) { f.WriteByte((byte)(w[i] >> 8)); f.WriteByte((byte)w[i]); }
             }
             return f.ToArray();
         }
 
-        public static DataFile UF(int cut, bool badMagic)
+        public static DataFile UF()
         {
-            byte[] bytes = UFBytes(badMagic);
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "KOUN_test.uf");
-            File.WriteAllBytes(path, bytes.AsSpan(0, bytes.Length - cut).ToArray());
-            DataFile df = new DataFile(path);
-            df.CompleteDecompress();
-            return df;
+            File.WriteAllBytes(path, UFBytes(false, 2));
+            return new DataFile(path);
         }
 
         static H5Group Attrs(params (string, object)[] values)
@@ -247,14 +248,17 @@ namespace GURU2.Tests.Data
             Chars(s, name.PadRight((name.Length + 3) / 4 * 4, '\0'));
         }
 
-        // A CfRadial 1.x file in NetCDF-3 (CDF-1): one sweep at 1.5 deg of two rays with four
-        // float DBZ gates each.
+        // A CfRadial 1.x file in NetCDF-3 (CDF-1) from a site at 35.18, -97.44: one sweep at
+        // 1.5 deg of two rays with four float DBZ gates each.
         public static string CfRadial()
         {
             var vars = new (string name, int[] dims, int type, double[] values)[]
             {
                 ("time", new[] { 0 }, 6, new double[] { 0, 1 }),
                 ("range", new[] { 1 }, 5, new double[] { 150, 300, 450, 600 }),
+                ("latitude", new int[0], 6, new double[] { 35.18 }),
+                ("longitude", new int[0], 6, new double[] { -97.44 }),
+                ("altitude", new int[0], 6, new double[] { 370 }),
                 ("azimuth", new[] { 0 }, 5, new double[] { 10, 11 }),
                 ("elevation", new[] { 0 }, 5, new double[] { 1.5, 1.5 }),
                 ("fixed_angle", new[] { 2 }, 5, new double[] { 1.5 }),
@@ -268,7 +272,8 @@ namespace GURU2.Tests.Data
                 Chars(h, "CDF\u0001"); BE(h, 0, 4);
                 BE(h, 10, 4); BE(h, 3, 4);
                 foreach ((string d, int n) in new[] { ("time", 2), ("range", 4), ("sweep", 1) }) { Name(h, d); BE(h, n, 4); }
-                BE(h, 12, 4); BE(h, 1, 4); Name(h, "instrument_name"); BE(h, 2, 4); BE(h, 4, 4); Chars(h, "KOUN");
+                BE(h, 12, 4); BE(h, 2, 4); Name(h, "instrument_name"); BE(h, 2, 4); BE(h, 4, 4); Chars(h, "KOUN");
+                Name(h, "time_coverage_start"); BE(h, 2, 4); BE(h, 20, 4); Chars(h, "2024-05-20T21:30:15Z");
                 BE(h, 11, 4); BE(h, vars.Length, 4);
                 foreach (var v in vars)
                 {

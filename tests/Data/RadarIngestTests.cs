@@ -18,27 +18,111 @@ namespace GURU2.Tests.Data
             Renderer.OpenSans = new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
         }
 
-        static List<Dataset> Ingest(DataFile df)
+        internal static List<Dataset> Ingest(DataFile df)
         {
             df.CompleteDecompress();
             return new AnalysisDataSeries("test", df.SensorName).Ingestor.ProcessFile(df);
         }
 
-        [Fact]
-        public void ODIMPolarScanBecomesASweep()
+        static Sweep OnlySweep(List<Dataset> datasets)
         {
-            // As RadarVolume.FromODIM does it, up to the sweep.
+            return Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(datasets)).Sweeps);
+        }
+
+        static DataFile DoradeFile(int cut)
+        {
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "swp.1240520213015.DOW7.0.1.5_SUR_v1");
+            File.WriteAllBytes(path, RadarFiles.Dorade(cut).ToArray());
+            return new DataFile(path);
+        }
+
+        [Fact]
+        public void DORADESweepBecomesAVolume()
+        {
+            Sweep s = OnlySweep(Ingest(DoradeFile(0)));
+            Assert.Equal(1.5, s.FixedTiltAngle, 3);
+            Assert.Equal(3, s.Rays.Count);
+            Assert.Equal(new DateTime(2024, 5, 20, 21, 30, 15), s.Rays[0].Time);
+            Assert.Equal(25.5f, s.Rays[1].Moments[0][2]);
+            Assert.True(float.IsNegativeInfinity(s.Rays[1].Moments[0][1]));
+            Assert.Equal(35.2, s.Rays[0].RadarLocation.Latitude.Degrees, 3);
+
+            // A sweep cut short in its last ray keeps the rays before the cut.
+            Assert.Equal(2, OnlySweep(Ingest(DoradeFile(90))).Rays.Count);
+        }
+
+        [Fact]
+        public void UFFileBecomesAVolumeOfItsSweeps()
+        {
+            List<Sweep> sweeps = Assert.IsType<RadarVolume>(Assert.Single(Ingest(RadarFiles.UF()))).Sweeps;
+            Assert.Equal(new[] { 0.5, 1.5 }, sweeps.Select(x => x.FixedTiltAngle));
+            Assert.All(sweeps, x => Assert.Equal(2, x.Rays.Count));
+            Assert.Equal(new[] { "DZ" }, sweeps[1].Products);
+            Assert.Equal(new DateTime(2024, 5, 20, 21, 30, 15), sweeps[1].Rays[0].Time);
+            Assert.Equal(25.5f, sweeps[1].Rays[1].Moments[0][2]);
+            Assert.Equal(-97.5, sweeps[1].Rays[1].RadarLocation.Longitude.Degrees, 3);
+        }
+
+        [Fact]
+        public void SigmetRAWFileBecomesAVolumeAtItsSite()
+        {
+            DataFile df = RadarFiles.Sigmet();
+            // The site name is set and the hardware name blank: the blank one is not the sensor.
+            Assert.Equal("PERTH (C)", df.SensorName);
+            Sweep s = OnlySweep(Ingest(df));
+            Assert.Equal("PERTH", s.RadarInfo.Name);
+            Assert.Equal(1.40625, s.FixedTiltAngle, 5);
+            Assert.Equal(2, s.Rays.Count);
+            Assert.Equal(20f, s.Rays[1].Moments[0][1]);
+            Assert.True(float.IsNegativeInfinity(s.Rays[1].Moments[0][2]));
+            // South of the equator.
+            Assert.Equal(-31.9456, s.RadarInfo.Latitude, 4);
+            Assert.Equal(115.9767, s.RadarInfo.Longitude, 4);
+            Assert.Equal(-31.9456, s.Rays[0].RadarLocation.Latitude.Degrees, 4);
+        }
+
+        [Fact]
+        public void LevelIIFileBecomesAVolume()
+        {
+            Sweep s = OnlySweep(Ingest(RadarFiles.Level2(0)));
+            Assert.Equal("KTLX", s.RadarInfo.Name);
+            Assert.Equal(0.5, s.FixedTiltAngle, 3);
+            Assert.Equal(new[] { "REF", "VEL" }, s.Products);
+            Assert.Equal(2, s.Rays.Count);
+            Assert.Equal(1.5, s.Rays[1].Azimuth, 3);
+            Assert.Equal(20f, s.Rays[1].Moments[0][1]);
+            Assert.True(float.IsNegativeInfinity(s.Rays[1].Moments[0][2]));
+            Assert.Equal(-11.5f, s.Rays[1].Moments[1][1]);
+
+            // A record cut short is left out.
+            Assert.Single(OnlySweep(Ingest(RadarFiles.Level2(5))).Rays);
+        }
+
+        [Fact]
+        public void CfRadialFileBecomesAVolume()
+        {
+            DataFile df = new DataFile(RadarFiles.CfRadial());
+            Assert.Equal(FileFormat.CFRadial, df.Format);
+            Sweep s = OnlySweep(Ingest(df));
+            Assert.Equal("KOUN", s.RadarInfo.Name);
+            Assert.Equal(1.5, s.FixedTiltAngle, 3);
+            Assert.Equal(2, s.Rays.Count);
+            Assert.Equal(new DateTime(2024, 5, 20, 21, 30, 16), s.Rays[1].Time);
+            Assert.Equal(30f, s.Rays[1].Moments[0][2]);
+            Assert.Equal(35.18, s.Rays[0].RadarLocation.Latitude.Degrees, 3);
+        }
+
+        [Fact]
+        public void ODIMPolarScanBecomesAVolume()
+        {
             DataFile df = new DataFile(RadarFiles.Odim());
             Assert.Equal(FileFormat.ODIM, df.Format);
-            df.CompleteDecompress();
-            ODIM odim = new ODIM(df.DecompressedStream, new ODIMLoadOptions() { LoadCartesian = false, FileNameHint = df.FileName });
-            int op = 0;
-            Sweep s = Sweep.FromPolarSweepData(new AnalysisDataSeries("test", df.SensorName), df, Assert.Single(PolarSweepData.FromODIM(odim)), ref op);
-
+            Sweep s = OnlySweep(Ingest(df));
             Assert.IsType<GeoreferencedPPI>(s);
             Assert.Equal(2.5, s.FixedTiltAngle, 3);
             Assert.Equal(3, s.Rays.Count);
             Assert.Equal(20f, s.Rays[0].Moments[0][1]);
+            Assert.Equal(59.65, s.RadarInfo.Latitude, 3);
         }
 
         [Fact]
@@ -49,19 +133,6 @@ namespace GURU2.Tests.Data
             DataFile df = new DataFile(path);
             Assert.Equal(FileFormat.ODIM, df.Format);
             Assert.Null(Ingest(df));
-        }
-
-        [Fact]
-        public void CfRadialFileIsReadForItsSweep()
-        {
-            DataFile df = new DataFile(RadarFiles.CfRadial());
-            Assert.Equal(FileFormat.CFRadial, df.Format);
-            df.CompleteDecompress();
-            CFRadialVolume cf = new CFRadialVolume(df);
-            Assert.Equal("KOUN", cf.RadarName);
-            Assert.Equal(1.5f, Assert.Single(cf.FixedAngles));
-            Assert.Equal(2, cf.SweepEndIndices[0] - cf.SweepStartIndices[0] + 1);
-            Assert.Equal(30f, cf.Data[Array.IndexOf(cf.Moments, "DBZ")][1][2]);
         }
 
         [Fact]

@@ -358,7 +358,7 @@ namespace GURU2.Data.DataSources
                 // IRIS product_hdr of a RAW product; product_end starts at 332.
                 Format = FileFormat.SigmetRAW;
                 string site = Text(h, 332, 16), hardware = Text(h, 406, 16);
-                name = hardware.Length < site.Length ? hardware : site;
+                name = site.Length == 0 || hardware.Length > 0 && hardware.Length < site.Length ? hardware : site;
                 int wavelength = LE32(h, 480);
                 if (wavelength > 0)
                     name += " (" + Radar.GetBand(2.99792458e8 / (wavelength / 10000.0)) + ")";
