@@ -6,7 +6,7 @@ namespace GURU2
 {
     /// <summary>
     /// Process-wide services. The window references live in Program.Windows.cs; nothing in this
-    /// file names a WPF type, so it also runs where WPF is missing.
+    /// file names a WPF type.
     /// </summary>
     public static partial class Program
     {
@@ -18,14 +18,7 @@ namespace GURU2
         public static void Print(Color color, string source, string message)
         {
             bool shown = false;
-            try
-            {
-                ShowInConsoleWindow(color, source, message, ref shown);
-            }
-            catch (FileNotFoundException)
-            {
-                // The window types cannot load where WPF is not installed.
-            }
+            ShowInConsoleWindow(color, source, message, ref shown);
             if (!shown) Console.WriteLine(source == "" ? message : "[ " + source + " ] " + message);
         }
 

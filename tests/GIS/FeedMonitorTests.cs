@@ -3,22 +3,21 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using GURU2.Data.Metadata;
 using GURU2.GIS;
+using GURU2.Rendering;
 using GURU2.Utilities;
 using Xunit;
 
 namespace GURU2.Tests.GIS
 {
     /// <summary>
-    /// The monitors' loops hand what they fetch to GPU geometry (and read App settings), so the
-    /// tests enter at their fetch steps, which are private, and read the result as the loops do.
+    /// The monitors' loops wait a minute between checks, so the tests take their steps, which are
+    /// private, in the loops' order: the listing, the file, then the monitor's own ProcessZIP.
     /// </summary>
     [Collection("Shared settings")]
     public class FeedMonitorTests : IDisposable
@@ -83,13 +82,10 @@ namespace GURU2.Tests.GIS
             return Encoding.ASCII.GetBytes("<table><tr><td><a href=\"" + file + "\">" + file + "</a></td><td align=\"right\">" + modified + "  </td></tr></table>");
         }
 
-        static (DBFTable, Shapefile) Open(byte[] zip, string name)
+        static T Process<T>(Type monitor, byte[] zip, string field)
         {
-            ZipArchive z = new ZipArchive(new MemoryStream(zip));
-            MemoryStream shp = new MemoryStream();
-            z.GetEntry(name + ".shp").Open().CopyTo(shp);
-            shp.Position = 0;
-            return (new DBFTable(z.GetEntry(name + ".dbf").Open()), new Shapefile(shp));
+            monitor.GetMethod("ProcessZIP", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { zip });
+            return (T)monitor.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
         [Fact]
@@ -104,26 +100,24 @@ namespace GURU2.Tests.GIS
             Assert.Equal(new DateTime(2026, 5, 15, 22, 15, 0), await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
             byte[] fetched = await Fetch<byte[]>(typeof(LSRMonitor), "GetFile");
 
-            (DBFTable dbf, Shapefile shp) = Open(fetched, "lsr_24hour");
-            DBFRow tornado = Assert.Single(dbf.Records, r => r.Values[4].ToString() == "TORNADO");
-            Assert.Equal("202605152203", tornado.Values[0]);
-            Assert.Equal(-97.44, shp.Features[tornado.ID].GetPoints()[0].X);
+            Renderer.OpenSans ??= new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
+            TemporalPlaceLabelGeometry tornado = Process<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), fetched, "LSR_Geometry_Tornado");
+            Assert.Equal((uint)(new DateTime(2026, 5, 15, 22, 3, 0) - new DateTime(1970, 1, 1)).TotalSeconds, tornado.UnixTime);
         }
 
         [Fact]
         public async Task WarningsAndWatchesArePolledAndParsed()
         {
             files["/data/gis/shape/4326/us/"] = Listing("current_ww.zip", "2026-05-15 22:20");
-            files["/data/gis/shape/4326/us/current_ww.zip"] = Zip("current_ww", NWSFeedTests.Shp(new[] { new[] { new[] { -97.5, 35.3 } } }),
-                NWSFeedTests.Dbf(new[] { "PHENOM", "GTYPE", "SIG", "ISSUED", "EXPIRED" }, new[] { 12, 12, 12, 12, 12 },
-                    new[] { new[] { "TO", "P", "W", "202605152200", "202605152245" } }));
+            files["/data/gis/shape/4326/us/current_ww.zip"] = Zip("current_ww", NWSFeedTests.Shp(new[] { new[] { new[] { -97.5, 35.3 }, new[] { -97.4, 35.3 }, new[] { -97.45, 35.4 } } }),
+                NWSFeedTests.Dbf(new[] { "PHENOM", "GTYPE", "SIG", "ISSUED", "EXPIRED", "UPDATED" }, new[] { 12, 12, 12, 12, 12, 12 },
+                    new[] { new[] { "TO", "P", "W", "202605152200", "202605152245", "202605152200" } }));
             byte[] geojson = Encoding.ASCII.GetBytes("{\"type\":\"FeatureCollection\",\"features\":[]}");
             files["/api/1/spc_watch_outline.geojson"] = geojson;
 
             Assert.Equal(new DateTime(2026, 5, 15, 22, 20, 0), await Fetch<DateTime>(typeof(WarningMonitor), "GetFileUpdateTime"));
-            (DBFTable dbf, Shapefile shp) = Open(await Fetch<byte[]>(typeof(WarningMonitor), "GetFile"), "current_ww");
-            Assert.Equal(new[] { "TO", "P", "W" }, dbf.Records[0].Values.Take(3).Select(v => v.ToString()));
-            Assert.Single(shp.Features);
+            GISGeometry4D tornado = Process<GISGeometry4D>(typeof(WarningMonitor), await Fetch<byte[]>(typeof(WarningMonitor), "GetFile"), "WW_Geometry_Tornado_Warning");
+            Assert.Equal((3, 3), (tornado.VertexCount, tornado.PrimitiveCount));
 
             Assert.Equal(geojson, await Fetch<byte[]>(typeof(WatchMonitor), "GetGeoJSON", new DateTime(2026, 5, 15, 22, 0, 0, DateTimeKind.Utc)));
             Assert.Contains("/api/1/spc_watch_outline.geojson?valid=2026-05-15T22%3A00%3A00Z", requests);

@@ -9,6 +9,8 @@ using Xunit;
 
 namespace GURU2.Tests.GIS
 {
+    // The monitors' outlines and labels are shared with FeedMonitorTests.
+    [Collection("Shared settings")]
     public class NWSFeedTests
     {
         private static void BE(BinaryWriter w, int v)
@@ -115,16 +117,12 @@ namespace GURU2.Tests.GIS
             };
             string path = Zip("current_ww", Shp(new[] { Box(35, -97, 5), Box(35.5, -97.5, 7), Box(36, -96, 4), Box(34.5, -98, 6) }),
                 Dbf(cols, widths, rows));
+            string page = Path.Combine(Path.GetTempPath(), "guru2-nws-" + Guid.NewGuid().ToString("N") + ".zip");
+            File.WriteAllText(page, "<html>502 Bad Gateway</html>");
+            string noDbf = Zip("current_ww", Shp(new[] { Box(35, -97, 4) }), null);
             try
             {
-                try
-                {
-                    WarningMonitor.ProcessZIP(path);
-                }
-                // The last step, Renderer.RerenderAll, names the WPF render control; the outlines are stored before it.
-                catch (FileNotFoundException e) when (e.FileName.StartsWith("PresentationFramework"))
-                {
-                }
+                WarningMonitor.ProcessZIP(path);
 
                 GISGeometry4D tornado = Field<GISGeometry4D>(typeof(WarningMonitor), "WW_Geometry_Tornado_Warning");
                 GISGeometry4D severe = Field<GISGeometry4D>(typeof(WarningMonitor), "WW_Geometry_SvrTstm_Warning");
@@ -132,52 +130,57 @@ namespace GURU2.Tests.GIS
                 Assert.Equal((7, 7), (tornado.VertexCount, tornado.PrimitiveCount));
                 Assert.Equal((11, 11), (severe.VertexCount, severe.PrimitiveCount));
                 Assert.Null(Field<GISGeometry4D>(typeof(WarningMonitor), "WW_Geometry_FlFlood_Warning"));
+
+                // A bad archive fails (the console's ww-test swallows it) and the outlines drawn stay.
+                foreach (string bad in new[] { page, noDbf })
+                {
+                    Assert.ThrowsAny<Exception>(() => WarningMonitor.ProcessZIP(bad));
+                    Assert.Same(tornado, Field<GISGeometry4D>(typeof(WarningMonitor), "WW_Geometry_Tornado_Warning"));
+                    Assert.Same(severe, Field<GISGeometry4D>(typeof(WarningMonitor), "WW_Geometry_SvrTstm_Warning"));
+                }
             }
             finally
             {
-                File.Delete(path);
+                File.Delete(path); File.Delete(page); File.Delete(noDbf);
             }
         }
 
         [Fact]
-        public void BadArchivesThrow()
+        public void StormReportsAreLabelledByKind()
         {
-            string path = Path.Combine(Path.GetTempPath(), "guru2-nws-" + Guid.NewGuid().ToString("N") + ".zip");
-            File.WriteAllText(path, "<html>502 Bad Gateway</html>");
-            string noDbf = Zip("current_ww", Shp(new[] { Box(35, -97, 4) }), null);
-            string lsrNoShp = Zip("lsr_24hour", null, Dbf(new[] { "VALID" }, new[] { 12 }, new[] { new[] { "202605011200" } }));
-            try
-            {
-                Assert.Throws<InvalidDataException>(() => WarningMonitor.ProcessZIP(path));
-                Assert.Throws<NullReferenceException>(() => WarningMonitor.ProcessZIP(noDbf));
-                Assert.Throws<NullReferenceException>(() => LSRMonitor.ProcessZIP(lsrNoShp));
-            }
-            finally
-            {
-                File.Delete(path); File.Delete(noDbf); File.Delete(lsrNoShp);
-            }
-        }
-
-        [Fact]
-        public void StormReportsOfUndrawnKindsLeaveNoLabels()
-        {
-            // Tornado, hail, wind and flood reports read App.BasePlaceLabelFontSize (WPF), so only
-            // reports of other kinds can go through on Linux.
-            if (Renderer.OpenSans == null)
-                Renderer.OpenSans = new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
+            // Start-up state: the labels are drawn with the label font.
+            Renderer.OpenSans ??= new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
             string[] cols = { "VALID", "MAG", "WFO", "TYPECODE", "TYPETEXT" };
             int[] widths = { 12, 5, 3, 1, 12 };
-            string path = Zip("lsr_24hour", Shp(new[] { new[] { new[] { -97.4, 35.2 } }, new[] { new[] { -96.0, 36.1 } } }),
-                Dbf(cols, widths, new[] { new[] { "202605011200", "4.0", "OUN", "S", "SNOW" }, new[] { "202605011300", "2.1", "TSA", "R", "HEAVY RAIN" } }));
+            string path = Zip("lsr_24hour", Shp(new[] { new[] { new[] { -97.4, 35.2 } }, new[] { new[] { -96.0, 36.1 } }, new[] { new[] { -98.0, 34.0 } } }),
+                Dbf(cols, widths, new[]
+                {
+                    new[] { "202605011200", "0", "OUN", "T", "TORNADO" },
+                    new[] { "202605011300", "1.75", "TSA", "H", "HAIL" },
+                    new[] { "202605011400", "4.0", "OUN", "S", "SNOW" },
+                }));
+            string noShp = Zip("lsr_24hour", null, Dbf(new[] { "VALID" }, new[] { 12 }, new[] { new[] { "202605011200" } }));
             try
             {
                 LSRMonitor.ProcessZIP(path);
-                Assert.Null(Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Tornado"));
-                Assert.Null(Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Hail"));
+
+                uint noon = (uint)(new DateTime(2026, 5, 1, 12, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds;
+                TemporalPlaceLabelGeometry tornado = Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Tornado");
+                TemporalPlaceLabelGeometry hail = Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Hail");
+                // One glyph per drawn character ("T", "H 1.75"), shown for an hour from the report.
+                Assert.Equal((1, noon, 3600u), (tornado.VertexCount, tornado.UnixTime, tornado.Duration));
+                Assert.Equal((5, noon + 3600, 3600u), (hail.VertexCount, hail.UnixTime, hail.Duration));
+                // Snow is drawn in no group.
+                Assert.Null(Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Wind"));
+                Assert.Null(Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Flood"));
+
+                // An archive without its shapes fails (the console's lsr-test swallows it) and the labels stay.
+                Assert.ThrowsAny<Exception>(() => LSRMonitor.ProcessZIP(noShp));
+                Assert.Same(tornado, Field<TemporalPlaceLabelGeometry>(typeof(LSRMonitor), "LSR_Geometry_Tornado"));
             }
             finally
             {
-                File.Delete(path);
+                File.Delete(path); File.Delete(noShp);
             }
         }
     }

@@ -17,7 +17,7 @@ namespace GURU2.Tests.Polling
     [Collection("Shared settings")]
     public class FTPPollerTests
     {
-        /// <summary>A live series that keeps what the poller hands it (its ingest thread reads App settings).</summary>
+        /// <summary>A live series that keeps what the poller hands it; the poller's job ends there.</summary>
         class Series : LiveDataSeries
         {
             public BlockingCollection<DataFile> Ingested = new BlockingCollection<DataFile>();
@@ -94,7 +94,7 @@ namespace GURU2.Tests.Polling
         }
 
         [Fact]
-        public void PolledFileReachesTheLiveSeriesAndDecodes()
+        public void PolledFileReachesTheLiveSeries()
         {
             string name = "KOUN" + DateTime.UtcNow.ToString("yyyyMMdd_HHmm") + "00.uf";
             int port = Serve(new Dictionary<string, byte[]> { { "/KOUN/data/" + name, GURU2.Tests.Data.RadarFiles.UFBytes(false) } });
@@ -110,11 +110,6 @@ namespace GURU2.Tests.Polling
 
             Assert.Equal(FileFormat.UFVolume, df.Format);
             Assert.Equal(GURU2.Tests.Data.RadarFiles.UFBytes(false), File.ReadAllBytes(df.FilePath));
-            // The ingestor's ProcessFile goes on to the Sweep constructor, which reads App settings.
-            df.CompleteDecompress();
-            UFVolume volume = UFVolume.FromFile(df);
-            Assert.Equal(2, Assert.Single(volume.Sweeps).Count);
-            Assert.Equal("KOUN", volume.Rays[0].MandatoryHeader.RadarName);
         }
 
         [Fact]

@@ -13,7 +13,8 @@ namespace GURU2.Tests.Rendering
     [Collection("Shared settings")]
     public class LayoutManagerTests
     {
-        // LayoutManager is internal; its reader, Initialize, takes a System.Windows.Controls.Grid.
+        // LayoutManager is internal. Its reader, Initialize, first sets up the grid's highlight
+        // rectangle with WPF calls that cannot run here, so the file is read back as it reads it.
         private static readonly Type Manager = typeof(RenderSurfaceLayout).Assembly.GetType("GURU2.Rendering.LayoutManager");
 
         private static PlacedRenderSurface Cell(int col, int row, int colspan, int rowspan)
@@ -55,7 +56,7 @@ namespace GURU2.Tests.Rendering
                 SaveLayouts(cfg, new List<RenderSurfaceLayout>
                 {
                     new RenderSurfaceLayout("Single", new List<PlacedRenderSurface> { Cell(0, 0, 12, 12) }),
-                    new RenderSurfaceLayout("Quad", new List<PlacedRenderSurface> { Cell(0, 0, 6, 6), Cell(6, 0, 6, 6), Cell(0, 6, 6, 6), Cell(6, 6, 6, 6) }),
+                    new RenderSurfaceLayout("Quad °", new List<PlacedRenderSurface> { Cell(0, 0, 6, 6), Cell(6, 0, 6, 6), Cell(0, 6, 6, 6), Cell(6, 6, 6, 6) }),
                 });
 
                 MemoryStream ms = new MemoryStream();
@@ -65,7 +66,7 @@ namespace GURU2.Tests.Rendering
                 RenderSurfaceLayout single = new RenderSurfaceLayout(br), quad = new RenderSurfaceLayout(br);
                 Assert.Equal(ms.Length, ms.Position);
                 Assert.Equal(("Single", 1), (single.Name, single.Surfaces.Count));
-                Assert.Equal(("Quad", 4), (quad.Name, quad.Surfaces.Count));
+                Assert.Equal(("Quad °", 4), (quad.Name, quad.Surfaces.Count));
                 Assert.Equal(new[] { 6, 6, 6, 6 }, new[] { quad.Surfaces[3].col, quad.Surfaces[3].row, quad.Surfaces[3].colspan, quad.Surfaces[3].rowspan });
             }
             finally

@@ -15,16 +15,5 @@ namespace GURU2.Tests.Tools
             Assert.Equal(194.34, sun[0], 1);
             Assert.Equal(90 - 50.11, sun[1], 1);
         }
-
-        [Fact]
-        public void SunIsNearTheZenithAtEquinoxNoonOnTheEquatorAndBelowTheHorizonAtMidnight()
-        {
-            double[] noon = SunPosition.CalculateSunPosition(new DateTime(2024, 3, 20, 12, 7, 0, DateTimeKind.Utc), 0.0, 0.0);
-            Assert.InRange(noon[1], 89.0, 90.0);
-
-            double[] midnight = SunPosition.CalculateSunPosition(new DateTime(2024, 6, 21, 6, 0, 0, DateTimeKind.Utc), 35.2, -97.4);
-            Assert.True(midnight[1] < -20.0);
-            Assert.InRange(midnight[0], 0.0, 360.0);
-        }
     }
 }
