@@ -6,15 +6,13 @@ namespace GURU2.Tests.CUDA
 {
     public class BarnesCpuTests
     {
-        // The first pass cell by cell, in the order RunCells takes them (RunCells itself reads App).
+        // The first pass as Barnes runs it: the index, then BarnesCpu.FirstPass.
         private static void FirstPass(float[,] obs, float[,] values, float[,] grid, float[,] gridValues, int[] skip)
         {
             float[] fp = { 0.3f, 250f, 1.33f, 1000f };
             int[] ip = { 1, 0, 0, 1, 0, 0, 1 };
             BarnesCpu.NeighbourIndex index = BarnesCpu.BuildIndex(obs, grid, fp[3]);
-            float[,] weights = new float[grid.GetLength(0), 1];
-            foreach (int cell in index.CellOrder)
-                BarnesCpu.FirstPassCell(cell, index.Candidates[index.CellBucket[cell]], new float[1], new float[1], grid, gridValues, weights, obs, values, fp, ip, skip);
+            BarnesCpu.FirstPass(index, grid, gridValues, new float[grid.GetLength(0), 1], obs, values, fp, ip, skip, null);
         }
 
         [Fact]
