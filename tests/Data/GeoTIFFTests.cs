@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using GURU2.Data;
 using GURU2.Data.DataSources;
 using GURU2.GIS.Projections;
 using Xunit;
@@ -9,40 +10,64 @@ namespace GURU2.Tests.Data
 {
     public class GeoTIFFTests
     {
-        // A little-endian 4 x 3 palette GeoTIFF in two uncompressed strips (or a big-endian one in a
-        // single strip), pixel (x, y) = 10y + x, 30 m cells, tie point (0, 0) at (-1000, 2000) on CONUS Albers (EPSG 5070).
-        static string Write(ushort photometric, ushort projectedCS, bool bigEndianOneStrip = false)
+        // A palette GeoTIFF, pixel (x, y) = 10y + x, 30 m cells, tie point (0, 0) at (-1000, 2000)
+        // on CONUS Albers (EPSG 5070). Layout 0: 4 x 3, little-endian, two strips, LONG tables;
+        // 1: big-endian, one strip; 2 (as GDAL writes): three one-row strips, SHORT tables;
+        // 3 (as GDAL writes): 20 x 3 in two 16 x 16 tiles, SHORT tables held in their entries.
+        static string Write(ushort photometric, ushort projectedCS, int layout = 0)
         {
+            int width = layout == 3 ? 20 : 4, rows = layout == 0 ? 2 : layout == 1 ? 3 : 1, size = layout == 3 ? 16 : 0;
+            ushort table = (ushort)(layout >= 2 ? 3 : 4);
             MemoryStream data = new MemoryStream();
-            BinaryWriter w = bigEndianOneStrip ? new GURU.Core.IO.BinaryWriterBE(data) : new BinaryWriter(data);
-            char order = bigEndianOneStrip ? 'M' : 'I';
+            BinaryWriter w = layout == 1 ? new GURU.Core.IO.BinaryWriterBE(data) : new BinaryWriter(data);
+            char order = layout == 1 ? 'M' : 'I';
             w.Write((byte)order); w.Write((byte)order); w.Write((ushort)42); w.Write(0u);
-            uint strip0 = (uint)data.Position;
-            for (int y = 0; y < 2; y++) for (int x = 0; x < 4; x++) w.Write((byte)(10 * y + x));
-            uint strip1 = (uint)data.Position;
-            for (int x = 0; x < 4; x++) w.Write((byte)(20 + x));
-            uint offsets = (uint)data.Position; w.Write(strip0); w.Write(strip1);
-            uint counts = (uint)data.Position; w.Write(8u); w.Write(4u);
+
+            List<uint> offsets = new List<uint>(), counts = new List<uint>();
+            for (int s = 0; s < (layout == 3 ? 2 : (3 + rows - 1) / rows); s++)
+            {
+                offsets.Add((uint)data.Position);
+                if (layout == 3)
+                    for (int y = 0; y < size; y++) for (int x = s * size; x < (s + 1) * size; x++) w.Write((byte)(x < width && y < 3 ? 10 * y + x : 0));
+                else
+                    for (int y = s * rows; y < Math.Min(3, (s + 1) * rows); y++) for (int x = 0; x < width; x++) w.Write((byte)(10 * y + x));
+                counts.Add((uint)data.Position - offsets[s]);
+            }
+            // A table of up to four bytes sits in its entry, a longer one behind the data.
+            (ushort, ushort, uint, uint[]) Table(ushort tag, List<uint> values)
+            {
+                if ((table == 3 ? 2 : 4) * values.Count <= 4) return (tag, table, (uint)values.Count, values.ToArray());
+                uint at = (uint)data.Position;
+                foreach (uint v in values) if (table == 3) w.Write((ushort)v); else w.Write(v);
+                return (tag, table, (uint)values.Count, new[] { at });
+            }
+            var offsetTable = Table((ushort)(layout == 3 ? 324 : 273), offsets);
+            var countTable = Table((ushort)(layout == 3 ? 325 : 279), counts);
             uint colormap = (uint)data.Position; for (int i = 0; i < 768; i++) w.Write((ushort)(i * 85));
             uint scale = (uint)data.Position; w.Write(30.0); w.Write(30.0); w.Write(0.0);
             uint tie = (uint)data.Position; foreach (double d in new[] { 0, 0, 0, -1000.0, 2000.0, 0 }) w.Write(d);
             uint keys = (uint)data.Position;
             foreach (ushort s in new ushort[] { 1, 1, 0, 3, 1024, 0, 1, 1, 1025, 0, 1, 1, 3072, 0, 1, projectedCS }) w.Write(s);
 
-            var entries = new List<(ushort tag, ushort type, uint count, uint payload)>
+            var entries = new List<(ushort tag, ushort type, uint count, uint[] v)>
             {
-                (256, 3, 1, 4), (257, 3, 1, 3), (258, 3, 1, 8), (259, 3, 1, 1), (262, 3, 1, photometric),
-                (273, 4, 2, offsets), (277, 3, 1, 1), (278, 3, 1, 2), (279, 4, 2, counts), (320, 3, 768, colormap),
-                (339, 3, 1, 1), (33550, 12, 3, scale), (33922, 12, 6, tie), (34735, 3, 16, keys)
+                (256, 3, 1, new[] { (uint)width }), (257, 3, 1, new[] { 3u }), (258, 3, 1, new[] { 8u }), (259, 3, 1, new[] { 1u }),
+                (262, 3, 1, new uint[] { photometric }), offsetTable, (277, 3, 1, new[] { 1u }), countTable, (320, 3, 768, new[] { colormap }),
+                (339, 3, 1, new[] { 1u }), (33550, 12, 3, new[] { scale }), (33922, 12, 6, new[] { tie }), (34735, 3, 16, new[] { keys })
             };
-            if (bigEndianOneStrip)
-            {
-                entries[5] = (273, 4, 1, strip0); entries[7] = (278, 3, 1, 3); entries[8] = (279, 4, 1, 12);
-            }
+            if (layout == 3) { entries.Add((322, 3, 1, new[] { (uint)size })); entries.Add((323, 3, 1, new[] { (uint)size })); }
+            else entries.Add((278, 3, 1, new[] { (uint)rows }));
+            entries.Sort((a, b) => a.tag.CompareTo(b.tag));
             uint ifd = (uint)data.Position;
             w.Write((ushort)entries.Count);
-            foreach (var e in entries) { w.Write(e.tag); w.Write(e.type); w.Write(e.count);
-                if (e.type == 3 && e.count == 1) { w.Write((ushort)e.payload); w.Write((ushort)0); } else w.Write(e.payload); }
+            foreach (var e in entries)
+            {
+                int bytes = e.type == 3 ? 2 : e.type == 4 ? 4 : 8;
+                w.Write(e.tag); w.Write(e.type); w.Write(e.count);
+                if (bytes * e.count > 4) { w.Write(e.v[0]); continue; }
+                foreach (uint v in e.v) if (bytes == 2) w.Write((ushort)v); else w.Write(v);
+                for (int i = bytes * e.v.Length; i < 4; i += 2) w.Write((ushort)0);
+            }
             w.Write(0u);
             data.Position = 4; w.Write(ifd);
 
@@ -52,38 +77,40 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void ReadsPaletteRasterProjectionAndCorner()
+        public void GeoTIFFBecomesAProjectedGrid()
         {
             string path = Write(3, 5070);
             try
             {
-                GeoTIFF g = new GeoTIFF(path);
-                Assert.Equal(4, g.TIFF.Width);
-                Assert.Equal(3, g.TIFF.Height);
-                Assert.Equal(12, g.TIFF.Bands_8U[0][2, 1]);
-                Assert.Equal(23, g.TIFF.Bands_8U[0][3, 2]);
-                Assert.Equal(85, g.TIFF.ColorMap_16[1][0]);
-                Assert.Equal(30.0, g.ModelPixelScale[0]);
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+                Assert.Equal(new[] { 4, 3 }, new[] { g.X_Dimension, g.Y_Dimension });
+                Assert.Equal(30.0, g.X_CellSize);
+                // Rows are flipped to run from the south.
+                Assert.Equal(12f, g.Data[0][2, 1]);
+                Assert.Equal(23f, g.Data[0][3, 0]);
                 Assert.IsType<AlbersEqualArea>(g.GeographicProjection);
-                Assert.Equal(new[] { -1000.0, 2000.0 - 3 * 30.0 }, g.GetLowerLeftCorner());
+                Assert.Equal(new[] { -1000.0, 2000.0 - 3 * 30.0 }, g.OriginCoordinates);
             }
             finally { File.Delete(path); }
         }
 
         [Fact]
-        public void ReadsBigEndianSingleStripImage()
+        public void ReadsBigEndianAndGdalStyleStripAndTileTables()
         {
-            string path = Write(3, 5070, true);
-            try
+            foreach (int layout in new[] { 1, 2, 3 })
             {
-                GeoTIFF g = new GeoTIFF(path);
-                Assert.Equal(4, g.TIFF.Width);
-                Assert.Equal(3, g.TIFF.Height);
-                Assert.Equal(12, g.TIFF.Bands_8U[0][2, 1]);
-                Assert.Equal(23, g.TIFF.Bands_8U[0][3, 2]);
-                Assert.Equal(new[] { -1000.0, 2000.0 - 3 * 30.0 }, g.GetLowerLeftCorner());
+                string path = Write(3, 5070, layout);
+                try
+                {
+                    GeoTIFF g = new GeoTIFF(path);
+                    Assert.Equal(3, g.TIFF.Height);
+                    Assert.Equal(12, g.TIFF.Bands_8U[0][2, 1]);
+                    Assert.Equal(23, g.TIFF.Bands_8U[0][3, 2]);
+                    if (layout == 3) Assert.Equal(37, g.TIFF.Bands_8U[0][17, 2]);
+                }
+                finally { File.Delete(path); }
             }
-            finally { File.Delete(path); }
         }
 
         [Fact]

@@ -222,7 +222,8 @@ namespace GURU2.Data.DataSources
                         if (name != null)
                             SensorName = name.Substring(5).Trim();
                         else if (parts.Length > 2 && parts[0] == "GPK")
-                            SensorName = parts[2];
+                            // MRMSArchiver's GPK.<collection>.<yyyyMMdd_HHmm>.zip: the collection is the sensor.
+                            SensorName = DateTime.TryParseExact(parts[2], "yyyyMMdd_HHmm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _) ? parts[1] : parts[2];
                     }
                     return true;
                 }

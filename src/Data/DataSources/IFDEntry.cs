@@ -10,6 +10,8 @@ namespace GURU2.Data.DataSources
         public TIFFDataType Type;
         public uint Count;
         public uint Payload;
+        // Where the value field sits: a table of up to four bytes is held there.
+        public long ValuePosition;
 
         public bool SelfContained;
         public static IFDEntry FromReader(System.IO.BinaryReader br){
@@ -17,6 +19,7 @@ namespace GURU2.Data.DataSources
             IFD.Tag = (TIFFTag)br.ReadUInt16();
             IFD.Type = (TIFFDataType)br.ReadUInt16();
             IFD.Count = br.ReadUInt32();
+            IFD.ValuePosition = br.BaseStream.Position;
             // A single SHORT sits in the entry's first two bytes whatever the byte order.
             IFD.Payload = IFD.Type == TIFFDataType.SHORT && IFD.Count == 1 ? br.ReadUInt16() : br.ReadUInt32();
             if (IFD.Type == TIFFDataType.SHORT && IFD.Count == 1) br.ReadUInt16();

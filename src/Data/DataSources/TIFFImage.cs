@@ -109,11 +109,10 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
-                            if (e.SelfContained) { TileOffsets.Add(vo); break; }
-                            br.BaseStream.Position = vo;
-                            EnsureAvailable(br, (long)count * 4);
+                            br.BaseStream.Position = e.SelfContained ? e.ValuePosition : vo;
+                            EnsureAvailable(br, (long)count * GetTypeSize(e.Type));
                             for (int i = 0; i < count; i++)
-                                TileOffsets.Add(br.ReadUInt32());
+                                TileOffsets.Add(e.Type == TIFFDataType.SHORT ? br.ReadUInt16() : br.ReadUInt32());
                         }
                         break;
                     case TIFFTag.TileByteCounts:
@@ -121,11 +120,10 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
-                            if (e.SelfContained) { TileLengths.Add(vo); break; }
-                            br.BaseStream.Position = vo;
-                            EnsureAvailable(br, (long)count * 4);
+                            br.BaseStream.Position = e.SelfContained ? e.ValuePosition : vo;
+                            EnsureAvailable(br, (long)count * GetTypeSize(e.Type));
                             for (int i = 0; i < count; i++)
-                                TileLengths.Add(br.ReadUInt32());
+                                TileLengths.Add(e.Type == TIFFDataType.SHORT ? br.ReadUInt16() : br.ReadUInt32());
                         }
                         break;
                     case TIFFTag.SampleFormat:
@@ -138,11 +136,10 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
-                            if (e.SelfContained) { StripOffsets.Add(vo); break; }
-                            br.BaseStream.Position = vo;
-                            EnsureAvailable(br, (long)count * 4);
+                            br.BaseStream.Position = e.SelfContained ? e.ValuePosition : vo;
+                            EnsureAvailable(br, (long)count * GetTypeSize(e.Type));
                             for (int i = 0; i < count; i++)
-                                StripOffsets.Add(br.ReadUInt32());
+                                StripOffsets.Add(e.Type == TIFFDataType.SHORT ? br.ReadUInt16() : br.ReadUInt32());
                         }
                         break;
                     case TIFFTag.StripByteCounts:
@@ -150,11 +147,10 @@ namespace GURU2.Data.DataSources
                             var vo = e.Payload;
                             var count = e.Count;
 
-                            if (e.SelfContained) { StripLengths.Add(vo); break; }
-                            br.BaseStream.Position = vo;
-                            EnsureAvailable(br, (long)count * 4);
+                            br.BaseStream.Position = e.SelfContained ? e.ValuePosition : vo;
+                            EnsureAvailable(br, (long)count * GetTypeSize(e.Type));
                             for (int i = 0; i < count; i++)
-                                StripLengths.Add(br.ReadUInt32());
+                                StripLengths.Add(e.Type == TIFFDataType.SHORT ? br.ReadUInt16() : br.ReadUInt32());
                         }
                         break;
                     case TIFFTag.RowsPerStrip:
