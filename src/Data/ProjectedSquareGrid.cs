@@ -647,8 +647,8 @@ namespace GURU2.Data
             psg.RadarInfo.Frequency = double.NegativeInfinity;
             psg.RadarInfo.Latitude = sd.Latitude;
             psg.RadarInfo.Longitude = sd.Longitude;
-            // Substring throws for sensor names shorter than six characters.
-            psg.RadarInfo.Name = ds.SensorName.Substring(0, 6);
+            // At most six characters; a dropped package's sensor (e.g. "G16C") may be shorter.
+            psg.RadarInfo.Name = ds.SensorName.Substring(0, Math.Min(6, ds.SensorName.Length));
             if (ds.SensorName.StartsWith("GOES-W")) psg.RadarInfo.Longitude = -137;
             if (ds.SensorName.StartsWith("GOES-E")) psg.RadarInfo.Longitude = -75;
             psg.AltitudeMSL = 0.0; // Suppresses "low altitude" Beam warnings

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace GURU2.Tests.Data
 {
+    [Collection("Shared settings")]
     public class GPKPackageTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "guru2-gpk-" + Guid.NewGuid().ToString("N"));
@@ -53,7 +54,7 @@ namespace GURU2.Tests.Data
             try
             {
                 int before = OverlayManager.TestOverlays.Count;
-                Assert.Empty(new DataFileIngestor(null).ProcessFile(new DataFile(path)));
+                Assert.Empty(GridIngest.Ingest(path));
                 LMAFlashOverlay o = Assert.IsType<LMAFlashOverlay>(OverlayManager.TestOverlays[before]);
                 Assert.Equal((uint)(new DateTime(2024, 6, 1, 12, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds, o.UnixTime);
             }
@@ -66,11 +67,10 @@ namespace GURU2.Tests.Data
         [Fact]
         public void BadPackagesYieldNothing()
         {
-            DataFileIngestor ing = new DataFileIngestor(null);
-            Assert.Null(ing.ProcessFile(new DataFile(Package("nomanifest.gpk", new Dictionary<string, string> { ["a.txt"] = "x" }))));
-            Assert.Empty(ing.ProcessFile(new DataFile(Package("unknown.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT no-such-01\nDATA *\n" }))));
+            Assert.Null(GridIngest.Ingest(Package("nomanifest.gpk", new Dictionary<string, string> { ["a.txt"] = "x" })));
+            Assert.Empty(GridIngest.Ingest(Package("unknown.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT no-such-01\nDATA *\n" })));
             int before = OverlayManager.TestOverlays.Count;
-            Assert.Empty(ing.ProcessFile(new DataFile(Package("time.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT hrt-track-01\nVRSN 2\nTIME soon\nDATA *\n", ["t.csv"] = "1,2" }))));
+            Assert.Empty(GridIngest.Ingest(Package("time.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT hrt-track-01\nVRSN 2\nTIME soon\nDATA *\n", ["t.csv"] = "1,2" })));
             Assert.Equal(before, OverlayManager.TestOverlays.Count);
         }
 
@@ -84,6 +84,10 @@ namespace GURU2.Tests.Data
                 GURUPK.GenerateMD5(za);
                 Assert.True(GURUPK.ValidateMD5(za));
                 using (StreamWriter w = new StreamWriter(za.CreateEntry("c.gpx").Open())) w.Write("<gpx/>");
+                Assert.False(GURUPK.ValidateMD5(za));
+                za.GetEntry("c.gpx").Delete();
+                za.GetEntry("b.gpx").Delete();
+                using (StreamWriter w = new StreamWriter(za.CreateEntry("b.gpx").Open())) w.Write("<gpx></gpx>");
                 Assert.False(GURUPK.ValidateMD5(za));
             }
         }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using GURU2.Data;
 using GURU2.Data.DataSources;
+using GURU2.GIS.Projections;
 using PureHDF;
 using Xunit;
 
@@ -40,16 +42,17 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void ReadsSwathGeolocationProductAndScanTimes()
+        public void SwathBecomesAGridOnItsGeolocation()
         {
-            GPMSwathFile g = GPMSwathFile.Read(Write("2A.GPM.DPR.HDF5", new H5File { ["FS"] = Swath(true) }));
-            Assert.Equal("FS", g.Swath);
-            Assert.Equal(2, g.NScan);
-            Assert.Equal(3, g.NRay);
-            Assert.Equal(10.6f, g.Latitude[1, 1]);
-            Assert.Equal(20.2f, g.Longitude[0, 2]);
-            Assert.Equal(1.5f, g.Fields["precipRateNearSurface"][0, 1]);
-            Assert.Equal("mm/h", g.Units["precipRateNearSurface"]);
+            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(Write("2A.GPM.DPR.V9-20211125.HDF5", new H5File { ["FS"] = Swath(true) }))));
+            ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+            Assert.Equal("GPM DPR", g.RadarInfo.Name);
+            Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+            Assert.Equal("precipRateNearSurface", Assert.Single(g.Products));
+            // Fields are [scan, ray] in the file and [ray, scan] on the grid.
+            Assert.Equal(1.5f, g.Data[0][1, 0]);
+            Assert.Equal(5f, g.Data[0][2, 1]);
+            Assert.IsType<SwathGeolocation>(g.GeographicProjection);
             Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 30, 250, DateTimeKind.Utc), g.StartTime);
             Assert.Equal(new DateTime(2024, 6, 1, 12, 1, 0, DateTimeKind.Utc), g.EndTime);
         }

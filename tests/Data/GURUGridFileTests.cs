@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using GURU2.GIS.Projections;
 using GURU2.Utilities;
 using GURU2.Data;
@@ -40,19 +41,35 @@ namespace GURU2.Tests.Data
             return new DataFile("KOUN_20231114_221320.ggf", ms, FileFormat.GURUGridFile);
         }
 
-        [Fact]
-        public void ReadsHeaderProjectionAndCells()
+        static string Write(string dir)
         {
-            GURUGridFile g = new GURUGridFile(Grid(2, 1));
-            Assert.Equal(GridType.ConformalGrid, g.GridType);
-            Assert.Equal("KOUN", g.SensorName);
-            Assert.Equal(-97.5, g.LongitudeOrigin);
-            Assert.Equal(5.5, g.GetMetadataDouble("storm_u", 0));
-            Assert.Equal(new[] { 3, 2, 1 }, g.Dimensions);
-            Assert.Equal(new[] { -2000.0, 3000.0, 1500.0 }, g.Origin);
-            Assert.Equal("DBZ", g.LayerProducts[0][0]);
-            Assert.Equal("dBZ", g.LayerUnits[0][0]);
-            Assert.Equal(21f, g.Data[0][0][2, 1]);
+            string path = Path.Combine(dir, "KOUN_20231114_221320.ggf");
+            File.WriteAllBytes(path, Grid(2, 1).DecompressedStream.ToArray());
+            return path;
+        }
+
+        static ProjectedSquareGrid Layer(List<Dataset> ingested)
+        {
+            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(ingested));
+            return Assert.IsAssignableFrom<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+        }
+
+        [Fact]
+        public void GridFileBecomesATransverseMercatorGrid()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                ProjectedSquareGrid g = Layer(GridIngest.Ingest(Write(dir)));
+                Assert.Equal("KOUN", g.FileInfo.SensorName);
+                Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+                Assert.Equal(1500.0, g.AltitudeMSL);
+                Assert.Equal("DBZ", Assert.Single(g.Products));
+                Assert.Equal(21f, g.Data[0][2, 1]);
+                Assert.Equal(-97.5, Assert.IsType<TransverseMercator>(g.GeographicProjection).LongitudeOrigin);
+                Assert.Equal(new[] { -2000.0, 3000.0 }, g.OriginCoordinates.Take(2));
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]
@@ -63,49 +80,27 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void WriteGridFileReadsBack()
+        public void IngestedGridWritesBackAsAGridFile()
         {
-            // Built by hand: the grid loaders build their mesh in parallel under App's ingest
-            // settings, which need WPF.
-            ProjectedSquareGrid grid = new ProjectedSquareGrid();
-            System.GC.SuppressFinalize(grid); // holds no textures or mesh to release
-            grid.Generated = true;
-            grid.GridType = GridType.ConformalGrid;
-            grid.FileInfo = Grid(2, 1);
-            grid.GeographicProjection = new TransverseMercator(-97.5, 6378137.0, 6356752.314245);
-            grid.OriginCoordinates = new[] { -2000.0, 3000.0 };
-            grid.AltitudeMSL = 1500;
-            grid.StartTime = new System.DateTime(2023, 11, 14, 22, 13, 20);
-            grid.EndTime = grid.StartTime.AddMinutes(5);
-            grid.X_CellSize = grid.Y_CellSize = 500; grid.Z_CellSize = 1;
-            grid.X_Dimension = 3; grid.Y_Dimension = 2;
-            grid.Products = new List<string> { "DBZ" };
-            grid.Units = new Dictionary<string, string> { { "DBZ", "dBZ" } };
-            float[,] dbz = new float[3, 2];
-            dbz[2, 1] = 21f;
-            grid.Data = new List<float[,]> { dbz };
-
-            string exports = Path.Combine(Path.GetTempPath(), "guru2-" + System.Guid.NewGuid()) + Path.DirectorySeparatorChar;
+            string dir = Directory.CreateTempSubdirectory().FullName, exports = Path.Combine(dir, "exports") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(exports);
             bool had = ApplicationData.Folders.TryGetValue("Exports", out string keep);
             ApplicationData.Folders["Exports"] = exports;
             try
             {
-                ProjectedSquareGrid.WriteGridFile(new List<ProjectedSquareGrid> { grid });
-                string path = Directory.GetFiles(exports, "*.ggf")[0];
-                GURUGridFile back = new GURUGridFile(new DataFile(path, new MemoryStream(File.ReadAllBytes(path)), FileFormat.GURUGridFile));
-                Assert.Equal("KOUN", back.SensorName);
-                Assert.Equal(-97.5, back.LongitudeOrigin);
-                Assert.Equal(grid.EndTime, back.EndTime);
-                Assert.Equal(new[] { -2000.0, 3000.0, 1500.0 }, back.Origin);
-                Assert.Equal(new[] { 3, 2, 1 }, back.Dimensions);
-                Assert.Equal(1500.0, back.LayerAltitudesMSL[0]);
-                Assert.Equal(21f, back.Data[0][0][2, 1]);
+                ProjectedSquareGrid.WriteGridFile(new List<ProjectedSquareGrid> { Layer(GridIngest.Ingest(Write(dir))) });
+                ProjectedSquareGrid back = Layer(GridIngest.Ingest(Assert.Single(Directory.GetFiles(exports, "*.ggf"))));
+                Assert.Equal("KOUN", back.FileInfo.SensorName);
+                Assert.Equal(new System.DateTime(2023, 11, 14, 22, 18, 20), back.EndTime);
+                Assert.Equal(new[] { 3, 2 }, new[] { back.X_Dimension, back.Y_Dimension });
+                Assert.Equal(1500.0, back.AltitudeMSL);
+                Assert.Equal(21f, back.Data[0][2, 1]);
+                Assert.Equal(new[] { -2000.0, 3000.0 }, back.OriginCoordinates.Take(2));
             }
             finally
             {
                 if (had) ApplicationData.Folders["Exports"] = keep; else ApplicationData.Folders.Remove("Exports");
-                Directory.Delete(exports, true);
+                Directory.Delete(dir, true);
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using GURU2.Data;
+using GURU2.GIS.Projections;
 using Xunit;
 
 namespace GURU2.Tests.Data
@@ -25,7 +26,7 @@ namespace GURU2.Tests.Data
         static MemoryStream Sweep(int xdim, float scale)
         {
             MemoryStream m = new MemoryStream();
-            BE(m, 256, 4); Chars(m, "HRD", 4); Chars(m, "240601I1", 8); Chars(m, "TEST", 12); Chars(m, "TA", 4);
+            BE(m, 256, 4); Chars(m, "HRD", 4); Chars(m, "240601I1", 8); Chars(m, "TEST", 12); Chars(m, "LF", 4);
             Chars(m, "test sweep", 32); Chars(m, "", 32); Chars(m, "", 28);
             BE(m, xdim, 4); BE(m, 2, 4); BE(m, 1, 4);
             for (int i = 0; i < 7; i++) BE(m, 0, 4);
@@ -39,18 +40,27 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void ReadsHeaderAndUnpacksReflectivity()
+        public void SweepBecomesAGridCentredOnItsReferencePoint()
         {
-            HRDGrid g = new HRDGrid(Sweep(2, 2f), 0);
-            Assert.Equal(2, g.XDim);
-            Assert.Equal(2, g.YDim);
-            Assert.Equal("TA  ", g.Radar);
-            Assert.Equal(new DateTime(2024, 6, 1, 1, 0, 0), g.StartTime);
-            Assert.Equal(25.5f, g.ReferenceLatitude);
-            Assert.Equal(20f, g.Data[0, 0]);
-            Assert.Equal(float.NegativeInfinity, g.Data[1, 0]);
-            Assert.Equal(0f, g.Data[0, 1]);
-            Assert.Equal(10f, g.Data[1, 1]);
+            string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "240601I1_LF.swp");
+            try
+            {
+                File.WriteAllBytes(path, Sweep(2, 2f).ToArray());
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+                Assert.Equal("NOAA P3 LF", g.RadarInfo.Name);
+                Assert.Equal(new DateTime(2024, 6, 1, 1, 0, 0), g.StartTime);
+                Assert.Equal(new[] { 2, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+                Assert.Equal(2000.0, g.X_CellSize);
+                Assert.Equal(20f, g.Data[0][0, 0]);
+                Assert.Equal(float.NegativeInfinity, g.Data[0][1, 0]);
+                Assert.Equal(10f, g.Data[0][1, 1]);
+                // The header gives no offsets, so the grid is centred on 25.5N 80.25W.
+                Assert.IsType<AzimuthalEquidistant>(g.GeographicProjection);
+                Assert.Equal(25.5, g.RadarInfo.Latitude);
+                Assert.Equal(new[] { -2000.0, -2000.0 }, g.OriginCoordinates);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]

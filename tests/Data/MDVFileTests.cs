@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using GURU.Core.IO;
+using GURU2.Data;
+using GURU2.GIS.Projections;
 using GURU2.Data.DataSources;
 using Xunit;
 
@@ -17,8 +19,8 @@ namespace GURU2.Tests.Data
             return ms.ToArray();
         }
 
-        // One 3 x 2 x 2 field on a flat projection (type 8) whose level 0 holds zlib-packed bytes 1..6
-        // and level 1 raw bytes behind another cookie; compression_type 0 unless a bad pointer is given.
+        // One zlib-compressed 3 x 2 x 2 field of 1 km cells from (-1, -0.5) km on a flat projection
+        // (type 8), scale 0.5 and bias -32, holding bytes 1..6 on level 0 and 7..12 on level 1.
         static DataFile Mdv(int fieldLen2 = 416, int pointer1 = 0)
         {
             MemoryStream m = new MemoryStream();
@@ -30,42 +32,45 @@ namespace GURU2.Tests.Data
             w.Write(new byte[21 * 4 + 768]); w.Write(1024);
 
             int[] field = new int[40];
-            field[0] = 416; field[9] = 3; field[10] = 2; field[11] = 2; field[12] = 8; field[15] = 2464; field[27] = pointer1 == 0 ? 0 : 1;
+            field[0] = 416; field[9] = 3; field[10] = 2; field[11] = 2; field[12] = 8; field[15] = 2464; field[27] = 3;
             foreach (int v in field) w.Write(v);
             w.Write(35.5f); w.Write(-97.25f); w.Write(new byte[8 * 4]);
-            w.Write(0f); w.Write(1000f); w.Write(1000f); w.Write(500f);
-            w.Write(new byte[(8 + 4 + 5) * 4]);
+            w.Write(0f); w.Write(1f); w.Write(1f); w.Write(0.5f); w.Write(-1f); w.Write(-0.5f); w.Write(0f); w.Write(0.5f); w.Write(-32f);
+            w.Write(new byte[(3 + 4 + 5) * 4]);
             w.Write(new byte[128]); w.Write(fieldLen2);
 
             w.Write(1024); w.Write(new byte[1016]); w.Write(1024);
 
-            byte[] packed = Zlib(new byte[] { 1, 2, 3, 4, 5, 6 });
-            w.Write(0); w.Write(pointer1 == 0 ? 40 : pointer1); w.Write(packed.Length); w.Write(6);
+            byte[] packed = Zlib(new byte[] { 1, 2, 3, 4, 5, 6 }), packed1 = Zlib(new byte[] { 7, 8, 9, 10, 11, 12 });
+            w.Write(0); w.Write(pointer1 == 0 ? 40 : pointer1); w.Write(packed.Length); w.Write(packed1.Length);
             w.Write((uint)CompressionScheme.ZLibCompressed); w.Write(6u); w.Write((uint)packed.Length); w.Write(new byte[12]);
             w.Write(packed);
             m.Position = 2480 + 40;
-            w.Write(0xf7f7f7f7u); w.Write(6u); w.Write(6u); w.Write(new byte[12]); w.Write(new byte[] { 7, 8, 9, 10, 11, 12 });
+            w.Write((uint)CompressionScheme.ZLibCompressed); w.Write(6u); w.Write((uint)packed1.Length); w.Write(new byte[12]);
+            w.Write(packed1);
             return new DataFile("test.mdv", new MemoryStream(m.ToArray()), FileFormat.MDVFile);
         }
 
         [Fact]
-        public void ReadsHeadersAndLevelBufferCookie()
+        public void MdvFileBecomesAGridPerLevel()
         {
-            DataFile df = Mdv();
-            MDVFile f = new MDVFile(df);
-            Assert.Equal(2, f.MasterHeader.max_nz);
-            Assert.Equal(3, f.FieldHeaders[0].nx);
-            Assert.Equal(8, f.FieldHeaders[0].proj_type);
-            Assert.Equal(35.5f, f.FieldHeaders[0].proj_origin_lat);
-            Assert.Equal(1000f, f.FieldHeaders[0].grid_dx);
-            Assert.Null(f.FieldData[0].BufferHeaders);
-
-            // Inflating compressed fields goes through IngestOptions, which reads App: read the buffer headers only.
-            BinaryReaderBE br = new BinaryReaderBE(df.DecompressedStream);
-            br.BaseStream.Position = 2480;
-            Assert.Equal(CompressionScheme.ZLibCompressed, VLevelBufferHeader.FromReader(br).compression);
-            br.BaseStream.Position = 2480 + 40;
-            Assert.NotEqual(CompressionScheme.ZLibCompressed, VLevelBufferHeader.FromReader(br).compression);
+            string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "test.mdv");
+            try
+            {
+                File.WriteAllBytes(path, Mdv().DecompressedStream.ToArray());
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                Assert.Equal(2, gd.Layers.Count);
+                ProjectedSquareGrid low = Assert.IsType<ProjectedSquareGrid>(gd.Layers[0]), high = Assert.IsType<ProjectedSquareGrid>(gd.Layers[1]);
+                Assert.Equal(new[] { 3, 2 }, new[] { low.X_Dimension, low.Y_Dimension });
+                Assert.Equal(1000.0, low.X_CellSize);
+                Assert.Equal(6 * 0.5f - 32, low.Data[0][2, 1]);
+                Assert.Equal(8 * 0.5f - 32, high.Data[0][1, 0]);
+                Assert.IsType<AzimuthalEquidistant>(low.GeographicProjection);
+                Assert.Equal(35.5, low.RadarInfo.Latitude);
+                // grid_minx/miny are cell centres.
+                Assert.Equal(new[] { -1500.0, -1000.0 }, low.OriginCoordinates);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]

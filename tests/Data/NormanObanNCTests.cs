@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using GURU2.Data;
+using GURU2.Utilities;
 using GURU2.Data.DataSources;
 using PureHDF;
 using Xunit;
 
 namespace GURU2.Tests.Data
 {
+    [Collection("Shared settings")]
     public class NormanObanNCTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "guru2-norman-" + Guid.NewGuid().ToString("N"));
@@ -22,9 +27,10 @@ namespace GURU2.Tests.Data
             return path;
         }
 
-        // A 2-ray, 3-gate reflectivity sweep: one missing and one range-folded gate.
+        // A 2-ray, 3-gate reflectivity sweep as the denormanizer packages it: one missing and one
+        // range-folded gate.
         [Fact]
-        public void ReadsNormanSweepAndObanStartDate()
+        public void NormanPackageBecomesASweep()
         {
             H5File f = new H5File
             {
@@ -39,21 +45,33 @@ namespace GURU2.Tests.Data
                 ["RangeToFirstGate"] = 2000.0, ["Time"] = 1717243200.0, ["TypeName"] = "Reflectivity",
                 ["MissingData"] = -99900.0, ["RangeFolded"] = -99901.0, ["Nyquist_Vel-value"] = 28.5
             };
-            NormanNC n = new NormanNC(Write("norman.nc", f));
-            Assert.Equal("KOUN", n.RadarName);
-            Assert.Equal(35.2, n.Latitude);
-            Assert.Equal(0.5f, n.FixedAngle);
-            Assert.Equal(new[] { 350f, 1f }, n.Azimuths);
-            Assert.Equal(new[] { 0.5f, 0.5f }, n.Elevations);
-            Assert.Equal(28.5f, n.NyquistVelocity);
-            Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0, 1), n.Times[1]);
-            Assert.Equal(10f, n.Data[0][0]);
-            Assert.Equal(float.NegativeInfinity, n.Data[0][1]);
-            Assert.Equal(float.NaN, n.Data[1][0]);
-            Assert.Equal(22f, n.Data[1][2]);
+            string nc = Write("KOUN_20240601-120000_Reflectivity.nc", f), path = Path.Combine(dir, "GPK.NORMAN.KOUN.zip");
+            using (ZipArchive za = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                za.CreateEntryFromFile(nc, Path.GetFileName(nc));
+                using (StreamWriter w = new StreamWriter(za.CreateEntry("guru-pk.txt").Open())) w.Write("FRMT denormanized-01\nDATA *\n");
+            }
 
-            ObanNC o = new ObanNC(Write("oban.nc", new H5File { Attributes = new Dictionary<string, object> { ["start_date"] = "2024-06-01_12:00:00" } }));
-            Assert.EndsWith("oban.nc", o.path);
+            bool had = ApplicationData.Folders.TryGetValue("Staging", out string keep);
+            ApplicationData.Folders["Staging"] = dir + Path.DirectorySeparatorChar;
+            try
+            {
+                RadarVolume v = Assert.IsType<RadarVolume>(Assert.Single(GridIngest.Ingest(path)));
+                Sweep s = Assert.Single(v.Sweeps);
+                Assert.Equal("KOUN", s.RadarInfo.Name);
+                Assert.Equal(35.2, s.RadarInfo.Latitude);
+                Assert.Equal(0.5, s.FixedTiltAngle, 3);
+                Assert.Equal(new[] { 350f, 1f }, s.Rays.Select(r => (float)r.Azimuth));
+                Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0), s.GetStartTime());
+                Assert.Equal(10f, s.Rays[0].Moments[0][0]);
+                Assert.Equal(float.NegativeInfinity, s.Rays[0].Moments[0][1]);
+                Assert.Equal(float.NaN, s.Rays[1].Moments[0][0]);
+                Assert.Equal(22f, s.Rays[1].Moments[0][2]);
+            }
+            finally
+            {
+                if (had) ApplicationData.Folders["Staging"] = keep; else ApplicationData.Folders.Remove("Staging");
+            }
         }
 
         [Fact]

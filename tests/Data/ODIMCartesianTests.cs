@@ -18,7 +18,7 @@ namespace GURU2.Tests.Data
         static H5Group Attrs(Dictionary<string, object> a) { return new H5Group { Attributes = a }; }
 
         [Fact]
-        public void ReadsCappiGridCornersAndScaledCells()
+        public void CompositeBecomesAGriddedCappi()
         {
             string path = Path.Combine(dir, "comp.h5");
             new H5File
@@ -31,7 +31,7 @@ namespace GURU2.Tests.Data
                     ["where"] = Attrs(new Dictionary<string, object>
                     {
                         ["projdef"] = "+proj=aeqd +lat_0=59 +lon_0=18", ["xsize"] = 3L, ["ysize"] = 2L, ["xscale"] = 1000.0, ["yscale"] = 1000.0,
-                        ["LL_lon"] = 17.9, ["LL_lat"] = 58.9, ["UR_lon"] = 18.1, ["UR_lat"] = 59.1
+                        ["LL_lon"] = 17.9739, ["LL_lat"] = 58.99102, ["UR_lon"] = 18.0261, ["UR_lat"] = 59.00898
                     }),
                     ["data1"] = new H5Group
                     {
@@ -41,21 +41,18 @@ namespace GURU2.Tests.Data
                 }
             }.Write(path);
 
-            ODIM o = new ODIM(path);
-            Assert.Equal(ODIMObjectType.COMP, o.ObjectType);
-            Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0), o.NominalTime);
-            ODIMCartesianProduct p = Assert.Single(o.Images);
-            Assert.Equal(500.0, p.LayerHeightM);
-            Assert.Equal(3, p.XSize);
-            Assert.Equal(2, p.YSize);
-            Assert.Equal(1000.0, p.XScale);
-            Assert.Equal(58.9, p.LL_Lat);
-            Assert.StartsWith("+proj=aeqd", p.ProjDef);
-            ODIMMoment m = Assert.Single(p.Moments);
-            Assert.Equal("DBZH", m.Quantity);
-            Assert.Equal(18f, m.Data[0][0]);
-            Assert.Equal(float.NegativeInfinity, m.Data[0][1]);
-            Assert.Equal(20f, m.Data[1][2]);
+            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+            ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+            Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0), g.StartTime);
+            Assert.Equal(500.0, g.AltitudeMSL);
+            Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+            Assert.Equal(1000.0, g.X_CellSize);
+            Assert.InRange(g.OriginCoordinates[0], -1505.0, -1495.0);
+            Assert.InRange(g.OriginCoordinates[1], -1005.0, -995.0);
+            Assert.Equal("DBZH", Assert.Single(g.Products));
+            Assert.Equal(18f, g.Data[0][0, 1]);
+            Assert.Equal(float.NegativeInfinity, g.Data[0][1, 1]);
+            Assert.Equal(20f, g.Data[0][2, 0]);
         }
 
         [Fact]

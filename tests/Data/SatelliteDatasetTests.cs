@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using GURU2.Data;
+using GURU2.GIS.Projections;
+using GURU2.Utilities;
 using GURU2.Data.DataSources;
 using PureHDF;
 using Xunit;
 
 namespace GURU2.Tests.Data
 {
+    [Collection("Shared settings")]
     public class SatelliteDatasetTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "guru2-goes-" + Guid.NewGuid().ToString("N"));
@@ -25,8 +30,8 @@ namespace GURU2.Tests.Data
             return d;
         }
 
-        // A 3 x 2 band 13 CMI grid in kelvin, packed shorts with scale 0.1 and offset 200, one fill cell.
-        string Write(string variable, int nx)
+        // A 3 x 2 CMI grid of one band in kelvin, packed shorts with scale 0.1 and offset 200, one fill cell.
+        string Write(string variable, int nx, byte band = 13)
         {
             short[] xs = new short[nx];
             for (int i = 0; i < nx; i++) xs[i] = (short)(10 * i);
@@ -46,31 +51,52 @@ namespace GURU2.Tests.Data
             proj.Attributes["sweep_angle_axis"] = "x";
             H5File f = new H5File
             {
-                ["x"] = x, ["y"] = y, [variable] = cmi, ["band_id"] = new byte[] { 13 }, ["goes_imager_projection"] = proj,
+                ["x"] = x, ["y"] = y, [variable] = cmi, ["band_id"] = new byte[] { band }, ["goes_imager_projection"] = proj,
                 ["nominal_satellite_height"] = new H5Dataset(35786.023f),
                 ["nominal_satellite_subpoint_lat"] = new H5Dataset(0f), ["nominal_satellite_subpoint_lon"] = new H5Dataset(-75.2f)
             };
-            string path = Path.Combine(dir, "OR_ABI-L2-CMIPC-M6C13_G16_s20241531201171_e20241531203544_c20241531204021.nc");
+            string path = Path.Combine(dir, "OR_ABI-L2-CMIPC-M6C" + band.ToString("00") + "_G16_s20241531201171_e20241531203544_c20241531204021.nc");
             f.Write(path);
             return path;
         }
 
         [Fact]
-        public void ReadsCloudMoistureImageryGridProjectionAndTimes()
+        public void BandPackageBecomesAGeostationaryGridWithColourChannels()
         {
-            SatelliteDataset s = SatelliteDataset.FromNetCDFFile(Write("CMI", 3));
-            Assert.Equal("CMI", s.Product);
-            Assert.Equal("C", s.Units);
-            Assert.Equal(13, s.Band);
-            Assert.Equal(-75.2, s.Longitude, 4);
-            Assert.Equal(-75.0, s.ProjectionOrigin);
-            Assert.Equal(new[] { 3, 2 }, new[] { s.Data.GetLength(0), s.Data.GetLength(1) });
-            Assert.Equal(0.01, s.X_CellSize, 5);
-            Assert.Equal(0.001, s.Y_CellSize, 5);
-            Assert.Equal(27.0, s.Data[0, 1], 3);
-            Assert.Equal(float.NegativeInfinity, s.Data[2, 1]);
-            Assert.Equal(31.0, s.Data[2, 0], 3);
-            Assert.Equal(new DateTime(2024, 6, 1, 12, 1, 17), s.StartTime);
+            // Named and described as GOESBandPoller packages them.
+            string path = Path.Combine(dir, "GPK.SAT.G16C.CMIP.20240601.120117.zip");
+            using (ZipArchive za = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                string manifest = "[GURU-PK]\nVRSN 1\nFRMT satellite-multiproduct-01\nSNSR GOES-East C CMIP\n";
+                foreach (byte band in new byte[] { 1, 2, 3, 13 })
+                {
+                    string nc = Write("CMI", 3, band);
+                    za.CreateEntryFromFile(nc, Path.GetFileName(nc));
+                    manifest += "DATA " + Path.GetFileName(nc) + "\n";
+                }
+                using (StreamWriter w = new StreamWriter(za.CreateEntry("guru-pk.txt").Open())) w.Write(manifest);
+            }
+
+            bool had = ApplicationData.Folders.TryGetValue("Staging", out string keep);
+            ApplicationData.Folders["Staging"] = dir + Path.DirectorySeparatorChar;
+            try
+            {
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+                Assert.Equal("G16C", g.RadarInfo.Name);
+                Assert.Equal("CMI (13)", Assert.Single(g.Products));
+                Assert.Equal(new[] { "R+IR", "RGB+IR", "RGB" }, g.MultiChannelProducts);
+                Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+                Assert.Equal(0.01, g.X_CellSize, 5);
+                Assert.Equal(27.0, g.Data[0][0, 1], 3);
+                Assert.Equal(float.NegativeInfinity, g.Data[0][2, 1]);
+                Assert.Equal(-75.0, Assert.IsType<GeostationarySatellite>(g.GeographicProjection).LongitudeOrigin);
+                Assert.Equal(new DateTime(2024, 6, 1, 12, 1, 17), g.StartTime);
+            }
+            finally
+            {
+                if (had) ApplicationData.Folders["Staging"] = keep; else ApplicationData.Folders.Remove("Staging");
+            }
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using GURU2.Data;
+using GURU2.GIS.Projections;
 using GURU2.Data.Data_Sources.Grid;
 using Xunit;
 
@@ -9,19 +12,27 @@ namespace GURU2.Tests.Data
         const string Header = "ut 1700000000\nxg -97.5\nyg 35.25\nzg 400\nx0 -1000\ny0 -500\ndx 250\ndy 250\nsn DOW7\npr DBZ\nun dBZ\n";
 
         [Fact]
-        public void ReadsHeaderAndFlipsRowsToBottomUp()
+        public void SwathTextBecomesAGridWithRowsBottomUp()
         {
-            SwathASCII s = SwathASCII.fromText(Header + "nx 3\nny 2\n1 2 3\n4 5 -6.5\n");
-            Assert.Equal(3, s.nX);
-            Assert.Equal(2, s.nY);
-            Assert.Equal(-97.5, s.OriginLongitude);
-            Assert.Equal(35.25, s.OriginLatitude);
-            Assert.Equal(250.0, s.dX);
-            Assert.Equal("DOW7", s.Sensor);
-            Assert.Equal("DBZ", s.Product);
-            // The first text row is the top of the grid.
-            Assert.Equal(3f, s.Data[2, 1]);
-            Assert.Equal(-6.5f, s.Data[2, 0]);
+            string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "dow7_swath.txt");
+            try
+            {
+                File.WriteAllText(path, Header + "nx 3\nny 2\n1 2 3\n4 5 -6.5\n");
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
+                Assert.Equal("DOW7", g.RadarInfo.Name);
+                Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
+                Assert.Equal(250.0, g.X_CellSize);
+                Assert.Equal("DBZ", Assert.Single(g.Products));
+                // The first text row is the top of the grid.
+                Assert.Equal(3f, g.Data[0][2, 1]);
+                Assert.Equal(-6.5f, g.Data[0][2, 0]);
+                Assert.Equal(new DateTime(2023, 11, 14, 22, 13, 20), g.StartTime);
+                // The lower-left corner is x0, y0 metres from the origin point on its own meridian.
+                Assert.Equal(-97.5, Assert.IsType<TransverseMercator>(g.GeographicProjection).LongitudeOrigin);
+                Assert.Equal(-1000.0, g.OriginCoordinates[0], 6);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]
