@@ -54,7 +54,7 @@ namespace GURU2.Tests.Data
             try
             {
                 int before = OverlayManager.TestOverlays.Count;
-                Assert.Empty(GridIngest.Ingest(path));
+                Assert.Empty(FileIngest.Ingest(path));
                 LMAFlashOverlay o = Assert.IsType<LMAFlashOverlay>(OverlayManager.TestOverlays[before]);
                 Assert.Equal((uint)(new DateTime(2024, 6, 1, 12, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds, o.UnixTime);
             }
@@ -67,10 +67,10 @@ namespace GURU2.Tests.Data
         [Fact]
         public void BadPackagesYieldNothing()
         {
-            Assert.Null(GridIngest.Ingest(Package("nomanifest.gpk", new Dictionary<string, string> { ["a.txt"] = "x" })));
-            Assert.Empty(GridIngest.Ingest(Package("unknown.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT no-such-01\nDATA *\n" })));
+            Assert.Null(FileIngest.Ingest(Package("nomanifest.gpk", new Dictionary<string, string> { ["a.txt"] = "x" })));
+            Assert.Empty(FileIngest.Ingest(Package("unknown.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT no-such-01\nDATA *\n" })));
             int before = OverlayManager.TestOverlays.Count;
-            Assert.Empty(GridIngest.Ingest(Package("time.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT hrt-track-01\nVRSN 2\nTIME soon\nDATA *\n", ["t.csv"] = "1,2" })));
+            Assert.Empty(FileIngest.Ingest(Package("time.gpk", new Dictionary<string, string> { ["guru-pk.txt"] = "FRMT hrt-track-01\nVRSN 2\nTIME soon\nDATA *\n", ["t.csv"] = "1,2" })));
             Assert.Equal(before, OverlayManager.TestOverlays.Count);
         }
 

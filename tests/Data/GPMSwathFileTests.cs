@@ -44,7 +44,7 @@ namespace GURU2.Tests.Data
         [Fact]
         public void SwathBecomesAGridOnItsGeolocation()
         {
-            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(Write("2A.GPM.DPR.V9-20211125.HDF5", new H5File { ["FS"] = Swath(true) }))));
+            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(Write("2A.GPM.DPR.V9-20211125.HDF5", new H5File { ["FS"] = Swath(true) }))));
             ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
             Assert.Equal("GPM DPR", g.RadarInfo.Name);
             Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });

@@ -60,7 +60,7 @@ namespace GURU2.Tests.Data
             string dir = Directory.CreateTempSubdirectory().FullName;
             try
             {
-                ProjectedSquareGrid g = Layer(GridIngest.Ingest(Write(dir)));
+                ProjectedSquareGrid g = Layer(FileIngest.Ingest(Write(dir)));
                 Assert.Equal("KOUN", g.FileInfo.SensorName);
                 Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });
                 Assert.Equal(1500.0, g.AltitudeMSL);
@@ -88,8 +88,8 @@ namespace GURU2.Tests.Data
             ApplicationData.Folders["Exports"] = exports;
             try
             {
-                ProjectedSquareGrid.WriteGridFile(new List<ProjectedSquareGrid> { Layer(GridIngest.Ingest(Write(dir))) });
-                ProjectedSquareGrid back = Layer(GridIngest.Ingest(Assert.Single(Directory.GetFiles(exports, "*.ggf"))));
+                ProjectedSquareGrid.WriteGridFile(new List<ProjectedSquareGrid> { Layer(FileIngest.Ingest(Write(dir))) });
+                ProjectedSquareGrid back = Layer(FileIngest.Ingest(Assert.Single(Directory.GetFiles(exports, "*.ggf"))));
                 Assert.Equal("KOUN", back.FileInfo.SensorName);
                 Assert.Equal(new System.DateTime(2023, 11, 14, 22, 18, 20), back.EndTime);
                 Assert.Equal(new[] { 3, 2 }, new[] { back.X_Dimension, back.Y_Dimension });

@@ -82,7 +82,7 @@ namespace GURU2.Tests.Data
             string path = Write(3, 5070);
             try
             {
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
                 ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
                 Assert.Equal(new[] { 4, 3 }, new[] { g.X_Dimension, g.Y_Dimension });
                 Assert.Equal(30.0, g.X_CellSize);

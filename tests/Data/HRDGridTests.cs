@@ -46,7 +46,7 @@ namespace GURU2.Tests.Data
             try
             {
                 File.WriteAllBytes(path, Sweep(2, 2f).ToArray());
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
                 ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
                 Assert.Equal("NOAA P3 LF", g.RadarInfo.Name);
                 Assert.Equal(new DateTime(2024, 6, 1, 1, 0, 0), g.StartTime);

@@ -46,8 +46,8 @@ namespace GURU2.Tests.Data
         public void PackagedProductsAreReadAndMangledOnesRefused()
         {
             // The products are read but make no dataset yet.
-            Assert.Empty(RadarIngestTests.Ingest(Package(-1)));
-            Assert.Null(RadarIngestTests.Ingest(Package(0)));
+            Assert.Empty(FileIngest.Ingest(Package(-1)));
+            Assert.Null(FileIngest.Ingest(Package(0)));
         }
     }
 }

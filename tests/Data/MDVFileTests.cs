@@ -58,7 +58,7 @@ namespace GURU2.Tests.Data
             try
             {
                 File.WriteAllBytes(path, Mdv().DecompressedStream.ToArray());
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
                 Assert.Equal(2, gd.Layers.Count);
                 ProjectedSquareGrid low = Assert.IsType<ProjectedSquareGrid>(gd.Layers[0]), high = Assert.IsType<ProjectedSquareGrid>(gd.Layers[1]);
                 Assert.Equal(new[] { 3, 2 }, new[] { low.X_Dimension, low.Y_Dimension });

@@ -104,7 +104,7 @@ namespace GURU2.Tests.Data
                 Assert.Equal("MRMS-field", df.SensorName);
                 Assert.Equal(df.SensorName, new DataFile(Package(dir, "20240605_2032")).SensorName);
 
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(df)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(df)));
                 ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
                 Assert.Equal(new[] { 7000, 3500 }, new[] { g.X_Dimension, g.Y_Dimension });
                 Assert.Equal("Reflectivity", Assert.Single(g.Products));

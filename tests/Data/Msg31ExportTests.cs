@@ -15,7 +15,7 @@ namespace GURU2.Tests.Data
         [Fact]
         public void ExportedSweepReadsBackAsLevelIIOneFilePerProduct()
         {
-            RadarVolume rv = Assert.IsType<RadarVolume>(Assert.Single(RadarIngestTests.Ingest(RadarFiles.Level2(0))));
+            RadarVolume rv = Assert.IsType<RadarVolume>(Assert.Single(FileIngest.Ingest(RadarFiles.Level2(0))));
 
             string exports = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
             bool had = ApplicationData.Folders.TryGetValue("Exports", out string keep);
@@ -30,7 +30,7 @@ namespace GURU2.Tests.Data
 
                 // Read back as the ingest reads a dropped file, which also fingerprints it.
                 Console.SetOut(printed);
-                List<Sweep> back = files.Select(x => Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(RadarIngestTests.Ingest(new DataFile(x)))).Sweeps)).ToList();
+                List<Sweep> back = files.Select(x => Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(FileIngest.Ingest(new DataFile(x)))).Sweeps)).ToList();
                 Assert.Equal(new[] { "REF" }, back[0].Products);
                 Assert.Equal(new[] { "VEL" }, back[1].Products);
                 Assert.All(back, x => Assert.Equal(2, x.Rays.Count));

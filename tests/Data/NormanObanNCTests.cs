@@ -56,7 +56,7 @@ namespace GURU2.Tests.Data
             ApplicationData.Folders["Staging"] = dir + Path.DirectorySeparatorChar;
             try
             {
-                RadarVolume v = Assert.IsType<RadarVolume>(Assert.Single(GridIngest.Ingest(path)));
+                RadarVolume v = Assert.IsType<RadarVolume>(Assert.Single(FileIngest.Ingest(path)));
                 Sweep s = Assert.Single(v.Sweeps);
                 Assert.Equal("KOUN", s.RadarInfo.Name);
                 Assert.Equal(35.2, s.RadarInfo.Latitude);

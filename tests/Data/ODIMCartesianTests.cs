@@ -41,7 +41,7 @@ namespace GURU2.Tests.Data
                 }
             }.Write(path);
 
-            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+            GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
             ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
             Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0), g.StartTime);
             Assert.Equal(500.0, g.AltitudeMSL);

@@ -12,18 +12,6 @@ namespace GURU2.Tests.Data
 {
     public class RadarIngestTests
     {
-        // A sweep labels itself with the renderer's font, which the program loads at start-up.
-        static RadarIngestTests()
-        {
-            Renderer.OpenSans = new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
-        }
-
-        internal static List<Dataset> Ingest(DataFile df)
-        {
-            df.CompleteDecompress();
-            return new AnalysisDataSeries("test", df.SensorName).Ingestor.ProcessFile(df);
-        }
-
         static Sweep OnlySweep(List<Dataset> datasets)
         {
             return Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(datasets)).Sweeps);
@@ -39,7 +27,7 @@ namespace GURU2.Tests.Data
         [Fact]
         public void DORADESweepBecomesAVolume()
         {
-            Sweep s = OnlySweep(Ingest(DoradeFile(0)));
+            Sweep s = OnlySweep(FileIngest.Ingest(DoradeFile(0)));
             Assert.Equal(1.5, s.FixedTiltAngle, 3);
             Assert.Equal(3, s.Rays.Count);
             Assert.Equal(new DateTime(2024, 5, 20, 21, 30, 15), s.Rays[0].Time);
@@ -48,13 +36,13 @@ namespace GURU2.Tests.Data
             Assert.Equal(35.2, s.Rays[0].RadarLocation.Latitude.Degrees, 3);
 
             // A sweep cut short in its last ray keeps the rays before the cut.
-            Assert.Equal(2, OnlySweep(Ingest(DoradeFile(90))).Rays.Count);
+            Assert.Equal(2, OnlySweep(FileIngest.Ingest(DoradeFile(90))).Rays.Count);
         }
 
         [Fact]
         public void UFFileBecomesAVolumeOfItsSweeps()
         {
-            List<Sweep> sweeps = Assert.IsType<RadarVolume>(Assert.Single(Ingest(RadarFiles.UF()))).Sweeps;
+            List<Sweep> sweeps = Assert.IsType<RadarVolume>(Assert.Single(FileIngest.Ingest(RadarFiles.UF()))).Sweeps;
             Assert.Equal(new[] { 0.5, 1.5 }, sweeps.Select(x => x.FixedTiltAngle));
             Assert.All(sweeps, x => Assert.Equal(2, x.Rays.Count));
             Assert.Equal(new[] { "DZ" }, sweeps[1].Products);
@@ -69,7 +57,7 @@ namespace GURU2.Tests.Data
             DataFile df = RadarFiles.Sigmet();
             // The site name is set and the hardware name blank: the blank one is not the sensor.
             Assert.Equal("PERTH (C)", df.SensorName);
-            Sweep s = OnlySweep(Ingest(df));
+            Sweep s = OnlySweep(FileIngest.Ingest(df));
             Assert.Equal("PERTH", s.RadarInfo.Name);
             Assert.Equal(1.40625, s.FixedTiltAngle, 5);
             Assert.Equal(2, s.Rays.Count);
@@ -84,7 +72,7 @@ namespace GURU2.Tests.Data
         [Fact]
         public void LevelIIFileBecomesAVolume()
         {
-            Sweep s = OnlySweep(Ingest(RadarFiles.Level2(0)));
+            Sweep s = OnlySweep(FileIngest.Ingest(RadarFiles.Level2(0)));
             Assert.Equal("KTLX", s.RadarInfo.Name);
             Assert.Equal(0.5, s.FixedTiltAngle, 3);
             Assert.Equal(new[] { "REF", "VEL" }, s.Products);
@@ -95,7 +83,7 @@ namespace GURU2.Tests.Data
             Assert.Equal(-11.5f, s.Rays[1].Moments[1][1]);
 
             // A record cut short is left out.
-            Assert.Single(OnlySweep(Ingest(RadarFiles.Level2(5))).Rays);
+            Assert.Single(OnlySweep(FileIngest.Ingest(RadarFiles.Level2(5))).Rays);
         }
 
         [Fact]
@@ -103,7 +91,7 @@ namespace GURU2.Tests.Data
         {
             DataFile df = new DataFile(RadarFiles.CfRadial());
             Assert.Equal(FileFormat.CFRadial, df.Format);
-            Sweep s = OnlySweep(Ingest(df));
+            Sweep s = OnlySweep(FileIngest.Ingest(df));
             Assert.Equal("KOUN", s.RadarInfo.Name);
             Assert.Equal(1.5, s.FixedTiltAngle, 3);
             Assert.Equal(2, s.Rays.Count);
@@ -117,7 +105,7 @@ namespace GURU2.Tests.Data
         {
             DataFile df = new DataFile(RadarFiles.Odim());
             Assert.Equal(FileFormat.ODIM, df.Format);
-            Sweep s = OnlySweep(Ingest(df));
+            Sweep s = OnlySweep(FileIngest.Ingest(df));
             Assert.IsType<GeoreferencedPPI>(s);
             Assert.Equal(2.5, s.FixedTiltAngle, 3);
             Assert.Equal(3, s.Rays.Count);
@@ -132,7 +120,7 @@ namespace GURU2.Tests.Data
             new H5File { ["what"] = new H5Group(), ["dataset1"] = new H5Group() }.Write(path);
             DataFile df = new DataFile(path);
             Assert.Equal(FileFormat.ODIM, df.Format);
-            Assert.Null(Ingest(df));
+            Assert.Null(FileIngest.Ingest(df));
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace GURU2.Tests.Data
             ApplicationData.Folders["Staging"] = dir + Path.DirectorySeparatorChar;
             try
             {
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
                 ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
                 Assert.Equal("G16C", g.RadarInfo.Name);
                 Assert.Equal("CMI (13)", Assert.Single(g.Products));

@@ -18,7 +18,7 @@ namespace GURU2.Tests.Data
             try
             {
                 File.WriteAllText(path, Header + "nx 3\nny 2\n1 2 3\n4 5 -6.5\n");
-                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(GridIngest.Ingest(path)));
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
                 ProjectedSquareGrid g = Assert.IsType<ProjectedSquareGrid>(Assert.Single(gd.Layers));
                 Assert.Equal("DOW7", g.RadarInfo.Name);
                 Assert.Equal(new[] { 3, 2 }, new[] { g.X_Dimension, g.Y_Dimension });

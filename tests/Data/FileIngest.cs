@@ -9,12 +9,12 @@ namespace GURU2.Tests.Data
 {
     /// <summary>
     /// Drops a file on an analysis series the way FileLoaderDaemon/DataFileIngestor do, with the
-    /// start-up state the grid loaders need: the label font and the MRMS mesh cache
+    /// start-up state the loaders need: the label font and the MRMS mesh cache
     /// (Renderer.Initialize creates it).
     /// </summary>
-    static class GridIngest
+    static class FileIngest
     {
-        static GridIngest()
+        static FileIngest()
         {
             Renderer.OpenSans = new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
             Renderer.MRMSGeometry = new Dictionary<string, MeshDatasetGeometry>();
