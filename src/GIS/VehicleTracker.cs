@@ -8,6 +8,7 @@ using GURU.Core.Threading;
 using GURU2.GIS.Projections;
 using System.Runtime.CompilerServices;
 using System.Globalization;
+using SlimDX.Direct3D11;
 
 namespace GURU2.GIS
 {
@@ -51,6 +52,10 @@ namespace GURU2.GIS
         /// Keyed by vehicle name and holds only the latest position for each vehicle.
         /// </summary>
         static Dictionary<string, InReachPosition> VehiclePositions = new Dictionary<string, InReachPosition>();
+        /// <summary>
+        /// One label geometry per vehicle type, remade after every poll. A type with no vehicles has none.
+        /// </summary>
+        static Dictionary<VehicleType, PlaceLabelGeometry> Geometries = new Dictionary<VehicleType, PlaceLabelGeometry>();
         public static bool IsActive = false;
         static int PollInterval = 10000; //ms
         static Wrapper<bool> KillPolling = new Wrapper<bool>();
@@ -95,6 +100,7 @@ namespace GURU2.GIS
                     // A failed download or parse is swallowed so polling continues. GetHTML
                     // returns an empty string on failure, which yields no positions.
                     UpdatePositions(ParseHTML(GetHTML()));
+                    RegenerateGeometries();
                 }
                 catch
                 {
@@ -153,6 +159,21 @@ namespace GURU2.GIS
                     }
                 }
             }
+        }
+        static void RegenerateGeometries()
+        {
+            Dictionary<VehicleType, PlaceLabelGeometry> newGeometries = new Dictionary<VehicleType, PlaceLabelGeometry>();
+            foreach (IGrouping<VehicleType, KeyValuePair<string, InReachPosition>> Group in VehiclePositions.GroupBy(x => x.Value.Type))
+            {
+                newGeometries[Group.Key] = Renderer.OpenSans.labelFactory.GenerateDottedPlaceLabelVBO(
+                    Group.Select(x => new double[] { x.Value.Longitude, x.Value.Latitude }).ToList(),
+                    Group.Select(x => (float)Renderer.BasePlaceLabelFontSize).ToList(),
+                    Group.Select(x => x.Key).ToList());
+            }
+            // The new geometries are published before the old ones are disposed.
+            Dictionary<VehicleType, PlaceLabelGeometry> oldGeometries = Geometries;
+            Geometries = newGeometries;
+            foreach (PlaceLabelGeometry Geometry in oldGeometries.Values) Geometry.Dispose();
         }
         public static string GetHTML()
         {
@@ -289,7 +310,7 @@ namespace GURU2.GIS
         }
         public static void Draw(RenderSurface RenderSurface, RenderCoordinates RenderParameters)
         {
-            if (RenderSurface == null) return;
+            if (!IsActive || RenderSurface == null) return;
             if (RenderSurface.viewport == null) return;
             
             DataBinding DataBinding = RenderSurface.dataBinding;
@@ -307,6 +328,17 @@ namespace GURU2.GIS
             }
             if (Type != DatasetLayerType.GeoPPI)
             {
+                return;
+            }
+            foreach (KeyValuePair<VehicleType, PlaceLabelGeometry> Geometry in Geometries)
+            {
+                bool Show = Geometry.Key == VehicleType.Radar ? DrawRadars : Geometry.Key == VehicleType.Mesonet ? DrawMesonets : Geometry.Key == VehicleType.Roamer ? DrawRoamers : DrawOther;
+                if (!Show) continue;
+                Renderer.device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.PointList;
+                Renderer.device.ImmediateContext.InputAssembler.InputLayout = Renderer.TXT_GeographicalInputLayout;
+                Renderer.TXT_FilterVisibility.Set(0f);
+                Renderer.device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(Geometry.Value.VertexBuffer, Geometry.Value.VertexSize, 0));
+                Renderer.ExecuteTechnique(Renderer.TXT_RenderGeographicalText, Geometry.Value.VertexCount);
             }
         }
     }

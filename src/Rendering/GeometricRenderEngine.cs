@@ -407,6 +407,7 @@ namespace GURU2.Rendering
                     WinsondMonitor.Draw(TextureWidth, TextureHeight, TimeArg, rs);
                     LSRMonitor.Draw(TextureWidth, TextureHeight, TimeArg, rs);
                     LocalGNSS.Draw(TextureWidth, TextureHeight, TimeArg, rs);
+                    VehicleTracker.Draw(rs, null);
 
                     if (App.OSM_ShowLayer > 0 && OpenStreetMap.OSM_RoadLabel != null && App.OSM_LookupDataFrame > 0)
                     {
