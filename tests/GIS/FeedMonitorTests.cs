@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GURU2.GIS;
 using GURU2.Rendering;
@@ -18,6 +19,7 @@ namespace GURU2.Tests.GIS
     /// <summary>
     /// The monitors' loops wait a minute between checks, so the tests take their steps, which are
     /// private, in the loops' order: the listing, the file, then the monitor's own ProcessZIP.
+    /// The fleet tracker's loop is run itself, since its first poll comes at once.
     /// </summary>
     [Collection("Shared settings")]
     public class FeedMonitorTests : IDisposable
@@ -26,7 +28,7 @@ namespace GURU2.Tests.GIS
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
         readonly string root;
-        readonly string savedIAState = Hosts.IAState, savedWinsond = Hosts.Winsond;
+        readonly string savedIAState = Hosts.IAState, savedWinsond = Hosts.Winsond, savedInReach = Hosts.InReach;
 
         public FeedMonitorTests()
         {
@@ -52,12 +54,14 @@ namespace GURU2.Tests.GIS
             });
             Hosts.IAState = root;
             Hosts.Winsond = root;
+            Hosts.InReach = root;
         }
 
         public void Dispose()
         {
             Hosts.IAState = savedIAState;
             Hosts.Winsond = savedWinsond;
+            Hosts.InReach = savedInReach;
             server.Close();
         }
 
@@ -150,6 +154,36 @@ namespace GURU2.Tests.GIS
 
             Assert.Equal(DateTime.MinValue, await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
             Assert.Null(await Fetch<string[]>(typeof(WinsondMonitor), "GetFileList"));
+        }
+
+        static string Row(string imei, string lat, string lon)
+        {
+            return "<tr><td>" + imei + "</td><td>0:Position Report</td><td>Tue Dec 15 2026 10:00:00</td><td>" + lat + "</td><td>" + lon
+                + "</td><td>370.0m</td><td>1</td><td>90.0</td><td>36.0km/h</td></tr>";
+        }
+
+        [Fact]
+        public void TrackedVehiclesGetALabelGeometryPerType()
+        {
+            Renderer.OpenSans ??= new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
+            files["/inreach"] = Encoding.ASCII.GetBytes("<table><tr><th>IMEI</th></tr>" + Row("300434060875300", "35.2226", "-97.4395") + Row("300434060089800", "35.3000", "-97.5000") + "</table>");
+            FieldInfo field = typeof(VehicleTracker).GetField("Geometries", BindingFlags.NonPublic | BindingFlags.Static);
+            Func<Dictionary<VehicleType, PlaceLabelGeometry>> geometries = () => (Dictionary<VehicleType, PlaceLabelGeometry>)field.GetValue(null);
+            try
+            {
+                VehicleTracker.Begin();
+                Assert.True(SpinWait.SpinUntil(() => geometries().Count > 0, 8000));
+
+                // A dot, then a glyph per character of the name: "DOW7" is a radar, "MM1" a mesonet.
+                Assert.Equal(1 + 4, geometries()[VehicleType.Radar].VertexCount);
+                Assert.Equal(1 + 3, geometries()[VehicleType.Mesonet].VertexCount);
+                Assert.False(geometries().ContainsKey(VehicleType.Roamer));
+                Assert.False(geometries().ContainsKey(VehicleType.Other));
+            }
+            finally
+            {
+                VehicleTracker.End();
+            }
         }
     }
 }
