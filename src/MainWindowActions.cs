@@ -465,7 +465,7 @@ namespace GURU2
 
                                             if (placemarkchild.ChildNodes.Count > 0 && placemarkchild.ChildNodes[0].InnerText != "")
                                             {
-                                                time = DateTime.ParseExact(placemarkchild.ChildNodes[0].InnerText, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                                                time = DateTime.ParseExact(placemarkchild.ChildNodes[0].InnerText, new[] { "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss'Z'" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
                                             }
                                         }
                                         else if (placemarkchild.Name == "name")
