@@ -219,7 +219,15 @@ namespace GURU2.CUDA.Tasks
             // GridCuts is set only for PPI input. Cuts are chosen again here because BaseTime may
             // differ from the volume start time used in the constructor.
             if (GridCuts != null)
+            {
                 SelectCuts (BaseTime, true);
+
+                foreach (Cut c in GridCuts)
+                    if (!new HashSet<string>(c.GetAllProducts()).IsSupersetOf(InputProducts))
+                        throw new Exception ("All cuts do not contain required products.");
+
+                SingleGroup = GridSweeps().All(s => new HashSet<string>(s.GetProducts()).IsSupersetOf(InputProducts));
+            }
 
             GeodeticCalculator calc = new GeodeticCalculator();
             TransverseMercator utm = GridBounds.GetProjection();
