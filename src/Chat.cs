@@ -133,7 +133,7 @@ namespace GURU2
             bool AutoScroll = true;
             if (Messages.Count() > 0)
             {
-                AutoScroll = IsUserVisible(Messages.Last().TB, SP);
+                AutoScroll = IsUserVisible(Messages.Last().TB, SV);
             }
 
             TextBlock TB = new TextBlock();
@@ -307,7 +307,7 @@ namespace GURU2
                                 // The tab's recipient is stored so the removal goes back to the
                                 // same chat target. The menu entry exists only when the deployment
                                 // was actually applied locally.
-                                InstrumentRemoved = new object[] { RemoveActionID, Label, message.RecipientID };
+                                InstrumentRemoved = new object[] { RemoveActionID, Label, RecipientID };
                                 // Only deployments that were applied locally get this background
                                 // colour.
                                 TB.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Lavender);
