@@ -567,11 +567,11 @@ namespace GURU2
                                     // The ring visits near-left, near-right, far-right and
                                     // far-left, then repeats near-left, because a LinearRing must
                                     // end on its first point.
-                                    kml.AppendLine("\t\t\t\t\t\t" + nearLeftPosition.Longitude.Degrees.ToString() + "," + nearLeftPosition.Latitude.Degrees.ToString() + "," + nearLeft.BeamHeightASL.ToString());
-                                    kml.AppendLine("\t\t\t\t\t\t" + nearRightPosition.Longitude.Degrees.ToString() + "," + nearRightPosition.Latitude.Degrees.ToString() + "," + nearRight.BeamHeightASL.ToString());
-                                    kml.AppendLine("\t\t\t\t\t\t" + farRightPosition.Longitude.Degrees.ToString() + "," + farRightPosition.Latitude.Degrees.ToString() + "," + farRight.BeamHeightASL.ToString());
-                                    kml.AppendLine("\t\t\t\t\t\t" + farLeftPosition.Longitude.Degrees.ToString() + "," + farLeftPosition.Latitude.Degrees.ToString() + "," + farLeft.BeamHeightASL.ToString());
-                                    kml.AppendLine("\t\t\t\t\t\t" + nearLeftPosition.Longitude.Degrees.ToString() + "," + nearLeftPosition.Latitude.Degrees.ToString() + "," + nearLeft.BeamHeightASL.ToString());
+                                    kml.AppendLine("\t\t\t\t\t\t" + nearLeftPosition.Longitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearLeftPosition.Latitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearLeft.BeamHeightASL.ToString(CultureInfo.InvariantCulture));
+                                    kml.AppendLine("\t\t\t\t\t\t" + nearRightPosition.Longitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearRightPosition.Latitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearRight.BeamHeightASL.ToString(CultureInfo.InvariantCulture));
+                                    kml.AppendLine("\t\t\t\t\t\t" + farRightPosition.Longitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + farRightPosition.Latitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + farRight.BeamHeightASL.ToString(CultureInfo.InvariantCulture));
+                                    kml.AppendLine("\t\t\t\t\t\t" + farLeftPosition.Longitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + farLeftPosition.Latitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + farLeft.BeamHeightASL.ToString(CultureInfo.InvariantCulture));
+                                    kml.AppendLine("\t\t\t\t\t\t" + nearLeftPosition.Longitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearLeftPosition.Latitude.Degrees.ToString(CultureInfo.InvariantCulture) + "," + nearLeft.BeamHeightASL.ToString(CultureInfo.InvariantCulture));
                                     kml.AppendLine("\t\t\t\t\t</coordinates>");
                                     kml.AppendLine("\t\t\t\t</LinearRing>");
                                     kml.AppendLine("\t\t\t</outerBoundaryIs>");
@@ -1329,7 +1329,7 @@ namespace GURU2
                             LoopMovement.Disable();
                             return;
                         case "set-mode":
-                            if (ValidateCommand(args, 3) != null) break;
+                            if (ValidateCommand(args, 2) != null) break;
                             switch (args[2])
                             {
                                 case "linear":
