@@ -359,6 +359,8 @@ namespace GURU2
 					requestValidationError = ValidateCommand(cmdNA, 6);
 					if (requestValidationError != null) { CommandPrint(requestValidationError); break; }
 
+					try
+					{
 					int year = Convert.ToInt32(cmdNA[1]);
 					int month = Convert.ToInt32(cmdNA[2]);
 					int day = Convert.ToInt32(cmdNA[3]);
@@ -372,6 +374,11 @@ namespace GURU2
 					// 1 2 0 0 0" prints 86400.
 					double epochOfDay = (new System.DateTime(year, month, day, hour, minute, second) - new System.DateTime(1970, 1, 1)).TotalSeconds;
 					CommandPrint(epochOfDay.ToString("0"));
+					}
+					catch (Exception ex)
+					{
+						CommandPrint("    " + ex.Message);
+					}
 					break;
 
 				case "ds":
@@ -554,7 +561,7 @@ namespace GURU2
 							LoopMovement.Disable();
 							break;
 						case "set-mode":
-							if (ValidateCommand(cmdNA, 3) != null) break;
+							if (ValidateCommand(cmdNA, 2) != null) break;
 							switch (cmdNA[2])
 							{
 								case "linear":
@@ -1188,6 +1195,8 @@ namespace GURU2
 					requestValidationError = ValidateCommand(cmdNA, 6);
 					if (requestValidationError != null) { CommandPrint(requestValidationError); break; }
 
+					try
+					{
 					int lYear = Convert.ToInt32(cmdNA[1]);
 					int lMonth = Convert.ToInt32(cmdNA[2]);
 					int lDay = Convert.ToInt32(cmdNA[3]);
@@ -1196,6 +1205,11 @@ namespace GURU2
 					int lSecond = Convert.ToInt32(cmdNA[6]);
 
 					App.ForcedLoopEnd = new DateTime(lYear, lMonth, lDay, lHour, lMinute, lSecond);
+					}
+					catch (Exception ex)
+					{
+						CommandPrint("    " + ex.Message);
+					}
 					break;
 
 				case "render-loop-start":
@@ -1406,6 +1420,8 @@ namespace GURU2
 					requestValidationError = ValidateCommand(cmdNA, 0);
 					if (requestValidationError != null) { CommandPrint(requestValidationError); break; }
 
+					try
+					{
 					System.DateTime ctrlPt = DataManager.GetSelectedDataBinding().GetSelectedDatasetLayer(Program.winMain.RenderSurfaces[0].Product).GetStartTime();
 
 					GURU2.Rendering.Viewports.LambertViewport lv2 = Program.winMain.RenderSurfaces[0].viewport.GeoVP;
@@ -1416,6 +1432,11 @@ namespace GURU2
 					// One line gives the start time in Unix seconds, then the viewport's reference
 					// latitude, reference longitude and metres per pixel.
 					Print(System.Drawing.Color.WhiteSmoke, "LM", (ctrlPt - new System.DateTime(1970, 1, 1)).TotalSeconds.ToString("0") + " " + lvParams2);
+					}
+					catch
+					{
+						Print(System.Drawing.Color.OrangeRed, "GURU2", "error");
+					}
 					break;
 
 				case "geovp":
