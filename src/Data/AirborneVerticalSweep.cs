@@ -451,7 +451,7 @@ namespace GURU2.Data {
                 DataRoll = AngleMath.AverageAngles(cf.Roll);
             }
             // Rotation angles get the average roll plus 90°, the same rule as the DORADE path.
-            for (int i = 0; i < cf.Roll.Length; i++) {
+            for (int i = 0; i < cf.RotationAngles.Length; i++) {
                 RotAngle.Add(AngleMath.BoundAngle(cf.RotationAngles[i] + 90 + DataRoll));
                 PlatPos.Add(new GlobalPosition(new GlobalCoordinates(cf.Latitude[i], cf.Longitude[i]), cf.Altitude[i]));
             }
@@ -557,7 +557,12 @@ namespace GURU2.Data {
                 b.RayLookupTable[(int)(((double)b.Rays[i].RotationAngle / b.AngleDivisor) + 0.5)] = i;
             }
             st.Restart();
-            b.GenerateGeometry();
+            b.vbo = b.GenerateGeometry();
+            b.Rays = b.Rays.OrderBy(x => x.RotationAngle).ToList();
+            for (int i = 0; i < b.Products.Count; i++) {
+                b.TextureData.Add(b.GenerateProductTexture(i));
+            }
+            b.Rays = b.Rays.OrderBy(x => x.Index).ToList();
             st.Stop();
             b.Name = b.GetStartTime().ToString("yyyyMMdd'_'HHmmss") + "_" + b.FixedTiltAngle.ToString("0.0") + "_" + b.RadarInfo.Name;
             if (cf.Heading != null) {
@@ -590,8 +595,8 @@ namespace GURU2.Data {
 			for (int i = 0; i < Rays.Count(); i++) {
 				int beforeIndex = (i - 1) >= 0 ? i - 1 : Rays.Count - 1;
 				int afterIndex = (i + 1) < Rays.Count ? i + 1 : 0;
-				double leftDiff = (Rays[i].RotationAngle - Rays[beforeIndex].RotationAngle) / 2;
-				double rightDiff = (Rays[afterIndex].RotationAngle - Rays[i].RotationAngle) / 2;
+				double leftDiff = AngleMath.BoundAngle(Rays[i].RotationAngle - Rays[beforeIndex].RotationAngle) / 2;
+				double rightDiff = AngleMath.BoundAngle(Rays[afterIndex].RotationAngle - Rays[i].RotationAngle) / 2;
 				// When the previous ray is closer than RaySpan and already has a top bound, this
 				// ray's bottom edge reuses it, so neighbouring cells share one edge. A top bound
 				// of negative infinity counts as not yet set.
