@@ -123,7 +123,7 @@ namespace GURU2.Data
             // cannot be read as HDF5, so the CF-Radial defaults are applied here.
             if (PlatformType.Length == 0) PlatformType = "fixed";
             if (PrimaryAxis.Length == 0) PrimaryAxis = "axis_z";
-            if (ScanMode.Length == 0) ScanMode = new string[] { "azimuth_surveillance" };
+            if (ScanMode == null || ScanMode.Length == 0) ScanMode = new string[] { "azimuth_surveillance" };
 
             NCData = new NetCDFDataSet(df.FilePath, ResourceOpenMode.ReadOnly);           
             MetadataDictionary md2 = NCData.Metadata;
@@ -144,6 +144,7 @@ namespace GURU2.Data
             // Frequencies come from HDF5 first, then from the NetCDF variable. The final default
             // of a single -Infinity guarantees that Frequencies[0] exists.
             if (Frequencies == null) Frequencies = GetFloatArray1D("frequencies");
+            if (Frequencies == null) Frequencies = GetFloatArray1D("frequency");
             if (Frequencies == null || Frequencies.Length == 0) Frequencies = new float[] { float.NegativeInfinity };
 
             // GetDoubleArray1D throws InvalidCastException when the variable is stored as float.
@@ -179,7 +180,7 @@ namespace GURU2.Data
             // reports the error.
             Dictionary<string, object> rng = NCData.Variables.GetByID(VariableIDs["range"]).Metadata.AsDictionary();
 
-            if(RangeToFirstGate == null && rng.ContainsKey("meters_to_center_of_first_gate"))
+            if(RangeToFirstGate == null && NyquistVelocity != null && rng.ContainsKey("meters_to_center_of_first_gate"))
             {
                 // The per-sweep defaults take their length from NyquistVelocity, and each entry
                 // repeats the constant given on the range variable.
@@ -187,7 +188,7 @@ namespace GURU2.Data
                 float val = Convert.ToSingle(rng["meters_to_center_of_first_gate"]);
                 for (int i = 0; i < RangeToFirstGate.Length; i++) RangeToFirstGate[i] = val;
             }
-            if (GateSize == null && rng.ContainsKey("meters_between_gates"))
+            if (GateSize == null && NyquistVelocity != null && rng.ContainsKey("meters_between_gates"))
             {
                 GateSize = new float[NyquistVelocity.Length];
                 float val = Convert.ToSingle(rng["meters_between_gates"]);
@@ -252,10 +253,13 @@ namespace GURU2.Data
                 ScanMode = new string[] { "PPI" };
                 PlatformType = "fixed";
 
+                if (NyquistVelocity != null)
+                {
                 GateSize = new float[NyquistVelocity.Length];
                 UnambiguousRange = new float[NyquistVelocity.Length];
                 RangeToFirstGate = new float[NyquistVelocity.Length];
                 GateSize = new float[NyquistVelocity.Length]; for (int i = 0; i < GateSize.Length; i++) GateSize[i] = 30f;
+                }
                 
             }
 
@@ -581,7 +585,8 @@ namespace GURU2.Data
                 string MD = HDFExtensions.ReadMetadata(f, Name);
 
                 // The attribute text is cut at its first NUL character.
-                MD = MD.Substring(0, MD.IndexOf('\0'));
+                int nul = MD.IndexOf('\0');
+                if (nul >= 0) MD = MD.Substring(0, nul);
                 H5F.close(f);
                 f = 0;
                 return MD;
