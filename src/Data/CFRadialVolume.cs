@@ -320,11 +320,12 @@ namespace GURU2.Data
             // Gate geometry falls back to the range variable's attributes. This step requires a
             // variable named "range".
             Dictionary<string, object> rangegatedict = NCData.Variables.GetByID(VariableIDs["range"]).Metadata.AsDictionary();
+            int nRays = NyquistVelocity != null ? NyquistVelocity.Length : Azimuths.Length;
             if (RangeToFirstGate == null && rangegatedict.ContainsKey("meters_to_center_of_first_gate"))
             {
-                // Per-ray fallbacks take their length from NyquistVelocity, so this step needs
-                // nyquist_velocity present. Every ray gets the same attribute value.
-                RangeToFirstGate = new float[NyquistVelocity.Length];
+                // Per-ray fallbacks take their length from NyquistVelocity, or from Azimuths when
+                // nyquist_velocity is absent. Every ray gets the same attribute value.
+                RangeToFirstGate = new float[nRays];
                 float rgo = (float)Convert.ToSingle(rangegatedict["meters_to_center_of_first_gate"]);
                 for (int i = 0; i < RangeToFirstGate.Length; i++)
                 {
@@ -333,7 +334,7 @@ namespace GURU2.Data
             }
             if (GateSize == null && rangegatedict.ContainsKey("meters_between_gates"))
             {
-                GateSize = new float[NyquistVelocity.Length];
+                GateSize = new float[nRays];
                 float rgo = (float)Convert.ToSingle(rangegatedict["meters_between_gates"]);
                 for (int i = 0; i < GateSize.Length; i++)
                 {
@@ -394,10 +395,10 @@ namespace GURU2.Data
                 PrimaryAxis = "axis_z";
                 ScanMode = new string[] { "PPI" };
                 PlatformType = "fixed";
-                GateSize = new float[NyquistVelocity.Length];
-                UnambiguousRange = new float[NyquistVelocity.Length];
-                RangeToFirstGate = new float[NyquistVelocity.Length];
-                GateSize = new float[NyquistVelocity.Length];
+                GateSize = new float[nRays];
+                UnambiguousRange = new float[nRays];
+                RangeToFirstGate = new float[nRays];
+                GateSize = new float[nRays];
                 for (int j = 0; j < GateSize.Length; j++)
                 {
                     GateSize[j] = 30f;
@@ -685,7 +686,7 @@ namespace GURU2.Data
         }
 
         /// <summary>Return a 2-D array of values</summary>
-        private float[,] GetMomentData(Microsoft.Research.Science.Data.Variable Moment, int Beams, int Gates, bool UnevenGates = false, int[] NGates = null) { //only supports double, short, float, and sbyte (Variable Types)
+        private float[,] GetMomentData(Microsoft.Research.Science.Data.Variable Moment, int Beams, int Gates, bool UnevenGates = false, int[] NGates = null) { //handles double, short, float, and sbyte directly; other numeric types are converted
             float[,] Array = null;
             Dictionary<string, object> dict = Moment.Metadata.AsDictionary();
             // This value is the missing marker when a moment has no _FillValue.
@@ -754,6 +755,15 @@ namespace GURU2.Data
                         //Check for Float Data array
                         Data = ((float[])Moment.GetData()).ToArray();
                         break;
+                    default:
+                        if (dict.ContainsKey("_FillValue")) { MissingValue = Convert.ToSingle(dict["_FillValue"]); }
+                        System.Array ga = Moment.GetData();
+                        Data = new float[ga.Length];
+                        for (int i = 0; i < Data.Length; i++)
+                        {
+                            Data[i] = Convert.ToSingle(ga.GetValue(i));
+                        }
+                        break;
                 }
                 // Rows are Gates wide. Gates past a ray's own count are filled with negative
                 // infinity below.
@@ -778,8 +788,8 @@ namespace GURU2.Data
             }
             else if (Moment.Dimensions.Count == 2)
             {//Handle 2-D data arrays such as density_ray_float1 (moments)
-                // Double and Single moments are copied without scale or offset. Only Int16 and
-                // SByte are unpacked. Any other stored type leaves the return value null.
+                // Double and Single moments are copied without scale or offset. Int16, SByte and
+                // any other numeric type are unpacked.
                 switch (Moment.TypeOfData.Name)
                 {
                     // The fill value is converted to float before comparing, matching the float
@@ -843,6 +853,21 @@ namespace GURU2.Data
                             }
                         }
                         bt = null;
+                        break;
+                    default:
+                        if (dict.ContainsKey("_FillValue")) { MissingValue = Convert.ToSingle(dict["_FillValue"]); }
+                        System.Array gen = Moment.GetData();
+                        Array = new float[Beams, Gates];
+                        for (int B = 0; B < Beams; B++)
+                        {
+                            for (int g = 0; g < Gates; g++)
+                            {
+                                float Value = Convert.ToSingle(gen.GetValue(B, g));
+                                if (Value == MissingValue) { Value = float.NegativeInfinity; }
+                                Array[B, g] = (Value * ScaleFactor) + AddOffset;
+                            }
+                        }
+                        gen = null;
                         break;
                 }
             }
