@@ -250,7 +250,8 @@ namespace GURU2.Data
                                 var cnt = (LastProds.Where(x => x.StartsWith(p1)).Count()) + 1;
                                 var p2 = p1 + "_" + cnt;
                                 Sweeps[i].RenameProduct(p1, p2);
-                                Sweeps[i].ReflectivityProduct = p2;
+                                if (Sweeps[i].ReflectivityProduct == p1)
+                                    Sweeps[i].ReflectivityProduct = p2;
                                 LastProds.Add(p2);
                             }
                             else
