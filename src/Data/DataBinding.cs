@@ -620,7 +620,7 @@ namespace GURU2.Data
 				return;
 			}
 
-			List<Dataset> Datasets = BoundDataSeries.Datasets;
+			List<Dataset> Datasets = BoundDataSeries.Datasets.ToList();
 
 			if (TopologyRestriction != DatasetLayerType.NONE)
 			{
@@ -715,7 +715,7 @@ namespace GURU2.Data
 					}
 					else
 					{
-						if (PrevDataset != null && PrevDataset.HasLayerNextByTime(null, out DLG))
+						if (PrevDataset != null && PrevDataset.HasLayerPreviousByTime(null, out DLG))
 						{
 							SelectDataset(PrevDataset.Index, PrevDataset, DLG);
 						}
