@@ -197,10 +197,10 @@ namespace GURU2.Data
 
         public static DataSeries CreateAnalysisDataSeries(string SensorName, List<DataFile> DataFiles, MainWindow parent)
         {
-            // Numbered from the AnalysisSequenceNumber counter, not from the largest existing
-            // number as in the overload above.
-            int SequenceNumber = AnalysisSequenceNumber;
-            AnalysisSequenceNumber += 1;
+            // Numbered from the AnalysisSequenceNumber counter, raised above the largest existing
+            // number so it never repeats one handed out by the overload above.
+            int SequenceNumber = Math.Max(AnalysisSequenceNumber, AnalysisDataSeriesDict.Count() > 0 ? AnalysisDataSeriesDict.Values.Select(x => x.SequenceNumber).Max() + 1 : 1);
+            AnalysisSequenceNumber = SequenceNumber + 1;
 
             string ThisName = SensorName + " / " + GURU2.Data.DataSeriesType.Analysis.ToString() + " - " + (SequenceNumber).ToString();
             AnalysisDataSeries ds = new AnalysisDataSeries(ThisName, SensorName, DataFiles);

@@ -124,6 +124,16 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
+        public void AnalysisSeriesOfOneSensorGetTheirOwnNumbers()
+        {
+            // A tool's series (max-based numbering) and a dropped file's series (counter) for one
+            // sensor.
+            DataSeries first = DataManager.CreateAnalysisDataSeries("KCRI", null);
+            DataSeries second = DataManager.CreateAnalysisDataSeries("KCRI", new List<DataFile>(), null);
+            Assert.NotEqual(first.SequenceNumber, second.SequenceNumber);
+        }
+
+        [Fact]
         public void DORADEPerusalListsTheSweepFiles()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
