@@ -165,8 +165,8 @@ namespace GURU2.Data.DataSources
 		{
 			bw.Write(ID.ToCharArray());
 			bw.Write(IntendedLength);
-			bw.Write(Cells);
-			int Length = CellDistances.Length;
+			bw.Write(Math.Min(Cells, DORADESweep.MaxGates));
+			int Length = Math.Min(CellDistances.Length, DORADESweep.MaxGates);
 			for (int i = 0; i < Length; i++)
 			{
 				bw.Write(CellDistances[i]);
