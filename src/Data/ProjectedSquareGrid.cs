@@ -1972,10 +1972,12 @@ namespace GURU2.Data
                 psg.Units.Add(name, new string(f.units).Trim().Replace("\0", ""));
 
                 float[,] field = new float[psg.X_Dimension, psg.Y_Dimension];
-                byte[] buffer = mdv.FieldData[i].DecompressedData[Layer];
+                // A field with fewer levels than max_nz has no data above its own nz.
+                byte[] buffer = Layer < mdv.FieldData[i].DecompressedData.Length ? mdv.FieldData[i].DecompressedData[Layer] : null;
                 for (int y = 0; y < psg.Y_Dimension; y++)
                     for (int x = 0; x < psg.X_Dimension; x++)
                     {
+                        if (buffer == null) { field[x, y] = float.NegativeInfinity; continue; }
                         // One byte per cell in rows of nx bytes: cell (x, y) sits at y * nx + x.
                         // Missing and bad markers are compared on the raw byte before scaling; raw
                         // 100 with scale 0.5 and bias -32 gives 18.

@@ -21,12 +21,12 @@ namespace GURU2.Tests.Data
 
         // One zlib-compressed 3 x 2 x 2 field of 1 km cells from (-1, -0.5) km on a flat projection
         // (type 8), scale 0.5 and bias -32, holding bytes 1..6 on level 0 and 7..12 on level 1.
-        static DataFile Mdv(int fieldLen2 = 416, int pointer1 = 0)
+        static DataFile Mdv(int fieldLen2 = 416, int pointer1 = 0, int maxNz = 2)
         {
             MemoryStream m = new MemoryStream();
             BinaryWriterBE w = new BinaryWriterBE(m);
             int[] master = new int[42];
-            master[0] = 1024; master[1] = 14142; master[19] = 1; master[20] = 3; master[21] = 2; master[22] = 2;
+            master[0] = 1024; master[1] = 14142; master[19] = 1; master[20] = 3; master[21] = 2; master[22] = maxNz;
             master[24] = 1024; master[25] = 1440;
             foreach (int v in master) w.Write(v);
             w.Write(new byte[21 * 4 + 768]); w.Write(1024);
@@ -69,6 +69,21 @@ namespace GURU2.Tests.Data
                 Assert.Equal(35.5, low.RadarInfo.Latitude);
                 // grid_minx/miny are cell centres.
                 Assert.Equal(new[] { -1500.0, -1000.0 }, low.OriginCoordinates);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void FieldWithFewerLevelsThanMaxNzReadsItsOwnLevelTables()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName, path = Path.Combine(dir, "test.mdv");
+            try
+            {
+                File.WriteAllBytes(path, Mdv(maxNz: 3).DecompressedStream.ToArray());
+                GriddedDataset gd = Assert.IsType<GriddedDataset>(Assert.Single(FileIngest.Ingest(path)));
+                Assert.Equal(3, gd.Layers.Count);
+                Assert.Equal(8 * 0.5f - 32, ((ProjectedSquareGrid)gd.Layers[1]).Data[0][1, 0]);
+                Assert.Equal(float.NegativeInfinity, ((ProjectedSquareGrid)gd.Layers[2]).Data[0][1, 0]);
             }
             finally { Directory.Delete(dir, true); }
         }

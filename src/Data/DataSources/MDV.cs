@@ -398,8 +398,8 @@ namespace GURU2.Data.DataSources
         public float[,,] Data;
 
         /// <summary>
-        /// The reader must sit at the start of the field's level tables. These are max_nz pointers
-        /// followed by max_nz lengths, then the level buffers.
+        /// The reader must sit at the start of the field's level tables. These are nz pointers
+        /// followed by nz lengths (the field's own nz), then the level buffers.
         /// </summary>
         public static MDVFieldData FromReader(BinaryReader br, FieldHeader hdr,  MasterHeader mh)
         {
@@ -410,27 +410,27 @@ namespace GURU2.Data.DataSources
             if (hdr.compression_type > 0)
             {
                 long streamLength = br.BaseStream.Length;
-                // Both tables must fit in the rest of the stream. For example, max_nz = 30 needs
-                // 30 × 2 × 4 = 240 bytes. The long cast keeps a huge max_nz from overflowing int
+                // Both tables must fit in the rest of the stream. For example, nz = 30 needs
+                // 30 × 2 × 4 = 240 bytes. The long cast keeps a huge nz from overflowing int
                 // before the comparison.
-                if (mh.max_nz < 0 || (long)mh.max_nz * 2 * sizeof(int) > streamLength - br.BaseStream.Position)
-                    throw new InvalidDataException("Invalid number of vertical levels: " + mh.max_nz);
+                if (hdr.nz < 0 || (long)hdr.nz * 2 * sizeof(int) > streamLength - br.BaseStream.Position)
+                    throw new InvalidDataException("Invalid number of vertical levels: " + hdr.nz);
 
-                ret.VLevelPointers = new int[mh.max_nz];
-                ret.VLevelLengths = new int[mh.max_nz];
+                ret.VLevelPointers = new int[hdr.nz];
+                ret.VLevelLengths = new int[hdr.nz];
 
-                for (int i = 0; i < mh.max_nz; i++)
+                for (int i = 0; i < hdr.nz; i++)
                     ret.VLevelPointers[i] = br.ReadInt32();
-                for (int i = 0; i < mh.max_nz; i++)
+                for (int i = 0; i < hdr.nz; i++)
                     ret.VLevelLengths[i] = br.ReadInt32();
 
                 // Level pointers are offsets from this position, just past the two tables, not
                 // from the start of the file.
                 long DataStart = br.BaseStream.Position;
-                ret.BufferHeaders = new VLevelBufferHeader[mh.max_nz];
-                ret.CompressedData = new byte[mh.max_nz][];
-                ret.DecompressedData = new byte[mh.max_nz][];
-                for (int i = 0; i < mh.max_nz; i++)
+                ret.BufferHeaders = new VLevelBufferHeader[hdr.nz];
+                ret.CompressedData = new byte[hdr.nz][];
+                ret.DecompressedData = new byte[hdr.nz][];
+                for (int i = 0; i < hdr.nz; i++)
                 {
                     long levelStart = DataStart + ret.VLevelPointers[i];
                     // Rejects a negative pointer or length, or a level running past the stream
