@@ -231,7 +231,7 @@ namespace GURU2.Data.DataSources
             tempWriter.Write(DataPointerCount);
             long DataBlockPointerOffset = tempWriter.BaseStream.Position;
             // temp pointers of length 9: 9*4 = 36 bytes total
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < Math.Max(9, 3 + Moments.Count); i++)
                 tempWriter.Write(0);
 
             // create new vol, ele, and rad blocks
@@ -244,8 +244,8 @@ namespace GURU2.Data.DataSources
             tempWriter.Write(MinorVersion);
             tempWriter.Write(RadarLat);
             tempWriter.Write(RadarLon);
-            tempWriter.Write(RadarSiteElevation);
-            tempWriter.Write(RadarEmitterElevation);
+            tempWriter.Write((short)RadarSiteElevation);
+            tempWriter.Write((short)RadarEmitterElevation);
             tempWriter.Write(SystemCalibrationConstant);
             tempWriter.Write(HorizontalTxPower);
             tempWriter.Write(VerticalTxPower);
@@ -257,7 +257,7 @@ namespace GURU2.Data.DataSources
             datablocksizes.Add(tempWriter.BaseStream.Position - message31BodyStart);
             tempWriter.Write("RELV".ToCharArray()); // block name
             tempWriter.Write((ushort)0x0C); // block size
-            tempWriter.Write(AtmosphericAttenuation);
+            tempWriter.Write((short)AtmosphericAttenuation);
             tempWriter.Write(ElevationCalibrationConstant);
 
             // start radial block
