@@ -648,33 +648,43 @@ namespace GURU2.Data.DataSources
             for (int i = 0; i < ElevationCuts; i++)
             {
                 ElevationInfo ei = Elevations[i];
-                dout.Write(ei.ElevationAngle);
+                dout.Write(EncodeAngle(ei.ElevationAngle, 0.043945));
                 dout.Write(ei.ChannelConfiguration);
                 dout.Write(ei.WaveformType);
                 dout.Write(ei.SuperResolutionControl);
                 dout.Write(ei.SurveillancePRFNumber);
                 dout.Write(ei.SurveillancePRFPulsesPerRadial);
-                dout.Write(ei.AzimuthRate);
-                dout.Write(ei.ReflectivityThreshold);
-                dout.Write(ei.VelocityThreshold);
-                dout.Write(ei.SpectrumWidthThreshold);
-                dout.Write(ei.DifferentialReflectivityThreshold);
-                dout.Write(ei.DifferentialPhaseThreshold);
-                dout.Write(ei.CorrelationCoefficientThreshold);
-                dout.Write(ei.EdgeAngleS1);
+                dout.Write(EncodeAngle(ei.AzimuthRate, 180.0 / 16384.0));
+                dout.Write(EncodeThreshold(ei.ReflectivityThreshold));
+                dout.Write(EncodeThreshold(ei.VelocityThreshold));
+                dout.Write(EncodeThreshold(ei.SpectrumWidthThreshold));
+                dout.Write(EncodeThreshold(ei.DifferentialReflectivityThreshold));
+                dout.Write(EncodeThreshold(ei.DifferentialPhaseThreshold));
+                dout.Write(EncodeThreshold(ei.CorrelationCoefficientThreshold));
+                dout.Write(EncodeAngle(ei.EdgeAngleS1, 0.043945));
                 dout.Write(ei.DopplerPRFNumberS1);
                 dout.Write(ei.DopplerPRFPulsesPerRadialS1);
                 dout.Write(ei.SpareS1);
-                dout.Write(ei.EdgeAngleS2);
+                dout.Write(EncodeAngle(ei.EdgeAngleS2, 0.043945));
                 dout.Write(ei.DopplerPRFNumberS2);
                 dout.Write(ei.DopplerPRFPulsesPerRadialS2);
                 dout.Write(ei.SpareS2);
-                dout.Write(ei.EdgeAngleS3);
+                dout.Write(EncodeAngle(ei.EdgeAngleS3, 0.043945));
                 dout.Write(ei.DopplerPRFNumberS3);
                 dout.Write(ei.DopplerPRFPulsesPerRadialS3);
                 dout.Write(ei.SpareS3);
             }
             bw.Write(data);
+        }
+
+        private static ushort EncodeAngle(double value, double scale)
+        {
+            return (ushort)((int)Math.Round(value / scale) << 3);
+        }
+
+        private static short EncodeThreshold(double value)
+        {
+            return (short)Math.Round(value / 0.125);
         }
     }
 
