@@ -79,7 +79,7 @@ namespace GURU2.Tests.Data
         {
             string bare = Write("bare.nc", new H5File { ["Azimuth"] = new float[] { 1f } });
             Assert.Contains("radarName-value", Assert.Throws<KeyNotFoundException>(() => new NormanNC(bare).LoadNetCDF(bare)).Message);
-            Assert.Null(new NormanNC(bare).Data);
+            Assert.Throws<KeyNotFoundException>(() => new NormanNC(bare));
             Assert.Equal("start_date not found", Assert.Throws<KeyNotFoundException>(() => new ObanNC(bare).LoadNetCDF(bare)).Message);
         }
     }

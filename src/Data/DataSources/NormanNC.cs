@@ -84,6 +84,7 @@ namespace GURU2.Data.DataSources
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
