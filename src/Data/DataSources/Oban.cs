@@ -227,6 +227,7 @@ namespace GURU2.Data.DataSources
                 // Any failure is printed under the "hdf-p" tag and yields "". null means the name
                 // is known to be absent.
                 Program.Print(System.Drawing.Color.Red, "hdf-p", H5E.ERROR.ToString());
+                if (_file_id > 0) H5F.close(_file_id);
             }
             return "";
         }
@@ -442,6 +443,7 @@ namespace GURU2.Data.DataSources
             catch (Exception e)
             {
                 Program.Print(System.Drawing.Color.Red, "hdf-p", H5E.ERROR.ToString());
+                if (_file_id > 0) H5F.close(_file_id);
             }
             return "";
         }
