@@ -185,6 +185,11 @@ namespace GURU2.Data.DataSources
             }
             catch (Exception)
             {
+                if (fid > 0)
+                {
+                    H5F.close(fid);
+                    fid = 0;
+                }
                 Program.Print(System.Drawing.Color.Red, "hdf-p", H5E.ERROR.ToString());
             }
             return "";
