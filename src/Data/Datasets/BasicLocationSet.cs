@@ -147,6 +147,13 @@ namespace GURU2.Data.Datasets
 
 			this.Locations = Temp.OrderBy(x => x.Time.Ticks).Where(x => !double.IsNaN(x.Latitude)).ToArray();
 			BuildIndex();
+			this.geometry = new GISGeometry(
+				GISTopology.Points,
+				IndexBitWidth.int32,
+				this.Locations.Select(x => (int)(x.Latitude * (Math.Pow(2, 31) / 90.0))).ToArray(),
+				this.Locations.Select(x => (int)(x.Longitude * (Math.Pow(2, 31) / 180.0))).ToArray(),
+				Enumerable.Range(0, this.Locations.Length).ToArray()
+			);
 
             BasicLocationSet.All.Add(this);
 		}
@@ -218,7 +225,9 @@ namespace GURU2.Data.Datasets
                 return null;
             }
 
-            int curIdx = this.Index[(int)min];//get the minute
+            int slot = Math.Min((int)min, this.Index.Length - 1);
+            int curIdx = this.Index[slot];//get the minute
+            while (curIdx == -1) { curIdx = this.Index[--slot]; }
 
             for (; curIdx > 0 && Math.Abs((dt - this.Locations[curIdx - 1].Time).TotalSeconds) < Math.Abs((dt - this.Locations[curIdx].Time).TotalSeconds); curIdx--) { }
             for (; curIdx < this.Locations.Length - 1; curIdx++) { if (Math.Abs((dt - this.Locations[curIdx + 1].Time).TotalSeconds) < Math.Abs((dt - this.Locations[curIdx].Time).TotalSeconds)) { } else { break; } }
@@ -256,7 +265,9 @@ namespace GURU2.Data.Datasets
                 if (this.SelectedIndex != old) { Renderer.RerenderAll(); }
                 return;
             }
-            int curIdx = this.Index[(int)min];//get the minute
+            int slot = (int)min;
+            int curIdx = this.Index[slot];//get the minute
+            while (curIdx == -1) { curIdx = this.Index[--slot]; }
 
             if(curIdx == -1 && this.SelectedIndex != old)
             {
