@@ -57,7 +57,10 @@ namespace GURU2.Data
             FtpWebResponse resp = null;
             try
             {
-                req = (FtpWebRequest)WebRequest.Create(new Uri(Host));
+                UriBuilder ub = new UriBuilder(Host);
+                ub.Port = Port;
+                if (!string.IsNullOrEmpty(RootDirectory)) ub.Path = RootDirectory;
+                req = (FtpWebRequest)WebRequest.Create(ub.Uri);
                 // Requires the server to accept FTP over SSL, or the request fails.
                 req.EnableSsl = true;
                 req.Credentials = new NetworkCredential(Username, Password);
