@@ -1290,13 +1290,14 @@ namespace GURU2.Data
                 }
             }
 
-            // Both markers are read from the first message and set on the first sweep.
+            // The start marker is read from the first message and the end marker from the last
+            // remaining message; both are set on the first sweep.
             if (DataMessages[0].isVolumeStart())
             {
                 result[0].isVolumeStart = true;
             }
 
-            if (DataMessages[0].isVolumeEnd())
+            if (DataMessages[DataMessages.Count - 1].isVolumeEnd())
             {
                 result[0].isVolumeEnd = true;
             }
