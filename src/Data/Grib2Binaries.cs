@@ -198,7 +198,7 @@ namespace GURU2.Data
         public MRMSGRIB2BitmapSection(DualBinaryReader br) : base(br)
         {
             BitmapIndicator = br.ReadByte();
-            if(BitmapIndicator != 0)
+            if(BitmapIndicator == 0)
             {
                 // The bitmap is everything after the 5-byte section header and the indicator byte.
                 BitmapData = br.ReadBytes((int)Length - 6);

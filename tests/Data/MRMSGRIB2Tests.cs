@@ -58,7 +58,7 @@ namespace GURU2.Tests.Data
 
         // An MRMS message (discipline 209) on a w x h lat/lon grid from 55N 230E in 0.01 deg steps,
         // codes 235 1000 / 65535 7 / 0 300 in its top-left 3 x 2 corner and 0 elsewhere.
-        static MemoryStream Message(ushort drsTemplate, string end, int w = 3, int h = 2)
+        static MemoryStream Message(ushort drsTemplate, string end, int w = 3, int h = 2, byte[] bitmap = null)
         {
             ushort[,] codes = { { 235, 1000 }, { 65535, 7 }, { 0, 300 } };
             MemoryStream m = new MemoryStream();
@@ -73,7 +73,7 @@ namespace GURU2.Tests.Data
             });
             Section(m, 4, b => { BE(b, 0, 2); BE(b, 0, 2); b.Write(new byte[25]); });
             Section(m, 5, b => { BE(b, w * h, 4); BE(b, drsTemplate, 2); BE(b, BitConverter.SingleToInt32Bits(-10f), 4); BE(b, 0, 2); BE(b, 1, 2); b.WriteByte(16); b.WriteByte(0); });
-            Section(m, 6, b => b.WriteByte(255));
+            Section(m, 6, b => { b.WriteByte(bitmap == null ? (byte)255 : (byte)0); if (bitmap != null) b.Write(bitmap); });
             Section(m, 7, b => b.Write(Png(w, h, (x, y) => x < 3 && y < 2 ? codes[x, y] : (ushort)0)));
             m.Write(Encoding.ASCII.GetBytes(end));
             m.Position = 8; BE(m, m.Length, 8);
@@ -125,6 +125,14 @@ namespace GURU2.Tests.Data
             Assert.Equal("grib2 eof not found", Assert.Throws<Exception>(() => new MRMSGRIB2(Message(41, "7776"), p)).Message);
             Assert.Throws<NotSupportedException>(() => new MRMSGRIB2(Message(40, "7777"), p));
             Assert.Throws<InvalidDataException>(() => new GrayscalePNG(Png(3, 2, (x, y) => 0), 8));
+        }
+
+        [Fact]
+        public void BitmapInTheMessageIsSkippedBeforeTheDataSection()
+        {
+            MRMSGRIB2 g = new MRMSGRIB2(Message(41, "7777", bitmap: new byte[] { 0xFF }), MRMSGRIB2.GetProductInfo("MRMS-field")[0]);
+            Assert.Equal(new byte[] { 0xFF }, g.BitmapSection.BitmapData);
+            Assert.NotNull(g.DataSection.Data);
         }
     }
 }
