@@ -320,6 +320,7 @@ namespace GURU2.Data
                 dataSwpDataset.Altitudes = list;
                 List<DataGridLayerGroup> list2 = new List<DataGridLayerGroup>();
                 list2.Add(Sweep);
+                Sweep.AltitudeIndex = Statistics.GetClosestIndex(list, Sweep.Altitude);
                 dataSwpDataset.LayerGroups = list2;
                 dataSwpDataset.LayerGroupsByAltitude = new List<List<DataGridLayerGroup>>();
                 foreach (double d in list)
