@@ -160,7 +160,8 @@ namespace GURU2.Data
                     BufferBurstCount = _BufferBurstCount;
                     BurstSamples = _BurstSamples;
                     BufferBurstCapacity = _BufferBurstCapacity;
-                    BufferFirstBurst = FirstSequence;
+                    BufferFirstBurst = _BufferFirstBurst;
+                    BufferVertexCursor = VertexCursor;
 
                     if (BurstCacheTemp != null) { BurstCacheTemp.Dispose(); }
                     if (BurstCacheBuffer != null) { BurstCacheBuffer.Dispose(); }
