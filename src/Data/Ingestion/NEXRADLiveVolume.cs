@@ -170,7 +170,7 @@ namespace GURU2.Data.Ingestion
 
             for (int i = 0; i < CompleteSweeps.Count; i++)
             {
-                double thisAngle = AngleMath.AverageAngles(SweepLegacyDataMessages[i].Select(x => x.ElevationAngle));
+                double thisAngle = SweepAngles[i];
                 if (Math.Abs(thisAngle - lastAngle) > ElevationEquivalence)
                 {
                     CompleteSweepsInLayers.Add(new List<int>());
@@ -215,7 +215,7 @@ namespace GURU2.Data.Ingestion
                     else
                     {
                         Radar R = RadarIndex.getRadar(DataSeries.Poller.SensorName);
-                        List<GeoreferencedPPI> NewSweeps = new List<GeoreferencedPPI>(GeoreferencedPPI.FromNEXRAD(DataSeries, R, SweepLegacyDataMessages[k], SweepAngles[k]).Select(x => x as GeoreferencedPPI));
+                        List<GeoreferencedPPI> NewSweeps = new List<GeoreferencedPPI>(GeoreferencedPPI.FromNEXRAD(DataSeries, R, SweepLegacyDataMessages[CompleteSweeps[k]], SweepAngles[k]).Select(x => x as GeoreferencedPPI));
                         if (NewSweeps.Count > 0)
                         {
                             Sweeps.Add(NewSweeps);
@@ -357,7 +357,7 @@ namespace GURU2.Data.Ingestion
                     }
                     else
                     {
-                        List<GeoreferencedPPI> NewSweeps = new List<GeoreferencedPPI>(GeoreferencedPPI.FromNEXRAD(DataSeries, SweepDataMessages[k], SweepAngles[k], double.PositiveInfinity, true).Select(x => x as GeoreferencedPPI));
+                        List<GeoreferencedPPI> NewSweeps = new List<GeoreferencedPPI>(GeoreferencedPPI.FromNEXRAD(DataSeries, SweepDataMessages[CompleteSweeps[k]], SweepAngles[k], double.PositiveInfinity, true).Select(x => x as GeoreferencedPPI));
                         if (NewSweeps.Count > 0)
                         {
                             // Each new sweep is announced before it is stored.
