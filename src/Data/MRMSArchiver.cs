@@ -57,6 +57,7 @@ namespace GURU2.Data
         public static void Run()
         {
             lock (MRMSLock) { if (isRunning) { Program.Print(Color.LightSteelBlue, "MRMS Archiver", "MRMS archiver already running."); return; } isRunning = true; }
+            try {
 
             // collect web file information
             AmazonS3Client aws_s3 = Hosts.S3Client();
@@ -133,7 +134,7 @@ namespace GURU2.Data
                 // read.
                 zip.Dispose(); Program.Print(Color.LightSteelBlue, "MRMS Archiver", "complete: " + zip_file);
             }
-            lock (MRMSLock) { isRunning = false; }
+            } finally { lock (MRMSLock) { isRunning = false; } }
         }
     }
 }
