@@ -119,6 +119,7 @@ namespace GURU2.Data.Metadata
 
             //End of header indicator
             write.Write((char)0x0D);
+            write.Write(new byte[Math.Max(0, this.HeaderSize - (int)ms.Position)]);
 
             //Write records:
             foreach(DBFRow row in this.Records)
@@ -283,6 +284,7 @@ namespace GURU2.Data.Metadata
                 switch (Field.FieldType)
                 {
                     case (char)0x45://E Binary 4
+                        read.ReadBytes((int)Field.FieldLength);
                         continue;
 
                     case (char)0x43://C Char ~254
@@ -364,6 +366,7 @@ namespace GURU2.Data.Metadata
                         }
                         break;
                     default:
+                        read.ReadBytes((int)Field.FieldLength);
                         continue;
                 }
             }
