@@ -447,6 +447,7 @@ namespace GURU2.Data
                     // direction.
                     s.RayAzimuth[i] = Wrap360(IsLen(saz, rays) && IsLen(eaz, rays) ? CircularMid(saz[i], eaz[i], true) : az);
                     if (IsLen(sel, rays) && IsLen(eel, rays)) s.RayElevation[i] = 0.5 * (sel[i] + eel[i]);
+                    else if (IsLen(sel, rays)) s.RayElevation[i] = sel[i];
                     else if (IsLen(elA, rays)) s.RayElevation[i] = elA[i];
                     else s.RayElevation[i] = el0 + (i + 0.5) * (el1 - el0) / rays;
                 }
