@@ -834,7 +834,7 @@ namespace GURU2.Data
       TB = this.RayTolerance * 2 / RadarInfo.BeamWidth;
 
       // if extracted above threshold values are returned
-      TB = Extracted ? double.NegativeInfinity : TB;
+      TB = Extracted ? double.PositiveInfinity : TB;
 
       for (int i = 0; i < Rays.Count(); i++)
       {
@@ -851,7 +851,7 @@ namespace GURU2.Data
         // otherwise we find the bottom of the current volume by subtracting the beamwidth/2 from the elevation
         else
         {
-          Rays[i].BottomBound = (Rays[i].Elevation - (RadarInfo.BeamWidth * TB / 2));
+          Rays[i].BottomBound = (Rays[i].Elevation - RayTolerance);
         }
 
         // find the difference between the next azimuth and the current azimuth we are checking for a gap
@@ -865,7 +865,7 @@ namespace GURU2.Data
         }
         else
         {
-          Rays[i].TopBound = (Rays[i].Elevation + (RadarInfo.BeamWidth * TB / 2));
+          Rays[i].TopBound = (Rays[i].Elevation + RayTolerance);
         }
       }
       timer.Stop();
@@ -1177,7 +1177,7 @@ namespace GURU2.Data
 
       TerrainVBO.elements = new SlimDX.Direct3D11.InputElement[]
       {
-            new SlimDX.Direct3D11.InputElement("POSITION", 0,Format.R32G32_SInt , 0,0)
+            new SlimDX.Direct3D11.InputElement("POSITION", 0,Format.R32G32_Float , 0,0)
       };
       TerrainVBO.primitiveTopology = SlimDX.Direct3D11.PrimitiveTopology.LineList;
 
