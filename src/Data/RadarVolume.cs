@@ -127,7 +127,7 @@ namespace GURU2.Data
 
                 if (FromLayer.IndexWithinLayer < td.Count)
                 {
-                    int indexf = FromLayer.Index;
+                    int indexf = FromLayer.IndexWithinLayer;
 
                     if (indexf >= td.Count)
                     {
@@ -174,7 +174,7 @@ namespace GURU2.Data
 
                 if (FromLayer.IndexWithinLayer < td.Count)
                 {
-                    int indexf = FromLayer.Index;
+                    int indexf = FromLayer.IndexWithinLayer;
 
                     if (indexf >= td.Count)
                     {
@@ -1825,9 +1825,9 @@ namespace GURU2.Data
                     ds.AddOrUpdateDataset(rv);
                     // If the last sweep read did not end, its messages are kept on the returned
                     // volume as orphans.
-                    if(Sweeps[passes - 1].Last().isSweepEnd() == false)
+                    if(Sweeps[Math.Min(passes, Sweeps.Count)].Last().isSweepEnd() == false)
                     {
-                        rv.StoreOrphanRays(Sweeps[passes - 1]);
+                        rv.StoreOrphanRays(Sweeps[Math.Min(passes, Sweeps.Count)]);
                     }
                     Dispatcher.SendEvent(new RadarVolumeLoadedEvent(ds, rv));
                     return rv;
@@ -1840,9 +1840,9 @@ namespace GURU2.Data
                     rv.FileInfo = df;
 
                     ds.AddOrUpdateDataset(rv);
-                    if (Sweeps[passes - 1].Last().isSweepEnd() == false)
+                    if (Sweeps[Math.Min(passes, Sweeps.Count)].Last().isSweepEnd() == false)
                     {
-                        rv.StoreOrphanRays(Sweeps[passes - 1]);
+                        rv.StoreOrphanRays(Sweeps[Math.Min(passes, Sweeps.Count)]);
                     }
                     Dispatcher.SendEvent(new RadarVolumeLoadedEvent(ds, rv));
                     return rv;
