@@ -116,6 +116,13 @@ namespace GURU2.Data
 			Output.GateCount = GateCount;
 			Output.MaxGates = MaxGates;
 			Output.SourceRay = SourceRay;
+			Output.RadarLocation = RadarLocation;
+			Output.ActualTiltAngle = ActualTiltAngle;
+			Output.Index = Index;
+			Output.LeftBound = LeftBound;
+			Output.RightBound = RightBound;
+			Output.TopBound = TopBound;
+			Output.BottomBound = BottomBound;
 			return Output;
 		}
 
@@ -241,9 +248,9 @@ namespace GURU2.Data
 			double c2 = p21 * hd1 * t2 + p22 * t1 + p23 * hd2 * t2;
 			double c3 = p31 * hd1 * t2 + p32 * t1 + p33 * hd2 * t2;
 
-			// When c2 is zero, the division gives ±infinity and Atan returns ±90° before Heading
+			// When c2 is zero, Atan2 returns ±90° before Heading
 			// is added.
-			double NewAzimuth = AngleMath.BoundAngle(AngleMath.Degrees(Math.Atan((c1) / (c2))) + Heading);
+			double NewAzimuth = AngleMath.BoundAngle(AngleMath.Degrees(Math.Atan2(c1, c2)) + Heading);
 			double NewElevation = AngleMath.Degrees(Math.Asin(c3));
 
 			Azimuth = NewAzimuth;

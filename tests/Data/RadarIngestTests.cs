@@ -69,6 +69,17 @@ namespace GURU2.Tests.Data
             Assert.Equal(-31.9456, s.Rays[0].RadarLocation.Latitude.Degrees, 4);
         }
 
+        // A tail radar beam at rotation 0 tilted 20 deg aft points 110 deg from the heading.
+        [Fact]
+        public void AftTiltedAirborneRayKeepsItsSide()
+        {
+            Ray r = new Ray(0, 0, DateTime.MinValue, 0, 1, new List<float[]> { new float[] { 1f } });
+            r.RotationAngle = 0;
+            r.ActualTiltAngle = -20;
+            r.CorrectTypeY(0, 0, 0);
+            Assert.Equal(110, r.Azimuth, 6);
+        }
+
         [Fact]
         public void LevelIIFileBecomesAVolume()
         {
