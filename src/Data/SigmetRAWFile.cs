@@ -316,6 +316,13 @@ namespace GURU2.Data
                         productnames.Add("RHO_V");
                         break;
                 }
+
+                // A later product whose name is already listed, such as DBZC after DBZ, keeps its
+                // own type name, so product names stay distinct.
+                if (productnames.Count > 0 && productnames.IndexOf(productnames.Last()) < productnames.Count - 1)
+                {
+                    productnames[productnames.Count - 1] = Products[i].ToString().Replace("DB_", "");
+                }
             }
             return productnames;
         }
@@ -613,10 +620,14 @@ namespace GURU2.Data
                 case DataType.DB_WIDTH2:
                     return (Value / 100.0f);
                 case DataType.DB_DBZ2:
+                case DataType.DB_DBZC2:
                 case DataType.DB_DBT2:
                     return (Value - 32768) / 100.0f;
                 case DataType.DB_SQI2:
+                case DataType.DB_RHOHV2:
                     return ((Value - 1) / 65533.0f);
+                case DataType.DB_PHIDP2:
+                    return 360.0f * ((Value - 1) / 65534.0f);
                 case DataType.DB_KDP2:
                     return (Value - 32768) / 100.0f;
                 case DataType.DB_ZDR2:
@@ -626,6 +637,7 @@ namespace GURU2.Data
                 case DataType.DB_WIDTH:
                     return (float)((Value / 256.0) * NyquistVelocity);
                 case DataType.DB_DBZ:
+                case DataType.DB_DBZC:
                 case DataType.DB_DBT:
                     return (Value - 64) / 2.0f;
                 case DataType.DB_SQI:
@@ -634,13 +646,14 @@ namespace GURU2.Data
                     return (Value - 128) / 16.0f;
                 case DataType.DB_KDP:
                     if (Value == 128) return 0;
-                    else if (Value > 128) return ((Value - 129) / (127.0f - 1.0f)) * 600.0f / 4.0f / (float)WavelengthCentimeters;
-                    else return ((127 - Value) / (127.0f - 1.0f)) * 600.0f / -4.0f / (float)WavelengthCentimeters;
+                    else if (Value > 128) return (float)(0.25 * Math.Pow(600.0, (Value - 129) / 126.0) / WavelengthCentimeters);
+                    else return (float)(-0.25 * Math.Pow(600.0, (127 - Value) / 126.0) / WavelengthCentimeters);
                 case DataType.DB_PHIDP:
                     return 180.0f * ((Value - 1) / 254.0f);
                 case DataType.DB_RHOHV:
                     return ((float)Math.Sqrt((Value - 1.0) / (254.0 - 1.0)));
                 case DataType.DB_HCLASS:
+                case DataType.DB_HCLASS2:
                     return Value;
                 case DataType.DB_XHDR:
                     return float.NegativeInfinity;

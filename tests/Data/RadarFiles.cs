@@ -133,17 +133,18 @@ namespace GURU2.Tests.Data
         static void Time(byte[] b, int at) { LE16(b, at + 6, 2024); LE16(b, at + 8, 5); LE16(b, at + 10, 20); }
 
         // A product header record (site PERTH at -31.9456, 115.9767, hardware name blank), an
-        // ingest header record (DB_DBZ only, PPI task) and one data record holding a sweep of two
-        // rays with four 8-bit gates each.
-        public static DataFile Sigmet()
+        // ingest header record (DB_DBZ unless types are given, PPI task) and one data record
+        // holding a sweep of two rays with four 8-bit gates each, the same for every type.
+        public static DataFile Sigmet(params DataType[] types)
         {
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "TEST240520213015.RAW");
-            File.WriteAllBytes(path, SigmetBytes(false));
+            File.WriteAllBytes(path, SigmetBytes(false, types));
             return new DataFile(path);
         }
 
-        public static byte[] SigmetBytes(bool badMagic)
+        public static byte[] SigmetBytes(bool badMagic, params DataType[] types)
         {
+            if (types.Length == 0) types = new[] { DataType.DB_DBZ };
             byte[] f = new byte[3 * SigmetBlock];
             LE16(f, 0, 27);
             LE32(f, 4, badMagic ? 1 : f.Length);
@@ -155,16 +156,22 @@ namespace GURU2.Tests.Data
 
             int ih = SigmetBlock;
             Time(f, ih + 100);
-            LE32(f, ih + 628, 1 << (int)DataType.DB_DBZ);
+            int mask = 0;
+            foreach (DataType t in types) mask |= 1 << (int)t;
+            LE32(f, ih + 628, mask);
             LE16(f, ih + 1424, 1);
             Time(f, ih + 2168);
 
             int d = 2 * SigmetBlock;
             LE16(f, d, 1); LE16(f, d + 2, 1);
             int h = d + 12;
-            LE16(f, h + 30, 2); LE16(f, h + 34, 0x0100); LE16(f, h + 36, 8);
-            int r = h + 76;
+            for (int k = 0; k < types.Length; k++, h += 76)
+            {
+                LE16(f, h + 30, 2); LE16(f, h + 34, 0x0100); LE16(f, h + 36, 8);
+            }
+            int r = h;
             for (int ray = 0; ray < 2; ray++)
+            foreach (DataType t in types)
             {
                 LE16(f, r, unchecked((short)0x8008)); r += 2;
                 LE16(f, r, (ray * 256) << 4); LE16(f, r + 2, 0x0100); LE16(f, r + 4, ((ray * 256) + 128) << 4); LE16(f, r + 6, 0x0100);

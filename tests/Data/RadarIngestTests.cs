@@ -81,6 +81,16 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
+        public void SigmetCorrectedReflectivityAndKDPAreDecoded()
+        {
+            Sweep s = OnlySweep(FileIngest.Ingest(RadarFiles.Sigmet(DataType.DB_DBZ, DataType.DB_DBZC, DataType.DB_KDP)));
+            Assert.Equal(new[] { "REF", "DBZC", "KDP" }, s.Products);
+            Assert.Equal(20f, s.Rays[1].Moments[1][1]);
+            // 8-bit KDP is on a log scale: 104 is -0.25 * 600^(23/126) / 5.3 cm.
+            Assert.Equal(-0.25 * Math.Pow(600, 23 / 126.0) / 5.3, s.Rays[1].Moments[2][1], 4);
+        }
+
+        [Fact]
         public void LevelIIFileBecomesAVolume()
         {
             Sweep s = OnlySweep(FileIngest.Ingest(RadarFiles.Level2(0)));
