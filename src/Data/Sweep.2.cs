@@ -395,7 +395,7 @@ namespace GURU2.Data
                     case 4:
                         r.RotationAngle = r.Azimuth;
                         r.ActualTiltAngle = r.RawElevation;
-                        if (RAW.HRDLatitudes.Count() > 0)
+                        if (RAW.HRDLatitudes.Count() > x)
                             r.RadarLocation = new GlobalPosition(new GlobalCoordinates(RAW.HRDLatitudes[x], RAW.HRDLongitudes[x]), RAW.HRDAltitudes[x]);
                         else
                             r.RadarLocation = new GlobalPosition(new GlobalCoordinates(RadarInfo.Latitude, RadarInfo.Longitude), RadarInfo.AltitudeMSL + RadarInfo.AntennaHeightAGL);
@@ -1033,6 +1033,8 @@ namespace GURU2.Data
 
                 foreach (NormanNC nc in NCFiles)
                 {
+                    if (!ShortNames.ContainsKey(nc.Moment))
+                        continue;
                     float Min = float.PositiveInfinity;
                     float Max = float.NegativeInfinity;
 
@@ -1193,12 +1195,14 @@ namespace GURU2.Data
             MedianAngularSpacing = Spacings[Spacings.Count / 2];
             // A zero median means more than half the steps were stationary. The median of the
             // nonzero steps is used instead, so AngleDivisor is not zero. If every step is zero,
-            // the value stays 0.
+            // the beam width is used.
             if (MedianAngularSpacing == 0)
             {
                 Spacings = Spacings.Where(x => x != 0).ToList();
                 if (Spacings.Count > 0)
                     MedianAngularSpacing = Spacings[Spacings.Count / 2];
+                else
+                    MedianAngularSpacing = RadarInfo.BeamWidth;
             }
 
             // The lookup table bins rotation angles at twice the median spacing. Each ray goes
