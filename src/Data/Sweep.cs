@@ -565,7 +565,7 @@ namespace GURU2.Data
                     case 4:
                         ray.RotationAngle = ray.Azimuth;
                         ray.ActualTiltAngle = ray.RawElevation;
-                        if (RAW.HRDLatitudes.Count() > 0)
+                        if (RAW.HRDLatitudes.Count() > r)
                         {
                             ray.RadarLocation = new GlobalPosition(
                                 new GlobalCoordinates(RAW.HRDLatitudes[r], RAW.HRDLongitudes[r]), RAW.HRDAltitudes[r]);
@@ -1059,7 +1059,8 @@ namespace GURU2.Data
 
             if (RadarInfo.Name.StartsWith("COW1"))
             {
-                if ((GetStartTime() - new DateTime(2022, 4, 13, 15, 0, 0)).TotalHours < 12)
+                double hoursSince = (GetStartTime() - new DateTime(2022, 4, 13, 15, 0, 0)).TotalHours;
+                if (hoursSince >= 0 && hoursSince < 12)
                 {
                     RadarInfo.Latitude = 36.442701;
                     RadarInfo.Longitude = -89.898303;
@@ -1218,20 +1219,19 @@ namespace GURU2.Data
             Units = new Dictionary<string, string>();
             Products = new List<string>();
             Dictionary<string, string> ProductTranslation = new Dictionary<string, string>();
-            // Moments not listed here add no product, but their data is still added to each ray's
-            // moments below.
+            // Moments not listed here add no product, and their data is skipped below.
             foreach (string m in nMoments)
             {
                 switch (m)
                 {
                     case "Corrected_Intensity":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ProductTranslation.Add("Corrected_Intensity", "REF");
                         break;
                     case "Radial_Velocity":
                         Products.Add("VEL");
-                        Units.Add("VEL", "m/s");
+                        Units["VEL"] = "m/s";
                         ProductTranslation.Add("Radial_Velocity", "VEL");
                         break;
                     case "Width":
@@ -1241,7 +1241,7 @@ namespace GURU2.Data
                         break;
                     case "Differential_Reflectivity":
                         Products.Add("ZDR");
-                        Units.Add("ZDR", "dB");
+                        Units["ZDR"] = "dB";
                         ProductTranslation.Add("Differential_Reflectivity", "ZDR");
                         break;
                     case "RhoHV":
@@ -1261,17 +1261,17 @@ namespace GURU2.Data
                         break;
                     case "Reflectivity":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ProductTranslation.Add("Reflectivity", "REF");
                         break;
                     case "ReflectivityLowPRF":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ProductTranslation.Add("ReflectivityLowPRF", "REF");
                         break;
                     case "Velocity":
                         Products.Add("VEL");
-                        Units.Add("VEL", "m/s");
+                        Units["VEL"] = "m/s";
                         ProductTranslation.Add("Velocity", "VEL");
                         break;
                     case "SpectrumWidth":
@@ -1291,17 +1291,17 @@ namespace GURU2.Data
                         break;
                     case "SignalToNoise":
                         Products.Add("SNR");
-                        Units.Add("SNR", "dB");
+                        Units["SNR"] = "dB";
                         ProductTranslation.Add("SignalToNoise", "SNR");
                         break;
                     case "SignalToNoiseLowPRF":
                         Products.Add("SNR");
-                        Units.Add("SNR", "dB");
+                        Units["SNR"] = "dB";
                         ProductTranslation.Add("SignalToNoiseLowPRF", "SNR");
                         break;
                     case "Zdr":
                         Products.Add("ZDR");
-                        Units.Add("ZDR", "dB");
+                        Units["ZDR"] = "dB";
                         ProductTranslation.Add("Zdr", "ZDR");
                         break;
                     case "ReflectivityPRF2":
@@ -1309,6 +1309,15 @@ namespace GURU2.Data
                         Units.Add("REF_2", "dBZ");
                         ProductTranslation.Add("ReflectivityPRF2", "REF_2");
                         break;
+                }
+
+                // A later moment that maps to a product already listed, such as ReflectivityLowPRF
+                // after Reflectivity, keeps its own name, so product names stay distinct.
+                if (ProductTranslation.ContainsKey(m) && Products.IndexOf(ProductTranslation[m]) < Products.Count - 1)
+                {
+                    Units[m] = Units[ProductTranslation[m]];
+                    Products[Products.Count - 1] = m;
+                    ProductTranslation[m] = m;
                 }
             }
 
@@ -1324,6 +1333,8 @@ namespace GURU2.Data
                 // Get each set of gates
                 foreach (NormanNC NC in NCFiles)
                 {
+                    if (!ProductTranslation.ContainsKey(NC.Moment))
+                        continue;
                     float min = float.PositiveInfinity;
                     float max = float.NegativeInfinity;
                     moments.Add(NC.Data[r]);

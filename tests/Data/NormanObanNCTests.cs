@@ -74,6 +74,49 @@ namespace GURU2.Tests.Data
             }
         }
 
+        // A moment with no product code is left out of the rays, and a second reflectivity keeps
+        // its own name.
+        [Fact]
+        public void NormanPackageWithExtraMomentsBecomesASweep()
+        {
+            string path = Path.Combine(dir, "GPK.NORMAN.KOUN.zip");
+            using (ZipArchive za = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                float v = 10f;
+                foreach (string m in new[] { "Kdp", "Reflectivity", "ReflectivityLowPRF" })
+                {
+                    H5File f = new H5File
+                    {
+                        ["Azimuth"] = new float[] { 0f, 1f }, ["GateWidth"] = new float[] { 75f, 75f }, ["BeamWidth"] = new float[] { 0.9f, 0.9f },
+                        [m] = new float[,] { { v, v }, { v, v } }
+                    };
+                    f.Attributes = new Dictionary<string, object>
+                    {
+                        ["radarName-value"] = "KOUN", ["Latitude"] = 35.2, ["Longitude"] = -97.4, ["Height"] = 370.0, ["Elevation"] = 0.5,
+                        ["RangeToFirstGate"] = 2000.0, ["Time"] = 1717243200.0, ["TypeName"] = m,
+                        ["MissingData"] = -99900.0, ["RangeFolded"] = -99901.0, ["Nyquist_Vel-value"] = 28.5
+                    };
+                    string nc = Write("KOUN_20240601-120000_" + m + ".nc", f);
+                    za.CreateEntryFromFile(nc, Path.GetFileName(nc));
+                    v += 10f;
+                }
+                using (StreamWriter w = new StreamWriter(za.CreateEntry("guru-pk.txt").Open())) w.Write("FRMT denormanized-01\nDATA *\n");
+            }
+
+            bool had = ApplicationData.Folders.TryGetValue("Staging", out string keep);
+            ApplicationData.Folders["Staging"] = dir + Path.DirectorySeparatorChar;
+            try
+            {
+                Sweep s = Assert.Single(Assert.IsType<RadarVolume>(Assert.Single(FileIngest.Ingest(path))).Sweeps);
+                Assert.Equal(new[] { "REF", "ReflectivityLowPRF" }, s.Products);
+                Assert.Equal(new[] { 20f, 30f }, s.Rays[0].Moments.Select(x => x[0]));
+            }
+            finally
+            {
+                if (had) ApplicationData.Folders["Staging"] = keep; else ApplicationData.Folders.Remove("Staging");
+            }
+        }
+
         [Fact]
         public void MissingAttributesAreReportedByTheLoaders()
         {
