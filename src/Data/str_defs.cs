@@ -871,8 +871,8 @@ namespace GURU2.Data
     }
 
     /// <summary>
-    /// This holds task numbers, names, the hybrid count and state, a 2-byte pad, a time record, ten
-    /// classifier words and 198 reserved bytes.
+    /// This holds task numbers, names, the hybrid count and state, a 2-byte pad, a time record, six
+    /// classifier bytes and 198 reserved bytes.
     /// </summary>
     public class TaskEndInfoStructure
     {
@@ -898,10 +898,10 @@ namespace GURU2.Data
             // Two padding bytes follow the 2-byte TaskState before the time record.
             br.ReadBytes(2);
             x.Time = TimeStructure.FromReader(br);
-            x.EchoClassifiers = new uint[10];
+            x.EchoClassifiers = new uint[6];
             for(int i = 0; i < x.EchoClassifiers.Length; i++)
             {
-                x.EchoClassifiers[i] = br.ReadUInt32();
+                x.EchoClassifiers[i] = br.ReadByte();
             }
             br.ReadBytes(198);
             return x;
