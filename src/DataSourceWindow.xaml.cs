@@ -240,8 +240,11 @@ namespace GURU2
             {
                 if (ds.selectWindow == null)
                 {
-                    ds.DownloadSites();
-                    ds.selectWindow = new RadarSelectWindow(ds);
+                    lock (ds)
+                    {
+                        ds.DownloadSites();
+                        ds.selectWindow = new RadarSelectWindow(ds);
+                    }
                 }
             }
 
@@ -342,12 +345,12 @@ namespace GURU2
 
         private void btnFTPTest_Click(object sender, RoutedEventArgs e)
         {
-            // Takes the listbox index at click time and passes it by value to a pool thread, so
+            // Takes the selected source at click time and passes it to a pool thread, so
             // the download does not block the UI.
             int iDatasource = lbFTPSources.SelectedIndex;
             if (iDatasource != -1)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(TestFTP), iDatasource);
+                System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(TestFTP), DataSourceManager.FTPSources[iDatasource]);
             }
         }
 
@@ -357,13 +360,13 @@ namespace GURU2
         /// </summary>
         private void TestFTP(object StateInfo)
         {
-            int iDatasource = (int)StateInfo;
-            DataSourceManager.FTPSources[iDatasource].DownloadSites();
+            FTPDataSource ds = (FTPDataSource)StateInfo;
+            ds.DownloadSites();
             string sTestResult = "Unable to download data source sensor names. Please check data source configuration and try again.";
-            if (DataSourceManager.FTPSources[iDatasource].Sites.Count > 0)
+            if (ds.Sites.Count > 0)
             {
-                sTestResult = "Found " + DataSourceManager.FTPSources[iDatasource].Sites.Count.ToString() + " folders which will be interpreted as sensors:\n";
-                DataSourceManager.FTPSources[iDatasource].Sites.Take(10).ToList().ForEach(x => { sTestResult += "\n" + x; });
+                sTestResult = "Found " + ds.Sites.Count.ToString() + " folders which will be interpreted as sensors:\n";
+                ds.Sites.Take(10).ToList().ForEach(x => { sTestResult += "\n" + x; });
             }
             MessageBox.Show(sTestResult);
         }
@@ -373,7 +376,7 @@ namespace GURU2
             int iDatasource = lbGRXSources.SelectedIndex;
             if (iDatasource != -1)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(TestGRX), iDatasource);
+                System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(TestGRX), DataSourceManager.GRLevelXSources[iDatasource]);
             }
         }
 
@@ -383,13 +386,16 @@ namespace GURU2
         /// </summary>
         private void TestGRX(object StateInfo)
         {
-            int iDatasource = (int)StateInfo;
-            DataSourceManager.GRLevelXSources[iDatasource].DownloadSites();
+            NEXRADL2DataSource ds = (NEXRADL2DataSource)StateInfo;
             string sTestResult = "Unable to download data source sensor names. Please check data source configuration and try again.";
-            if (DataSourceManager.GRLevelXSources[iDatasource].Sites.Count > 0)
+            lock (ds)
             {
-                sTestResult = "Found " + DataSourceManager.GRLevelXSources[iDatasource].Sites.Count.ToString() + " folders which will be interpreted as sensors:\n";
-                DataSourceManager.GRLevelXSources[iDatasource].Sites.Take(10).ToList().ForEach(x => { sTestResult += "\n" + x; });
+                ds.DownloadSites();
+                if (ds.Sites.Count > 0)
+                {
+                    sTestResult = "Found " + ds.Sites.Count.ToString() + " folders which will be interpreted as sensors:\n";
+                    ds.Sites.Take(10).ToList().ForEach(x => { sTestResult += "\n" + x; });
+                }
             }
             MessageBox.Show(sTestResult);
         }
