@@ -87,7 +87,7 @@ namespace GURU2
         {
             if (!double.IsNegativeInfinity(Value))
             {
-                txt.Text = Value.ToString();
+                txt.Text = Value.ToString(CultureInfo.InvariantCulture);
             }
             else
             {
@@ -835,11 +835,13 @@ namespace GURU2
             Deployment.Radars.Clear();
             Deployment.Duals.Clear();
             Deployment.Mesonets.Clear();
+            Deployment.Nonmesonets.Clear();
             Deployment.Pods.Clear();
 
             SelectedRadar = -1;
             SelectedDual = -1;
             SelectedMesonet = -1;
+            SelectedNonmesonet = -1;
             SelectedPod = -1;
 
             Deployment.LoadFromFile(path);
@@ -847,6 +849,7 @@ namespace GURU2
             UpdateDualRadarListBox();
             UpdateDualsListBox();
             UpdateMMListBox();
+            UpdateNVListBox();
             UpdatePodListBox();
         }
         /// <summary>
@@ -857,11 +860,13 @@ namespace GURU2
             Deployment.Radars.Clear();
             Deployment.Duals.Clear();
             Deployment.Mesonets.Clear();
+            Deployment.Nonmesonets.Clear();
             Deployment.Pods.Clear();
 
             SelectedRadar = -1;
             SelectedDual = -1;
             SelectedMesonet = -1;
+            SelectedNonmesonet = -1;
             SelectedPod = -1;
 
             Deployment.LoadFromFileContents(content);
@@ -869,6 +874,7 @@ namespace GURU2
             UpdateDualRadarListBox();
             UpdateDualsListBox();
             UpdateMMListBox();
+            UpdateNVListBox();
             UpdatePodListBox();
         }
 
@@ -1062,7 +1068,7 @@ namespace GURU2
         private void btnUseALPACAS_Click(object sender, RoutedEventArgs e)
         {
             if (lbALPACASDeployments.SelectedIndex == -1) return;
-            Deployment.LoadFromFileContents(Deployment.ALPACAS_Deployments.Values.ToList()[lbALPACASDeployments.SelectedIndex]);
+            ImportContent(Deployment.ALPACAS_Deployments.Values.ToList()[lbALPACASDeployments.SelectedIndex]);
             Renderer.RerenderAll();
         }
     }
