@@ -97,6 +97,9 @@ namespace GURU2.DirectX
             if (App.OverrideDPI != 0)
                 Rendering.Renderer.DPIScale = App.OverrideDPI;
 
+            if (width == 0 || height == 0)
+                return;
+
             RenderEngine.Reinitialize(width, height);
 
             int textureWidth = width;
@@ -226,6 +229,13 @@ namespace GURU2.DirectX
             if (DesignerProperties.GetIsInDesignMode(this))
             {
                 return;
+            }
+
+            if (DX9Image != null)
+            {
+                EndRendering();
+                DX9Image.IsFrontBufferAvailableChanged -= OnIsFrontBufferAvailableChanged;
+                DX9Image.Dispose();
             }
 
             DX9Image = new ManagedDX9Image();
