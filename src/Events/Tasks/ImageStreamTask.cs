@@ -263,6 +263,7 @@ namespace GURU2.Events.Tasks
 				if (idx == -1) return;
 
 				List<string> RemainingProducts = new List<string>(Products);
+				List<string> FailedFiles = new List<string>();
 				foreach (string skipped in SkippedProducts)
 				{
 					RemainingProducts.Remove(skipped);
@@ -296,11 +297,23 @@ namespace GURU2.Events.Tasks
 					catch (Exception ex)
 					{
 						Program.Print(System.Drawing.Color.PowderBlue, "XmitImg", "Error: " + ex.Message);
+						FailedFiles.Add(file);
+						continue;
 					}
 
 					Program.Print(System.Drawing.Color.PowderBlue, "XmitImg", "Uploaded: " + fileName);
 					System.Threading.Thread.Sleep(1000);
 				}
+
+				for (int i = LoadedFiles.Count - 1; i >= 0; i--)
+				{
+					if (FailedFiles.Contains(LoadedFiles[i]))
+					{
+						LoadedFiles.RemoveAt(i);
+						RemainingProducts.RemoveAt(i);
+					}
+				}
+				Products = RemainingProducts.ToArray();
 				#endregion
 				#endregion
 
