@@ -219,6 +219,8 @@ namespace GURU2.Exports
                                 Sensors.Add(Columns[1]);
                             }
 
+                            HostSensorsByID[H].Clear();
+                            HostSensorIDsByName[H].Clear();
                             for (int S = 0; S < Indices.Count; ++S)
                             {
                                 HostSensorsByID[H].Add(Indices[S], Sensors[S]);
