@@ -163,7 +163,7 @@ namespace GURU2.GIS
 
             bg.BeamHeightASL = bg.GravitationalRadius - bg.FinalEarthRadius;
             bg.BeamHeightARL = bg.BeamHeightASL - bg.EmitterHeightASL;
-            bg.FlatEarthDifference = bg.BeamHeightASL - bg.VerticalBeamDisplacement;
+            bg.FlatEarthDifference = bg.BeamHeightASL - bg.VerticalBeamDisplacement - bg.EmitterHeightASL;
 
             return bg;
         }
@@ -206,9 +206,11 @@ namespace GURU2.GIS
             // Law of sines in the triangle centre-radar-target. The angle at the radar is 90° + e,
             // so cos e = sin θ · target radius / range, and e = 90° - asin of that.
             double U = Math.Sin(radadj) / cartDist * TargetGRadius;
-            // Asin returns at most 90°, so EmitterAngle here is never negative; a U above 1 from
-            // rounding gives NaN.
+            // Asin returns at most 90°, so the sign is taken from whether the target lies below the
+            // radar's local horizontal; a U above 1 from rounding gives NaN.
             bg.EmitterAngle = 90 - AngleMath.Degrees(Math.Asin(U));
+            if (TargetGRadius * Math.Cos(radadj) < bg.InitialEarthRadius + bg.EmitterHeightASL)
+                bg.EmitterAngle = -bg.EmitterAngle;
 
             bg.EffectiveAngle = bg.EmitterAngle + bg.AngleAdjustment;
             bg.BeamRange = cartDist;
@@ -224,7 +226,7 @@ namespace GURU2.GIS
 
             bg.BeamHeightASL = bg.GravitationalRadius - bg.FinalEarthRadius;
             bg.BeamHeightARL = bg.BeamHeightASL - bg.EmitterHeightASL;
-            bg.FlatEarthDifference = bg.BeamHeightASL - bg.VerticalBeamDisplacement;
+            bg.FlatEarthDifference = bg.BeamHeightASL - bg.VerticalBeamDisplacement - bg.EmitterHeightASL;
 
 
             return bg;
