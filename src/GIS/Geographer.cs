@@ -135,6 +135,7 @@ namespace GURU2.GIS
 						int fIndex = Layer.SHPNames.IndexOf(Feature);
 						Layer.SHPNames.RemoveAt(fIndex);
 						Layer.SHPMetadata.RemoveAt(fIndex);
+						Layer.SHPVisibility.RemoveAt(fIndex);
 					}
 				}
 			}
@@ -163,13 +164,10 @@ namespace GURU2.GIS
 				{
 					sw.WriteLine("FEAT " + Layer.SHPNames[i]);
 
-					for (int j = 0; j < Layer.SHPMetadata.Count; j++)
-					{
-						ShapefileMetadata Shapefile = Layer.SHPMetadata[j];
-						string lvis = "LVIS ";
-						Shapefile.FeatureLayers.ForEach(x => lvis += x.Render.ToString() + " ");
-						sw.WriteLine(lvis);
-					}
+					ShapefileMetadata Shapefile = Layer.SHPMetadata[i];
+					string lvis = "LVIS ";
+					Shapefile.FeatureLayers.ForEach(x => lvis += x.Render.ToString() + " ");
+					sw.WriteLine(lvis);
 				}
 			}
 			sw.Close();
@@ -915,8 +913,8 @@ namespace GURU2.GIS
 		public static string Subdomain = null;
 		public static double MinLat = double.NegativeInfinity;
 		public static double MinLon = double.NegativeInfinity;
-		public static double MaxLat = double.NegativeInfinity;
-		public static double MaxLon = double.NegativeInfinity;
+		public static double MaxLat = double.PositiveInfinity;
+		public static double MaxLon = double.PositiveInfinity;
 
 		/// <summary>
 		/// Merges all road archives in a folder, removes duplicate records, renumbers them and

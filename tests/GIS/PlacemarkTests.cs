@@ -77,6 +77,45 @@ namespace GURU2.Tests.GIS
         }
 
         [Fact]
+        public void GISLayerVisibilityStaysWithItsFeatureWhenAPackageIsGone()
+        {
+            LoadFont();
+            string root = Path.Combine(Path.GetTempPath(), "guru2-gis-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(root + "Resources");
+            // LoadGISSettings reads Executable + "Resources\\uscities.csv" first.
+            File.Copy(Path.Combine(Resources, "uscities.csv"), root + "Resources\\uscities.csv");
+            File.WriteAllLines(root + "GIS.cfg", new[] { "DATA 0", "LAYR Roads", "INDX 0", "GVIS True", "SVIS True True False", "FEAT A", "FEAT B", "FEAT C" });
+            string keepCfg, keepExe;
+            bool hadCfg = ApplicationData.Folders.TryGetValue("Configuration", out keepCfg);
+            bool hadExe = ApplicationData.Folders.TryGetValue("Executable", out keepExe);
+            List<ShapefileMetadata> keepPackages = Geographer.ShapefilePackages;
+            int sets = Geographer.PlacemarkSets.Count;
+            ApplicationData.Folders["Configuration"] = root;
+            ApplicationData.Folders["Executable"] = root;
+            try
+            {
+                Geographer.GISLayers.Clear();
+                Geographer.ShapefilePackages = new List<ShapefileMetadata> { new ShapefileMetadata("A") { Name = "A" }, new ShapefileMetadata("C") { Name = "C" } };
+
+                Geographer.LoadGISSettings();
+
+                // Package B is gone: C keeps its own (hidden) flag.
+                GISLayerMetadata layer = Assert.Single(Geographer.GISLayers);
+                Assert.Equal(new[] { "A", "C" }, layer.SHPNames);
+                Assert.Equal(new[] { true, false }, layer.SHPVisibility);
+            }
+            finally
+            {
+                Geographer.GISLayers.Clear();
+                Geographer.ShapefilePackages = keepPackages;
+                Geographer.PlacemarkSets.RemoveRange(sets, Geographer.PlacemarkSets.Count - sets);
+                if (hadCfg) ApplicationData.Folders["Configuration"] = keepCfg; else ApplicationData.Folders.Remove("Configuration");
+                if (hadExe) ApplicationData.Folders["Executable"] = keepExe; else ApplicationData.Folders.Remove("Executable");
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
         public void BadCitiesFilesThrow()
         {
             string path = Path.Combine(Path.GetTempPath(), "guru2-cities-" + Guid.NewGuid().ToString("N") + ".csv");
