@@ -29,9 +29,13 @@ namespace GURU2.GIS
         {
             lock (LockObject)
             {
-                // A request for the current state does nothing, so repeated calls never launch a
-                // second thread.
-                if (NewStatus == isRunning) return;
+                // A request for the current state launches nothing, so repeated calls never launch a
+                // second thread. A start request still clears a stop that is not yet noticed.
+                if (NewStatus == isRunning)
+                {
+                    if (NewStatus) ExitTrigger.Value = false;
+                    return;
+                }
 
                 if (NewStatus && !isRunning)
                 {
@@ -79,9 +83,11 @@ namespace GURU2.GIS
             left += 8;
 
             int end = page_content.IndexOf("</td>", left);
+            if (end == -1) return DateTime.MinValue;
             string date = page_content.Substring(left, end - left);
 
-            return DateTime.Parse(date.Trim());
+            DateTime parsed;
+            return DateTime.TryParse(date.Trim(), out parsed) ? parsed : DateTime.MinValue;
         }
 
         private static async Task<byte[]> GetFile()
@@ -139,7 +145,12 @@ namespace GURU2.GIS
 
             Program.Print(Color.LightSteelBlue, "NWS-LSR", "Stopped.");
 
-            lock (LockObject) isRunning = false;
+            lock (LockObject)
+            {
+                // A start request that arrived after the loop ended has cleared the flag.
+                if (ExitTrigger.Value) isRunning = false;
+                else ThreadManager.LaunchThread(Monitor, ref ExitTrigger, "LSR Monitor", ThreadPriority.Normal);
+            }
         }
 
         /// <summary>
@@ -237,6 +248,8 @@ namespace GURU2.GIS
 
             // Each field is given its new geometry before the old one is disposed, so the field
             // never holds a disposed buffer. The same order is used for all four groups.
+            lock (GeometryLock)
+            {
             TemporalPlaceLabelGeometry temp = LSR_Geometry_Tornado;
             LSR_Geometry_Tornado = tl;
             temp?.Dispose();
@@ -252,15 +265,19 @@ namespace GURU2.GIS
             temp = LSR_Geometry_Flood;
             LSR_Geometry_Flood = tllll;
             temp?.Dispose();
+            }
         }
 
         static TemporalPlaceLabelGeometry LSR_Geometry_Tornado = null;
         static TemporalPlaceLabelGeometry LSR_Geometry_Hail = null;
         static TemporalPlaceLabelGeometry LSR_Geometry_Wind = null;
         static TemporalPlaceLabelGeometry LSR_Geometry_Flood = null;
+        static object GeometryLock = new object();
 
         public static void Draw(float WindowWidth, float WindowHeight, int UnixTime, RenderSurface rs)
         {
+            lock (GeometryLock)
+            {
             // The label buffers are drawn as point lists.
             Renderer.device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.PointList;
             Renderer.device.ImmediateContext.InputAssembler.InputLayout = Renderer.TXT_GeographicalTemporalInputLayout;
@@ -330,6 +347,7 @@ namespace GURU2.GIS
             // The fill colour is reset to opaque white so later text drawing does not inherit the
             // flood colour.
             Renderer.TXT_FillColor.Set(new Color4(1, 1, 1, 1));
+            }
         }
     }
 }

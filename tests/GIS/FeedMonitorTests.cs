@@ -110,6 +110,16 @@ namespace GURU2.Tests.GIS
         }
 
         [Fact]
+        public async Task StormReportListingWithoutADateGivesNoTime()
+        {
+            files["/data/gis/shape/4326/us/"] = Listing("lsr_24hour.zip", "-");
+            Assert.Equal(DateTime.MinValue, await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
+
+            files["/data/gis/shape/4326/us/"] = Encoding.ASCII.GetBytes("<a href=\"lsr_24hour.zip\">lsr_24hour.zip</a> <td align=\"right\">2026-05-15 22:15");
+            Assert.Equal(DateTime.MinValue, await Fetch<DateTime>(typeof(LSRMonitor), "GetFileUpdateTime"));
+        }
+
+        [Fact]
         public async Task WarningsAndWatchesArePolledAndParsed()
         {
             files["/data/gis/shape/4326/us/"] = Listing("current_ww.zip", "2026-05-15 22:20");
