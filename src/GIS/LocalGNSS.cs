@@ -325,6 +325,7 @@ namespace GURU2.GIS
                             if (startInd == -1) { SerialBuffer.Clear(); SerialBuffer.Append(buffer.Substring(buffer.LastIndexOf('*'))); break; }
                             endInd = buffer.IndexOf('*', startInd);
                         }
+                        if (endInd == -1) { SerialBuffer.Clear(); SerialBuffer.Append(buffer.Substring(startInd)); }
                     }
                 }
                 // Framed messages are dropped unparsed while disconnected, because the list is
