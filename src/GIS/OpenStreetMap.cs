@@ -231,7 +231,13 @@ namespace GURU2.GIS
 				// The early return keeps RoadLookup null, so GetRoadName returns "" while the
 				// layer is hidden or not loaded.
 				if (geometry == null || style == null || App.OSM_ShowLayer == 0)
+				{
+					GURU2.Rendering.Renderer.device.ImmediateContext.End(queryA);
+					queryA.Dispose();
+					disjointQ.Dispose();
+					queryB.Dispose();
 					return;
+				}
 
 				float dpi = (float)Rendering.Renderer.DPIScale;
 
@@ -438,12 +444,15 @@ namespace GURU2.GIS
 			SpatialIndex = null;
 			SpatialIndexIDMap = null;
 
-			GURU2.Rendering.GISGeometry temp_geometry = geometry;
-			// The field is cleared before disposal so nothing picks up geometry that is being
-			// disposed.
-			geometry = null;
-			if (temp_geometry != null)
-				temp_geometry.Dispose();
+			lock (GURU2.Rendering.Renderer.device)
+			{
+				GURU2.Rendering.GISGeometry temp_geometry = geometry;
+				// The field is cleared before disposal so nothing picks up geometry that is being
+				// disposed.
+				geometry = null;
+				if (temp_geometry != null)
+					temp_geometry.Dispose();
+			}
 
 			List<FeatureLayerMetadata> temp_layers = layers;
 			layers = null;
@@ -611,8 +620,8 @@ namespace GURU2.GIS
 			// One name is made per DBF row, so the list index plus 1 matches the record number.
 			for (int j = 0; j < (uint)dbf.RecordCount; j++)
 			{
-				string place = dbf.Records[j].Values[name_idx].ToString();
-				string road = dbf.Records[j].Values[ref_idx].ToString();
+				string place = name_idx < 0 ? "" : dbf.Records[j].Values[name_idx].ToString();
+				string road = ref_idx < 0 ? "" : dbf.Records[j].Values[ref_idx].ToString();
 
 				string combined = null;
 
