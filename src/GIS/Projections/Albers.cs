@@ -107,10 +107,11 @@ namespace GURU2.GIS.Projections
             // stays within [-1, 1].
             double lat = AngleMath.Radians(90);
             double temp = Math.Sin(lat);
+            double e = Math.Sqrt(a * a - b * b) / a;
 
-            qp = temp / (1 - Math.E * Math.E * temp * temp);
-            qp -= 1.0 / (2 * Math.E) * Math.Log((1.0 - Math.E * temp) / (1.0 + Math.E * temp));
-            qp *= (1.0 - Math.E * Math.E);
+            qp = temp / (1 - e * e * temp * temp);
+            qp -= 1.0 / (2 * e) * Math.Log((1.0 - e * temp) / (1.0 + e * temp));
+            qp *= (1.0 - e * e);
         }
 
         public override double[] GetProjectedCoordinates(double Latitude, double Longitude)
@@ -118,7 +119,7 @@ namespace GURU2.GIS.Projections
             // The input is converted to an authalic latitude before projecting.
             Latitude = GetAuthalicLatitude(Latitude);
             double temp = n * (AngleMath.Radians(Longitude) - RadLongitudeOrigin);
-            double temp2 = 6378100.0 * Math.Sqrt(C - 2 * n * Math.Sin(AngleMath.Radians(Latitude))) / n;
+            double temp2 = AuthalicRadius * Math.Sqrt(C - 2 * n * Math.Sin(AngleMath.Radians(Latitude))) / n;
             double temp3 = temp2 * Math.Sin(temp);
             // Y grows northward. It is zero at the origin latitude only when the radius here
             // equals p0.
@@ -153,10 +154,11 @@ namespace GURU2.GIS.Projections
 
             double temp2 = Math.Sin(temp);
 
+            double e = Math.Sqrt(SemiMajorAxis * SemiMajorAxis - SemiMinorAxis * SemiMinorAxis) / SemiMajorAxis;
             double temp3 = Double.NegativeInfinity;
-            temp3 = temp2 / (1 - Math.E * Math.E * temp2 * temp2);
-            temp3 -= 1.0 / (2 * Math.E) * Math.Log((1.0 - Math.E * temp2) / (1.0 + Math.E * temp2));
-            temp3 *= (1.0 - Math.E * Math.E);
+            temp3 = temp2 / (1 - e * e * temp2 * temp2);
+            temp3 -= 1.0 / (2 * e) * Math.Log((1.0 - e * temp2) / (1.0 + e * temp2));
+            temp3 *= (1.0 - e * e);
             return AngleMath.Degrees(Math.Asin(temp3 / qp));
         }
 
