@@ -368,7 +368,7 @@ namespace GURU2.GIS
                 List<int[]> results = new List<int[]>(16);
                 //split and query
                 double last = x1;
-                for (double segment = Math.Ceiling(x1 / 90) * 90; segment < x2; segment += 90)
+                for (double segment = Math.Floor(x1 / 90) * 90 + 90; segment < x2; segment += 90)
                 {
                     int[] sres = GetFeatureIndices(last + 0.000001, y1, segment - 0.000001, y2);
                     results.Add(sres);
@@ -518,6 +518,7 @@ namespace GURU2.GIS
                     }
                     foreach (QuadtreeBranch child in children)
                     {
+                        child.ContainedFeatures = null;
                         fringe.Enqueue(child);
                     }
                 }
