@@ -151,9 +151,8 @@ namespace GURU2.GIS
 				coord[i] = new double[2] { bls[i].Longitude, bls[i].Latitude };
 				loc[i] = i;
 				time[i] = bls[i].Time;
-				// Earlier points flash for one second only. Only the last point stays visible for
-				// a full median interval.
-				dur[i] = (uint)1;
+				// Every point except the last stays visible until the next fix starts.
+				dur[i] = (uint)(bls[i + 1].Time - bls[i].Time);
 				label[i] = this.Name;
 				swidth[i] = 14;
 			}
