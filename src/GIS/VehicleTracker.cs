@@ -76,13 +76,14 @@ namespace GURU2.GIS
         }
         public static void Begin()
         {
-            KillPolling.Value = false;
+            Wrapper<bool> Kill = new Wrapper<bool>();
+            KillPolling = Kill;
             // Initialize runs only while the map is empty, because calling Dictionary.Add again
             // with the same IMEI would throw.
             if (VehicleIMEI.Count == 0) Initialize();
-            // End sets the shared KillPolling flag. The loop checks it only between polls, so
+            // End sets the KillPolling flag of the latest Begin. The loop checks it only between polls, so
             // stopping can take up to PollInterval.
-            ThreadManager.LaunchThread(Poller, ref KillPolling, "InReach Polling");
+            ThreadManager.LaunchThread(() => Poll(Kill), ref KillPolling, "InReach Polling");
             IsActive = true;
         }
         public static void End()
@@ -93,7 +94,11 @@ namespace GURU2.GIS
         }
         public static void Poller()
         {
-            while (!KillPolling.Value)
+            Poll(KillPolling);
+        }
+        static void Poll(Wrapper<bool> Kill)
+        {
+            while (!Kill.Value)
             {
                 try
                 {
