@@ -27,6 +27,7 @@ namespace GURU2.GIS
         private static bool isRunning = false;
         private static Wrapper<bool> ExitTrigger = new Wrapper<bool>();
         private static object LockObject = new object();
+        private static object GeometryLock = new object();
         private static HttpClient client = new HttpClient();
         private static GISGeometry4D WW_Geometry_Tornado_Warning = null;
         private static GISGeometry4D WW_Geometry_SvrTstm_Warning = null;
@@ -40,16 +41,17 @@ namespace GURU2.GIS
             {
                 // Asking for the current state does nothing. Stopping only raises the exit
                 // trigger, and isRunning is cleared when the loop actually ends.
-                if (NewStatus == isRunning) return;
+                if (NewStatus == isRunning && NewStatus != ExitTrigger.Value) return;
                 if (NewStatus && !isRunning)
                 {
                     ExitTrigger.Value = false;
+                    isRunning = true;
                     ThreadManager.LaunchThread(Monitor, ref ExitTrigger, "Warning Monitor");
                     return;
                 }
-                if (!NewStatus && isRunning)
+                if (isRunning)
                 {
-                    ExitTrigger.Value = true;
+                    ExitTrigger.Value = !NewStatus;
                 }
             }
         }
@@ -107,7 +109,7 @@ namespace GURU2.GIS
             Program.Print(Color.LightSteelBlue, "NWS-Warn", "Stopped.");
 
             //Cleanup
-            lock (LockObject) { isRunning = false; }
+            lock (LockObject) { isRunning = false; if (!ExitTrigger.Value) SetStatus(true); }
         }
         public static void ProcessZIP(string path) {
             ProcessZIP(System.IO.File.ReadAllBytes(path));
@@ -168,12 +170,14 @@ namespace GURU2.GIS
             GISGeometry4D S = SVR.Count > 0 ? GenerateGeometry(SVR, SHP, ISSUED, UPDATED, EXPIRED) : null;
             GISGeometry4D F = FFW.Count > 0 ? GenerateGeometry(FFW, SHP, ISSUED, UPDATED, EXPIRED) : null;
             // Each field is replaced before the geometry it held is disposed.
+            lock (GeometryLock) {
             GISGeometry4D KT = WW_Geometry_Tornado_Warning; WW_Geometry_Tornado_Warning = T;
             GISGeometry4D KS = WW_Geometry_SvrTstm_Warning; WW_Geometry_SvrTstm_Warning = S;
             GISGeometry4D KF = WW_Geometry_FlFlood_Warning; WW_Geometry_FlFlood_Warning = F;
             if (KT != null) KT.Dispose();
             if (KS != null) KS.Dispose();
             if (KF != null) KF.Dispose();
+            }
 
             Renderer.RerenderAll();
         }
@@ -249,6 +253,7 @@ namespace GURU2.GIS
             float LineWidth = (float)rs.render_geo.GetDPIScale().DpiScaleX * 1.5f;
             int CurrentWarningTime = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             float hww = WindowWidth / 2, hwh = WindowHeight / 2;
+            lock (GeometryLock) {
 
             if (WW_Geometry_Tornado_Warning != null || WW_Geometry_SvrTstm_Warning != null || WW_Geometry_FlFlood_Warning != null) {
                 // Shader state shared by all three layers is set once, and only when there is
@@ -305,6 +310,7 @@ namespace GURU2.GIS
                 Renderer.SHP_A.Set(1); Renderer.SHP_R.Set(1); Renderer.SHP_G.Set(0); Renderer.SHP_B.Set(0);
                 Renderer.SHP_XHalfLineWidth.Set(LineWidth / hww); Renderer.SHP_YHalfLineWidth.Set(LineWidth / hwh);
                 ExecuteTechniqueIndexed(Renderer.SHP_RenderLines2DT, WW_Geometry_Tornado_Warning.PrimitiveCount * 2);
+            }
             }
         }
         public static void ExecuteTechniqueIndexed(EffectTechnique T, int Indices) {
