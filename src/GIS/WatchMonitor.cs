@@ -21,8 +21,8 @@ namespace GURU2.GIS
     public static class WatchMonitor
     {
         /// <summary>
-        /// This method is async void, so callers cannot await it, and exceptions thrown here, such
-        /// as the missing-geometry one, never reach the caller. On a failed fetch the current
+        /// This method is async void, so callers cannot await it, and exceptions thrown here never
+        /// reach the caller. On a failed fetch, or when a watch lacks geometry, the current
         /// geometry is kept.
         /// </summary>
         public static async void SetValidTime(DateTime valid)
@@ -100,7 +100,7 @@ namespace GURU2.GIS
 
             // One watch with no points rejects the whole update, and the previous geometry stays
             // on screen.
-            if (coords.Select(x => x.Count).Contains(0)) throw new Exception("Watch lacks geometry.");
+            if (coords.Select(x => x.Count).Contains(0)) return;
 
             // The subtraction ignores DateTimeKind, so t_start is seconds since 1970 only if
             // Issued holds UTC times.
@@ -206,7 +206,7 @@ namespace GURU2.GIS
 
             // "Z" is written unconditionally, so valid must already be a UTC time. Colons are
             // percent-encoded for the query string.
-            string valid_utc = valid.ToString("yyyy-MM-ddTHH:mm:ssZ").Replace(":", "%3A");
+            string valid_utc = valid.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture).Replace(":", "%3A");
             try
             {
                 // Any failure returns null, which leaves the old outlines in place.
