@@ -96,8 +96,9 @@ namespace GURU2.GIS
                                 string[] splt = files[i].Split(new char[] { ' ' });
                                 if (splt.Length >= 3)
                                 {
-                                    long fileTime = Convert.ToInt64(splt[0]);
-                                    int fileSize = Convert.ToInt32(splt[1]);
+                                    long fileTime;
+                                    int fileSize;
+                                    if (!long.TryParse(splt[0], out fileTime) || !int.TryParse(splt[1], out fileSize)) continue;
                                     string FileName = splt[2];
 
 
