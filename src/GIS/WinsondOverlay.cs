@@ -96,6 +96,7 @@ namespace GURU2.GIS
             // The last point has no successor, so it lasts one median step, rounded up and at
             // least 1.
             Duration[idx] = (uint)Math.Max(Math.Ceiling(MedianDT), 1);
+            Trail_Duration[idx] = MaxTime - bls[idx].Time + 600;
             Labels[idx] = bls[idx].Altitude.ToString("0") + "m";
             if (!float.IsNegativeInfinity(bls[idx].ThetaE))
                 Labels[idx] += " / " + bls[idx].ThetaE.ToString("0.0") + "K";
