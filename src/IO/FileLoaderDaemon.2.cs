@@ -62,6 +62,7 @@ namespace GURU2.IO
                         for (int i = 0; i < Files.Length; i++)
                         {
                             DataFile f = null;
+                            try {
                             // .gbs files are command scripts. Each non-empty line runs through the
                             // console in file order on this thread, and no DataFile is made.
                             if (Files[i].EndsWith(".gbs")){
@@ -79,7 +80,10 @@ namespace GURU2.IO
                                 }
                                 // A kill request returns at once and does not deliver the partial
                                 // batch.
-                                if (ThreadKill.Value) return;
+                                if (ThreadKill.Value) { isLoading = false; ThreadKill.Value = false; return; }
+                            }
+                            } catch (Exception ex) {
+                                Program.Print(System.Drawing.Color.Red, "File Loader", "Failed to load " + Files[i] + ": " + ex.Message);
                             }
                             
                             
