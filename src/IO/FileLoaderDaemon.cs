@@ -65,15 +65,32 @@ namespace GURU2.IO
                         if (FilesToLoad[i].EndsWith(".gbs"))
                         {
                             // Each non-empty line is run as a console command.
-                            foreach (string line in File.ReadAllText(FilesToLoad[i]).Replace("\r", "").Split("\n".ToCharArray()))
+                            try
                             {
-                                if (line.Length > 0)
-                                    Program.winConsole.ProcessCommand(line);
+                                foreach (string line in File.ReadAllText(FilesToLoad[i]).Replace("\r", "").Split("\n".ToCharArray()))
+                                {
+                                    if (line.Length > 0)
+                                        Program.winConsole.ProcessCommand(line);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Program.Print(Color.Red, "File Loader", "Could not load " + FilesToLoad[i] + ": " + ex.Message);
                             }
                         }
                         else
                         {
-                            DataFile inFile = new DataFile(FilesToLoad[i]);
+                            DataFile inFile;
+                            try
+                            {
+                                inFile = new DataFile(FilesToLoad[i]);
+                            }
+                            catch (Exception ex)
+                            {
+                                Program.Print(Color.Red, "File Loader", "Could not load " + FilesToLoad[i] + ": " + ex.Message);
+                                ToGo--;
+                                continue;
+                            }
                             lock (inFiles)
                             {
                                 inFiles.Add(inFile);
@@ -82,7 +99,11 @@ namespace GURU2.IO
                             // A kill request stops after the current file, and files built so far
                             // in this batch are never passed to the window.
                             if (ThreadKill.Value)
+                            {
+                                isLoading = false;
+                                ThreadKill.Value = false;
                                 return;
+                            }
                         }
                     }
                     // Sorting by name before grouping keeps each sensor's list in name order.
