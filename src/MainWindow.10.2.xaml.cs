@@ -259,6 +259,8 @@ namespace GURU2
             // Padding to 3 digits keeps names the same width up to 999. The LMA export puts flash
             // epoch seconds in ScreenshotSequence, so those names carry the flash time instead.
             image.Save(Utilities.ApplicationData.Folders["Exports"] + "Screenshot_" + ScreenshotTime.ToString("yyyyMMdd'_'HHmmss") + "_" + ScreenshotSequence.ToString().PadLeft(3, '0') + ".png", System.Drawing.Imaging.ImageFormat.Png);
+            image.Dispose();
+            stream.Dispose();
 
         }
 
@@ -360,9 +362,9 @@ namespace GURU2
             // The cast keeps the division in floating point. TimeStep is the data seconds advanced
             // per video frame, e.g. Loop_Speed 600 at 30 FPS gives 20 s per frame.
             double TimeStep = (double)App.Loop_Speed / FPS;
-            // For a 3600 s span at 20 s per frame this gives 3600/20 + 1 = 181. The fraction is
-            // truncated before the +1.
-            int TotalFrames = (int)((LoopEnd - CurrentTime).TotalSeconds / TimeStep) + 1;
+            // For a 3600 s span at 20 s per frame this gives 3600/20 = 180, one per pass of the
+            // loop below. A partial step is rounded up.
+            int TotalFrames = (int)Math.Ceiling((LoopEnd - CurrentTime).TotalSeconds / TimeStep);
 
             StringBuilder arguments = new StringBuilder();
             arguments.Append("-f \"" + FileName + "\" ");
