@@ -424,10 +424,10 @@ namespace GURU2
                     var looper_slider = db.DataLooper.CursorTime - db.DataLooper.DataStart;
                     // This is the fraction of the loop elapsed. For example, a 60-minute loop with
                     // the cursor 15 minutes in gives 900 / 3600 = 0.25. A zero duration yields
-                    // NaN, which is skipped. The slider is also left alone while the user drags
-                    // it.
+                    // NaN or infinity, which is skipped. The slider is also left alone while the
+                    // user drags it.
                     double becv = looper_slider.TotalSeconds / db.DataLooper.DataDuration.TotalSeconds;
-                    if (!Double.IsNaN(becv) && !Double.IsNegativeInfinity(becv) && !SliderDrag)
+                    if (!Double.IsNaN(becv) && !Double.IsInfinity(becv) && !SliderDrag)
                         sldLooper.Value = becv;
                 }
                 // While looping, the two rectangles (pause) are shown; otherwise the polygon
