@@ -322,7 +322,7 @@ namespace GURU2
 				// 90 - azimuth turns the bearing into an angle from the x axis. Azimuth 90 gives
 				// dx = radius and dy = 0.
 				double dx = Math.Cos(AngleMath.Radians(90 - sat.Azimuth)) * radius;
-				double dy = Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
+				double dy = -Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
 
 				Ellipse e = new Ellipse();
 				e.HorizontalAlignment = HorizontalAlignment.Left;
@@ -362,7 +362,7 @@ namespace GURU2
 				double radius = 75 - (((double)sat.Elevation / 90.0) * 75);
 
 				double dx = Math.Cos(AngleMath.Radians(90 - sat.Azimuth)) * radius;
-				double dy = Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
+				double dy = -Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
 
 				Ellipse e = new Ellipse();
 				e.HorizontalAlignment = HorizontalAlignment.Left;
@@ -397,7 +397,7 @@ namespace GURU2
 				double radius = 75 - (((double)sat.Elevation / 90.0) * 75);
 
 				double dx = Math.Cos(AngleMath.Radians(90 - sat.Azimuth)) * radius;
-				double dy = Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
+				double dy = -Math.Sin(AngleMath.Radians(90 - sat.Azimuth)) * radius;
 
 				Ellipse e = new Ellipse();
 				e.HorizontalAlignment = HorizontalAlignment.Left;
