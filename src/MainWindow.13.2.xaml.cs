@@ -471,8 +471,16 @@ namespace GURU2 {
                 // The extension check is case-sensitive. A name ending in neither "kmz" nor "kml"
                 // leaves kml_data empty, and nothing is imported.
                 if (kmz_file.EndsWith("kmz")) {
-                    MemoryStream stream = new MemoryStream(File.ReadAllBytes(kmz_file));
-                    ZipArchive arch = new ZipArchive(stream);
+                    MemoryStream stream;
+                    ZipArchive arch;
+                    try {
+                        stream = new MemoryStream(File.ReadAllBytes(kmz_file));
+                        arch = new ZipArchive(stream);
+                    }
+                    catch (Exception ex) {
+                        Program.Print(System.Drawing.Color.Red, "KML", ex.Message);
+                        return;
+                    }
                     
                     ZipArchiveEntry doc_kml = null;
                     // Entries are matched by file name, not full path, so a doc.kml inside any
@@ -517,11 +525,12 @@ namespace GURU2 {
                         List<DateTime> time_list = new List<DateTime>();
                         List<double[]> ll_list = new List<double[]>();
 
-                        // The breadth-first search starts from the first two top-level nodes.
+                        // The breadth-first search starts from up to the first two top-level nodes.
                         // Placemark elements are read directly and never descended into; every
                         // other node is queued so nested Folders and Documents are reached.
                         search_queue.Enqueue(xmlDoc.ChildNodes[0]);
-                        search_queue.Enqueue(xmlDoc.ChildNodes[1]);
+                        if (xmlDoc.ChildNodes.Count > 1)
+                            search_queue.Enqueue(xmlDoc.ChildNodes[1]);
                         while (search_queue.Count > 0) {
                             XmlNode cnode = search_queue.Dequeue();
                             XmlNodeList cnodes = cnode.ChildNodes;
