@@ -331,6 +331,7 @@ namespace GURU2
                 lblClosestInstrument.Content = "";
 
                 // Rebuild Pod list
+                Tools.DeploymentTool.RetrievablePods = new List<Operations.DeployedPod>();
                 lbRetrieveInstrument.Items.Clear();
             }
             // The sky plot is redrawn whenever a populated constellation exists, whether or not
