@@ -49,10 +49,10 @@ namespace GURU2
                 double dy = ps[1].Y - ps[0].Y;
                 double dist = Math.Sqrt(dx * dx + dy * dy);
 
-                // ps[0] plus the full offset lands on the second touch point, so zoom anchors
-                // there while panning uses the midpoint.
-                double pinchX = ps[0].X + dx;
-                double pinchY = ps[0].Y + dy;
+                // ps[0] plus half the offset lands between the touch points, so zoom anchors
+                // at the midpoint, as panning does.
+                double pinchX = ps[0].X + dx / 2.0;
+                double pinchY = ps[0].Y + dy / 2.0;
                 Point pinchCenter = new Point(ps.Average(x => x.X), ps.Average(x => x.Y));
 
                 // Panning moves the view from the previous midpoint to the current one, so both
