@@ -856,6 +856,12 @@ namespace GURU2
             foreach (var list in volume.CutsByAngle)
                 AllMarked &= list[0].Marked;
 
+            if (!AllMarked)
+            {
+                MessageBox.Show("Unable to extract pseudo-RHI.");
+                return;
+            }
+
             // Holds one [longitude, latitude] marker per elevation angle, taken from the first cut
             // at that angle.
             double[][] Markers = new double[(volume.CutsByAngle.Count) ][];
