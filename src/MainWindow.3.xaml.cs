@@ -293,9 +293,9 @@ namespace GURU2
 
         private void UpdateRenderSurfaceSize(RenderSurface rs)
         {
-            int r = DataGrid.RowDefinitions.Count() / Rows, c = DataGrid.ColumnDefinitions.Count() / Columns;
-            // The size comes from the uniform Rows × Columns split and the margins of surface 0,
-            // not from the span this surface holds in a custom layout.
+            int r = Grid.GetRowSpan(rs.control), c = Grid.GetColumnSpan(rs.control);
+            // The size comes from the span this surface holds in the grid and the margins of
+            // surface 0.
             rs.SetClientSize((DataGrid.ColumnDefinitions[0].ActualWidth * c - RenderSurfaces[0].control.Margin.Left - RenderSurfaces[0].control.Margin.Right),
                 (DataGrid.RowDefinitions[0].ActualHeight * r - RenderSurfaces[0].control.Margin.Top - RenderSurfaces[0].control.Margin.Bottom));
             // OpenStreetMap sampling is re-run only when the resized surface is the one being
