@@ -746,7 +746,7 @@ namespace GURU2
 
                 int i = 0;
 
-                List<string> ProductNames = DLG.GetAllProducts();
+                List<string> ProductNames = DLG?.GetAllProducts();
 
                 // Products are dealt round-robin over every surface. For example, products A and B
                 // over four frames give A, B, A, B.
