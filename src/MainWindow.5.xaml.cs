@@ -464,7 +464,7 @@ namespace GURU2
                 // The position is taken relative to the clicked panel, so the delta from LastMouse
                 // stays in one coordinate space while the pointer crosses other panels.
                 p = e.GetPosition(ClickedSurface.control);
-                ClickedSurface.viewport.Move(MousedRenderSurface.GetSelectedDatasetType(),
+                ClickedSurface.viewport.Move(ClickedSurface.GetSelectedDatasetType(),
                     ClickedSurface.GetClientSize(), LastMouse, p);
                 ClearMouseIndicators();
                 Renderer.RerenderAll();
