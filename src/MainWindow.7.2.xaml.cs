@@ -497,10 +497,14 @@ namespace GURU2
             {
                 LblRay.Content = cell[0].ToString();
                 LblGate.Content = cell[1].ToString();
-                LblLblValue.Content = MousedRenderSurface.Product.Replace("_", "__") + " Value";
-                if (float.IsNaN(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "RF";
-                else if (float.IsNegativeInfinity(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "ND";
-                else LblValue.Content = ppi.Data[prod][cell[0], cell[1]].ToString("0.00") + " " + ppi.Units[MousedRenderSurface.Product];
+                if (ppi.Products.Contains(MousedRenderSurface.Product))
+                {
+                    LblLblValue.Content = MousedRenderSurface.Product.Replace("_", "__") + " Value";
+                    if (float.IsNaN(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "RF";
+                    else if (float.IsNegativeInfinity(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "ND";
+                    else LblValue.Content = ppi.Data[prod][cell[0], cell[1]].ToString("0.00") + " " + ppi.Units[MousedRenderSurface.Product];
+                }
+                else LblValue.Content = "";
             }
             else
             {
@@ -546,10 +550,14 @@ namespace GURU2
             {
                 LblRay.Content = cell[0].ToString();
                 LblGate.Content = cell[1].ToString();
-                LblLblValue.Content = MousedRenderSurface.Product.Replace("_", "__") + " Value";
-                if (float.IsNaN(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "RF";
-                else if (float.IsNegativeInfinity(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "ND";
-                else LblValue.Content = ppi.Data[prod][cell[0], cell[1]].ToString("0.00") + " " + ppi.Units[MousedRenderSurface.Product];
+                if (ppi.Products.Contains(MousedRenderSurface.Product))
+                {
+                    LblLblValue.Content = MousedRenderSurface.Product.Replace("_", "__") + " Value";
+                    if (float.IsNaN(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "RF";
+                    else if (float.IsNegativeInfinity(ppi.Data[prod][cell[0], cell[1]])) LblValue.Content = "ND";
+                    else LblValue.Content = ppi.Data[prod][cell[0], cell[1]].ToString("0.00") + " " + ppi.Units[MousedRenderSurface.Product];
+                }
+                else LblValue.Content = "";
             }
             else
             {
