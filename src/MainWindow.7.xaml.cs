@@ -602,6 +602,11 @@ namespace GURU2
             {
                 RadarVolume rv = db.GetSelectedDataset() as RadarVolume;
 
+                if (rv == null)
+                {
+                    return;
+                }
+
                 float cutoff = 32;
                 string product = "DBZHC";
                 // Sweep 0 is the reference. Every gate in it reaching the cutoff yields an entry
