@@ -542,6 +542,9 @@ namespace GURU2
             {
                 RadarVolume vcp = db.GetSelectedDataset() as RadarVolume;
 
+                if (vcp == null)
+                    return;
+
                 // Only gates of at least 32 dBZ on the lowest sweep are used as reference points.
                 float MinimumDBZ = 32;
                 string Product = "DBZHC";
@@ -569,6 +572,10 @@ namespace GURU2
                             for (int k = 1; k < vcp.Sweeps.Count; k++)
                             {
                                 int ray = vcp.Sweeps[k].GetRay(vcp.Sweeps[0].Rays[i].Azimuth);
+
+                                if (j >= vcp.Sweeps[k].Rays[ray].GateCount)
+                                    continue;
+
                                 float dbzUp = vcp.Sweeps[k].Rays[ray].Moments[DBCode][j];
 
                                 if (float.IsNegativeInfinity(dbzUp) || float.IsNaN(dbzUp))
