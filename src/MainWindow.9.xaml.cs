@@ -324,7 +324,7 @@ namespace GURU2
 
 			ScheduledBindingAssignment binding;
 			double[] position;
-			while (startTime < endTime)
+			while (startTime <= endTime)
 			{
 				// Select bindings
 				binding = GURU2.Data.DataManager.GetScheduledBindingAssignment(startTime);
