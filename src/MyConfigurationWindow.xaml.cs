@@ -244,10 +244,10 @@ namespace GURU2
                 case "show_hdg": App.NMEATabVisible = Value; break;
                 case "show_gps": App.GPSTabVisible = Value; break;
 
-                case "nmea_tcp": App.NMEAGatewayUDP = Value; break;
+                case "nmea_tcp": App.NMEAGatewayUDP = 1 - Value; break;
                 case "nmea_udp": App.NMEAGatewayUDP = Value; break;
                 case "nmea0183": App.NMEA0183 = Value; break;
-                case "nmea2000": App.NMEA0183 = Value; break;
+                case "nmea2000": App.NMEA0183 = 1 - Value; break;
 
                 // GPS
                 case "looprerender": App.Loop_RenderEachStep = Value; break;
