@@ -34,6 +34,8 @@ namespace GURU2.Operations
 
         object DrawLock = new object(); // for synchronizing rendering and ALPACAS position change events
 
+        bool Stopped; // set by Stop; later position changes are ignored
+
         /// <summary>
         /// Registers PositionsUpdated as the group's callback, builds the initial geometry, and
         /// adds this overlay to the shared cell-overlay list so it takes part in rendering.
@@ -58,7 +60,7 @@ namespace GURU2.Operations
             //Order the positions by label first, then by time and sequence number, so that the
             //positions of each label form one contiguous, time ordered track.
 
-            if (GroupTracker == null || tps.Positions.Count() == 0)
+            if (GroupTracker == null || Stopped || tps.Positions.Count() == 0)
             {
                 return;
             }
@@ -156,6 +158,24 @@ namespace GURU2.Operations
             // disposed while still holding the lock, so Draw cannot be using them.
             lock (DrawLock)
             {
+                if (Stopped)
+                {
+                    ggeometry.Dispose();
+                    if (newPolygons4D != null)
+                    {
+                        newPolygons4D.Dispose();
+                    }
+                    if (newLabelGeometry != null)
+                    {
+                        newLabelGeometry.Dispose();
+                    }
+                    if (newShortLabelGeometry != null)
+                    {
+                        newShortLabelGeometry.Dispose();
+                    }
+                    return;
+                }
+
                 GISGeometry4D oldgeometry = PointGeometry;
                 PolygonGeometry4D oldPolygons4D = Polygons4D;
                 TemporalPlaceLabelGeometry oldLabelGeometry = LabelGeometry;
@@ -394,14 +414,30 @@ namespace GURU2.Operations
             ConcurrentBag<Overlay> newBag = new ConcurrentBag<Overlay>(oldList);
             System.Threading.Interlocked.Exchange(ref OverlayManager.ALPACASCellOverlays, newBag);
 
-            // Taken so the polygon buffers are not disposed in the middle of a Draw.
+            // Taken so the buffers are not disposed in the middle of a Draw.
             lock (DrawLock)
             {
+                Stopped = true;
                 if (Polygons4D != null)
                 {
                     Polygons4D.Dispose();
                 }
                 Polygons4D = null;
+                if (PointGeometry != null)
+                {
+                    PointGeometry.Dispose();
+                }
+                PointGeometry = null;
+                if (LabelGeometry != null)
+                {
+                    LabelGeometry.Dispose();
+                }
+                LabelGeometry = null;
+                if (ShortLabelGeometry != null)
+                {
+                    ShortLabelGeometry.Dispose();
+                }
+                ShortLabelGeometry = null;
             }
         }
     }
