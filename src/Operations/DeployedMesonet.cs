@@ -38,14 +38,14 @@ namespace GURU2.Operations {
 			var s = "MESONET2,";
 			s += "" + SequenceNumber.ToString() + ",";
 			s += "" + this.Name + ",";
-			s += "" + this.Latitude.ToString() + ",";
-			s += "" + this.Longitude.ToString() + ",";
+			s += "" + this.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
 			s += "" + this.isSoundingVehicle.ToString() + ",";
-			s += "" + this.TSBgnLat.ToString() + ",";
-			s += "" + this.TSBgnLon.ToString() + ",";
-			s += "" + this.TSEndLat.ToString() + ",";
-			s += "" + this.TSEndLon.ToString() + ",";
-			s += "" + this.LabelOffset.ToString() + ",";
+			s += "" + this.TSBgnLat.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.TSBgnLon.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.TSEndLat.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.TSEndLon.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.LabelOffset.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
 			return s;
 		}
 
