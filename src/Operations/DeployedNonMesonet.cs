@@ -34,10 +34,10 @@ namespace GURU2.Operations {
 			var s = "NONMESONET2,";
 			s += "" + SequenceNumber.ToString() + ",";
 			s += "" + this.Name + ",";
-			s += "" + this.Latitude.ToString() + ",";
-			s += "" + this.Longitude.ToString() + ",";
+			s += "" + this.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
 			s += "" + this.isSoundingVehicle.ToString() + ",";
-			s += "" + LabelOffset.ToString() + ",";
+			s += "" + LabelOffset.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
 			return s;
 		}
 
