@@ -43,9 +43,9 @@ namespace GURU2.Operations {
 			var s = "POD2,";
 			s += "" + SequenceNumber.ToString() + ",";
 			s += "" + this.Name + ",";
-			s += "" + this.Latitude.ToString() + ",";
-			s += "" + this.Longitude.ToString() + ",";
-			s += "" + LabelOffset.ToString() + ",";
+			s += "" + this.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + this.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+			s += "" + LabelOffset.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
 			return s;
 		}
 
