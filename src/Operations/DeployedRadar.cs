@@ -55,11 +55,11 @@ namespace GURU2.Operations {
             var s = "RADAR2,";
             s += "" + SequenceNumber.ToString() + ",";
             s += "" + this.Name + ",";
-            s += "" + this.Latitude.ToString() + ",";
-            s += "" + this.Longitude.ToString() + ",";
-            s += "" + this.Heading.ToString() + ",";
-            s += "" + this.Pulse.ToString() + ",";
-            s += "" + this.LabelOffset.ToString() + ",";
+            s += "" + this.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+            s += "" + this.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+            s += "" + this.Heading.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+            s += "" + this.Pulse.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+            s += "" + this.LabelOffset.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
             return s;
         }
 
