@@ -69,7 +69,7 @@ namespace GURU2.Operations
 
 		/// <summary>
 		/// Looks up the name by exact match in the list for this message type and moves the first
-		/// entry with that name. Only a name with no match appends a new entry. Any other type
+		/// entry with that name. Only a name with no match, or ForceAdd, appends a new entry. Any other type
 		/// value changes no list but still rebuilds geometry and rewrites the file.
 		/// </summary>
 		public static void AddOrUpdateItem(int SystemMessageType, string Name, double Latitude, double Longitude, bool ForceAdd = false)
@@ -87,7 +87,7 @@ namespace GURU2.Operations
 					Deployed.Name = Name;
 					Deployed.Latitude = Latitude;
 					Deployed.Longitude = Longitude;
-					if (Index == -1)
+					if (Index == -1 || ForceAdd)
 						Radars.Add(Deployed as DeployedRadar);
 					break;
 				case 4: // pod
@@ -99,7 +99,7 @@ namespace GURU2.Operations
 					Deployed.Name = Name;
 					Deployed.Latitude = Latitude;
 					Deployed.Longitude = Longitude;
-					if (Index == -1)
+					if (Index == -1 || ForceAdd)
 						Pods.Add(Deployed as DeployedPod);
 					break;
 				case 7: // mesonet
@@ -111,7 +111,7 @@ namespace GURU2.Operations
 					Deployed.Name = Name;
 					Deployed.Latitude = Latitude;
 					Deployed.Longitude = Longitude;
-					if (Index == -1)
+					if (Index == -1 || ForceAdd)
 						Mesonets.Add(Deployed as DeployedMesonet);
 					break;
 				case 9: // nonmesonet
@@ -123,7 +123,7 @@ namespace GURU2.Operations
 					Deployed.Name = Name;
 					Deployed.Latitude = Latitude;
 					Deployed.Longitude = Longitude;
-					if (Index == -1)
+					if (Index == -1 || ForceAdd)
 						Nonmesonets.Add(Deployed as DeployedNonmesonet);
 					break;
 			}
