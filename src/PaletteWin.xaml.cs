@@ -40,6 +40,7 @@ namespace GURU2
 
         private void InstantiatePalette_Button_Click(object sender, RoutedEventArgs e)
         {
+            if (AvailablePalettes.SelectedItem == null) return;
             string FileName = AvailablePalettes.SelectedItem.ToString();
             if (ColorPaletteManager.Palettes.ContainsKey(FileName))
             {
