@@ -35,7 +35,7 @@ namespace GURU2
         private void ConditionalUpdate(TextBox txt, double Value)
         {
             if (Value != double.NegativeInfinity)
-                txt.Text = Value.ToString();
+                txt.Text = Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             else txt.Text = "";
         }
 
