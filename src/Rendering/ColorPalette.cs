@@ -166,15 +166,16 @@ namespace GURU2.Rendering
 			}
 			else
 			{
-				// File labels are placed with Scaler and Offset only. A label outside the range
-				// ends the loop, so labels after it in enumeration order are not drawn.
+				// File labels are placed with the same forward mapping as the colours. A label
+				// below the range is skipped. A label above the range ends the loop, so labels
+				// after it in enumeration order are not drawn.
 				foreach (var kv in f.ColorPalette.Labels)
 				{
-					float v = (float)(kv.Key * f.Scaler + f.Offset);
+					float v = (float)(((kv.Key + f.Offset) * f.Scaler + f.UserOffset) * f.UserScaler);
 					float yPosFloat = (v - min) / (max - min) * 2 - 1;
 					if (v < (min - LegendValueEpsilon))
 					{
-						break;
+						continue;
 					}
 					if (v > (max + LegendValueEpsilon))
 					{

@@ -77,6 +77,26 @@ namespace GURU2.Tests.Rendering
         }
 
         [Fact]
+        public void FileLabelsArePlacedLikeTheColours()
+        {
+            Renderer.OpenSans ??= new VectorFont(Path.Combine(AppContext.BaseDirectory, "Resources", "OpenSans.bin"));
+            string pal = Path.Combine(Directory.CreateTempSubdirectory().FullName, "labels.pal");
+            File.WriteAllText(pal, "Scale: 2\nOffset: 10\nColor: 0 0 0 0\nColor: 100 255 255 255\nLabel: -20 \"low\"\nLabel: 20 \"mid\"\nLabel: 45 \"high\"\n");
+            ColorPalette cp = Load(pal);
+            try
+            {
+                // (value + 10) x 2 on the 0..100 bar: -20 falls below it and is skipped, 20 lands
+                // at 60, and 45 at 110 lies above it.
+                Assert.Single(cp.GetInstance().Labels);
+            }
+            finally
+            {
+                ColorPaletteManager.Palettes.Remove(cp.FileName);
+                Directory.Delete(Path.GetDirectoryName(pal), true);
+            }
+        }
+
+        [Fact]
         public void MissingOrMisnamedPaletteFilesThrow()
         {
             string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pal");
