@@ -71,7 +71,7 @@ namespace GURU2.Rendering
                 Utilities.ApplicationData.Print("Unable to read palette configuration.");
             }
 
-            RGB_Ramps.Add("CPSD-88D", new float[][] { new float[] { }, new float[] { }, new float[] { } });
+            RGB_Ramps["CPSD-88D"] = new float[][] { new float[] { }, new float[] { }, new float[] { } };
         }
 
         public static void WriteConfiguration()
