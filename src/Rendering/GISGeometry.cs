@@ -222,7 +222,7 @@ namespace GURU2.Rendering
                 StructureByteStride = this.VertexSize
             };
 
-            VertexDatastream.Write(VertexBufferBytes, 0, VertexBufferBytes.Length);
+            VertexDatastream.Write(VertexBufferBytes, 0, VertexCount * this.VertexSize);
             VertexDatastream.Position = 0;
             VertexBuffer = new Buffer(Renderer.device, VertexDatastream, BD);
             VertexDatastream.Dispose();
@@ -856,6 +856,10 @@ namespace GURU2.Rendering
             // This runs whether or not disposing is true, and after the disposed check, so the
             // vertex buffer is released once.
             VertexBuffer.Dispose();
+            if (IndexBuffer != null)
+            {
+                IndexBuffer.Dispose();
+            }
             disposed = true;
         }
 
