@@ -365,7 +365,7 @@ namespace GURU2.Rendering
                     }
 
                     Overlay[] oa = OverlayManager.ALPACASCellOverlays.ToArray();
-                    for (int tt = 0; tt < OverlayManager.ALPACASCellOverlays.Count; tt++)
+                    for (int tt = 0; tt < oa.Length; tt++)
                     {
                         oa[tt].Draw(TextureWidth, TextureHeight, TimeArg, rs);
                     }
@@ -622,6 +622,7 @@ namespace GURU2.Rendering
             Renderer.device.ImmediateContext.InputAssembler.InputLayout = Renderer.SHP_InputLayout;
             Renderer.device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.LineList;
             Renderer.device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(geometry.VertexBuffer, geometry.VertexSize, 0));
+            Renderer.device.ImmediateContext.InputAssembler.SetIndexBuffer(geometry.IndexBuffer, geometry.IndexBufferFormat, 0);
             // A line list uses two indices per primitive.
             Renderer.ExecuteTechniqueIndexed(Renderer.SHP_RenderLines, geometry.PrimitiveCount * 2);
 
@@ -639,6 +640,7 @@ namespace GURU2.Rendering
             Renderer.device.ImmediateContext.InputAssembler.InputLayout = Renderer.SHP_InputLayout;
             Renderer.device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.LineList;
             Renderer.device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(geometry.VertexBuffer, geometry.VertexSize, 0));
+            Renderer.device.ImmediateContext.InputAssembler.SetIndexBuffer(geometry.IndexBuffer, geometry.IndexBufferFormat, 0);
             Renderer.ExecuteTechniqueIndexed(Renderer.SHP_RenderLines, geometry.PrimitiveCount * 2);
         }
 
