@@ -199,7 +199,7 @@ namespace GURU2.Rendering
 
         public static Boolean Collides()
         {
-            if (InitialCell.Item1 < 0 || MousedCell.Item1 < 0)
+            if (InitialCell == null || InitialCell.Item1 < 0 || MousedCell.Item1 < 0)
                 return true;
             int sum = 0;
             for(int i = Math.Min(InitialCell.Item1, MousedCell.Item1); i <= Math.Max(InitialCell.Item1, MousedCell.Item1); i++)
