@@ -294,7 +294,7 @@ namespace GURU2.Rendering
             else if (type == GURU.Core.ALPACAS.ALPACASShapeType.VerticalRhombus)
                 return GenerateRhombus(Latitude, Longitude, Width, Height, Color, UnixTime, Duration, Math.PI / 2);
             else if (type == GURU.Core.ALPACAS.ALPACASShapeType.Rectangle)
-                return GenerateRhombus(Latitude, Longitude, Width, Height, Color, UnixTime, Duration);
+                return GenerateSquare(Latitude, Longitude, Width, Height, Color, UnixTime, Duration);
             else if (type == GURU.Core.ALPACAS.ALPACASShapeType.Pentagon)
                 return GeneratePentagon(Latitude, Longitude, Width, Color, UnixTime, Duration);
             else if (type == GURU.Core.ALPACAS.ALPACASShapeType.Hexagon)
