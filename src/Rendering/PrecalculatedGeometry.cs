@@ -128,7 +128,8 @@ namespace GURU2.Rendering
                 this.handle.Dispose();
             }
 
-            this.VertexBuffer.Dispose();
+            if (this.VertexBuffer != null)
+                this.VertexBuffer.Dispose();
 
             disposed = true;
         }
