@@ -114,6 +114,8 @@ namespace GURU2.Rendering
         public static void MakePrint()
         {
             Program.Print(Color.Gold, "PrintMaker", "Commencing print!");
+            try
+            {
             // Pixel offset of the image's lower-left corner from the radar, using the same
             // projection as GetImagePoint.
             double origin_x = Math.Cos(AngleMath.Radians(90.0 - OriginAzimuth)) * OriginRange / MetersPerPixel;
@@ -170,6 +172,9 @@ namespace GURU2.Rendering
             // A timestamp with seconds in the name keeps file names distinct unless two prints of
             // the same file finish within the same second.
             PrintImage.Save(ApplicationData.Folders["Exports"] + "Print_" + swp.FileInfo.FileName + "_" + DateTime.Now.ToString("yyyyMMdd'_'HHmmss") + ".png", ImageFormat.Png);
+            }
+            finally
+            {
             // Restores the original ray order before the print slot is released.
             swp.Rays = swp.Rays.OrderBy(x => x.Index).ToList();
             // Clearing state under the lock ends the busy period. A new Launch can begin only
@@ -188,12 +193,15 @@ namespace GURU2.Rendering
                 HeightPixels = -1;
                 MetersPerPixel = -1;
             }
+            }
             Program.Print(Color.Gold, "PrintMaker", "Print complete.");
         }
 
         public static void MakePrintRGB()
         {
             Program.Print(Color.Gold, "PrintMakerRGB", "Commencing print!");
+            try
+            {
             double origin_x = Math.Cos(AngleMath.Radians(90.0 - OriginAzimuth)) * OriginRange / MetersPerPixel;
             double origin_y = Math.Sin(AngleMath.Radians(90.0 - OriginAzimuth)) * OriginRange / MetersPerPixel;
 
@@ -267,6 +275,9 @@ namespace GURU2.Rendering
             }
 
             PrintImage.Save(ApplicationData.Folders["Exports"] + "Print_" + swp.FileInfo.FileName + "_" + DateTime.Now.ToString("yyyyMMdd'_'HHmmss") + "_RGB.png", ImageFormat.Png);
+            }
+            finally
+            {
             swp.Rays = swp.Rays.OrderBy(x => x.Index).ToList();
             // The R, G and B products and their limits are not reset here. The next LaunchRGB
             // overwrites all of them.
@@ -280,6 +291,7 @@ namespace GURU2.Rendering
                 WidthPixels = -1;
                 HeightPixels = -1;
                 MetersPerPixel = -1;
+            }
             }
             Program.Print(Color.Gold, "PrintMakerRGB", "Print complete.");
         }
