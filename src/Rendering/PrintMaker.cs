@@ -123,6 +123,8 @@ namespace GURU2.Rendering
         public static void MakePrint()
         {
             Program.Print(System.Drawing.Color.Gold, "PrintMaker", "Commencing print!");
+            try
+            {
 
             // The image's lower-left corner sits at this azimuth and range from the radar. At az
             // 225, range 1414 m and 1 m per pixel, the origin is (-1000, -1000), so the radar
@@ -182,6 +184,9 @@ namespace GURU2.Rendering
 
             // The name is unique only to the second, in local time.
             bmp.Save(ApplicationData.Folders["Exports"] + "Print_" + swp.FileInfo.FileName + "_" + DateTime.Now.ToString("yyyyMMdd'_'HHmmss") + ".png", System.Drawing.Imaging.ImageFormat.Png);
+            }
+            finally
+            {
 
             // Puts the rays back in their original Index order for other users of the sweep.
             swp.Rays = swp.Rays.OrderBy(x => x.Index).ToList<Ray>();
@@ -203,6 +208,7 @@ namespace GURU2.Rendering
                 HeightPixels = -1;
                 MetersPerPixel = -1;
             }
+            }
 
             Program.Print(System.Drawing.Color.Gold, "PrintMaker", "Print complete.");
         }
@@ -214,6 +220,8 @@ namespace GURU2.Rendering
         public static void MakePrintRGB()
         {
             Program.Print(System.Drawing.Color.Gold, "PrintMakerRGB", "Commencing print!");
+            try
+            {
 
             Double origin_x = Math.Cos(Utilities.AngleMath.Radians(90 - OriginAzimuth)) * OriginRange / MetersPerPixel;
             Double origin_y = Math.Sin(Utilities.AngleMath.Radians(90 - OriginAzimuth)) * OriginRange / MetersPerPixel;
@@ -294,6 +302,9 @@ namespace GURU2.Rendering
             }
 
             bmp.Save(ApplicationData.Folders["Exports"] + "Print_" + swp.FileInfo.FileName + "_" + DateTime.Now.ToString("yyyyMMdd'_'HHmmss") + "_RGB.png", System.Drawing.Imaging.ImageFormat.Png);
+            }
+            finally
+            {
 
             swp.Rays = swp.Rays.OrderBy(x => x.Index).ToList<Ray>();
 
@@ -308,6 +319,7 @@ namespace GURU2.Rendering
                 WidthPixels = -1;
                 HeightPixels = -1;
                 MetersPerPixel = -1;
+            }
             }
 
             Program.Print(System.Drawing.Color.Gold, "PrintMakerRGB", "Print complete.");
