@@ -1085,7 +1085,7 @@ namespace GURU2.Rendering
             // integer grid offset.
             for (int i = Reach * -1; i < Reach + 1; i++)
             {
-                for (int j = Reach * -1; j < Reach; j++)
+                for (int j = Reach * -1; j < Reach + 1; j++)
                 {
                     TIX_Stream.Write(i);
                     TIX_Stream.Write(j);
