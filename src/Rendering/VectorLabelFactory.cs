@@ -126,6 +126,10 @@ namespace GURU2.Rendering
             int GlyphCount = LabelTexts.Select(x => x.ToArray().Where(y => CharacterHeights[y] > 0).Count()).Sum();
             int NumBytes = 32;
 
+            if (GlyphCount == 0)
+            {
+                return null;
+            }
 
             DataStream dataStream;
             dataStream = new DataStream(GlyphCount * NumBytes, true, true);
@@ -187,6 +191,11 @@ namespace GURU2.Rendering
         {
             int GlyphCount = LabelTexts.Select(x => x.ToArray().Where(y => CharacterHeights[y] > 0).Count()).Sum();
             int NumBytes = 32;
+
+            if (GlyphCount == 0)
+            {
+                return null;
+            }
 
             DataStream dataStream;
             dataStream = new DataStream(GlyphCount * NumBytes, true, true);
