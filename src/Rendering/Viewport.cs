@@ -170,7 +170,7 @@ namespace GURU2.Rendering
                 this.VisibilityTextures_SHP = new Dictionary<string, TextureObject2D>();
                 foreach (var kvp in src.VisibilityTextures_SHP)
                 {
-                    this.VisibilityTextures_SHP.Add(kvp.Key, kvp.Value.Clone());
+                    this.VisibilityTextures_SHP.Add(kvp.Key, kvp.Value == null ? null : kvp.Value.Clone());
                 }
                 this.VisibilityTextures_PLC = new List<TextureObject2D>();
                 foreach (var tex in src.VisibilityTextures_PLC)
@@ -189,20 +189,20 @@ namespace GURU2.Rendering
 
             /// <summary>
             /// The scale is clamped first so the visibility pass uses the final scale. The update
-            /// runs synchronously on the caller's thread.
+            /// runs on the background visibility worker.
             /// </summary>
             public override void Refresh(Size ClientSize)
             {
                 this.ConstrainByArc(ClientSize);
                 this.FeaturesInvalid = true;
-                UpdateVisibleFeatures();
+                UpdateVisibleFeaturesAsync();
             }
 
             public void Refresh()
             {
                 this.ConstrainByArc(this.Parent.GetMaxRenderSurfaceSize());
                 this.FeaturesInvalid = true;
-                UpdateVisibleFeatures();
+                UpdateVisibleFeaturesAsync();
             }
 
             volatile bool FeaturesInvalid = false;
@@ -235,6 +235,7 @@ namespace GURU2.Rendering
             {
                 while (this.FeaturesInvalid)
                 {
+                    FeaturesInvalid = false;
                     Size ClientSize = this.Parent.GetMaxRenderSurfaceSize();
                     ClientSize = new Size(ClientSize.Width, ClientSize.Height);
 
@@ -406,7 +407,6 @@ namespace GURU2.Rendering
                                 thisTex.Dispose();
                         }
 
-                    FeaturesInvalid = false;
                     System.Threading.Thread.Sleep(10);
                 }
 
@@ -415,6 +415,8 @@ namespace GURU2.Rendering
                 lock (this)
                 {
                     this.ThreadActive = false;
+                    if (this.FeaturesInvalid)
+                        UpdateVisibleFeaturesAsync();
                 }
             }
 
@@ -823,6 +825,8 @@ namespace GURU2.Rendering
                         adjSpacing /= 0.01;
                         unit = "cm";
                     }
+                    if (Math.Abs(adjSpacing - Math.Round(adjSpacing)) > 0.000001)
+                        hasFraction = 1;
 
                     string spacingLabel = "";
                     if (hasFraction == 1)
@@ -857,6 +861,8 @@ namespace GURU2.Rendering
                     string unit = "mi";
 
                     int hasFraction = 0;
+                    if (Math.Abs(tickspacing - Math.Round(tickspacing)) > 0.000001)
+                        hasFraction = 1;
                     string spacingLabel = "";
                     if (hasFraction == 1)
                     {
