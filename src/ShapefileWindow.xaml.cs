@@ -320,7 +320,7 @@ namespace GURU2 {
                 // This keeps the sibling files whose name before the last dot equals the shapefile
                 // name. For example, "roads.dbf" is kept, but "roads.shp.xml" is skipped because
                 // its name before the last dot is "roads.shp".
-                string[] files = Directory.GetFiles(parentPath).Where(x => x.Substring(x.LastIndexOf('\\') + 1, x.LastIndexOf('.') - x.LastIndexOf('\\') - 1) == ShapefileName).ToArray();
+                string[] files = Directory.GetFiles(parentPath).Where(x => System.IO.Path.GetExtension(x) != "" && System.IO.Path.GetFileNameWithoutExtension(x) == ShapefileName).ToArray();
 
                 Dispatcher.Invoke(new VoidDelegate(ResetProgressBar));
                 Dispatcher.Invoke(new IntArgDelegate(SetProgressBarCapacity), files.Length);
@@ -1013,7 +1013,13 @@ namespace GURU2 {
                 Dispatcher.Invoke(new VoidDelegate(UnlockInterface));
                 return;
             }
-            CacheDBF();
+            try {
+                CacheDBF();
+            } catch (Exception ex) {
+                Program.Print(System.Drawing.Color.Red, "shp", ex.Message);
+                Dispatcher.Invoke(new VoidDelegate(UnlockInterface));
+                return;
+            }
             char targetType = Geographer.ShapefilePackages[SelectedShapefilePK].FieldTypes[SelectedField];
             int MaximumValuesDisplayed = 100;
             List<String> values;
@@ -1044,6 +1050,7 @@ namespace GURU2 {
                 // DBFPause is set only when a save is pending. It freezes that save's countdown
                 // until this read of the package file has finished.
                 if (SaveTimeout > 0) DBFPause = true;
+                try {
                 lock (Geographer.ShapefilePackages[SelectedShapefilePK].PackageLock) {
                     ZipArchive archive = new ZipArchive(new FileStream(Geographer.ShapefilePackages[SelectedShapefilePK].Path, FileMode.Open));
                     ZipArchiveEntry dbfEntry = archive.GetEntry(archive.Entries.Select(x => x.Name).Where(x => x.EndsWith(".dbf")).ToArray()[0]);
@@ -1053,7 +1060,9 @@ namespace GURU2 {
                     CurrentShapefile = new Shapefile(shapeEntry.Open());
                     archive.Dispose();
                 }
-                DBFPause = false;
+                } finally {
+                    DBFPause = false;
+                }
             }
         }
 
@@ -1072,8 +1081,8 @@ namespace GURU2 {
         /// not. Any parse failure clears the selection to null.
         /// </summary>
         private void ConditionalSelect() {
-            CacheDBF();
             try {
+                CacheDBF();
                 char targetType = Geographer.ShapefilePackages[SelectedShapefilePK].FieldTypes[SelectedField];
                 DBFRow[] results = null;
                 if (targetType == 'F' || targetType == 'N') {
@@ -1289,7 +1298,7 @@ namespace GURU2 {
         private void txtExtractedLayerName_TextChanged(object sender, TextChangedEventArgs e) {
             // The box turns coral while the name duplicates an existing layer in this package.
             txtNewLayerName = txtExtractedLayerName.Text.Replace("\"", "");/// Remove the quotations, so as not to break handling of campaign paths in the UI
-            if (Geographer.ShapefilePackages[SelectedShapefilePK].FeatureLayers.Select(x => x.Name).Contains(txtNewLayerName)) {
+            if (SelectedShapefilePK >= 0 && SelectedShapefilePK < Geographer.ShapefilePackages.Count && Geographer.ShapefilePackages[SelectedShapefilePK].FeatureLayers.Select(x => x.Name).Contains(txtNewLayerName)) {
                 txtExtractedLayerName.Background = Brushes.LightCoral;
             } else { txtExtractedLayerName.Background = Brushes.White; }
         }
@@ -2095,11 +2104,11 @@ namespace GURU2 {
                     ListViewItem harness2 = new ListViewItem();
                     shpItem.Header = harness2;
                     shpItem.Tag = smd;
-                    shpItem.IsExpanded = smd.TVIExpanded;
+                    shpItem.IsExpanded = smd != null && smd.TVIExpanded;
                     shpItem.Expanded += TVI_Expanded;
                     shpItem.Collapsed += TVI_Expanded;
-                    if (smd.TVISelected) toSelect = shpItem;
-                    harness2.Content = smd.Name;
+                    if (smd != null && smd.TVISelected) toSelect = shpItem;
+                    harness2.Content = layer.SHPNames[a];
                     harness2.MinWidth = 100;
                     harness2.Tag = shpItem;
                     harness2.PreviewMouseUp += Tvi_sm_PreviewMouseUp;
@@ -2190,11 +2199,11 @@ namespace GURU2 {
         /// </summary>
         private void tviGIS_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) {
             UpdateGISButtons();
-            if (SelectedGISComponent != null && !(SelectedGISComponent.Tag is string) && tviGIS.Items.Count > 0) {
+            if (SelectedGISComponent != null && SelectedGISComponent.Tag is LayerMetadata && tviGIS.Items.Count > 0) {
                 (SelectedGISComponent.Tag as LayerMetadata).TVISelected = false;
             }
             SelectedGISComponent = (TreeViewItem)tviGIS.SelectedItem;
-            if (SelectedGISComponent != null && !(SelectedGISComponent.Tag is string))
+            if (SelectedGISComponent != null && SelectedGISComponent.Tag is LayerMetadata)
                 (SelectedGISComponent.Tag as LayerMetadata).TVISelected = true;
         }
 
@@ -2517,10 +2526,12 @@ namespace GURU2 {
                 // vertex ints, and indexCounter is its offset into the segment ints. For example,
                 // a triple (rec, 3, 2) reads 4 ints from .ldx and then moves fvj forward by 6.
                 while (fflr < bufv3.Length) {
+                    int lineVerticesLength = 0;
+                    int polyIndicesLength = 0;
                     try {
                         int recordNumber = bufv3[fflr++];
-                        int lineVerticesLength = bufv3[fflr++];
-                        int polyIndicesLength = bufv3[fflr++];
+                        lineVerticesLength = bufv3[fflr++];
+                        polyIndicesLength = bufv3[fflr++];
                         for (int fflc = 0; fflc < polyIndicesLength; fflc++) {
                             int vi1 = bufv2[indexCounter + fflc * 2 + 0];
                             int vi2 = bufv2[indexCounter + fflc * 2 + 1];
@@ -2531,16 +2542,17 @@ namespace GURU2 {
                             double x = ((double)(bufv[fvj + vi1 * 2 + 0]) / (double)(PLAYFIELD_ZOOMOUT2) + (double)(bufv[fvj + vi2 * 2 + 0]) / (double)(PLAYFIELD_ZOOMOUT2)) / 2.0d;
                             double y = ((double)(bufv[fvj + vi1 * 2 + 1]) / (double)(PLAYFIELD_ZOOMOUT2 * 2.0d) + (double)(bufv[fvj + vi2 * 2 + 1]) / (double)(PLAYFIELD_ZOOMOUT2 * 2.0d)) / 2.0d;
 
-                            positions.Add(new double[] { x, y });
-                            sizes.Add(12);
                             // Shapefile record numbers start at 1, so record n is DBF row n - 1.
                             // The text always comes from column index 1.
                             texts.Add(BDBF.Records[recordNumber - 1].Values[1].ToString());
+                            positions.Add(new double[] { x, y });
+                            sizes.Add(12);
                         }
-                        indexCounter += polyIndicesLength * 2;
-                        fvj += lineVerticesLength * 2;
                     } catch (Exception ex) {
                         Program.Print(System.Drawing.Color.Red, "gis_label", ex.Message + ex.StackTrace);
+                    } finally {
+                        indexCounter += polyIndicesLength * 2;
+                        fvj += lineVerticesLength * 2;
                     }
                 }
 
