@@ -185,7 +185,12 @@ namespace GURU2
             int r = lbHosts.SelectedIndex;
             if (r == -1) return;
             StreamingTargetManager.RemoveHost(r);
+            SelectedHost = -1;
+            SelectedSensor = -1;
+            btnUpdateKey.IsEnabled = false;
+            btnUpdateSalt.IsEnabled = false;
             this.Dispatcher.Invoke(new Action(UpdateHostsBox));
+            this.Dispatcher.Invoke(new Action(PopulateTreeview));
         }
 
         private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
