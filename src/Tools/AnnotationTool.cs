@@ -181,21 +181,24 @@ namespace GURU2.Tools
                     case AnnotationCreationType.Polygon:
                     case AnnotationCreationType.Polyline:
                     {
-                        if(final_pts.Count > 0)
+                        lock (GeometryLock)
                         {
-                            int idx = final_pts.Count - 1;
-                            // Relies on FinalGeometry having caught up with final_pts. The worker
-                            // appends to it in the same order.
-                            GISGeometry g = FinalGeometry[idx];
-                            final_pts.RemoveAt(idx);
-                            FinalGeometryTypes.RemoveAt(idx);
-                            FinalGeometryFGColors.RemoveAt(idx);
-                            FinalGeometryBGColors.RemoveAt(idx);
-                            FinalGeometryThicknesses.RemoveAt(idx);
-                            FinalGeometry.RemoveAt(idx);
-                            // Disposed only after it is out of every list.
-                            if (g != null) g.Dispose();
-                            BeginGeometryUpdate();
+                            if(final_pts.Count > 0)
+                            {
+                                int idx = final_pts.Count - 1;
+                                // FinalGeometry may still trail final_pts. The worker appends to
+                                // it in the same order.
+                                GISGeometry g = idx < FinalGeometry.Count ? FinalGeometry[idx] : null;
+                                final_pts.RemoveAt(idx);
+                                FinalGeometryTypes.RemoveAt(idx);
+                                FinalGeometryFGColors.RemoveAt(idx);
+                                FinalGeometryBGColors.RemoveAt(idx);
+                                FinalGeometryThicknesses.RemoveAt(idx);
+                                if (idx < FinalGeometry.Count) FinalGeometry.RemoveAt(idx);
+                                // Disposed only after it is out of every list.
+                                if (g != null) g.Dispose();
+                                BeginGeometryUpdate();
+                            }
                         }
                         break;
                     }
@@ -262,17 +265,20 @@ namespace GURU2.Tools
                     case AnnotationCreationType.Polygon:
                     case AnnotationCreationType.Polyline:
                     {
-                        if (final_pts.Count > 0)
+                        lock (GeometryLock)
                         {
-                            int idx = final_pts.Count - 1;
-                            GISGeometry g = FinalGeometry[idx];
-                            final_pts.RemoveAt(idx);
-                            FinalGeometryTypes.RemoveAt(idx);
-                            FinalGeometryFGColors.RemoveAt(idx);
-                            FinalGeometryBGColors.RemoveAt(idx);
-                            FinalGeometryThicknesses.RemoveAt(idx);
-                            FinalGeometry.RemoveAt(idx);
-                            if (g != null) g.Dispose();
+                            if (final_pts.Count > 0)
+                            {
+                                int idx = final_pts.Count - 1;
+                                GISGeometry g = idx < FinalGeometry.Count ? FinalGeometry[idx] : null;
+                                final_pts.RemoveAt(idx);
+                                FinalGeometryTypes.RemoveAt(idx);
+                                FinalGeometryFGColors.RemoveAt(idx);
+                                FinalGeometryBGColors.RemoveAt(idx);
+                                FinalGeometryThicknesses.RemoveAt(idx);
+                                if (idx < FinalGeometry.Count) FinalGeometry.RemoveAt(idx);
+                                if (g != null) g.Dispose();
+                            }
                         }
                         break;
                     }
@@ -295,13 +301,15 @@ namespace GURU2.Tools
         {
             // The count is read once, and the colour and thickness lists are indexed with the same
             // i.
+            lock (GeometryLock)
+            {
             int NumGeometry = FinalGeometry.Count;
             Renderer.device.ImmediateContext.InputAssembler.InputLayout = Renderer.SHP_InputLayout;
             Renderer.device.ImmediateContext.InputAssembler.PrimitiveTopology = SlimDX.Direct3D11.PrimitiveTopology.LineList;
             for (int i = 0; i < NumGeometry; i++)
             {
                 GISGeometry thisGeometry = FinalGeometry[i];
-                // MakePolylineGeometry yields null for fewer than three points. Such entries stay
+                // MakePolylineGeometry yields null for fewer than two points. Such entries stay
                 // in the lists but are not drawn.
                 if (thisGeometry == null) continue;
                 GISGeometry geometry = thisGeometry;
@@ -352,6 +360,7 @@ namespace GURU2.Tools
                 Renderer.SHP_XHalfLineWidth.Set((HalfPixelWidth) / (float)RenderSurface.control.RenderEngine.TextureWidth * (float)Renderer.DPIScale);
                 Renderer.SHP_YHalfLineWidth.Set((HalfPixelWidth) / (float)RenderSurface.control.RenderEngine.TextureHeight * (float)Renderer.DPIScale);
                 Renderer.ExecuteTechniqueIndexed(Renderer.SHP_RenderLines, geometry.PrimitiveCount * 2);
+            }
             }
             // Local copies make the null check and the draw use the same object, even if the icon
             // worker swaps the fields in between.
@@ -439,6 +448,8 @@ namespace GURU2.Tools
                         // to be a boxed float; any other type throws.
                         AddIcon(LonLat, dpw.ReturnValues["dot"] as string, (float)dpw.ReturnValues["size"]*1.25f, AssignedBG[0], AssignedBG[1], AssignedBG[2], AssignedBG[3]);
                         AddIcon(LonLat, dpw.ReturnValues["dot"] as string, (float)dpw.ReturnValues["size"], AssignedFG[0], AssignedFG[1], AssignedFG[2], AssignedFG[3]);
+                        // One Icon undo entry is kept, since Undo removes the whole pair.
+                        undo_queue.RemoveAt(undo_queue.Count - 1);
                     }
                     BeginIconLabelUpdate();
                 }
@@ -508,8 +519,7 @@ namespace GURU2.Tools
                         LabelAnchors.Add(LabelAnchorPoint.BottomRight);
                         LabelColors.Add(new float[] { 1.0f, 1.0f, 1.0f, 1.0f });
                         LabelSizes.Add(Convert.ToSingle(dpw.ReturnValues["fontsize"], System.Globalization.CultureInfo.InvariantCulture));
-                        // Two Label undo entries, one for each list entry.
-                        undo_queue.Add(AnnotationCreationType.Label);
+                        // One Label undo entry, since Undo removes the whole pair.
                         undo_queue.Add(AnnotationCreationType.Label);
                         SetCreationState(AnnotationCreationType.None);
                     }
@@ -546,7 +556,7 @@ namespace GURU2.Tools
                 pt_queue.Enqueue(new int[] { (int)(LonLat[0] * (4294967296.0 / 360.0)), (int)(LonLat[1] * (4294967296.0 / 180.0)), 0 });
                 BeginGeometryUpdate();
             }
-            else if ((CurrentCreation == AnnotationCreationType.None || CurrentCreation == AnnotationCreationType.Mesonet || CurrentCreation == AnnotationCreationType.Nonmesonet || CurrentCreation == AnnotationCreationType.Pod) && Tool.PressedButton == MouseButton.Left)
+            else if ((CurrentCreation == AnnotationCreationType.Mesonet || CurrentCreation == AnnotationCreationType.Nonmesonet || CurrentCreation == AnnotationCreationType.Pod) && Tool.PressedButton == MouseButton.Left)
             {
                 List<PromptWindowInput> inps = new List<PromptWindowInput>();
                 inps.Add(new PromptWindowInput("name", "Asset Name", PromptWindowInputType.Text, null));
@@ -880,9 +890,9 @@ namespace GURU2.Tools
 
         private GISGeometry MakePolylineGeometry(List<int[]> in_pts)
         {
-            // Needs more than two points, so a two-point polyline yields null. Four points give
+            // Needs at least two points, so a one-point line yields null. Four points give
             // indices 0,1,1,2,2,3.
-            if (in_pts.Count() > 2)
+            if (in_pts.Count() >= 2)
             {
                 int[] data_lines = new int[((in_pts.Count() - 1) * 2)];
                 for (int i = 0; i < in_pts.Count() - 1; i++)
@@ -899,7 +909,7 @@ namespace GURU2.Tools
         {
             List<int[]> data_pts = in_pts.ToList();
             // Closes the ring by repeating the first point, so a one-point polygon becomes two
-            // points and yields null. in_pts is never empty here, since FinalizeUserGeometry skips
+            // points and yields a zero-length segment. in_pts is never empty here, since FinalizeUserGeometry skips
             // empty shapes.
             data_pts.Add(data_pts[0]);
             return MakePolylineGeometry(data_pts);
@@ -935,6 +945,7 @@ namespace GURU2.Tools
             FinalGeometryFGColors.Clear();
             FinalGeometryBGColors.Clear();
             FinalGeometryThicknesses.Clear();
+            undo_queue.Clear();
             // The icon worker treats "" the same as null.
             AlertText = "";
             AlertGeometry = null;
