@@ -35,6 +35,8 @@ namespace GURU2.Tools
 
         private bool HandleGeometryDirty = true;
 
+        private bool NewerConfigurationFile = false;
+
         public ComboBox cbBoundingBoxes;
 
         public bool IgnoreCBChange = false;
@@ -377,6 +379,7 @@ namespace GURU2.Tools
                             continue;
                         }
 
+                        NewerConfigurationFile = true;
                         Program.Print(Color.Red, "Bounds", "BoundingBoxes.cfg was written by a newer GURU2; not loaded.");
                         return;
                     }
@@ -403,6 +406,11 @@ namespace GURU2.Tools
         {
             string configurationFile = ConfigurationFile;
             string tempFile = configurationFile + ".tmp";
+            // A file from a newer version is left untouched rather than overwritten.
+            if (NewerConfigurationFile)
+            {
+                return;
+            }
             try
             {
                 List<string> lines = new List<string>();
