@@ -11,8 +11,8 @@ using System.Windows.Controls;
 namespace GURU2.Tools
 {
     /// <summary>
-    /// Holds every queued dual-Doppler pair by sequence number, so each pair stays referenced
-    /// alongside the Barnes callbacks that point into it.
+    /// Holds each queued dual-Doppler pair by sequence number, so each pair stays referenced
+    /// alongside the Barnes callbacks that point into it until its synthesis has finished.
     /// </summary>
     public static class PendingDualDopplerTasks
     {
@@ -22,6 +22,8 @@ namespace GURU2.Tools
         {
             // Dictionary.Add throws on a repeated key. Keys come from the constructor's running
             // counter, one per instance.
+            foreach (int Key in PendingTasks.Where(p => p.Value.Synthesis.IsFinished).Select(p => p.Key).ToList())
+                PendingTasks.Remove(Key);
             PendingTasks.Add(Task.SequenceNumber, Task);
         }
     }
