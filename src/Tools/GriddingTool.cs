@@ -205,7 +205,7 @@ namespace GURU2.Tools
             newBarnes.Passes = Passes;
             newBarnes.CutoffRadius = CutoffRadius;
             newBarnes.LowestLayer = LowestLayer;
-            newBarnes.MotionCorrect = true;
+            newBarnes.MotionCorrect = MotionCorrect;
             newBarnes.MotionU = MotionU;
             newBarnes.MotionV = MotionV;
             newBarnes.IgnoreZ = IgnoreZ;
