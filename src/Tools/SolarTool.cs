@@ -270,7 +270,7 @@ namespace GURU2.Tools
                             // A gap over 5 seconds, a full turn, or a requested reset clears both
                             // frequencies and restarts detection. Older was read before the clear,
                             // so the current segment is still drawn.
-                            if (dT > 5 || CurrentScanRotations[NextObs.Frequency] > 360.0 || ResetRequested)
+                            if (dT > 5 || Math.Abs(CurrentScanRotations[NextObs.Frequency]) > 360.0 || ResetRequested)
                             {
                                 LastObservations[0] = LastObservations[0].Select((x) => (SolarObservation)null).ToArray();
                                 SmoothingWindow[0] = SmoothingWindow[0].Select((x) => (SolarObservation)null).ToArray();
@@ -320,13 +320,16 @@ namespace GURU2.Tools
                             }
                             if (State == SolarToolStatus.AWAITING__HIGH && Strong)
                             {
-                                // The previous pass's samples go back to the pool when a new pass
-                                // begins.
+                                // The previous pass's samples that have left the ring go back to
+                                // the pool when a new pass begins.
                                 if (DetectionObs.Count > 0)
                                 {
                                     DetectionObs.ForEach((x) =>
                                     {
-                                        SolarRecycle.Add(x);
+                                        if (!LastObservations[x.Frequency].Contains(x))
+                                        {
+                                            SolarRecycle.Add(x);
+                                        }
                                     });
                                 }
                                 DetectionObs.Clear();
@@ -431,7 +434,7 @@ namespace GURU2.Tools
                             CurrentScanStreams[NextObs.Frequency].Write<float>(NextObs.Power);
 
                             // Two vertices per segment.
-                            CurrentScanVertexCounts[NextObs.Frequency] += 2;
+                            CurrentScanVertexCounts[NextObs.Frequency] = Math.Min(CurrentScanVertexCounts[NextObs.Frequency] + 2, (int)(CurrentScanStreams[NextObs.Frequency].Length / 16));
                             CurrentScanRotations[NextObs.Frequency] += Sep;
                             // Once the stream is full, writes restart at its start.
                             if (CurrentScanStreams[NextObs.Frequency].Position == CurrentScanStreams[NextObs.Frequency].Length)
