@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using System.Windows.Resources;
 
 namespace GURU2.Utilities
@@ -22,7 +23,7 @@ namespace GURU2.Utilities
 
             for(int i = 0; i < Values[0].Count; i++)
             {
-                foreach (List<double> d in Values) sb.Append(d[i].ToString() + ",");
+                foreach (List<double> d in Values) sb.Append(d[i].ToString(CultureInfo.InvariantCulture) + ",");
                 sb.Append("\n");
             }
             StreamWriter winWriter = new StreamWriter(FileName);
@@ -40,7 +41,7 @@ namespace GURU2.Utilities
 
             while (PointingTo < line.Length)
             {
-                if (line[PointingTo] == '\"')
+                if (line[PointingTo] == StringDelimiter)
                 {
                     int ClosingStringDelimiter = line.IndexOf(StringDelimiter, PointingTo + 1);
                     if (ClosingStringDelimiter == -1) throw new Exception("Missing closing string delimeter.");
@@ -61,7 +62,7 @@ namespace GURU2.Utilities
                         items.Add(line.Substring(PointingTo, ClosingItemDelimiter - PointingTo));
                         // Example: "a,b" yields "a", then resumes at index 2 for "b". A trailing
                         // comma adds no empty last field, and an empty line gives an empty array.
-                        PointingTo = line.IndexOf(',', PointingTo) + 1;
+                        PointingTo = ClosingItemDelimiter + 1;
                     }
                 }
             }
