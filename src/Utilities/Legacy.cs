@@ -381,7 +381,7 @@ namespace GURU2.Utilities
             // Days since 1970-01-01, with that day counted as 1, as in the single-sweep export.
             msm31_writer.WriteInt32BE(Date + 1); // File Date in Modified Julian Days
             msm31_writer.WriteInt32BE(Time); //File Time in Milliseconds
-            msm31_writer.Write("VELRENIA".ToCharArray());
+            msm31_writer.Write(RadarIDo.Substring(0, 4).ToCharArray());
 
             Radar rinfo = rv.Cuts[0].Sweeps[0].RadarInfo;
 
@@ -456,7 +456,7 @@ namespace GURU2.Utilities
 
                     // MSG 31 Data Header Block
                     long OfstICD31 = msm31_writer.BaseStream.Position;
-                    msm31_writer.Write("VELRENIA".ToCharArray());
+                    msm31_writer.Write(RadarIDo.Substring(0, 4).ToCharArray());
                     msm31_writer.WriteInt32BE((int)(RayTime.Subtract(JDay).TotalMilliseconds));
                     msm31_writer.WriteInt16BE((short)(RayTime.Subtract(UnixTime).TotalDays + 1));
                     // Radial numbers restart at 1 in each sweep.
@@ -517,9 +517,9 @@ namespace GURU2.Utilities
                     msm31_writer.WriteInt32BE(0); //08
                     msm31_writer.WriteInt32BE(0); //09
 
-                    // Same back-fill pattern as the single-sweep export. The eight-character ID
-                    // makes the data header 36 bytes, so with nine pointers the volume block
-                    // starts at offset 72 here.
+                    // Same back-fill pattern as the single-sweep export. The four-character ID
+                    // makes the data header 32 bytes, so with nine pointers the volume block
+                    // starts at offset 68 here.
                     int NewVlen = (int)(msm31_writer.BaseStream.Position - OfstICD31);
                     msm31_writer.Seek((int)OfstPtrV, SeekOrigin.Begin); //Write the offset
                     msm31_writer.WriteInt32BE(NewVlen);
