@@ -1217,6 +1217,8 @@ namespace GURU2
 					requestValidationError = ValidateCommand(cmdNA, 6);
 					if (requestValidationError != null) { CommandPrint(requestValidationError); break; }
 
+					try
+					{
 					int lYear2 = Convert.ToInt32(cmdNA[1]);
 					int lMonth2 = Convert.ToInt32(cmdNA[2]);
 					int lDay2 = Convert.ToInt32(cmdNA[3]);
@@ -1225,6 +1227,11 @@ namespace GURU2
 					int lSecond2 = Convert.ToInt32(cmdNA[6]);
 
 					App.ForcedLoopBgn = new DateTime(lYear2, lMonth2, lDay2, lHour2, lMinute2, lSecond2);
+					}
+					catch (Exception ex)
+					{
+						CommandPrint("    " + ex.Message);
+					}
 					break;
 
 				case "msg31":
