@@ -257,6 +257,10 @@ namespace GURU2.Data
             {
                 Frequencies = GetFloatArray1D("frequencies");
             }
+            if (Frequencies == null)
+            {
+                Frequencies = GetFloatArray1D("frequency");
+            }
             if (Frequencies == null || Frequencies.Length == 0)
             {
                 Frequencies = new float[] { float.NegativeInfinity };
