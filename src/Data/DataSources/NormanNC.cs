@@ -385,6 +385,7 @@ namespace GURU2.Data.DataSources
             }
             catch (Exception)
             {
+                if (fApI > 0) H5F.close(fApI);
             }
             return "";
 
