@@ -193,6 +193,7 @@ namespace GURU2.Data.DataSources
             }
             catch (Exception)
             {
+                if (fid > 0) H5F.close(fid);
                 Program.Print(System.Drawing.Color.Red, "hdf-p", H5E.ERROR.ToString() );
             }
             return "";
