@@ -83,8 +83,8 @@ namespace GURU2.Data.DataSources
         }
 
         /// <summary>
-        /// Only checks that start_date exists, throwing KeyNotFoundException when it is absent. The
-        /// text is not stored, and the file closes when the using block ends.
+        /// Reads start_date, throwing KeyNotFoundException when it is absent, and sets StartTime and
+        /// EndTime from it when it parses. The file closes when the using block ends.
         /// </summary>
         public void LoadNetCDF(string path) {
             this.path = path;
@@ -92,6 +92,13 @@ namespace GURU2.Data.DataSources
             {
                 var txt = ncf.GetText("start_date");
                 if (txt == null) throw new KeyNotFoundException("start_date not found");
+
+                DateTime parsedStart;
+                if (DateTime.TryParse(txt.Replace("\0", "").Trim(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out parsedStart))
+                {
+                    StartTime = parsedStart;
+                    EndTime = parsedStart;
+                }
 
             }
         }
@@ -125,6 +132,13 @@ namespace GURU2.Data.DataSources
             // Char data comes back as signed bytes. A negative byte becomes a high char, so -1
             // turns into U+FFFF.
             var fbase= new string(((sbyte[])z).Select(x => (char)x).ToArray());
+
+            DateTime parsedStart;
+            if (DateTime.TryParse(fbase.Replace("\0", "").Trim(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out parsedStart))
+            {
+                StartTime = parsedStart;
+                EndTime = parsedStart;
+            }
 
             // NCData is null from here on. The Get*Array helpers below read through NCData and
             // need the dataset open.
