@@ -1512,7 +1512,7 @@ namespace GURU2.Data
             MedianAngularSpacing = AngularSpacing[AngularSpacing.Count / 2];
 
             // If more than half the steps are exactly zero (repeated angles), the median is taken
-            // over the non-zero steps instead. If every step is zero, the spacing stays 0.
+            // over the non-zero steps instead. If every step is zero, the beam width is used.
             if (MedianAngularSpacing == 0d)
             {
                 AngularSpacing = AngularSpacing.Where(x => x != 0d).ToList();
@@ -1520,11 +1520,14 @@ namespace GURU2.Data
                 {
                     MedianAngularSpacing = AngularSpacing[AngularSpacing.Count / 2];
                 }
+                else
+                {
+                    MedianAngularSpacing = RadarInfo.BeamWidth;
+                }
             }
 
             // Twice the median spacing sets the bucket width for RayLookupTable. A zero spacing
-            // would give a zero divisor, which is why zero steps are filtered out above when
-            // possible.
+            // would give a zero divisor, which is why zero steps are replaced above.
             AngleDivisor = (float)(MedianAngularSpacing * 2.0);
 
             // The table has one entry per bucket plus one, so that an angle which rounds up to 360
