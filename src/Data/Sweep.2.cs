@@ -875,14 +875,13 @@ namespace GURU2.Data
                 AddRay(r);
             }
 
-            // The name match is case-sensitive. A sweep that starts before the reference time also
-            // passes, because the difference is then negative. Only RadarInfo moves; positions
-            // already stored in rays are unchanged.
+            // The name match is case-sensitive. Only sweeps in the 12 hours from the reference
+            // time pass. Only RadarInfo moves; positions already stored in rays are unchanged.
             if (RadarInfo.Name.StartsWith("COW1"))
             {
                 DateTime tOctEx = new DateTime(2022, 4, 13, 15, 0, 0);
                 var Difference = GetStartTime() - tOctEx;
-                if (Difference.TotalHours < 12)
+                if (Difference.TotalHours >= 0 && Difference.TotalHours < 12)
                 {
                     RadarInfo.Latitude = 36.442701D;
                     RadarInfo.Longitude = -89.898303;
