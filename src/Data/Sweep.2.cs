@@ -920,7 +920,7 @@ namespace GURU2.Data
             int Longest = -1;
 
             // Each file holds one moment, and the order of the files sets the order of the moments
-            // in every ray. Two files that map to the same short name would make Units.Add throw.
+            // in every ray. A later file that maps to a short name already listed keeps its own.
             List<string> MomentNames = NCFiles.Select(c => c.Moment).ToList();
 
             Units = new Dictionary<string, string>();
@@ -933,12 +933,12 @@ namespace GURU2.Data
                 {
                     case "Corrected_Intensity":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ShortNames.Add("Corrected_Intensity", "REF");
                         break;
                     case "Radial_Velocity":
                         Products.Add("VEL");
-                        Units.Add("VEL", "m/s");
+                        Units["VEL"] = "m/s";
                         ShortNames.Add("Radial_Velocity", "VEL");
                         break;
                     case "Width":
@@ -948,7 +948,7 @@ namespace GURU2.Data
                         break;
                     case "Differential_Reflectivity":
                         Products.Add("ZDR");
-                        Units.Add("ZDR", "dB");
+                        Units["ZDR"] = "dB";
                         ShortNames.Add("Differential_Reflectivity", "ZDR");
                         break;
                     case "RhoHV":
@@ -968,17 +968,17 @@ namespace GURU2.Data
                         break;
                     case "Reflectivity":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ShortNames.Add("Reflectivity", "REF");
                         break;
                     case "ReflectivityLowPRF":
                         Products.Add("REF");
-                        Units.Add("REF", "dBZ");
+                        Units["REF"] = "dBZ";
                         ShortNames.Add("ReflectivityLowPRF", "REF");
                         break;
                     case "Velocity":
                         Products.Add("VEL");
-                        Units.Add("VEL", "m/s");
+                        Units["VEL"] = "m/s";
                         ShortNames.Add("Velocity", "VEL");
                         break;
                     case "SpectrumWidth":
@@ -998,17 +998,17 @@ namespace GURU2.Data
                         break;
                     case "SignalToNoise":
                         Products.Add("SNR");
-                        Units.Add("SNR", "dB");
+                        Units["SNR"] = "dB";
                         ShortNames.Add("SignalToNoise", "SNR");
                         break;
                     case "SignalToNoiseLowPRF":
                         Products.Add("SNR");
-                        Units.Add("SNR", "dB");
+                        Units["SNR"] = "dB";
                         ShortNames.Add("SignalToNoiseLowPRF", "SNR");
                         break;
                     case "Zdr":
                         Products.Add("ZDR");
-                        Units.Add("ZDR", "dB");
+                        Units["ZDR"] = "dB";
                         ShortNames.Add("Zdr", "ZDR");
                         break;
                     case "ReflectivityPRF2":
@@ -1016,6 +1016,12 @@ namespace GURU2.Data
                         Units.Add("REF_2", "dBZ");
                         ShortNames.Add("ReflectivityPRF2", "REF_2");
                         break;
+                }
+                if (ShortNames.ContainsKey(name) && Products.IndexOf(ShortNames[name]) < Products.Count - 1)
+                {
+                    Units[name] = Units[ShortNames[name]];
+                    Products[Products.Count - 1] = name;
+                    ShortNames[name] = name;
                 }
             }
             foreach (string s in Products)
