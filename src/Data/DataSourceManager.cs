@@ -70,8 +70,11 @@ namespace GURU2.Data
             }
             for (int i = 0; i < GRLevelXSources.Count; i++)
             {
-                if (!GRLevelXSources[i].Initialized)
-                    GRLevelXSources[i].DownloadSites();
+                lock (GRLevelXSources[i])
+                {
+                    if (!GRLevelXSources[i].Initialized)
+                        GRLevelXSources[i].DownloadSites();
+                }
             }
         }
 
