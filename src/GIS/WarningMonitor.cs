@@ -71,7 +71,9 @@ namespace GURU2.GIS
             if (FileIndex == -1) return DateTime.MinValue;
             FileIndex += 8;
             int FileIndex2 = content.IndexOf("</td>", FileIndex);
-            return DateTime.Parse(content.Substring(FileIndex, FileIndex2 - FileIndex).Trim());
+            if (FileIndex2 == -1) return DateTime.MinValue;
+            DateTime parsed;
+            return DateTime.TryParse(content.Substring(FileIndex, FileIndex2 - FileIndex).Trim(), out parsed) ? parsed : DateTime.MinValue;
         }
         private static async Task<byte[]> GetFile()
         {
