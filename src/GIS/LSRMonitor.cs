@@ -42,6 +42,7 @@ namespace GURU2.GIS
                     // The trigger is cleared before launching, or the new thread would see the old
                     // stop flag and exit at once.
                     ExitTrigger.Value = false;
+                    isRunning = true;
                     ThreadManager.LaunchThread(Monitor, ref ExitTrigger, "LSR Monitor", ThreadPriority.Normal);
                 }
                 else if (!NewStatus && isRunning)
@@ -110,7 +111,8 @@ namespace GURU2.GIS
 
         private static async void Monitor()
         {
-            // isRunning is set by the thread itself, under the same lock SetStatus uses.
+            // SetStatus sets isRunning before launching, so a second start before this line runs
+            // launches no second thread. It is set here too, under the same lock.
             lock (LockObject) isRunning = true;
 
             DateTime LastMonitorCheckTime = DateTime.MinValue;
