@@ -25,10 +25,16 @@ namespace GURU2.GIS
         {
             lock (ProcessLockObject)
             {
-                if (NewStatus == isRunning) return;
+                // A start request while running still clears a stop that is not yet noticed.
+                if (NewStatus == isRunning)
+                {
+                    if (NewStatus) ExitTrigger.Value = false;
+                    return;
+                }
                 if (NewStatus == true && isRunning == false)
                 {
                     ExitTrigger.Value = false;
+                    isRunning = true;
                     ThreadManager.LaunchThread(Monitor, ref ExitTrigger, "ICECHIP Winsond Poller", ThreadPriority.Normal);
                 }
                 else if (NewStatus == false && isRunning == true)
@@ -172,7 +178,12 @@ namespace GURU2.GIS
             }
 
             Program.Print(System.Drawing.Color.LightSteelBlue, "Winsond", "Stopped.");
-            lock (ProcessLockObject) isRunning = false;
+            lock (ProcessLockObject)
+            {
+                // A start request that arrived after the loop ended has cleared the flag.
+                if (ExitTrigger.Value) isRunning = false;
+                else ThreadManager.LaunchThread(Monitor, ref ExitTrigger, "ICECHIP Winsond Poller", ThreadPriority.Normal);
+            }
         }
 
         private static async Task<byte[]> GetFile() 
