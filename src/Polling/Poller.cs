@@ -236,14 +236,14 @@ namespace GURU2.Polling
                 List<string> fileList = null;
                 if (PathToData.IndexOf("%UTC_DATE%") >= 0)
                 {
-                    string date = DateTime.UtcNow.ToString("yyyyMMdd");
+                    string date = DateTime.UtcNow.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                     List<string> todayFileList = GetDirectoryListing((Host + PathToData).Replace("%UTC_DATE%", date));
                     // On the first check after the UTC day changes, yesterday's directory is
                     // listed too, ahead of today's. This keeps files from just before midnight
                     // inside the time window. LastCheck starts at construction time.
                     if (LastCheck.Day != DateTime.UtcNow.Day)
                     {
-                        string yesterday = DateTime.UtcNow.Subtract(new TimeSpan(1, 0, 0, 0)).ToString("yyyyMMdd");
+                        string yesterday = DateTime.UtcNow.Subtract(new TimeSpan(1, 0, 0, 0)).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                         fileList = GetDirectoryListing((Host + PathToData).Replace("%UTC_DATE%", yesterday)).Concat(todayFileList).ToList();
                     }
                     else
