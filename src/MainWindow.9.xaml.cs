@@ -114,11 +114,14 @@ namespace GURU2
 		private void SaveNumberedScreenshot()
 		{
 			var fs = GrabTiledStream(DataGrid, DPI[0], DPI[1]);
+			var bmp = (Bitmap)Bitmap.FromStream(fs);
 
-			((Bitmap)Bitmap.FromStream(fs)).Save(ApplicationData.Folders["Exports"]
+			bmp.Save(ApplicationData.Folders["Exports"]
 				+ "Screenshot_" + ScreenshotTime.ToString("yyyyMMdd'_'HHmmss")
 				+ "_" + (ScreenshotSequence).ToString().PadLeft(3, '0')
 				+ ".png", System.Drawing.Imaging.ImageFormat.Png);
+			bmp.Dispose();
+			fs.Dispose();
 		}	
 		private void SaveNamedScreenshot()
 		{
