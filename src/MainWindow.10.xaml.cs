@@ -436,12 +436,12 @@ namespace GURU2
                 {
                     UpdateLooperLabel();     
                     // This is the cursor's fraction of the data span. For example, a start of
-                    // 12:00, a cursor at 12:30 and a 1 h duration give 0.5. A zero duration with
-                    // the cursor at the start gives 0/0 = NaN.
+                    // 12:00, a cursor at 12:30 and a 1 h duration give 0.5. A zero duration gives
+                    // NaN, or infinity with the cursor after the start; both are skipped.
                     double pos = (db.DataLooper.CursorTime - db.DataLooper.DataStart).TotalSeconds / db.DataLooper.DataDuration.TotalSeconds;
                     // The slider is not moved while the user drags it, so the drag position is not
                     // overwritten.
-                    if (!Double.IsNaN(pos) && !Double.IsNegativeInfinity(pos) && !SliderDrag) sldLooper.Value = pos;                
+                    if (!Double.IsNaN(pos) && !Double.IsInfinity(pos) && !SliderDrag) sldLooper.Value = pos;                
                 }
                 // While looping, the two pause bars are shown; otherwise the play triangle is
                 // shown.
