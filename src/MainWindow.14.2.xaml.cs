@@ -359,10 +359,10 @@ namespace GURU2
                     // For example, elevation 45 gives radius 37.5.
                     double radius = 75 - (sat.Elevation / 90.0) * 75.0;
                     // Azimuth is turned into a math angle with 90 - azimuth. Azimuth 90 gives X =
-                    // +radius, to the right of centre. Azimuth 0 gives Y = +radius, which in
-                    // margin terms is below centre.
+                    // +radius, to the right of centre. Y is negated because margins grow
+                    // downward, so azimuth 0 gives Y = -radius, above centre.
                     double X = Math.Cos(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
-                    double Y = Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
+                    double Y = -Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
                     Ellipse newelip = new Ellipse();
                     newelip.HorizontalAlignment = HorizontalAlignment.Left;
                     newelip.VerticalAlignment = VerticalAlignment.Top;
@@ -394,7 +394,7 @@ namespace GURU2
                     sat.System = 2;
                     double radius = 75 - (sat.Elevation / 90.0) * 75.0;
                     double X = Math.Cos(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
-                    double Y = Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
+                    double Y = -Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
                     Ellipse newelip = new Ellipse();
                     newelip.HorizontalAlignment = HorizontalAlignment.Left;
                     newelip.VerticalAlignment = VerticalAlignment.Top;
@@ -421,7 +421,7 @@ namespace GURU2
                     sat.System = 3;
                     double radius = 75 - (sat.Elevation / 90.0) * 75.0;
                     double X = Math.Cos(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
-                    double Y = Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
+                    double Y = -Math.Sin(GURU2.Utilities.AngleMath.Radians(90.0 - sat.Azimuth)) * radius;
                     Ellipse newelip = new Ellipse();
                     newelip.HorizontalAlignment = HorizontalAlignment.Left;
                     newelip.VerticalAlignment = VerticalAlignment.Top;
