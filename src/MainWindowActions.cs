@@ -389,8 +389,17 @@ namespace GURU2
                 // nor "kml" leaves xml empty, and nothing happens.
                 if (filename.EndsWith("kmz"))
                 {
-                    byte[] data = File.ReadAllBytes(filename);
-                    System.IO.Compression.ZipArchive archive = new System.IO.Compression.ZipArchive(new MemoryStream(data));
+                    System.IO.Compression.ZipArchive archive;
+                    try
+                    {
+                        byte[] data = File.ReadAllBytes(filename);
+                        archive = new System.IO.Compression.ZipArchive(new MemoryStream(data));
+                    }
+                    catch (Exception ex)
+                    {
+                        Program.Print(System.Drawing.Color.Red, "KML", ex.Message);
+                        return;
+                    }
 
                     System.IO.Compression.ZipArchiveEntry entry = null;
                     if (archive != null)
@@ -439,12 +448,13 @@ namespace GURU2
                         List<DateTime> times = new List<DateTime>();
                         List<double[]> locations = new List<double[]>();
 
-                        // The document's first two top-level nodes seed a breadth-first walk. Any
-                        // node that is not a Placemark is queued, so Placemarks nested in Document
-                        // or Folder elements at any depth are found. A Placemark's own children
-                        // are read below but never queued.
+                        // Up to the document's first two top-level nodes seed a breadth-first
+                        // walk. Any node that is not a Placemark is queued, so Placemarks nested in
+                        // Document or Folder elements at any depth are found. A Placemark's own
+                        // children are read below but never queued.
                         nodes.Enqueue(xdoc.ChildNodes[0]);
-                        nodes.Enqueue(xdoc.ChildNodes[1]);
+                        if (xdoc.ChildNodes.Count > 1)
+                            nodes.Enqueue(xdoc.ChildNodes[1]);
 
                         while (nodes.Count > 0)
                         {
