@@ -114,10 +114,10 @@ namespace GURU2
                 double dy = ms[1].Y - ms[0].Y;
 
                 double ed = Math.Sqrt(dx * dx + dy * dy);
-                // This works out to ms[1] itself, so zooming is anchored at the second finger and
-                // not at the midpoint used for panning.
-                double ex = ms[0].X + dx;
-                double ey = ms[0].Y + dy;
+                // Half the offset from ms[0] lands between the fingers, so zooming is anchored at
+                // the midpoint, as panning is.
+                double ex = ms[0].X + dx / 2.0;
+                double ey = ms[0].Y + dy / 2.0;
                 Point center = new Point(ms.Select(x => x.X).Average(), ms.Select(x => x.Y).Average());
 
                 if (LastTouchPositionAverage.X != -1 && Tool.AllowDrag())
