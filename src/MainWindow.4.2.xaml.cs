@@ -343,13 +343,13 @@ namespace GURU2
         }
 
         /// <summary>
-        /// Sizes rs as one block of the even Rows × Columns grid, using surface 0's margins. The
-        /// row and column spans of rs are not read.
+        /// Sizes rs from the row and column spans it holds in the grid, using surface 0's
+        /// margins.
         /// </summary>
         private void UpdateRenderSurfaceSize(Rendering.RenderSurface rs)
         {
-            int h = Enumerable.Count(DataGrid.RowDefinitions) / Rows;
-            int w = Enumerable.Count(DataGrid.ColumnDefinitions) / Columns;
+            int h = Grid.GetRowSpan(rs.control);
+            int w = Grid.GetColumnSpan(rs.control);
 
             double width = DataGrid.ColumnDefinitions[0].ActualWidth * w -
                            RenderSurfaces[0].control.Margin.Left - RenderSurfaces[0].control.Margin.Right;
