@@ -480,7 +480,7 @@ namespace GURU2
                 // The pan runs from the previous move event's position, because LastMouse is
                 // updated at the end of every move. Each event therefore applies only the
                 // increment since the last one.
-                ClickedSurface.viewport.Move(MousedRenderSurface.GetSelectedDatasetType(), ClickedSurface.GetClientSize(), LastMouse, p);
+                ClickedSurface.viewport.Move(ClickedSurface.GetSelectedDatasetType(), ClickedSurface.GetClientSize(), LastMouse, p);
 
                 // Indicators are hidden while panning and refreshed only when no drag is in
                 // progress.
