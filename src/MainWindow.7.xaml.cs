@@ -637,6 +637,12 @@ namespace GURU2
                                     // spacing lines up between sweeps.
                                     int index = rv.Sweeps[k].GetRay(rv.Sweeps[0].Rays[i].Azimuth);
 
+                                    // A higher sweep with fewer gates has no gate j to compare.
+                                    if (j >= rv.Sweeps[k].Rays[index].GateCount)
+                                    {
+                                        continue;
+                                    }
+
                                     float val = rv.Sweeps[k].Rays[index].Moments[product_code][j];
 
                                     if (!float.IsNegativeInfinity(val) && !float.IsNaN(val))
