@@ -648,9 +648,8 @@ namespace GURU2
                 //Attempt to display some products from the product group
                 var DLG = db.GetSelectedDatasetLayerGroup();
                 int i = 0;
-                // If the layer group is null, the call here throws and the method ends in the
-                // catch below.
-                var prods = DLG.GetAllProducts();
+                // A null layer group gives no products, and the loop below is skipped.
+                var prods = DLG?.GetAllProducts();
                 if (DLG != null && prods.Count > 0)
                 {
                     // Products are dealt round-robin over every frame, hidden ones included. For
