@@ -86,7 +86,7 @@ namespace GURU2.Data
                 DataGridLayerGroup dataSwpLayerGroup2 = null;
                 if (dataSwpLayerGroup.IndexByAltitude < list.Count)
                 {
-                    int num = dataSwpLayerGroup.Index;
+                    int num = dataSwpLayerGroup.IndexByAltitude;
                     if (num >= list.Count)
                     {
                         num = list.Count - 1;
@@ -122,7 +122,7 @@ namespace GURU2.Data
                 DataGridLayerGroup dataSwpLayerGroup2 = null;
                 if (dataSwpLayerGroup.IndexByAltitude < list.Count)
                 {
-                    int num = dataSwpLayerGroup.Index;
+                    int num = dataSwpLayerGroup.IndexByAltitude;
                     if (num >= list.Count)
                     {
                         num = list.Count - 1;
