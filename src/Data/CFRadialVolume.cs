@@ -905,29 +905,31 @@ namespace GURU2.Data
         {
             // Reads the root attribute keys and closes the handle. Any failure gives null. Load
             // ignores the return value.
+            long fileId = 0;
             try
             {
-                var fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
+                fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
                 var attrs = HDFExtensions.ReadMetadataKeys(fileId);
                 H5F.close(fileId);
                 return attrs;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return null;
         }
 
         /// <summary>HDF5 attribute read (legacy path) via a file-scoped handle.</summary>
         private string GetHDF5MetadataCharacterArray(string Name)
         {
+            long fileId = 0;
             try
             {
-                var fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
+                fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
                 string s = HDFExtensions.ReadMetadata(fileId, Name);
                 s = s.Substring(0, s.IndexOf('\0'));
                 H5F.close(fileId);
                 return s;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return "";
         }
 
@@ -949,15 +951,16 @@ namespace GURU2.Data
                 fileId = 0;
                 return v;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return "";
         }
 
         private int[] GetHDF5IntegerArray(string Name)
         {
+            long fileId = 0;
             try
             {
-                var fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
+                fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
                 var result = HDFExtensions.Read1DArray<int>(fileId, Name);
                 int[] data = result.ToArray();
                 H5F.close(fileId);
@@ -965,22 +968,23 @@ namespace GURU2.Data
                 // and double variants do the same.
                 return data.Length == 0 ? null : data;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return null;
         }
 
         private float[] GetHDF5FloatArray(string Name)
         {
+            long fileId = 0;
             try
             {
                 // Get the HDF5 reader for a given variable name
-                var fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
+                fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
                 var result = HDFExtensions.Read1DArray<float>(fileId, Name);
                 float[] data = result.ToArray();
                 H5F.close(fileId);
                 return data.Length == 0 ? null : data;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return null;
         }
 
@@ -1148,15 +1152,16 @@ namespace GURU2.Data
 
         private double[] GetHDF5DoubleArray(string Name)
         {
+            long fileId = 0;
             try
             {
-                var fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
+                fileId = H5F.open(df.FilePath, H5F.ACC_RDONLY);
                 var result = HDFExtensions.Read1DArray<double>(fileId, Name);
                 double[] data = result.ToArray();
                 H5F.close(fileId);
                 return data.Length == 0 ? null : data;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return null;
         }
 
@@ -1180,7 +1185,7 @@ namespace GURU2.Data
                 fileId = 0;
                 return values;
             }
-            catch (Exception) { }
+            catch (Exception) { if (fileId > 0) H5F.close(fileId); }
             return null;
         }
 
