@@ -105,7 +105,7 @@ namespace GURU2.GIS
         /// <summary>
         /// Keeps every feature whose bounding box overlaps this node. The comparisons are
         /// inclusive, so a feature on a shared edge lands in both nodes, and one feature can appear
-        /// in many nodes. GetBounds is read as [west, north, east, south].
+        /// in many nodes. GetBounds is read as [west, south, east, north].
         /// </summary>
         public void FindContainedFeatures(List<Feature> Features)
         {
@@ -121,11 +121,11 @@ namespace GURU2.GIS
                 {
                     //coordinates needed to construct polygon
                     double w = bound[0];
-                    double n = bound[1];
+                    double s = bound[1];
                     double e = bound[2];
-                    double s = bound[3];
+                    double n = bound[3];
 
-                    if (w <= ELon && e >= WLon && n <= NLat && s >= SLat)
+                    if (w <= ELon && e >= WLon && s <= NLat && n >= SLat)
                     {
                         ImportFeatures.Add(f);
                         ContainedFeatures.Add(f.GetRecordNumber());
