@@ -77,8 +77,6 @@ namespace GURU2.Data
                     int _BufferBurstCapacity = GeometryBurstCount;//Always flushes on Geometry count change.
                     int _BufferFirstBurst = BufferFirstBurst;
 
-                    int FirstSequence = (int)Bursts[0][0]; // Always the lowest sequence number in the drained batch
-
                     //Flush here
                     if (((Bursts[0][1] as object[])[1] as float[]).Length / 2 != _BurstSamples | _BufferBurstCapacity != BufferBurstCapacity)
                     {
