@@ -83,7 +83,7 @@ namespace GURU2.GIS
             if (VehicleIMEI.Count == 0) Initialize();
             // End sets the KillPolling flag of the latest Begin. The loop checks it only between polls, so
             // stopping can take up to PollInterval.
-            ThreadManager.LaunchThread(() => Poll(Kill), ref KillPolling, "InReach Polling");
+            ThreadManager.LaunchThread(() => Poller(Kill), ref KillPolling, "InReach Polling");
             IsActive = true;
         }
         public static void End()
@@ -92,11 +92,7 @@ namespace GURU2.GIS
             IsActive = false;
             GURU2.Rendering.Renderer.RerenderAll();
         }
-        public static void Poller()
-        {
-            Poll(KillPolling);
-        }
-        static void Poll(Wrapper<bool> Kill)
+        public static void Poller(Wrapper<bool> Kill)
         {
             while (!Kill.Value)
             {
