@@ -66,7 +66,7 @@ namespace GURU2.GIS
         /// </summary>
         public Shapefile(string path, MapType type, Color RenderColor, float LineThickness, float BorderThickness, float DrawDepth, double SmallScale, double LargeScale, double inValue = double.NegativeInfinity)
         {
-            br = new DualBinaryReader(new FileStream(path, FileMode.Open));
+            br = new DualBinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
             // The file code, the five unused ints and the file length are big-endian. From the
             // version on, values are little-endian.
             FileCode = br.ReadInt32BE();
@@ -95,6 +95,11 @@ namespace GURU2.GIS
             br.Dispose();
             DrawColor = RenderColor;
             Type = type;
+            Thickness = LineThickness;
+            Border = BorderThickness;
+            DrawingDepth = DrawDepth;
+            MinScale = SmallScale;
+            MaxScale = LargeScale;
             GC.Collect();
             Value = inValue;
         }
@@ -207,22 +212,31 @@ namespace GURU2.GIS
             // that int itself, so it must still be in front of the reader.
             ShapeIdentifier Shape = (ShapeIdentifier)br.ReadInt32();
             br.BaseStream.Position -= 4;
-            switch (Shape)
+            // The next record starts after this one's content, whatever the Read* method took,
+            // so a null or unsupported shape and the M data of a PolylineZ record are skipped.
+            try
             {
-                case ShapeIdentifier.NullShape:
-                    return new NullShape();
-                case ShapeIdentifier.Point:
-                    return ReadPoint(RecordNumber, RawData);
-                case ShapeIdentifier.Polygon:
-                    return ReadPolygon(RecordNumber, RawData);
-                case ShapeIdentifier.PolygonZ:
-                    return ReadPolygonZ(RecordNumber, RawData);
-                case ShapeIdentifier.Polyline:
-                    return ReadPolyline(RecordNumber, RawData);
-                case ShapeIdentifier.PolylineZ:
-                    return ReadPolylineZ(RecordNumber, RawData);
-                default:
-                    return new NullShape();
+                switch (Shape)
+                {
+                    case ShapeIdentifier.NullShape:
+                        return new NullShape();
+                    case ShapeIdentifier.Point:
+                        return ReadPoint(RecordNumber, RawData);
+                    case ShapeIdentifier.Polygon:
+                        return ReadPolygon(RecordNumber, RawData);
+                    case ShapeIdentifier.PolygonZ:
+                        return ReadPolygonZ(RecordNumber, RawData);
+                    case ShapeIdentifier.Polyline:
+                        return ReadPolyline(RecordNumber, RawData);
+                    case ShapeIdentifier.PolylineZ:
+                        return ReadPolylineZ(RecordNumber, RawData);
+                    default:
+                        return new NullShape();
+                }
+            }
+            finally
+            {
+                br.BaseStream.Position = pos + ContentLength;
             }
         }
         private SPoint ReadPoint(int RecordNumber, byte[] RawData)
@@ -371,7 +385,8 @@ namespace GURU2.GIS
                 ret.Points.Add(p);
 
             }
-            // Only Z is read here. The M range and values of a PolylineZ record are not read.
+            // Only Z is read here. ReadFeature moves past the M range and values of a PolylineZ
+            // record.
             ret.MinZ = br.ReadDouble();
             ret.MaxZ = br.ReadDouble();
             for (int i = 0; i < ret.NumPoints; i++)

@@ -109,5 +109,46 @@ namespace GURU2.Tests.GIS
 
             Assert.Throws<InvalidDataException>(() => new Shapefile(ms));
         }
+
+        [Fact]
+        public void NullUnsupportedAndMeasuredRecordsAreSkippedAndTheLayerKeepsItsStyle()
+        {
+            // Records: a null shape, a multipoint, a PolylineZ with its M range and values, then a point.
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write(PointShp(new double[0][]), 0, 100);
+            double[][] contents =
+            {
+                new double[0],
+                new double[] { -98, 35, -98, 35, 1, -98, 35 },
+                new double[] { -98, 35, -97, 36, 1, 2, 0, -98, 35, -97, 36, 1, 2, 1, 2, 5, 6, 5, 6 },
+                new double[] { -95.99, 36.15 }
+            };
+            ShapeIdentifier[] types = { ShapeIdentifier.NullShape, ShapeIdentifier.MultiPoint, ShapeIdentifier.PolylineZ, ShapeIdentifier.Point };
+            int[] counts = { 0, 1, 3, 0 };
+            for (int r = 0; r < 4; r++)
+            {
+                BE(w, r + 1);
+                BE(w, (4 + 8 * contents[r].Length - 4 * counts[r]) / 2);
+                w.Write((int)types[r]);
+                for (int i = 0; i < contents[r].Length; i++)
+                    if (i >= 4 && i < 4 + counts[r]) w.Write((int)contents[r][i]); else w.Write(contents[r][i]);
+            }
+            string path = Path.Combine(Path.GetTempPath(), "guru2-" + Guid.NewGuid().ToString("N") + ".shp");
+            File.WriteAllBytes(path, ms.ToArray());
+            try
+            {
+                Shapefile shp = new Shapefile(path, default(MapType), System.Drawing.Color.Red, 2f, 1f, 0.5f, 1000, 5000);
+                Assert.Equal(4, shp.Features.Count);
+                Assert.Equal(new[] { 1.0, 2.0 }, new[] { ((SPointZ)((PolylineZ)shp.Features[2]).Points[0]).Z, ((SPointZ)((PolylineZ)shp.Features[2]).Points[1]).Z });
+                Assert.Equal(-95.99, ((SPoint)shp.Features[3]).X);
+                Assert.Equal(new[] { 2f, 1f, 0.5f }, new[] { shp.Thickness, shp.Border, shp.DrawingDepth });
+                Assert.Equal(new[] { 1000.0, 5000.0 }, new[] { shp.MinScale, shp.MaxScale });
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }
