@@ -71,8 +71,7 @@ namespace GURU2.Operations {
 		}
 
 		/// <summary>
-		/// This expects LabelOffset directly after the sounding flag, and it sets all four TS
-		/// fields to 0.
+		/// Reads the layout ToString writes: the TS fields after the sounding flag, then LabelOffset.
 		/// </summary>
 		public static DeployedMesonet FromString2(string[] Elements) {
 			try {
@@ -83,10 +82,10 @@ namespace GURU2.Operations {
 					Latitude = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
 					Longitude = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
 					isSoundingVehicle = Convert.ToBoolean(Elements[idx++]),
-					TSBgnLat = 0,
-					TSBgnLon = 0,
-					TSEndLat = 0,
-					TSEndLon = 0,
+					TSBgnLat = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
+					TSBgnLon = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
+					TSEndLat = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
+					TSEndLon = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture),
 					LabelOffset = Convert.ToDouble(Elements[idx++], System.Globalization.CultureInfo.InvariantCulture)
 				};
 			} catch { return null; }
