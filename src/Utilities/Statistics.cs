@@ -153,9 +153,9 @@ namespace GURU2.Utilities
             // Setup
             List<float> p = values.OrderBy(x => x).ToList();
 
-            // With 5 values and 30 percent, index is 1.2, and the result is the mean of p[1] and
-            // p[2]. When index is a whole number, floor and ceiling match and a single element is
-            // returned.
+            // With 5 values and 30 percent, index is 1.2, and the result lies a fifth of the way
+            // from p[1] to p[2]. When index is a whole number, floor and ceiling match and a single
+            // element is returned.
             index = (float)((percent / 100) * (p.Count() - 1));
             if (index < 0)
             {
@@ -167,7 +167,7 @@ namespace GURU2.Utilities
             }
             else
             {
-                Percentile = (p[(int)Math.Floor(index)] + p[(int)Math.Ceiling(index)]) / 2;
+                Percentile = p[(int)Math.Floor(index)] + (index - (float)Math.Floor(index)) * (p[(int)Math.Ceiling(index)] - p[(int)Math.Floor(index)]);
             }
 
             return Percentile;
@@ -202,7 +202,7 @@ namespace GURU2.Utilities
             }
             else
             {
-                Percentile = (p[(int)Math.Floor(index)] + p[(int)Math.Ceiling(index)]) / 2;
+                Percentile = p[(int)Math.Floor(index)] + (index - Math.Floor(index)) * (p[(int)Math.Ceiling(index)] - p[(int)Math.Floor(index)]);
             }
 
             return Percentile;
