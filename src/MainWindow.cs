@@ -374,9 +374,9 @@ namespace GURU2
                     // but the slider and offset are still resynced to it.
                     newScaler = Convert.ToDouble(ScalerTextBox.Text.PadLeft(1, '1'), CultureInfo.InvariantCulture);
 
-                    // A zero scaler keeps the previous one, since the log below and the offset
-                    // division need a non-zero value.
-                    if (newScaler == 0)
+                    // A zero or negative scaler keeps the previous one, since the log below needs a
+                    // positive value and the offset division a non-zero one.
+                    if (newScaler <= 0)
                         newScaler = cpi.UserScaler;
 
                     cpi.UserScaler = newScaler;
