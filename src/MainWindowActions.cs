@@ -481,9 +481,10 @@ namespace GURU2
                                         else if (placemarkchild.Name == "name")
                                         {
                                             //<name>03:15:32.000</name>
-                                            if (placemarkchild.InnerText != "" && placemarkchild.InnerText.Length > 9)
+                                            // A name that is not such a time leaves the time as it is.
+                                            if (placemarkchild.InnerText != "" && placemarkchild.InnerText.Length > 9 && DateTime.TryParseExact(placemarkchild.InnerText, "HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime nameTime))
                                             {
-                                                time = DateTime.ParseExact(placemarkchild.InnerText, "HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                                                time = nameTime;
                                             }
                                         }
                                         else if (placemarkchild.Name == "Point")
@@ -499,8 +500,8 @@ namespace GURU2
                                                     coords[0] = Convert.ToDouble(coords_split[0], CultureInfo.InvariantCulture);
                                                     coords[1] = Convert.ToDouble(coords_split[1], CultureInfo.InvariantCulture);
 
-                                                    double zval = Convert.ToDouble(coords_split[2], CultureInfo.InvariantCulture);
-                                                    // An altitude of exactly 0 is ignored. Unless
+                                                    double zval = coords_split.Length > 2 ? Convert.ToDouble(coords_split[2], CultureInfo.InvariantCulture) : 0;
+                                                    // An altitude of exactly 0, or none, is ignored. Unless
                                                     // ExtendedData supplies an altitude, that Placemark
                                                     // stays at -Infinity and is dropped.
                                                     if (zval != 0) alt = zval;
