@@ -658,7 +658,7 @@ namespace GURU2
                 // Sorting by angle makes each 1000-entry bin below a contiguous angular range.
                 angles = angles.OrderBy(x => x.Angle).ToList();
 
-                StreamWriter sw = new StreamWriter(new FileStream(@"E:\Sidelobes\" + rv.Sweeps[0].RadarInfo.Name + ".csv", FileMode.Create));
+                StreamWriter sw = new StreamWriter(new FileStream(ApplicationData.Folders["Exports"] + rv.Sweeps[0].RadarInfo.Name + ".csv", FileMode.Create));
                 sw.WriteLine("Angle,DB");
 
                 for (int i = 0; i < angles.Count; i++)
@@ -682,7 +682,7 @@ namespace GURU2
                     }
                 }
 
-                sw = new StreamWriter(new FileStream(@"E:\Sidelobes\" + rv.Sweeps[0].RadarInfo.Name + "_binned.csv", FileMode.Create));
+                sw = new StreamWriter(new FileStream(ApplicationData.Folders["Exports"] + rv.Sweeps[0].RadarInfo.Name + "_binned.csv", FileMode.Create));
                 sw.WriteLine("Angle,DB");
 
                 for (int i = 0; i < binned.Count; i++)
