@@ -544,7 +544,8 @@ namespace GURU2.Rendering
         }
         /// <summary>
         /// One label at a fixed origin. Every vertex carries label index 0, and the returned width
-        /// is unscaled.
+        /// is unscaled. Text with no visible glyph gives an empty label: the device refuses an empty
+        /// buffer, so it gets room for one vertex, and VertexCount stays 0.
         /// </summary>
         public StaticLabelGeometry GenerateStaticLabelVBO(float[] Origin, float[] Offset, string Text, float Size, LabelAnchorPoint Anchor)
         {
@@ -552,7 +553,7 @@ namespace GURU2.Rendering
             int GlyphCount = Text.ToCharArray().Where(y => CharacterHeights[y] > 0).Count();
             int NumBytes = 32;
 
-            DataStream dataStream = new DataStream(GlyphCount * NumBytes, true, true);
+            DataStream dataStream = new DataStream(Math.Max(GlyphCount, 1) * NumBytes, true, true);
 
             BufferDescription buffDesc = new BufferDescription
             {
@@ -560,7 +561,7 @@ namespace GURU2.Rendering
                 Usage = ResourceUsage.Default,
                 CpuAccessFlags = CpuAccessFlags.None,
                 OptionFlags = ResourceOptionFlags.None,
-                SizeInBytes = NumBytes * GlyphCount,
+                SizeInBytes = NumBytes * Math.Max(GlyphCount, 1),
                 StructureByteStride = NumBytes
             };
 
