@@ -828,6 +828,7 @@ namespace GURU2.Data {
 				}
 			}
 			Renderer.device.ImmediateContext.Rasterizer.State = prevRasterizerState;
+			activeRasterizerState.Dispose();
 		}
 		#endregion
 		#region Memory Handling

@@ -2413,6 +2413,7 @@ namespace GURU2.Data
 
             // Restore the caller's rasterizer state.
             Renderer.device.ImmediateContext.Rasterizer.State = currentState;
+            rasterizerState.Dispose();
         }
 
         public override long GetTotalMemoryUsageBytes()

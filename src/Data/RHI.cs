@@ -1685,6 +1685,7 @@ namespace GURU2.Data
       }
       // restore original rasterizer state
       Renderer.device.ImmediateContext.Rasterizer.State = oldRs;
+      newRs.Dispose();
     }
 
     /// <summary>
