@@ -1050,9 +1050,9 @@ namespace GURU2.GIS
 
 				MergedShapefileIngest(Merge, FullSHP, FullDBF);
 			}
-			catch
+			catch (Exception exc)
 			{
-
+				Program.Print(Color.Red, "TIGER", exc.Message);
 			}
 		}
 
