@@ -249,22 +249,22 @@ namespace GURU2.Rendering
                     r_val = (r_val > R_max) ? R_max : r_val; //ceiling
                     // Values are clamped and then scaled to the range 0 to 1. Example: min -10,
                     // max 70 and value 30 give 0.5, which becomes 127. If min equals max the
-                    // division gives NaN.
-                    r_val = (r_val - R_min) / (R_max - R_min); //value on [0,1]
+                    // channel is 0.
+                    r_val = R_max != R_min ? (r_val - R_min) / (R_max - R_min) : 0; //value on [0,1]
 
                     double g_val = swp.Rays[r].GetValue(g_code, g);
                     if (double.IsNegativeInfinity(g_val) || double.IsNaN(g_val))
                         continue; //bad value, don't render
                     g_val = (g_val < G_min) ? G_min : g_val; //floor
                     g_val = (g_val > G_max) ? G_max : g_val; //ceiling
-                    g_val = (g_val - G_min) / (G_max - G_min); //value on [0,1]
+                    g_val = G_max != G_min ? (g_val - G_min) / (G_max - G_min) : 0; //value on [0,1]
 
                     double b_val = swp.Rays[r].GetValue(b_code, g);
                     if (double.IsNegativeInfinity(b_val) || double.IsNaN(b_val))
                         continue; //bad value, don't render
                     b_val = (b_val < B_min) ? B_min : b_val; //floor
                     b_val = (b_val > B_max) ? B_max : b_val; //ceiling
-                    b_val = (b_val - B_min) / (B_max - B_min); //value on [0,1]
+                    b_val = B_max != B_min ? (b_val - B_min) / (B_max - B_min) : 0; //value on [0,1]
 
                     // Casting truncates, so only the maximum value itself maps to 255. Full alpha
                     // is used, so drawn gates cover the transparent background.

@@ -270,11 +270,11 @@ namespace GURU2.Rendering
                     {
                         continue;
                     }
-                    // Clamps to the range, then scales to 0..1, which needs R_max greater than
-                    // R_min. With min -10 and max 60, a value of 25 gives 0.5 and red 127.
+                    // Clamps to the range, then scales to 0..1. With min -10 and max 60, a value of
+                    // 25 gives 0.5 and red 127. A channel whose min equals its max gives 0.
                     r_val = r_val < R_min ? R_min : r_val;
                     r_val = r_val > R_max ? R_max : r_val;
-                    r_val = (r_val - R_min) / (R_max - R_min);
+                    r_val = R_max != R_min ? (r_val - R_min) / (R_max - R_min) : 0;
 
                     Double g_val = swp.Rays[i].GetValue(g_prod_index, j);
                     if (Double.IsNegativeInfinity(g_val) || Double.IsNaN(g_val))
@@ -283,7 +283,7 @@ namespace GURU2.Rendering
                     }
                     g_val = g_val < G_min ? G_min : g_val;
                     g_val = g_val > G_max ? G_max : g_val;
-                    g_val = (g_val - G_min) / (G_max - G_min);
+                    g_val = G_max != G_min ? (g_val - G_min) / (G_max - G_min) : 0;
 
                     Double b_val = swp.Rays[i].GetValue(b_prod_index, j);
                     if (Double.IsNegativeInfinity(b_val) || Double.IsNaN(b_val))
@@ -292,7 +292,7 @@ namespace GURU2.Rendering
                     }
                     b_val = b_val < B_min ? B_min : b_val;
                     b_val = b_val > B_max ? B_max : b_val;
-                    b_val = (b_val - B_min) / (B_max - B_min);
+                    b_val = B_max != B_min ? (b_val - B_min) / (B_max - B_min) : 0;
 
                     // The clamping keeps each channel within 0..255, and this overload makes the
                     // pixel fully opaque.
