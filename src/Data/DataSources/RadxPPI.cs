@@ -87,6 +87,12 @@ namespace GURU2.Data.DataSources
 
             string ins_name = new string(data.Select(x => (char)x).ToArray());
 
+            DateTime parsedStart;
+            if (DateTime.TryParse(ins_name.Replace("\0", "").Trim(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out parsedStart))
+            {
+                StartTime = parsedStart;
+                EndTime = parsedStart;
+            }
 
             Metadata = null;
             dm = null;
