@@ -1425,24 +1425,24 @@ namespace GURU2.Data
                                 press = Convert.ToSingle(flds[2], CultureInfo.InvariantCulture);
                                 var tC = Convert.ToSingle(flds[1], CultureInfo.InvariantCulture);
 
-                                float p1 = rh;
-                                float p0 = rh;
-                                float rhex = press / 100.0f;
+                                float p1 = tC;
+                                float p0 = tC;
+                                float rhex = rh / 100.0f;
                                 float tK = p1 + 273.15f;
 
                                 double esat = 6.112 * Math.Exp((17.67 * p0) / (p0 + 243.5));
                                 double e = rhex * esat;
-                                double r = 0.622 * e / (tC - e);
-                                double tD = (243.5 * Math.Log(tC * r / 3.801664)) / (17.67 - Math.Log((tC * r) / 3.801664));
+                                double r = 0.622 * e / (press - e);
+                                double tD = (243.5 * Math.Log(press * r / 3.801664)) / (17.67 - Math.Log((press * r) / 3.801664));
 
-                                double thetaE0 = tK * Math.Pow((1000.0 / tC), 0.2858565737051793);
+                                double thetaE0 = tK * Math.Pow((1000.0 / press), 0.2858565737051793);
 
                                 esat = 6.112 * Math.Exp((17.67 * tD) / (tD + 243.5));
-                                r = 0.622 * esat / (tC - esat);
+                                r = 0.622 * esat / (press - esat);
                                 txC = (float)(thetaE0 * (1 + 0.61 * r));
 
                                 var lcl = 55 + 2840 / ((3.5 * Math.Log(tK)) - Math.Log(e) - 4.805);
-                                tdC = (float)(tK * Math.Pow((1000.0 / tC), 0.2854 * (1 - 0.28 * r)) * Math.Exp(r * (1 + 0.81 * r) * (3376 / lcl - 2.54)));
+                                tdC = (float)(tK * Math.Pow((1000.0 / press), 0.2854 * (1 - 0.28 * r)) * Math.Exp(r * (1 + 0.81 * r) * (3376 / lcl - 2.54)));
                             }
                             catch
                             {
@@ -2000,7 +2000,7 @@ namespace GURU2.Data
 
                             string FlashesGroupName = "events/LMA_" + d + "_" + t + "_600";
 
-                            var lma = H5File.OpenRead(tmpFiles[ev]);
+                            using var lma = H5File.OpenRead(tmpFiles[ev]);
 
                             LMA_Flash[] flashes = lma.Dataset(EventsGroupName).Read<LMA_Flash[]>();
                             LMA_Event[] evs = lma.Dataset(FlashesGroupName).Read<LMA_Event[]>();

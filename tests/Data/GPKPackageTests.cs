@@ -6,6 +6,7 @@ using System.Linq;
 using GURU2.Data;
 using GURU2.Data.DataSources;
 using GURU2.GIS;
+using GURU2.Rendering;
 using GURU2.Utilities;
 using PureHDF;
 using Xunit;
@@ -57,11 +58,31 @@ namespace GURU2.Tests.Data
                 Assert.Empty(FileIngest.Ingest(path));
                 LMAFlashOverlay o = Assert.IsType<LMAFlashOverlay>(OverlayManager.TestOverlays[before]);
                 Assert.Equal((uint)(new DateTime(2024, 6, 1, 12, 0, 0) - new DateTime(1970, 1, 1)).TotalSeconds, o.UnixTime);
+                // The staged copy is closed before it is deleted.
+                Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => (new FileInfo(fd).LinkTarget ?? "").StartsWith(dir));
             }
             finally
             {
                 if (had) ApplicationData.Folders["Staging"] = keep; else ApplicationData.Folders.Remove("Staging");
             }
+        }
+
+        [Fact]
+        public void DroneSoundingLabelsCarryTheVirtualPotentialTemperature()
+        {
+            // Seconds, temperature (C), pressure (hPa), humidity (%), -, lat, lon, alt: at 20 C,
+            // 1000 hPa and 50 % the virtual potential temperature is 294.5 K.
+            string path = Package("drone.gpk", new Dictionary<string, string>
+            {
+                ["guru-pk.txt"] = "FRMT drone-csv-02\nDATA *\n",
+                ["20180822-043800.csv"] = "t,T,P,RH,x,lat,lon,alt\n0,20,1000,50,0,35.2,-97.4,150\n1,20,1000,50,0,35.2,-97.4,150\n"
+            });
+            int before = OverlayManager.TestOverlays.Count;
+            Assert.Empty(FileIngest.Ingest(path));
+            SoundingOverlay o = Assert.IsType<SoundingOverlay>(OverlayManager.TestOverlays[before]);
+            var expected = Renderer.OpenSans.labelFactory.GenerateTemporalPlaceLabelVBO(new List<double[]> { new[] { -97.4, 35.2 }, new[] { -97.4, 35.2 } },
+                new List<float> { 14, 14 }, new List<string> { "150m / 294.5K", "150m" }, new List<uint> { 0, 1 }, new List<uint> { 1, 1 });
+            Assert.Equal(expected.VertexCount, o.LabelGeometry.VertexCount);
         }
 
         [Fact]
