@@ -13,10 +13,11 @@ namespace GURU2.Tests.Data
         // A palette GeoTIFF, pixel (x, y) = 10y + x, 30 m cells, tie point (0, 0) at (-1000, 2000)
         // on CONUS Albers (EPSG 5070). Layout 0: 4 x 3, little-endian, two strips, LONG tables;
         // 1: big-endian, one strip; 2 (as GDAL writes): three one-row strips, SHORT tables;
-        // 3 (as GDAL writes): 20 x 3 in two 16 x 16 tiles, SHORT tables held in their entries.
+        // 3 (as GDAL writes): 20 x 3 in two 16 x 16 tiles, SHORT tables held in their entries;
+        // 4: one strip, no SampleFormat or RowsPerStrip tag (their defaults hold); 5: as 4, RowsPerStrip 2^32-1.
         static string Write(ushort photometric, ushort projectedCS, int layout = 0)
         {
-            int width = layout == 3 ? 20 : 4, rows = layout == 0 ? 2 : layout == 1 ? 3 : 1, size = layout == 3 ? 16 : 0;
+            int width = layout == 3 ? 20 : 4, rows = layout == 0 ? 2 : layout == 2 || layout == 3 ? 1 : 3, size = layout == 3 ? 16 : 0;
             ushort table = (ushort)(layout >= 2 ? 3 : 4);
             MemoryStream data = new MemoryStream();
             BinaryWriter w = layout == 1 ? new GURU.Core.IO.BinaryWriterBE(data) : new BinaryWriter(data);
@@ -53,10 +54,12 @@ namespace GURU2.Tests.Data
             {
                 (256, 3, 1, new[] { (uint)width }), (257, 3, 1, new[] { 3u }), (258, 3, 1, new[] { 8u }), (259, 3, 1, new[] { 1u }),
                 (262, 3, 1, new uint[] { photometric }), offsetTable, (277, 3, 1, new[] { 1u }), countTable, (320, 3, 768, new[] { colormap }),
-                (339, 3, 1, new[] { 1u }), (33550, 12, 3, new[] { scale }), (33922, 12, 6, new[] { tie }), (34735, 3, 16, new[] { keys })
+                (33550, 12, 3, new[] { scale }), (33922, 12, 6, new[] { tie }), (34735, 3, 16, new[] { keys })
             };
             if (layout == 3) { entries.Add((322, 3, 1, new[] { (uint)size })); entries.Add((323, 3, 1, new[] { (uint)size })); }
-            else entries.Add((278, 3, 1, new[] { (uint)rows }));
+            else if (layout < 4) entries.Add((278, 3, 1, new[] { (uint)rows }));
+            else if (layout == 5) entries.Add((278, 4, 1, new[] { uint.MaxValue }));
+            if (layout < 4) entries.Add((339, 3, 1, new[] { 1u }));
             entries.Sort((a, b) => a.tag.CompareTo(b.tag));
             uint ifd = (uint)data.Position;
             w.Write((ushort)entries.Count);
@@ -96,9 +99,9 @@ namespace GURU2.Tests.Data
         }
 
         [Fact]
-        public void ReadsBigEndianAndGdalStyleStripAndTileTables()
+        public void ReadsEachStripAndTileLayout()
         {
-            foreach (int layout in new[] { 1, 2, 3 })
+            foreach (int layout in new[] { 1, 2, 3, 4, 5 })
             {
                 string path = Write(3, 5070, layout);
                 try

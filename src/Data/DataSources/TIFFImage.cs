@@ -16,7 +16,7 @@ namespace GURU2.Data.DataSources
         public TIFFCompression Compression = TIFFCompression.Unknown;
         public TIFFPhotometricInterpretation PhotometricInterpretation = TIFFPhotometricInterpretation.Unknown;
         public TIFFPlanarConfiguration PlanarConfiguration = TIFFPlanarConfiguration.Unknown;
-        public TIFFSampleFormat SampleFormat = TIFFSampleFormat.Undefined;
+        public TIFFSampleFormat SampleFormat = TIFFSampleFormat.UnsignedInteger;
 
         private int TileWidth = -1;
         private int TileHeight = -1;
@@ -216,6 +216,10 @@ namespace GURU2.Data.DataSources
         {
             var band = new byte[Width, Height];
 
+            // An absent RowsPerStrip (-1), or its default 2^32-1 (read as -1), means the whole
+            // image is one strip.
+            if (RowsPerStrip <= 0 || RowsPerStrip > Height)
+                RowsPerStrip = Height;
             var StripCount = (Height + RowsPerStrip - 1) / RowsPerStrip;
             var tileIdx = 0;
             for (int cc = 0; cc < StripCount; cc++)
