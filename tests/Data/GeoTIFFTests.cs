@@ -15,7 +15,8 @@ namespace GURU2.Tests.Data
         // 1: big-endian, one strip; 2 (as GDAL writes): three one-row strips, SHORT tables;
         // 3 (as GDAL writes): 20 x 3 in two 16 x 16 tiles, SHORT tables held in their entries;
         // 4: one strip, no SampleFormat or RowsPerStrip tag (their defaults hold); 5: as 4, RowsPerStrip 2^32-1.
-        static string Write(ushort photometric, ushort projectedCS, int layout = 0)
+        // With lzw each strip or tile is LZW-compressed after horizontal differencing (Predictor 2).
+        static string Write(ushort photometric, ushort projectedCS, int layout = 0, bool lzw = false)
         {
             int width = layout == 3 ? 20 : 4, rows = layout == 0 ? 2 : layout == 2 || layout == 3 ? 1 : 3, size = layout == 3 ? 16 : 0;
             ushort table = (ushort)(layout >= 2 ? 3 : 4);
@@ -28,10 +29,12 @@ namespace GURU2.Tests.Data
             for (int s = 0; s < (layout == 3 ? 2 : (3 + rows - 1) / rows); s++)
             {
                 offsets.Add((uint)data.Position);
+                List<byte> pixels = new List<byte>();
                 if (layout == 3)
-                    for (int y = 0; y < size; y++) for (int x = s * size; x < (s + 1) * size; x++) w.Write((byte)(x < width && y < 3 ? 10 * y + x : 0));
+                    for (int y = 0; y < size; y++) for (int x = s * size; x < (s + 1) * size; x++) pixels.Add((byte)(x < width && y < 3 ? 10 * y + x : 0));
                 else
-                    for (int y = s * rows; y < Math.Min(3, (s + 1) * rows); y++) for (int x = 0; x < width; x++) w.Write((byte)(10 * y + x));
+                    for (int y = s * rows; y < Math.Min(3, (s + 1) * rows); y++) for (int x = 0; x < width; x++) pixels.Add((byte)(10 * y + x));
+                w.Write(lzw ? Lzw(pixels, layout == 3 ? size : width) : pixels.ToArray());
                 counts.Add((uint)data.Position - offsets[s]);
             }
             // A table of up to four bytes sits in its entry, a longer one behind the data.
@@ -52,7 +55,7 @@ namespace GURU2.Tests.Data
 
             var entries = new List<(ushort tag, ushort type, uint count, uint[] v)>
             {
-                (256, 3, 1, new[] { (uint)width }), (257, 3, 1, new[] { 3u }), (258, 3, 1, new[] { 8u }), (259, 3, 1, new[] { 1u }),
+                (256, 3, 1, new[] { (uint)width }), (257, 3, 1, new[] { 3u }), (258, 3, 1, new[] { 8u }), (259, 3, 1, new[] { lzw ? 5u : 1u }),
                 (262, 3, 1, new uint[] { photometric }), offsetTable, (277, 3, 1, new[] { 1u }), countTable, (320, 3, 768, new[] { colormap }),
                 (33550, 12, 3, new[] { scale }), (33922, 12, 6, new[] { tie }), (34735, 3, 16, new[] { keys })
             };
@@ -60,6 +63,7 @@ namespace GURU2.Tests.Data
             else if (layout < 4) entries.Add((278, 3, 1, new[] { (uint)rows }));
             else if (layout == 5) entries.Add((278, 4, 1, new[] { uint.MaxValue }));
             if (layout < 4) entries.Add((339, 3, 1, new[] { 1u }));
+            if (lzw) entries.Add((317, 3, 1, new[] { 2u }));
             entries.Sort((a, b) => a.tag.CompareTo(b.tag));
             uint ifd = (uint)data.Position;
             w.Write((ushort)entries.Count);
@@ -77,6 +81,22 @@ namespace GURU2.Tests.Data
             string path = Path.Combine(Path.GetTempPath(), "guru2-" + Guid.NewGuid() + ".tif");
             File.WriteAllBytes(path, data.ToArray());
             return path;
+        }
+
+        // Rows of width bytes differenced horizontally, then as the body of a Unix compress stream (the
+        // reader prepends its header): each byte its own 9-bit code, packed LSB-first. The code width stays
+        // at 9 bits for up to 257 codes, and a 16 x 16 tile takes 256.
+        static byte[] Lzw(List<byte> pixels, int width)
+        {
+            List<byte> packed = new List<byte>();
+            int bits = 0, n = 0;
+            for (int i = 0; i < pixels.Count; i++)
+            {
+                bits |= (byte)(pixels[i] - (i % width == 0 ? 0 : pixels[i - 1])) << n;
+                for (n += 9; n >= 8; n -= 8, bits >>= 8) packed.Add((byte)bits);
+            }
+            if (n > 0) packed.Add((byte)bits);
+            return packed.ToArray();
         }
 
         [Fact]
@@ -101,9 +121,10 @@ namespace GURU2.Tests.Data
         [Fact]
         public void ReadsEachStripAndTileLayout()
         {
+            foreach (bool lzw in new[] { false, true })
             foreach (int layout in new[] { 1, 2, 3, 4, 5 })
             {
-                string path = Write(3, 5070, layout);
+                string path = Write(3, 5070, layout, lzw);
                 try
                 {
                     GeoTIFF g = new GeoTIFF(path);

@@ -243,6 +243,10 @@ namespace GURU2.Data.DataSources
                             ms.Write(CompressedData, 0, CompressedData.Length);
                             ms.Position = 0;
                             UncompressedData = DecompressLzw(ms, Width * RowsPerStrip);
+                            if (Predictor == 2)
+                                for (var i = 1; i < UncompressedData.Length; i++)
+                                    if (i % Width != 0)
+                                        UncompressedData[i] += UncompressedData[i - 1];
                         }
                         break;
                 }
@@ -290,7 +294,15 @@ namespace GURU2.Data.DataSources
                             break;
                         case TIFFCompression.LZW:
                             {
-                                UncompressedData = DecompressLzw(new MemoryStream(CompressedData), TileWidth * TileHeight);
+                                var ms = new MemoryStream(CompressedData.Length + 3);
+                                ms.Write(new byte[] { 0x1F, 0x9D, 0x90 }, 0, 3);
+                                ms.Write(CompressedData, 0, CompressedData.Length);
+                                ms.Position = 0;
+                                UncompressedData = DecompressLzw(ms, TileWidth * TileHeight);
+                                if (Predictor == 2)
+                                    for (var i = 1; i < UncompressedData.Length; i++)
+                                        if (i % TileWidth != 0)
+                                            UncompressedData[i] += UncompressedData[i - 1];
                             }
                             break;
                     }
