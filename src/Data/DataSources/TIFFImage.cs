@@ -238,15 +238,7 @@ namespace GURU2.Data.DataSources
                         break;
                     case TIFFCompression.LZW:
                         {
-                            var ms = new MemoryStream(CompressedData.Length + 3);
-                            ms.Write(new byte[] { 0x1F, 0x9D, 0x90 }, 0, 3);
-                            ms.Write(CompressedData, 0, CompressedData.Length);
-                            ms.Position = 0;
-                            UncompressedData = DecompressLzw(ms, Width * RowsPerStrip);
-                            if (Predictor == 2)
-                                for (var i = 1; i < UncompressedData.Length; i++)
-                                    if (i % Width != 0)
-                                        UncompressedData[i] += UncompressedData[i - 1];
+                            UncompressedData = DecompressLzw(CompressedData, Width * RowsPerStrip, Width);
                         }
                         break;
                 }
@@ -294,15 +286,7 @@ namespace GURU2.Data.DataSources
                             break;
                         case TIFFCompression.LZW:
                             {
-                                var ms = new MemoryStream(CompressedData.Length + 3);
-                                ms.Write(new byte[] { 0x1F, 0x9D, 0x90 }, 0, 3);
-                                ms.Write(CompressedData, 0, CompressedData.Length);
-                                ms.Position = 0;
-                                UncompressedData = DecompressLzw(ms, TileWidth * TileHeight);
-                                if (Predictor == 2)
-                                    for (var i = 1; i < UncompressedData.Length; i++)
-                                        if (i % TileWidth != 0)
-                                            UncompressedData[i] += UncompressedData[i - 1];
+                                UncompressedData = DecompressLzw(CompressedData, TileWidth * TileHeight, TileWidth);
                             }
                             break;
                     }
@@ -342,8 +326,16 @@ namespace GURU2.Data.DataSources
             return br.ReadBytes((int)length);
         }
 
-        private static byte[] DecompressLzw(Stream compressed, int expectedLength)
+        /// <summary>
+        /// The data is read as a compress stream behind its 3-byte header. With Predictor 2 the
+        /// horizontal differencing is undone along rows of rowWidth bytes.
+        /// </summary>
+        private byte[] DecompressLzw(byte[] compressedData, int expectedLength, int rowWidth)
         {
+            var compressed = new MemoryStream(compressedData.Length + 3);
+            compressed.Write(new byte[] { 0x1F, 0x9D, 0x90 }, 0, 3);
+            compressed.Write(compressedData, 0, compressedData.Length);
+            compressed.Position = 0;
             var s = new ICSharpCode.SharpZipLib.Lzw.LzwInputStream(compressed);
             var ms = new MemoryStream(expectedLength);
             var buffer = new byte[81920];
@@ -351,7 +343,12 @@ namespace GURU2.Data.DataSources
             while (ms.Length < expectedLength &&
                    (n = s.Read(buffer, 0, (int)Math.Min(buffer.Length, expectedLength - ms.Length))) > 0)
                 ms.Write(buffer, 0, n);
-            return ms.GetBuffer();
+            var data = ms.GetBuffer();
+            if (Predictor == 2)
+                for (var i = 1; i < data.Length; i++)
+                    if (i % rowWidth != 0)
+                        data[i] += data[i - 1];
+            return data;
         }
 
         private void TestSave()
