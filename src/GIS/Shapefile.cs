@@ -151,14 +151,16 @@ namespace GURU2.GIS
         {
             // Record numbering continues from this layer's last feature, so Features must not be
             // empty. The features of other are added by reference, so their renumbering is also
-            // seen through other. Every added feature must return bounds, but NullShape returns
-            // null.
+            // seen through other. A NullShape has no bounds, so it leaves the layer's bounds as
+            // they are.
             int RecordNumber = Features.Last().GetRecordNumber() + 1;
             foreach (var f in other.Features)
             {
                 f.SetRecordNumber(RecordNumber++);
                 Features.Add(f);
                 var bb = f.GetBounds();
+                if (bb == null)
+                    continue;
                 MinX = bb[0] < MinX ? bb[0] : MinX;
                 MinY = bb[1] < MinY ? bb[1] : MinY;
                 MaxX = bb[2] > MaxX ? bb[2] : MaxX;
@@ -219,7 +221,7 @@ namespace GURU2.GIS
                 switch (Shape)
                 {
                     case ShapeIdentifier.NullShape:
-                        return new NullShape();
+                        return new NullShape() { RawData = RawData };
                     case ShapeIdentifier.Point:
                         return ReadPoint(RecordNumber, RawData);
                     case ShapeIdentifier.Polygon:
@@ -231,7 +233,7 @@ namespace GURU2.GIS
                     case ShapeIdentifier.PolylineZ:
                         return ReadPolylineZ(RecordNumber, RawData);
                     default:
-                        return new NullShape();
+                        return new NullShape() { RawData = RawData };
                 }
             }
             finally
@@ -711,9 +713,9 @@ namespace GURU2.GIS
                     if (partIdx == NumParts - 1) end = NumPoints;
                     else end = PartIndices[partIdx + 1];
                     var tmp = new List<SPoint>(end - start);
-                    // The loop stops at end - 1, so the last vertex of each part is not copied. A
-                    // part with fewer than two points leaves tmp empty, and tmp[0] then throws.
-                    for (int j = start; j < end - 1; j++)
+                    // Every vertex of the part is copied. A part with no points leaves tmp empty,
+                    // and tmp[0] then throws.
+                    for (int j = start; j < end; j++)
                     {
                         tmp.Add(Points[j]);
                     }

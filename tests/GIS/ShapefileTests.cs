@@ -150,5 +150,45 @@ namespace GURU2.Tests.GIS
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void MergedLayerWithANullRecordTakesTheOtherBoundsAndWritesEveryRecordBack()
+        {
+            // The other layer holds a null record, then a point west and north of this layer.
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            w.Write(PointShp(new double[0][]), 0, 100);
+            ms.Position = 24; BE(w, (100 + 12 + 28) / 2);
+            ms.Position = 100;
+            BE(w, 1); BE(w, 2); w.Write((int)ShapeIdentifier.NullShape);
+            BE(w, 2); BE(w, 10); w.Write((int)ShapeIdentifier.Point); w.Write(-100.0); w.Write(38.0);
+            ms.Position = 0;
+            Shapefile shp = new Shapefile(new MemoryStream(PointShp(new[] { new[] { -97.44, 35.22 } })));
+
+            shp.Merge(new Shapefile(ms));
+
+            Assert.Equal(new[] { -100.0, 35.0, -95.0, 38.0 }, new[] { shp.MinX, shp.MinY, shp.MaxX, shp.MaxY });
+            Shapefile back = new Shapefile(shp.ToStream());
+            Assert.Equal(3, back.Features.Count);
+            Assert.Equal(ShapeIdentifier.NullShape, back.Features[1].GetShapeType());
+            Assert.Equal(-100.0, ((SPoint)back.Features[2]).X);
+        }
+
+        [Fact]
+        public void DatelineSplitKeepsEveryVertexOfEachPart()
+        {
+            SPoint P(double x, double y) => new SPoint { X = x, Y = y };
+            Polyline line = new Polyline
+            {
+                Points = new System.Collections.Generic.List<SPoint> { P(-179, 10), P(-178, 11), P(179, 12) },
+                PartIndices = new System.Collections.Generic.List<int> { 0, 2 },
+                NumParts = 2, NumPoints = 3, MinX = -179, MaxX = 179
+            };
+
+            Feature[] halves = line.SplitDateline();
+
+            Assert.Equal(new[] { -179.0, -178.0 }, Array.ConvertAll(halves[0].GetPoints(), x => x.X));
+            Assert.Equal(new[] { 179.0 }, Array.ConvertAll(halves[1].GetPoints(), x => x.X));
+        }
     }
 }
