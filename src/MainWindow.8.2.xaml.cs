@@ -591,7 +591,7 @@ namespace GURU2
                 // range.
                 DB = DB.OrderBy(x => x.Angle).ToList();
 
-                string path = @"E:\Sidelobes\" + vcp.Sweeps[0].RadarInfo.Name + ".csv";
+                string path = ApplicationData.Folders["Exports"] + vcp.Sweeps[0].RadarInfo.Name + ".csv";
                 // FileMode.Create overwrites an earlier export for the same radar.
                 StreamWriter DBW = new StreamWriter(new FileStream(path, FileMode.Create));
 
@@ -618,7 +618,7 @@ namespace GURU2
                     }
                 }
 
-                path = @"E:\Sidelobes\" + vcp.Sweeps[0].RadarInfo.Name + "_binned.csv";
+                path = ApplicationData.Folders["Exports"] + vcp.Sweeps[0].RadarInfo.Name + "_binned.csv";
                 DBW = new StreamWriter(new FileStream(path, FileMode.Create));
 
                 DBW.WriteLine("Angle,DB");
@@ -663,13 +663,17 @@ namespace GURU2
             if (ALPACAS.Client.Authenticated)
                 ALPACAS.Client.Authenticated = false;
 
-            IEnumerable<IntPtr> crashmons = EnumerateProcessWindowHandles(crashmon.Id);
-            IntPtr wndCRTA = crashmons.First();
+            // crashmon is null when its executable was not beside the program at start-up.
+            if (crashmon != null)
+            {
+                IEnumerable<IntPtr> crashmons = EnumerateProcessWindowHandles(crashmon.Id);
+                IntPtr wndCRTA = crashmons.First();
 
-            foreach (IntPtr handle in crashmons)
-                SendExitSignal(handle);
+                foreach (IntPtr handle in crashmons)
+                    SendExitSignal(handle);
 
-            SendExitSignal(wndCRTA);
+                SendExitSignal(wndCRTA);
+            }
 
             Environment.ExitCode = (int)App.ExitCode.UserInitiated;
 
